@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Authorization;
+namespace Galrotro.AllPlatform.Components;
+
+[Authorize]
+public class _Imports
+{
+}

@@ -1,0 +1,10 @@
+using LiteDB.Async;
+
+namespace Galrotro.Desktop.DataAccess;
+
+public interface IUserDb
+{
+    ILiteDatabaseAsync Database();
+
+    void Disposed();
+}

@@ -1,0 +1,7 @@
+using Galrotro.UILibrary.Components.Shared;
+using Microsoft.AspNetCore.Authorization;
+
+namespace Galrotro.Desktop.Components;
+
+[Authorize]
+public class _Imports;

@@ -1,0 +1,113 @@
+using CommonLibrary.Models;
+using CommonLibrary.Processor;
+using UIApplicationLayer.Services.HttpServices;
+
+namespace UIApplicationLayer.Processors
+{
+    public partial class SynchroniseClientWithServer : IClientServerSynchronization
+    {
+        public async Task SynchroniseQuestion(List<QuestionId> questionIds, bool isObjective, CancellationToken ctl = default)
+        {
+            if(questionIds.Count > 0)
+            {
+                int i = 0;
+                if(isObjective)
+                {
+                    while (true)
+                    {
+                        try
+                        {
+                            int e = 1;
+                            var items = questionIds.Skip(i).Take(5).ToList();
+                            if(items.Count <= 0)
+                            {
+                                break;
+                            }
+                            //checking for local updates that's not present on server
+                            List<QuestionModel> items2 = await qnLocal.Select(p => items.Any(questionId => questionId == p.Id), 0, 5000, null, false);
+                            QuestionQueryModel questionQuery = new QuestionQueryModel
+                            {
+                                ObjectiveQns = items2,
+                                QType = QuestionQueryModel.QueryType.SeverCheckForNotUploaded
+                            };
+
+                            while (true)
+                            {
+                                List<QuestionModel>? datas = await httpClientService.HttpClientQuery<List<QuestionModel>>(questionQuery, route: "Question", action: "Synchronise", cancellationToken: ctl);
+                                if (datas == null)
+                                {
+                                    if (e == 5)
+                                    {
+                                        i += 4;
+                                        break;
+                                    }
+                                    e += 1;
+                                    continue;
+                                }
+                                foreach (var question in datas)
+                                {
+                                    var d = await qnLocal.SelectOne(p => p.Id == question.Id);
+                                    if (d != null)
+                                    {
+                                        await qnLocal.Update(d with { IsSynchronize = true, LastModified = question.LastModified });
+                                    }
+
+                                }
+                                i += 4;
+                                break;
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                }
+                else
+                {
+                    //checking for local updates that's not present on server
+                    while (true)
+                    {
+                        int e = 1;
+                        var items = questionIds.Skip(i).Take(5).ToList();
+                        if (items.Count <= 0)
+                        {
+                            break;
+                        }
+                        List<TheoryQuestionModel> items2 = await theoryQnLocal.Select(p => items.Any(questionId => questionId == p.Id), 0, 5000, null, false);
+                        QuestionQueryModel questionQuery = new QuestionQueryModel
+                        {
+                            TheoryQns = items2,
+                            QType = QuestionQueryModel.QueryType.SeverCheckForNotUploadedTheory
+                        };
+
+                        while(true)
+                        {
+                            List<TheoryQuestionModel>? theoryQuestionModels = await httpClientService.HttpClientQuery<List<TheoryQuestionModel>>(questionQuery, route: "Question", action: "Synchronise", cancellationToken: ctl);
+                            if (theoryQuestionModels == null)
+                            {
+                                if (e == 5)
+                                {
+                                    i += 4;
+                                    break;
+                                }
+                                e += 1;
+                                continue;
+                            }
+                            foreach (var question in theoryQuestionModels)
+                            {
+                                var d = await theoryQnLocal.SelectOne(p => p.Id == question.Id);
+                                if (d != null)
+                                {
+                                    await theoryQnLocal.Update(d with { IsSynchronize = true, LastModified = question.LastModified });
+                                }
+
+                            }
+                            i += 4;
+                            break;
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace UIApplicationLayer.Models;
+
+public enum ExportTypeEnum
+{
+    DownloadPdf,
+    UploadPdf,
+    DownloadExcel,
+    UploadExcel,
+    TemplateSummaryPdf,
+    TemplateSummaryExcel
+}

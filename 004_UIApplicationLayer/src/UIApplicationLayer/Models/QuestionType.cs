@@ -1,0 +1,19 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace UIApplicationLayer.Models;
+
+public enum QuestionType
+{
+	Default = 0,
+	[Display(Name = "Objective")]
+	Objective = 100,
+	[Display(Name = "Theory")]
+	Theory = 110
+}
+
+public enum QuestionDisplayType
+{
+	ViewQuestion,
+	DependentViewQuestion,
+	PrepareExam
+}

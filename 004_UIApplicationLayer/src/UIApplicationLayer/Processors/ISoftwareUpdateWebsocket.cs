@@ -1,0 +1,9 @@
+using CommonLibrary.Models;
+
+namespace UIApplicationLayer.Processors
+{
+    public interface ISoftwareUpdateWebsocket
+    {
+        Task ConnectWebSocket(SoftwareUpdateDto download);
+    }
+}

@@ -1,0 +1,52 @@
+using CommonLibrary.Models;
+using CommonLibrary.Processor;
+using Microsoft.AspNetCore.Components.Forms;
+using System.Linq.Expressions;
+using UIApplicationLayer.CacheAbstraction;
+using UIApplicationLayer.DataAccess;
+using UIApplicationLayer.SendMessageQueue.MessageAbstraction;
+using UIApplicationLayer.SendMessageQueue.MessageCategory;
+using UIApplicationLayer.SessionStateProvider;
+using static CommonLibrary.GeneralConstant.EnumType;
+
+namespace UIApplicationLayer.Processors
+{
+
+    public partial class SynchroniseClientWithServer : IClientServerSynchronization
+    {
+        public async Task ProcessIndividualModerateExam(ModerateExamModel exam, CancellationToken ctl)
+        {
+            //Get the userId access record
+            var team = (await kc.SelectOne(p => p.UserId == kp.UserId));
+            if (team != null && team.Access.Exists(p => p.ClassArmId == exam.ClassArmId && p.SubjectId == exam.SubjectId))
+            {
+                //Processing Individual objective questions
+                var QueryOb = await kq.HttpClientQuery<List<CommonQuestionModel>>(
+                    new QuestionQueryModel()
+                    {
+                        QnsIds = exam.ObjectiveQuestions.Select(p => p.QuestionId).ToList(),
+                        QType = QuestionQueryModel.QueryType.infoForModerationObjective
+                    }, "Question", "Synchronise", ctl
+                );
+                if (QueryOb!=null && QueryOb.Count > 0)
+                {
+                    await ProcessIndividualModerateExam(QueryOb, true, exam.Id);
+                }
+
+                //Processing theory questions
+                var QueryTh = await kq.HttpClientQuery<List<CommonQuestionModel>>(
+                    new QuestionQueryModel()
+                    {
+                        QnsIds = exam.TheoryQuestions.Select(p => p.QuestionId).ToList(),
+                        QType = QuestionQueryModel.QueryType.infoForModerationTheory
+                    }, "Question", "Synchronise", ctl
+                );
+                if(QueryTh!=null && QueryTh.Count > 0)
+                {
+                    await ProcessIndividualModerateExam(QueryTh, false, exam.Id);
+                }
+            }
+        }
+    }
+
+}

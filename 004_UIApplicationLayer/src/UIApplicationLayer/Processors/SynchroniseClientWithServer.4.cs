@@ -1,0 +1,154 @@
+using CommonLibrary;
+using CommonLibrary.Logging;
+using CommonLibrary.Models;
+using CommonLibrary.Processor;
+using CommonLibrary.Processor.Custom;
+using Microsoft.AspNetCore.Components;
+using UIApplicationLayer.Cache;
+using UIApplicationLayer.Models;
+using UIApplicationLayer.Processors.Extensions;
+
+namespace UIApplicationLayer.Processors;
+
+public partial class SynchroniseClientWithServer : IClientServerSynchronization
+{
+    public async Task SyncPrincipalTeachersComment()
+    {
+        CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
+        var get = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new()
+        {
+            TypeEnum = QueryTypeEnum.GetAllSinceLastUpdated,
+            LastModified = default!
+        },
+        "School",
+       "AutoComment"
+        , cancellationToken);
+        if (get is not null)
+        {
+            if (get.Count == 0)
+            {
+                await autoCommentData.FlushCollection();
+            }
+            else
+            {
+                var excludeProperties = Functions.GetIncludes<PrincipalTeachersCommentModel>(p => p.Id, p => p.LastModified);
+                var localData = await autoCommentData.Include(p => p.Id != AutoCommentId.Empty, excludeProperties, 0, 5000);
+                List<PrincipalTeachersCommentModel> newStudent = [];
+                newStudent.AddRange(from d in get.Select(g => new { g = g, check = localData?.FirstOrDefault(p => p.Id == g.Id) }).Where(d => d.check is null || !d.g.LastModified.CompareDateTimeOffset(d.check.LastModified))
+                         select d.g);
+                if (newStudent.Count > 0)
+                {
+                    var signalRNotificationCount = 0;
+                    do
+                    {
+                        try
+                        {
+                            var take = newStudent.Count - signalRNotificationCount;
+                            int maxRequest = 30;
+
+                            int requestLength = take > maxRequest ? maxRequest : take;
+
+                            List<PrincipalTeachersCommentModel> studentData = newStudent.GetRange(signalRNotificationCount, requestLength).ToList();
+                            if (studentData.Count > 0)
+                            {
+                                int connection = 1;
+                                while (true)
+                                {
+                                    cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
+                                    var result = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new()
+                                    {
+                                        TypeEnum = QueryTypeEnum.InsertUpdateOrDelete,
+                                        Data = studentData
+                                    }, "School", "AutoComment", cancellationToken);
+                                    if (result is not null)
+                                    {
+                                        foreach (var item in result)
+                                        {
+                                            await autoCommentData.Update(item);
+                                        }
+                                        break;
+                                    }
+                                    if (connection == 5)
+                                    {
+                                        break;
+                                    }
+                                    connection++;
+                                }
+                            }
+                            signalRNotificationCount += 30;
+                        }
+                        catch (Exception e)
+                        {
+                        }
+                    } while (newStudent.Count >= signalRNotificationCount);
+                }
+
+
+                var deleted = localData.Select(item => new { item = item, check = get.FirstOrDefault(p => p.Id == item.Id) }).Where(d => d.check is null && d.item.LastModified != default).Select(d => d.item);
+
+                foreach (var item in deleted)
+                {
+                    await autoCommentData.Delete(p => p.Id == item.Id);
+                }
+
+            }
+        }
+    }
+
+    public async Task SyncSchoolFeeReceipt()
+    {
+        if (!roleService.Roles().All(p => p != ApplicationRoles.Roles.IsSchoolFeesGroup))
+        {
+            var data = await paymentReceiptData.Select(p => p.LastModified == default,
+                   0, 5000);
+            if (data.Count > 0)
+            {
+                var dataCount = 0;
+                do
+                {
+                    var cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
+                    int connection = 1;
+                    try
+                    {
+                        var take = data.Count - dataCount;
+                        if (take > 0)
+                        {
+                            var uploadData = data.GetRange(dataCount, take > 10 ? 10 : take);
+                            if (uploadData.Count > 0)
+                            {
+                                while (true)
+                                {
+                                    var result = await service.HttpClientQuery<List<PaymentReceiptDto>>(new()
+                                    {
+                                        TypeEnum = QueryTypeEnum.Insert,
+                                        Data = uploadData
+                                    }, "SchoolFees", "SyncFeeReceipt", cancellationToken);
+                                    if (result is not null)
+                                    {
+                                        foreach (var s in result)
+                                        {
+                                            await paymentReceiptData.Delete(p => p.Id == s.Id);
+                                        }
+                                        break;
+                                    }
+
+                                    if (connection == 5)
+                                    {
+                                        dataCount += 10;
+                                        break;
+                                    }
+                                    connection++;
+                                }
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        dataCount += 10;
+                    }
+                } while (data.Count >= dataCount);
+            }
+        }
+    }
+
+}

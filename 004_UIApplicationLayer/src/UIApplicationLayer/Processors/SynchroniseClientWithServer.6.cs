@@ -1,0 +1,100 @@
+#nullable disable
+
+using AsyncAwaitBestPractices;
+using CommonLibrary.Models;
+using CommonLibrary.Models.ApplicationRoles;
+using CommonLibrary.Processor;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using UIApplicationLayer.DataAccess;
+using UIApplicationLayer.Services;
+
+namespace UIApplicationLayer.Processors
+{
+
+    public partial class SynchroniseClientWithServer : IClientServerSynchronization
+    {
+
+        private async Task SynchroniseModerationExamination()
+        {
+            if (_UIAccessData.Roles().Contains(Roles.Moderator))
+            {
+                CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(300)).Token;
+                var examinations = await _coreService.HttpClientQuery<List<ModerateExamModel>>([], "Moderation", "SyncModerationExam/true", cancellationToken);
+
+                if (examinations != null)
+                {
+                    List<ModerateExamModel> localExams = await _localModerateExam.Select(p => examinations.Select(q => q.Id).Any(q => q == p.Id), 0, 5000, null, false, nameof(SynchroniseModerationExamination));
+                    List<ExamId> examId = [];
+                    foreach (var exam in examinations)
+                    {
+                        var value = localExams.FirstOrDefault(p => p.Id == exam.Id);
+
+                        if (value == null || !CompareDateTimeOffset(value.LastModified, exam.LastModified)) { examId.Add(exam.Id); };
+                    }
+
+                    int skip = 0;
+                    const int take = 5;
+
+                    if (examId.Count > 0)
+                    {
+                        while (true)
+                        {
+                            List<ExamId> examIdResult = [.. examId.Skip(skip).Take(take)];
+
+                            if (!(examIdResult.Count > 0) || cancellationToken.IsCancellationRequested)
+                                break;
+
+                            var examResult = await _coreService.HttpClientQuery<List<ModerateExamModel>>(examIdResult, "Moderation", $"SyncModerationExam/false", cancellationToken);
+
+                            if (examResult != null)
+                            {
+                                foreach (var exam in examResult)
+                                {
+                                    await ProcessIndividualModerateExam(exam, cancellationToken);
+
+                                    _ = await _localModerateExam.Update(exam);
+                                }
+
+                                skip += take;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private async Task SynchroniseModerator()
+        {
+            if (_UIAccessData.Roles().Any(p => p == Roles.AcademicModerator || p == Roles.Moderator))
+            {
+                CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
+                var moderators = await _coreService.HttpClientQueryGet<List<ModerationTeamModel>>("", "Moderation", "Moderators", cancellationToken);
+
+                if (moderators != null && moderators.Count > 0)
+                {
+                    foreach (var mod in moderators)
+                    {
+                        if (mod.UserId == _UIAccessData.UserId)
+                        {
+                            var exams = await _localModerateExam.Select(p => p.LicenseId == _UIAccessData.LicenseId, 0, 5000, null, false);
+
+                            foreach (var exam in exams)
+                            {
+                                if (!mod.Access.Exists(a => a.LicenseId == exam.LicenseId && a.AcademicYearId == exam.AcademicYearId))
+                                {
+                                    await _localObjectiveExamModeration.Delete(p => exam.ObjectiveQuestions.Select(a => a.QuestionId).Any(q => q == p.QuestionId));
+
+                                    await _localModerateExam.Delete(a => a.Id == exam.Id);
+                                }
+
+                            }
+                        }
+
+                        _ = await _localModeration.Update(mod);
+                    }
+                }
+            }
+        }
+    }
+}

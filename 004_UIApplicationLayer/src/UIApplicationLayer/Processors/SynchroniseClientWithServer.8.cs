@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CommonLibrary.Models;
+using CommonLibrary.Processor;
+
+namespace UIApplicationLayer.Processors;
+public partial class SynchroniseClientWithServer : Processors.IClientServerSynchronization
+{
+
+    async Task SynchroniseTeacherSubject(UserId id)
+    {
+        CancellationToken token = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
+        List<TeachersSubjectModel>? get = await serverQuery.HttpClientQueryGet<List<TeachersSubjectModel>>($"{id}", "Teacher", "QuerySubject", token);
+        if (get is null)
+        {
+            return;
+        }
+
+        List<TeachersSubjectModel> formerSubjects = await teachersSubjectLocalDataAccess.Select(p => p.LicenseId == localData.LicenseId, 0, 5000);
+        foreach (TeachersSubjectModel sub in from d in get
+                                             let oldData = formerSubjects.FirstOrDefault(p => p.Id == d.Id)
+                                             let withOldData = d
+                                             where oldData == null || !CompareDateTimeOffset(oldData.LastModified, withOldData.LastModified)
+                                             select withOldData)
+        {
+            _ = await teachersSubjectLocalDataAccess.Update(sub);
+        }
+
+        List<TeachersSubjectModel> obsoleteStudents = formerSubjects.Where(p => !get.Exists(c => c.Id == p.Id)).ToList();
+        if (obsoleteStudents.Count <= 0)
+        {
+            return;
+        }
+
+        foreach (TeachersSubjectModel subject in obsoleteStudents)
+        {
+            _ = await teachersSubjectLocalDataAccess.Delete(p => p.Id == subject.Id);
+        }
+    }
+
+
+    async Task SynchroniseTerm()
+    {
+        CancellationToken token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
+        List<TermModel>? terms = await serverQuery.HttpClientQueryGet<List<TermModel>>("", "Term", "All", token);
+        if (terms is null)
+        {
+            return;
+        }
+        if (terms.Count(p => p.IsActive) > 1)
+        {
+            await termLocalDataAccess.FlushCollection();
+            return;
+        }
+        bool syncQuestion = false;
+        List<TermModel> formerTerm = await termLocalDataAccess.Select(p => p.Id != TermId.Empty, 0, 5000);
+        foreach (TermModel term in terms)
+        {
+            TermModel? local = formerTerm.FirstOrDefault(p => p.Id == term.Id);
+            if (local is null || !CompareDateTimeOffset(local.LastModified, term.LastModified))
+            {
+                _ = await termLocalDataAccess.Update(term);
+            }
+            if (term.IsActive && localData.TermId != term.Id)
+            {
+                syncQuestion = true;
+            }
+        }
+
+        IEnumerable<TermModel> obsoleteTerms = formerTerm.Where(p => !terms.Exists(c => c.Id == p.Id));
+        foreach (TermModel local in obsoleteTerms)
+        {
+            _ = await termLocalDataAccess.Delete(p => p.Id == local.Id);
+        }
+
+        if (syncQuestion)
+        {
+            TermModel? newTerm = terms.FirstOrDefault(p => p.IsActive);
+            if (newTerm != null)
+            {
+                localData.TermId = newTerm.Id;
+                await ClearAndReSync();
+            }
+        }
+
+    }
+}

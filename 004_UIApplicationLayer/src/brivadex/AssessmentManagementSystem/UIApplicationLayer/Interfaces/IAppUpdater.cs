@@ -1,0 +1,6 @@
+namespace UIApplicationLayer.Interfaces;
+
+public interface IAppUpdater
+{
+    Task CheckAppUpdate();
+}

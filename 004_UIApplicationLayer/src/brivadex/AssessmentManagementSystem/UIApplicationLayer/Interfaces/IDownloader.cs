@@ -1,0 +1,7 @@
+namespace UIApplicationLayer.Interfaces
+{
+    public interface IDownloader
+    {
+        Task<bool> Save(byte[] data, string filename, CancellationToken ctl);
+    }
+}
