@@ -101,6 +101,7 @@ internal class Program
         builder.Services.RegisterDbApplicationServices();
         builder.Services.AddSingleton<ApplicationStartUp>();
         builder.Services.AddTransient<IAppUpdater, AppUpdater>();
+        builder.Services.AddSingleton<InternetMonitoring>();
 
         var app = builder.Build();
 
@@ -119,6 +120,7 @@ internal class Program
 
         var startUp = app.Services.GetRequiredService<ApplicationStartUp>();
         startUp.LoadStartUp().SafeFireAndForget();
+        app.Services.GetRequiredService<InternetMonitoring>().MonitorInternet().SafeFireAndForget();
 
 
 

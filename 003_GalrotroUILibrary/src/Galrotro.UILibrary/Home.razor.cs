@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using System.Linq.Expressions;
 using UIApplicationLayer.DataAccess;
-using static CommonLibrary.Processor.IdProcessor;
 
 namespace Galrotro.UILibrary;
 

@@ -86,11 +86,11 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                 if (serverData != null)
                 {
                     if (serverData.Count == 0)
-                        await localData.FlushCollection();
+                        await _studentDetailsModelDb.FlushCollection();
                     else
                     {
                         var includes = Functions.GetIncludes<StudentDetailsModel>([p => p.Id, p => p.LastModified]);
-                        var local = await localData.Include(p => p.LicenseId == userLocalData.LicenseId, includes, 0, 5000);
+                        var local = await _studentDetailsModelDb.Include(p => p.LicenseId == userLocalData.LicenseId, includes, 0, 5000);
 
 
                         var linkedTogether = serverData
@@ -139,7 +139,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
                                     foreach (var update in serverData1.Where(p => p.LastModified != default))
                                     {
-                                        _ = await localData.Update(update, nameof(SynchroniseStudents));
+                                        _ = await _studentDetailsModelDb.Update(update, nameof(SynchroniseStudents));
                                     }
 
                                     i += 10;
@@ -158,7 +158,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
                         foreach (var s in new_server_data)
                         {
-                            _ = await localData.Delete(p => p.Id == s.Id);
+                            _ = await _studentDetailsModelDb.Delete(p => p.Id == s.Id);
                         }
                     }
                 }

@@ -1,5 +1,6 @@
 using CommonLibrary;
 using CommonLibrary.Processor;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using UIApplicationLayer.HttpClientServices;
 using UIApplicationLayer.Processors;
@@ -14,7 +15,7 @@ public static class RegisterServices
         { 
             var _localData = (UserLocalData)o.GetRequiredService(typeof(UserLocalData));
 
-            _localData.ServerUrl = Functions.IsDevelopment ? (Functions.RunType is AppRunType.X86 or AppRunType.X64 or AppRunType.Arm64 or AppRunType.Browser ? "https://dev.app.example" : "http://app-gateway.example:8080") : "https://main.app.example";
+            _localData.ServerUrl = o.GetService<IConfiguration>()?["ServerUrl"] ?? (Functions.IsDevelopment ? (Functions.RunType is AppRunType.X86 or AppRunType.X64 or AppRunType.Arm64 or AppRunType.Browser ? "https://dev.app.example" : "http://app-gateway.example:8080") : "https://main.app.example");
 
             p.BaseAddress = new Uri(_localData.ServerUrl ?? "");
             p.DefaultRequestHeaders.Add("User-Agent", $"Sample Client Suite");
@@ -29,7 +30,7 @@ public static class RegisterServices
 
             if (String.IsNullOrWhiteSpace(_localData.ServerUrl))
             {
-                _localData.ServerUrl = Functions.IsDevelopment ? (Functions.RunType is AppRunType.X86 or AppRunType.X64 or AppRunType.Arm64 or AppRunType.Browser ? "https://dev.app.example" : "http://app-gateway.example:8080") : "https://main.app.example";
+                _localData.ServerUrl = o.GetService<IConfiguration>()?["ServerUrl"] ?? (Functions.IsDevelopment ? (Functions.RunType is AppRunType.X86 or AppRunType.X64 or AppRunType.Arm64 or AppRunType.Browser ? "https://dev.app.example" : "http://app-gateway.example:8080") : "https://main.app.example");
             }
 
             p.BaseAddress = new Uri(_localData.ServerUrl);

@@ -1,4 +1,3 @@
-using Galrotro.UILibrary.Components.Shared;
 using Microsoft.AspNetCore.Authorization;
 
 namespace Galrotro.Desktop.Components;

@@ -1,6 +1,5 @@
 using Galrotro.Desktop.DataAccess;
 using CommonLibrary.Models;
-using CommonLibrary.Tokens;
 using UIApplicationLayer.DataAccess;
 
 namespace Galrotro.Desktop.Processors;

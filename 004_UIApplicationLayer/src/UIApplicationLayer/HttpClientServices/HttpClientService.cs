@@ -109,7 +109,7 @@ namespace UIApplicationLayer.HttpClientServices
                         });
 
                         return false;
-                    case QueryMessage.Status.SuccessNoData:
+                    case QueryMessage.Status.Success:
                         var usInfo = JsonSerializer.Deserialize<UserSignedInResponseModel>(result.Message);
                         if (usInfo == default)
                             return false;
@@ -572,7 +572,7 @@ namespace UIApplicationLayer.HttpClientServices
 
                     do
                     {
-                        previewFile = Path.GetFullPath(Path.Combine(Functions.PreviewDirectory, RandomStringGenerator.RandomUsername(15) + ext));
+                        previewFile = Path.GetFullPath(Path.Combine(Functions.PreviewDirectory, RandomStringGenerator.RandomString(15) + ext));
                     } while (File.Exists(previewFile));
 
                     var qStr = $"/{controller}/{route}{(!string.IsNullOrWhiteSpace(param) ? "/" + param : null)}";

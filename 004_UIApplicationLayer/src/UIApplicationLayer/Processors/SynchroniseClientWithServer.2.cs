@@ -2,12 +2,7 @@ using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using Microsoft.AspNetCore.Components.Forms;
 using System.Linq.Expressions;
-using UIApplicationLayer.CacheAbstraction;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.SendMessageQueue.MessageAbstraction;
-using UIApplicationLayer.SendMessageQueue.MessageCategory;
-using UIApplicationLayer.SessionStateProvider;
-using static CommonLibrary.GeneralConstant.EnumType;
 
 namespace UIApplicationLayer.Processors
 {
@@ -18,7 +13,7 @@ namespace UIApplicationLayer.Processors
         {
             //Get the userId access record
             var team = (await kc.SelectOne(p => p.UserId == kp.UserId));
-            if (team != null && team.Access.Exists(p => p.ClassArmId == exam.ClassArmId && p.SubjectId == exam.SubjectId))
+            if (team != null && team.Access.Exists(p => p.ClassId == exam.ClassId && p.SubjectId == exam.SubjectId))
             {
                 //Processing Individual objective questions
                 var QueryOb = await kq.HttpClientQuery<List<CommonQuestionModel>>(
@@ -30,7 +25,7 @@ namespace UIApplicationLayer.Processors
                 );
                 if (QueryOb!=null && QueryOb.Count > 0)
                 {
-                    await ProcessIndividualModerateExam(QueryOb, true, exam.Id);
+                    await SynchroniseQuestions(exam.Id, QueryOb, true);
                 }
 
                 //Processing theory questions
@@ -43,7 +38,7 @@ namespace UIApplicationLayer.Processors
                 );
                 if(QueryTh!=null && QueryTh.Count > 0)
                 {
-                    await ProcessIndividualModerateExam(QueryTh, false, exam.Id);
+                    await SynchroniseQuestions(exam.Id, QueryTh, false);
                 }
             }
         }

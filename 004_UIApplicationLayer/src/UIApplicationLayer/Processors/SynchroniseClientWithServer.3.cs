@@ -76,7 +76,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                 {
                                     QnsIds = candidateIds,
                                     QType = QuestionQueryModel.QueryType.IDsFetcher
-                                }, "Question", nameof(Synchronise), cancellationToken);
+                                }, "Question", "Synchronise", cancellationToken);
                                 if (resultObjective is not null)
                                 {
                                     //we need to bulk write into the database.
@@ -131,7 +131,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                 {
                                     QnsIds = candidateIds,
                                     QType = QuestionQueryModel.QueryType.IDsFetcherTheory
-                                }, "Question", nameof(Synchronise), cancellationToken);
+                                }, "Question", "Synchronise", cancellationToken);
                                 //we have still not tried them all.
 
                                 if (resultTheory is not null)

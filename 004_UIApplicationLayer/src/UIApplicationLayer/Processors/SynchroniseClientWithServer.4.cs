@@ -1,10 +1,7 @@
 using CommonLibrary;
-using CommonLibrary.Logging;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
-using CommonLibrary.Processor.Custom;
 using Microsoft.AspNetCore.Components;
-using UIApplicationLayer.Cache;
 using UIApplicationLayer.Models;
 using UIApplicationLayer.Processors.Extensions;
 
@@ -15,7 +12,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
     public async Task SyncPrincipalTeachersComment()
     {
         CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-        var get = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new()
+        var get = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new DataQueryModel<List<PrincipalTeachersCommentModel>>()
         {
             TypeEnum = QueryTypeEnum.GetAllSinceLastUpdated,
             LastModified = default!
@@ -55,7 +52,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                 while (true)
                                 {
                                     cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-                                    var result = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new()
+                                    var result = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new DataQueryModel<List<PrincipalTeachersCommentModel>>()
                                     {
                                         TypeEnum = QueryTypeEnum.InsertUpdateOrDelete,
                                         Data = studentData
@@ -118,7 +115,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                             {
                                 while (true)
                                 {
-                                    var result = await service.HttpClientQuery<List<PaymentReceiptDto>>(new()
+                                    var result = await service.HttpClientQuery<List<PaymentReceiptDto>>(new DataQueryModel<List<PaymentReceiptDto>>()
                                     {
                                         TypeEnum = QueryTypeEnum.Insert,
                                         Data = uploadData

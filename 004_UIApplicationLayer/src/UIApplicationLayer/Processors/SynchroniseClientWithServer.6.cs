@@ -7,7 +7,6 @@ using CommonLibrary.Processor;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.Services;
 
 namespace UIApplicationLayer.Processors
 {
@@ -15,12 +14,12 @@ namespace UIApplicationLayer.Processors
     public partial class SynchroniseClientWithServer : IClientServerSynchronization
     {
 
-        private async Task SynchroniseModerationExamination()
+        public async Task SynchroniseModerationExamination()
         {
             if (_UIAccessData.Roles().Contains(Roles.Moderator))
             {
                 CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(300)).Token;
-                var examinations = await _coreService.HttpClientQuery<List<ModerateExamModel>>([], "Moderation", "SyncModerationExam/true", cancellationToken);
+                var examinations = await _coreService.HttpClientQuery<List<ModerateExamModel>>(new List<ModerateExamModel>(), "Moderation", "SyncModerationExam/true", cancellationToken);
 
                 if (examinations != null)
                 {
@@ -64,7 +63,7 @@ namespace UIApplicationLayer.Processors
             }
         }
 
-        private async Task SynchroniseModerator()
+        public async Task SynchroniseModerator()
         {
             if (_UIAccessData.Roles().Any(p => p == Roles.AcademicModerator || p == Roles.Moderator))
             {
@@ -81,7 +80,7 @@ namespace UIApplicationLayer.Processors
 
                             foreach (var exam in exams)
                             {
-                                if (!mod.Access.Exists(a => a.LicenseId == exam.LicenseId && a.AcademicYearId == exam.AcademicYearId))
+                                if (!mod.Access.Exists(a => a.ClassId == exam.ClassId && a.SubjectId == exam.SubjectId))
                                 {
                                     await _localObjectiveExamModeration.Delete(p => exam.ObjectiveQuestions.Select(a => a.QuestionId).Any(q => q == p.QuestionId));
 

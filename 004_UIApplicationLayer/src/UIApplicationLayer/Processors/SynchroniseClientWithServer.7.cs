@@ -2,21 +2,10 @@ using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using Microsoft.Extensions.DependencyInjection;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.WebService;
-using UIApplicationLayer.WebService.Clients;
-using UIApplicationLayer.WebService.Clients.Interfaces;
-using UIApplicationLayer.WebService.Hosts;
-using UIApplicationLayer.WebService.Hosts.Interfaces;
-using UIApplicationLayer.WebService.SignalRServices;
-using UIApplicationLayer.WebService.SignalRServices.Interfaces;
-using UIApplicationLayer.WebService.Streaming;
 
 namespace UIApplicationLayer.Processors;
 
-public partial class SynchroniseClientWithServer(
-    UserLocalData userLocalData,
-    IClientHttpClientProcessor httpClientProcessor,
-    ILocalDataAccess<RegistrationNumberModel> registrationNumberDataAccess) : IClientServerSynchronization
+public partial class SynchroniseClientWithServer : IClientServerSynchronization
 {
     #region SynchroniseRegistrationNumber
     public async Task SynchroniseRegistrationNumber()

@@ -10,7 +10,7 @@ namespace UIApplicationLayer.Processors;
 public partial class SynchroniseClientWithServer : Processors.IClientServerSynchronization
 {
 
-    async Task SynchroniseTeacherSubject(UserId id)
+    public async Task SynchroniseTeacherSubject(UserId id)
     {
         CancellationToken token = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
         List<TeachersSubjectModel>? get = await serverQuery.HttpClientQueryGet<List<TeachersSubjectModel>>($"{id}", "Teacher", "QuerySubject", token);
@@ -42,7 +42,7 @@ public partial class SynchroniseClientWithServer : Processors.IClientServerSynch
     }
 
 
-    async Task SynchroniseTerm()
+    public async Task SynchroniseTerm()
     {
         CancellationToken token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
         List<TermModel>? terms = await serverQuery.HttpClientQueryGet<List<TermModel>>("", "Term", "All", token);

@@ -187,7 +187,7 @@ public partial class SynchroniseClientWithServer(
     public async Task SynchroniseRole()
     {
         CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
-        UserRolesModel? myRoles = await _httpClient.HttpClientQueryGet<UserRolesModel>($"{_sessionVariables.UserId}", "User", "Roles", cancellationToken: cancellationToken);
+        UserRolesModel? myRoles = await _httpClient.HttpClientQueryGet<UserRolesModel>($"{_sessionVariables.UserId}", "User", "Roles", ctl: cancellationToken);
 
         if (myRoles != null)
         {
@@ -198,7 +198,7 @@ public partial class SynchroniseClientWithServer(
     public async Task SynchroniseSchoolSettings()
     {
         CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
-        var settings = await _httpClient.HttpClientQueryGet<SchoolSettingsModel>("", "School", "QuerySettings", cancellationToken: cancellationToken);
+        var settings = await _httpClient.HttpClientQueryGet<SchoolSettingsModel>("", "School", "QuerySettings", ctl: cancellationToken);
 
         if(settings != null)
         {
@@ -206,161 +206,11 @@ public partial class SynchroniseClientWithServer(
         }
     }
 
-    public async Task SynchroniseTerm()
-    {
-        CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
-        var session = await _httpClient.HttpClientQueryGet<List<SchoolSessionModel>>(HttpClientServices.ModelsToController.SchoolSession, cancellationToken: cancellationToken);
-        var term = await _httpClient.HttpClientQueryGet<List<TermModel>>(HttpClientServices.ModelsToController.Term, cancellationToken: cancellationToken);
 
-        if (session?.Count > 0)
-        {
-            await _sessionDb.UpdateMany(session, "SynchroniseTerm");
 
-            var activeSession = session.Find(p => p.IsSessionActive);
-            var selectedSession = session.Find(p => p.Id == _sessionVariables.SessionId);
 
-            if (selectedSession == null && activeSession != null) _sessionVariables.SessionId = activeSession.Id;
-        }
 
-        if (term?.Count > 0)
-        {
-            await _termDb.UpdateMany(term, "SynchroniseTerm");
 
-            var activeTerm = term.Find(p => p.IsActive);
-            var selectedTerm = term.Find(p => p.Id == _sessionVariables.TermId);
-
-            if (selectedTerm == null && activeTerm != null) _sessionVariables.TermId = activeTerm.Id;
-        }
-    }
-
-    public async Task SynchroniseSession()
-    {
-        var session = await _httpClient.HttpClientQueryGet<List<SchoolSessionModel>>(HttpClientServices.ModelsToController.SchoolSession);
-
-        if(session?.Count > 0)
-        {
-            await _sessionDb.UpdateMany(session);
-
-            var activeSession = session.Find(p => p.IsSessionActive);
-            var selectedSession = session.Find(p => p.Id == _sessionVariables.SessionId);
-
-            if (selectedSession == null && activeSession != null) _sessionVariables.SessionId = activeSession.Id;
-        }
-    }
-
-    public async Task SyncSchoolFeeReceipt()
-    {
-        var receipts = await _tempSchoolFeeReceiptDb.GetAll();
-        if (receipts.Count == 0) return;
-
-        List<Task> asyncTask = [];
-
-        receipts.ForEach(item =>
-        {
-            asyncTask.Add(
-                _httpClient.HttpClientPost(item, HttpClientServices.ModelsToController.PaymentReceipt)
-                .ContinueWith((task) => _tempSchoolFeeReceiptDb.Delete(item.PaymentId))
-                );
-        });
-
-        await Task.WhenAll(asyncTask);
-    }
-
-    public async Task SyncPrincipalTeachersComment()
-    {
-        var synced = await _autoCommentDb.GetAll();
-        var server = await _httpClient.HttpClientQueryGet<List<PrincipalTeachersCommentModel>>(HttpClientServices.ModelsToController.TeachersComments);
-
-        var update = synced.Where(p => p.ClassArmId != ClassArmId.Empty).Join(server, arg => new { arg.ClassArmId, arg.Grade, },
-            arg => new { arg.ClassArmId, arg.Grade, }, (a, b) => new { First = a, Second = b, })
-            .Where(p => p.First.TeachersComment != p.Second.TeachersComment)
-            .Select(s => s.Second)
-            .ToList();
-
-        var update1 = synced.Where(p => p.ClassArmId == ClassArmId.Empty)
-            .Join(server, arg => new { arg.Grade, }, arg => new { arg.Grade, }, (a, b) => new { First = a, Second = b, })
-            .Where(p => p.First.TeachersComment != p.Second.TeachersComment)
-            .Select(s => s.Second)
-            .ToList();
-
-        update.AddRange(update1);
-
-        await _autoCommentDb.UpdateMany(update);
-    }
-
-    public async Task SynchroniseStudents()
-    {
-        await SynchroniseLocalStudentDetails();
-
-        var studentDetailsSynced = await _studentDetailsModelDb.GetAll();
-
-        if (studentDetailsSynced.Count == 0)
-        {
-            return;
-        }
-
-        var id = studentDetailsSynced.Where(p => !p.Disabled).Select(s => s.StudentId)
-            .Distinct()
-            .ToList();
-
-        if (id.Count == 0)
-        {
-            return;
-        }
-        var StuSubModel = await _httpClient.HttpClientPost(id, HttpClientServices.ModelsToController.AllMySubject);
-
-        if (!string.IsNullOrEmpty(StuSubModel))
-        {
-            var studentSubject = StuSubModel.JsonToModel<List<StudentSubjectModel>>();
-
-            if (studentSubject?.Count > 0)
-            {
-                await _studentSubjectDb.UpdateMany(studentSubject);
-            }
-        }
-
-        List<Task> listOfTask = new();
-        var SyncStudentAssessments = _sync2.SynchroniseStudentAssessment(idList: id);
-        listOfTask.Add(SyncStudentAssessments);
-
-        if (_sessionVariables.Roles().Any(p => p is not (Roles.Bursary or Roles.Cashier)))
-        {
-            await _studentFeeDb.DeleteWhere(p => p.IsDeveloper);
-
-            var StuModel = await _httpClient.HttpClientPost(id, HttpClientServices.ModelsToController.StudentFees);
-
-            if (!string.IsNullOrEmpty(StuModel))
-            {
-                var studentFees = StuModel.JsonToModel<List<StudentSchoolFeesModel>>();
-
-                if (studentFees?.Count > 0)
-                {
-                    await _studentFeeDb.UpdateMany(studentFees);
-                }
-            }
-
-            var SyncStudents = _sync2.SynchroniseStudentFees(idList: id);
-
-            listOfTask.Add(SyncStudents);
-        }
-
-        await Task.WhenAll(listOfTask);
-    }
-
-    public async Task SynchroniseTeacherSubject(UserId id)
-    {
-        await SemaphoreSlim.WaitAsync();
-
-        var myTeachersSubject = await _httpClient.HttpClientQueryGet<List<TeachersSubjectModel>>($"{id}", "Users", "TeacherSubjects");
-
-        if (myTeachersSubject != null)
-        {
-            await _teacherDb.FlushCollection();
-            await _teacherDb.InsertMany(myTeachersSubject);
-        }
-
-        SemaphoreSlim.Release();
-    }
 
     static bool CompareDateTimeOffset(DateTimeOffset first, DateTimeOffset second)
     {
@@ -371,58 +221,6 @@ public partial class SynchroniseClientWithServer(
     }
 
 
-    public async Task SynchroniseQuestion(
-        List<QuestionId> questionIds,
-        bool isObjective,
-        CancellationToken ctl
-        )
-    {
-        var question = await _httpClient.HttpClientPost
-            (questionIds, HttpClientServices.ModelsToController.ModeratedQuestion, ctl);
-
-        if (!string.IsNullOrEmpty(question))
-        {
-            if (isObjective)
-            {
-                var objective = question.JsonToModel<List<CommonQuestionModel>>();
-
-                if (objective?.Count > 0)
-                {
-                    await _moderatorQnsDb.DeleteWhere(objective.Select(p => p.Id).Distinct());
-                    await _moderatorQnsDb.InsertMany(objective);
-                }
-            }
-            else
-            {
-                var theory = question.JsonToModel<List<CommonQuestionModel>>();
-
-                if (theory?.Count > 0)
-                {
-                    await _moderatorQnsDb.DeleteWhere(theory.Select(p => p.Id).Distinct());
-                    await _moderatorQnsDb.InsertMany(theory);
-                }
-            }
-        }
-    }
-    public async Task<bool> SynchroniseTheoryQuestion()
-    {
-        CancellationToken cancellationToken = new CancellationToken();
-
-        var question = await _httpClient.HttpClientQueryGet<List<TheoryQuestionModel>>
-            (HttpClientServices.ModelsToController.TheoryQuestions,
-            cancellationToken: cancellationToken);
-
-        if (question?.Count > 0)
-        {
-            await _theoryQuestionDb.DeleteWhere(question.Select(p => p.Id).Distinct());
-
-            await _theoryQuestionDb.InsertMany(question, "SynchroniseTheoryQuestion");
-
-            return true;
-        }
-
-        return false;
-    }
 
     public async Task<bool> SynchroniseQuestion()
     {
@@ -434,7 +232,8 @@ public partial class SynchroniseClientWithServer(
 
         if (question?.Count > 0)
         {
-            await _questionDb.DeleteWhere(question.Select(p => p.Id).Distinct());
+            var ids = question.Select(p => p.Id).Distinct().ToList();
+            await _questionDb.Delete(p => ids.Contains(p.Id));
 
             await _questionDb.InsertMany(question, "SynchroniseQuestion");
 
@@ -444,133 +243,11 @@ public partial class SynchroniseClientWithServer(
         return false;
     }
 
-    public async Task SynchroniseExamination()
-    {
-        var id = _sessionVariables.UserId;
-
-        var ids = new StaffId?[]
-        {
-                Guid.TryParse(id.Id, out Guid guid) ? guid : default,
-                _sessionVariables.Roles().Contains(Roles.Proprietor) || _sessionVariables.Roles().Contains(Roles.Administrator) ? null : id
-        };
-
-        var exam = await _httpClient.HttpClientPost(ids, HttpClientServices.ModelsToController.Examination);
-
-        if (!string.IsNullOrEmpty(exam))
-        {
-            var examList = exam.JsonToModel<List<ExaminationModel>>();
-
-            if (examList?.Count > 0)
-            {
-                await _examDb.DeleteWhere(examList.Select(p => p.ExamId).Distinct());
-
-                await _examDb.InsertMany(examList, "SynchroniseExamination");
-            }
-        }
-    }
 
 
-    public async Task SynchroniseRegistrationNumber()
-    {
-        CancellationToken cancellationToken = new CancellationToken();
 
-        var regModel = await _httpClient.HttpClientQueryGet<RegistrationNumberModel>
-            (HttpClientServices.ModelsToController.RegistrationNumber,
-            cancellationToken: cancellationToken);
 
-        if (regModel != null)
-        {
-            await _regDb.FlushCollection();
 
-            await _regDb.Insert(regModel, "SynchroniseRegistrationNumber");
-        }
-    }
-
-    public async Task SynchroniseModerator()
-    {
-
-        var id = _sessionVariables.UserId;
-
-        var ids = new StaffId?[]
-        {
-                Guid.TryParse(id.Id, out Guid guid) ? guid : default,
-                _sessionVariables.Roles().Contains(Roles.Proprietor) || _sessionVariables.Roles().Contains(Roles.Administrator) ? null : id
-        };
-
-        var result = await _httpClient.HttpClientPost(ids, HttpClientServices.ModelsToController.MyModerationDetails);
-
-        if (!string.IsNullOrEmpty(result))
-        {
-            var team = result.JsonToModel<ModerationTeamModel>();
-
-            if (team != null)
-            {
-                await _moderatorDb.FlushCollection();
-
-                await _moderatorDb.Insert(team);
-            }
-        }
-    }
-
-    public async Task SynchroniseLocalModerationExam()
-    {
-        var exams = await _moderatorExamDb.GetAll();
-
-        if (exams.Count == 0) return;
-
-        List<ModerateExamModel> questionUpLoad = [];
-
-        exams.ForEach(item =>
-        {
-            questionUpLoad.Add(item);
-        });
-
-        if (questionUpLoad.Count == 0) return;
-
-        var result = await _httpClient.HttpClientPost(questionUpLoad,
-            HttpClientServices.ModelsToController.UploadModerateExam);
-
-        if (result == "uploaded")
-        {
-            await _moderatorExamDb.FlushCollection();
-            await _moderatorQnsDb.FlushCollection();
-        }
-
-    }
-
-    public async Task SynchroniseModerationExamination()
-    {
-        var myExams = await _moderatorExamDb.GetAll();
-        var exams = _sessionVariables.Roles()
-            .Any(p => p is Roles.Proprietor or Roles.Administrator);
-
-        if (exams && myExams.Count == 0) return;
-
-        await _moderatorQnsDb.FlushCollection();
-
-        var result = await _httpClient.HttpClientPost(myExams, HttpClientServices.ModelsToController.ModerationExamination);
-
-        if (!string.IsNullOrEmpty(result))
-        {
-            var data = result.JsonToModel<DonwloadModerateExamModelResult>();
-
-            if (data == null) return;
-
-            await _moderatorExamDb.FlushCollection();
-
-            if (data.ModerateExam?.Count > 0)
-            {
-                await _moderatorExamDb.DeleteWhere(data.ModerateExam.Select(p => p.ExamId));
-                await _moderatorExamDb.InsertMany(data.ModerateExam);
-            }
-
-            if (data.ObjectiveQuestions?.Count > 0)
-            {
-                await _moderatorQnsDb.DeleteWhere(data.ObjectiveQuestions.Select(p => p.Id).Distinct());
-                await _moderatorQnsDb.InsertMany(data.ObjectiveQuestions);
-            }
-        }
-    }
 
     private async Task ClearAndReSync()
     {

@@ -1,5 +1,4 @@
 using AsyncAwaitBestPractices;
-using CommonLibrary.Bases;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;

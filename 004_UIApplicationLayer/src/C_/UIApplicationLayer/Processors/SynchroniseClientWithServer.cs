@@ -1,18 +1,13 @@
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
-using UIApplicationLayer.CustomComponent;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
 
 namespace UIApplicationLayer.Processors
 {
-    public partial class SynchroniseClientWithServer(IHttpClientService httpClientService, IDialogService dialogService, ILocalDataAccess<AcademicSessionModel> academicSessionLocalDataAccess,
-        ILocalDataAccess<ClassGroupModel> classGroupLocalDataAccess, ILocalDataAccess<ClassIdModel> classLocalDataAccess, ILocalDataAccess<SubjectModel> subjectLocalDataAccess,
-        ILocalDataAccess<SubjectGroupModel> subjectGroupLocalDataAccess, ILocalDataAccess<SubjectClassLinkModel> subjectClassLinkLocalDataAccess,
-        UserLocalData userData, ILocalDataAccess<TermModel> termLocalDataAccess, ILocalDataAccess<TheoryQuestionModel> theoryLocalDataAccess, 
-        ILocalDataAccess<ObjectiveQuestionModel> objectiveLocalDataAccess) : IClientServerSynchronization
+    public partial class SynchroniseClientWithServer : IClientServerSynchronization
     {
-        async Task<bool> IClientServerSynchronization.SynchroniseTheoryQuestion()
+        public async Task<bool> SynchroniseTheoryQuestion()
         {
             var token = new CancellationTokenSource(TimeSpan.FromSeconds(300)).Token;
             _ = await theoryLocalDataAccess.Delete(p => p.ClassId == ClassId.Empty || p.SubjectId == SubjectId.Empty || p.TermId == TermId.Empty, "SynchroniseTheoryQuestion");

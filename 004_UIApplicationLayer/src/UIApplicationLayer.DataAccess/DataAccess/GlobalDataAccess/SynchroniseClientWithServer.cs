@@ -1,6 +1,5 @@
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
-using UIApplicationLayer.Services.HttpServices;
 
 namespace UIApplicationLayer.Processors
 {
@@ -33,7 +32,7 @@ namespace UIApplicationLayer.Processors
 
                             while (true)
                             {
-                                List<QuestionModel>? datas = await httpClientService.HttpClientQuery<List<QuestionModel>>(questionQuery, route: "Question", action: "Synchronise", cancellationToken: ctl);
+                                List<QuestionModel>? datas = await httpClientService.HttpClientQuery<List<QuestionModel>>(questionQuery, "Question", "Synchronise", ctl);
                                 if (datas == null)
                                 {
                                     if (e == 5)
@@ -82,7 +81,7 @@ namespace UIApplicationLayer.Processors
 
                         while(true)
                         {
-                            List<TheoryQuestionModel>? theoryQuestionModels = await httpClientService.HttpClientQuery<List<TheoryQuestionModel>>(questionQuery, route: "Question", action: "Synchronise", cancellationToken: ctl);
+                            List<TheoryQuestionModel>? theoryQuestionModels = await httpClientService.HttpClientQuery<List<TheoryQuestionModel>>(questionQuery, "Question", "Synchronise", ctl);
                             if (theoryQuestionModels == null)
                             {
                                 if (e == 5)

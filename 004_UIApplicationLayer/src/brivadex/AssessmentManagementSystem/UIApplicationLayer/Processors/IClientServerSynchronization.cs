@@ -79,7 +79,7 @@ namespace UIApplicationLayer.Processors
         /// </summary>
         Task SynchroniseModerationExamination();
 
-        Task ProcessIndividualModerateExam(ModerateExamModel exam, CancellationToken ctl);
+        Task ProcessIndividualModerateExam(ModerateExamModel exam, CancellationToken ctl = default);
 
         /// <summary>
         /// Synchronises

@@ -1,0 +1,5 @@
+namespace CommonLibrary.DTO;
+
+public static class MessageExchange
+{
+}

@@ -1,0 +1,6 @@
+namespace CommonLibrary.DatabaseLayer.SqlClient;
+
+public enum Utility
+{
+    Insertion,
+}

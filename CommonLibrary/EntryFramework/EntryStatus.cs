@@ -1,0 +1,7 @@
+namespace CommonLibrary.EntryFramework;
+
+public enum EntryStatus
+{
+    IsDeleted,
+    Reset,
+}

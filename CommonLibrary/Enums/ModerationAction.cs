@@ -1,0 +1,8 @@
+namespace CommonLibrary.Enums;
+
+public enum ModerationAction
+{
+    IsAccepted,
+    IsRejected,
+    IsUnmoderated,
+}

@@ -1,0 +1,7 @@
+namespace CommonLibrary.Models;
+
+public class CommonQuestionModel
+{
+    public QuestionId Id { get; set; }
+    public DateTimeOffset LastModified { get; set; }
+}

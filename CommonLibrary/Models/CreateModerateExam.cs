@@ -1,0 +1,7 @@
+namespace CommonLibrary.Models;
+
+public class CreateModerateExam
+{
+    public ExamId ExamId { get; set; }
+    public bool IsUpdate { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace CommonLibrary.Models;
+
+public class CreateSecondaryExam
+{
+}

@@ -1,0 +1,13 @@
+namespace CommonLibrary.Models;
+
+public class MainExamModel
+{
+
+    public enum ExaminationTypeEnum
+    {
+        CA,
+        CaExamination,
+        Examination,
+        NotSelected,
+    }
+}

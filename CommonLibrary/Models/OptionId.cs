@@ -1,0 +1,10 @@
+namespace CommonLibrary.Models;
+
+public enum OptionId
+{
+    None,
+    Option1,
+    Option2,
+    Option3,
+    Option4
+}

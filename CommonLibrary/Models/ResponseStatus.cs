@@ -1,0 +1,6 @@
+namespace CommonLibrary.Models;
+
+public class ResponseStatus
+{
+    public static bool Success { get; set; }
+}

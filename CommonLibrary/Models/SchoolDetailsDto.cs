@@ -1,0 +1,13 @@
+namespace CommonLibrary.Models;
+
+public class SchoolDetailsDto
+{
+    public string Address { get; set; } = string.Empty;
+    public List<string> Emails { get; set; } = [];
+    public int Id { get; set; }
+    public LicenseId LicenseId { get; set; }
+    public List<LogoUpload> LogoUploads { get; set; } = [];
+    public string Motto { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public List<string> Phones { get; set; } = [];
+}

@@ -1,0 +1,6 @@
+namespace CommonLibrary.Models;
+
+public class SchoolLogo
+{
+    public string DirectUrl { get; set; } = string.Empty;
+}

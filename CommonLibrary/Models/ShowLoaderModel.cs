@@ -1,0 +1,6 @@
+namespace CommonLibrary.Models;
+
+public class ShowLoaderModel
+{
+    public bool ShowLoader { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace CommonLibrary.Models;
+
+public class StockBookModel
+{
+    public ItemId ItemId { get; set; }
+    public DateTimeOffset LastModified { get; set; }
+    public LicenseId LicenseId { get; set; }
+    public int Quantity { get; set; }
+    public UnitId UnitId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace CommonLibrary.Models;
+
+public class SuccessfulActionModel
+{
+    public bool IsActionSuccessful { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace CommonLibrary.Models;
+
+public class UserModel
+{
+
+    public enum UserType
+    {
+    }
+}

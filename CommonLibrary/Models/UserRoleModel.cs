@@ -1,0 +1,7 @@
+namespace CommonLibrary.Models;
+
+public class UserRoleModel
+{
+    public LicenseId LicenseId { get; set; }
+    public int RoleId { get; set; }
+}

@@ -1,0 +1,59 @@
+using System.Linq.Expressions;
+using System.Text;
+using System.Text.Json;
+using CommonLibrary.Models;
+using CommonLibrary.Models.Notification;
+using CommunityToolkit.Mvvm.Messaging;
+using Radzen;
+
+namespace CommonLibrary.Processor;
+
+public static class Functions
+{
+    public static string DocumentRoot { get; set; } = string.Empty;
+    public static string DatabaseDirectory { get; set; } = string.Empty;
+    public static string PreviewDirectory { get; set; } = string.Empty;
+    public static AppRunType RunType { get; set; }
+    public static bool IsDevelopment { get; set; }
+    public static string ServerPublicKey { get; set; } = string.Empty;
+    public static IEnumerable<int> PageSizeOptions { get; } = [10, 20, 50, 100];
+
+    public static void ShowLoader(bool showLoader = true)
+        => WeakReferenceMessenger.Default.Send(new ShowLoaderModel { ShowLoader = showLoader });
+
+    public static void DisplayAlert(string message)
+        => WeakReferenceMessenger.Default.Send(new AlertDisplayModel { Message = message, AlertStyle = AlertStyle.Warning, Variant = Variant.Flat, AllowClose = true });
+
+    /// <summary>
+    /// One web socket message: a 4-byte length, then the JSON. Bytes after it (the rest of a receive buffer) are ignored.
+    /// </summary>
+    public static byte[] SerializeTx<T>(T data)
+    {
+        var json = JsonSerializer.SerializeToUtf8Bytes(data);
+        var result = new byte[json.Length + 4];
+        BitConverter.TryWriteBytes(result.AsSpan(0, 4), json.Length);
+        json.CopyTo(result, 4);
+        return result;
+    }
+
+    public static T? DeserializeTx<T>(byte[] data)
+    {
+        if (data is null || data.Length < 4)
+            return default;
+
+        var length = BitConverter.ToInt32(data, 0);
+        if (length <= 0 || length > data.Length - 4)
+            return default;
+
+        return JsonSerializer.Deserialize<T>(data.AsSpan(4, length));
+    }
+
+    public static List<Expression<Func<T, object>>> GetIncludes<T>(params Expression<Func<T, object>>[] includes)
+        => [.. includes];
+
+    public static TDest MapData<TSource, TDest>(TSource source)
+        => JsonSerializer.Deserialize<TDest>(JsonSerializer.Serialize(source))!;
+
+    public static async Task LogErrorToDbAsync(Exception ex, string source)
+        => await LogError.ErrorLog(source, 0, string.Empty, ex.GetType().Name, ex.Message);
+}

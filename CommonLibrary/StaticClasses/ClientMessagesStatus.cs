@@ -1,0 +1,6 @@
+namespace CommonLibrary.StaticClasses;
+
+public static class ClientMessagesStatus
+{
+    public static string Response200Ok { get; set; } = string.Empty;
+}
