@@ -8,5 +8,4 @@ public class SchoolSettingsModel
     public int MaximumExamPerTerm { get; set; }
     public string NextTermBegin { get; set; } = string.Empty;
     public byte[] PrincipalSignature { get; set; } = [];
-    public static string Settings { get; set; } = string.Empty;
 }

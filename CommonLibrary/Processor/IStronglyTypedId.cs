@@ -48,5 +48,8 @@ public static class IdMapping
             var from = type.GetMethod("From", BindingFlags.Public | BindingFlags.Static)!;
             BsonMapper.Global.RegisterType(type, o => new BsonValue((Guid)value.GetValue(o)!), b => from.Invoke(null, [b.IsNull ? Guid.Empty : b.AsGuid])!);
         }
+
+        // The school's settings have no id of their own: there is one record per licence.
+        BsonMapper.Global.Entity<Models.SchoolSettingsModel>().Id(p => p.LicenseId, false);
     }
 }

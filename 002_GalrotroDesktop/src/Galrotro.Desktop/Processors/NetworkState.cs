@@ -21,8 +21,16 @@ public class NetworkState(IJSRuntime js) : INetworkState
             if (_reference is not null)
                 return;
 
-            _reference = DotNetObjectReference.Create(this);
-            _ = js.InvokeVoidAsync("network.initialize", _reference).AsTask();
+            try
+            {
+                _reference = DotNetObjectReference.Create(this);
+                _ = js.InvokeVoidAsync("network.initialize", _reference).AsTask();
+            }
+            catch (InvalidOperationException)
+            {
+                // Prerendering: the page's scripts are not there yet; the interactive render subscribes again.
+                _reference = null;
+            }
         }
         remove => _statusChanged -= value;
     }
