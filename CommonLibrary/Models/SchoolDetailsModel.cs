@@ -7,7 +7,7 @@ public class SchoolDetailsModel
     public int Id { get; set; }
     public DateTimeOffset LastModified { get; set; }
     public LicenseId LicenseId { get; set; }
-    public List<LogoUpload> Logos { get; set; } = [];
+    public List<SchoolLogo> Logos { get; set; } = [];
     public string Motto { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public List<string> Phones { get; set; } = [];

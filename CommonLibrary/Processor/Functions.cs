@@ -54,6 +54,14 @@ public static class Functions
     public static TDest MapData<TSource, TDest>(TSource source)
         => JsonSerializer.Deserialize<TDest>(JsonSerializer.Serialize(source))!;
 
+    /// <summary>The number after start, written with length digits (0001).</summary>
+    public static string Incremental(int start, int length)
+        => (start + 1).ToString().PadLeft(length, '0');
+
+    /// <summary>length characters drawn at random from characters.</summary>
+    public static string Randomise(string characters, int length)
+        => string.IsNullOrEmpty(characters) || length <= 0 ? string.Empty : System.Security.Cryptography.RandomNumberGenerator.GetString(characters, length);
+
     public static async Task LogErrorToDbAsync(Exception ex, string source)
         => await LogError.ErrorLog(source, 0, string.Empty, ex.GetType().Name, ex.Message);
 }

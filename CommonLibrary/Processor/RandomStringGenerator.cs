@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace CommonLibrary.Processor;
 
 public static class RandomStringGenerator
@@ -7,5 +5,11 @@ public static class RandomStringGenerator
     private const string Characters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
     public static string RandomString(int length)
-        => RandomNumberGenerator.GetString(Characters, length);
+        => Functions.Randomise(Characters, length);
+}
+
+public static class StringExtensions
+{
+    public static string Randomise(this string characters, int length)
+        => Functions.Randomise(characters, length);
 }

@@ -5,7 +5,7 @@ namespace CommonLibrary.Processor;
 /// </summary>
 public class RegNumberFormatter
 {
-    public int Id { get; set; }
+    public Guid Id { get; set; }
     public RegFormatterEnum Format { get; set; }
     public string Value { get; set; } = string.Empty;
     public int AdditionalValue { get; set; }

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using AsyncAwaitBestPractices;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
@@ -106,7 +107,7 @@ public partial class ViewClass : ComponentBase
                             CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default, new AlertDisplayModel { AllowClose = false, AlertStyle = AlertStyle.Info, Variant = Variant.Filled, Message = "Error connecting to server" });
                         else
                         {
-                            if (q?.StatusCode is ResponseStatus.Ok)
+                            if (q?.StatusCode is QueryMessage.Status.Success)
                             {
                                 await Sync.SynchroniseClass();
                                 CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default, new AlertDisplayModel { AllowClose = false, AlertStyle = AlertStyle.Success, Variant = Variant.Filled, Message = q.Message });

@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
-using Galrotro.UILibrary.Components.Modal;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
@@ -112,7 +111,7 @@ public class CreateModifyRegNumberDialog : ComponentBase
                 Variant = Variant.Filled
             });
         }
-        else if (classResponse.StatusCode != StatusCodeEnum.Successful)
+        else if (classResponse.StatusCode != QueryMessage.Status.Success)
         {
             WeakReferenceMessenger.Default.Send(new AlertDisplayModel()
             {
@@ -694,7 +693,7 @@ public class CreateModifyRegNumberDialog : ComponentBase
         builder.OpenComponent<RadzenDataGridColumn<RegNumberFormatter>>(9);
         builder.AddComponentParameter(10, "Title", "Format Type");
         builder.AddComponentParameter(11, "Template", (RenderFragment<RegNumberFormatter>)(type => cell =>
-            cell.AddContent(0, EnumExtensions.DisplayName(type.Format))));
+            cell.AddContent(0, type.Format.DisplayName())));
         builder.CloseComponent();
 
         builder.OpenComponent<RadzenDataGridColumn<RegNumberFormatter>>(12);

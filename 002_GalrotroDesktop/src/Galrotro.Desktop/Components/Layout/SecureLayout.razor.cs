@@ -150,7 +150,7 @@ namespace Galrotro.Desktop.Components.Layout
                             new Claim(ClaimTypes.Email, model.Email),
                             new Claim(ClaimTypes.NameIdentifier, model.Id.ToString()),
                         };
-                        claims.AddRange(SessionVariables.Roles().Select(r => new Claim(ClaimTypes.Role, $"{r}")));
+                        claims.AddRange(SessionVariables.Roles().Select(r => new Claim(ClaimTypes.Role, $"{(int)r}")));
                         var identity = new ClaimsIdentity(claims, "Cookies");
                         var principal = new ClaimsPrincipal(identity);
                         await http.HttpContext!.SignInAsync(principal);

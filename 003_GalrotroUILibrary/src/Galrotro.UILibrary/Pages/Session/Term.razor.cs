@@ -84,7 +84,7 @@ public partial class Term
                     Functions.ShowLoader(false);
                     return;
                 }
-                if (result.StatusCode == LocalEnums.SuccessFailureWarning.Success)
+                if (result.StatusCode == QueryMessage.Status.Success)
                 {
                     await Sync.SynchroniseTerm();
                     _terms = (await TermDb.Select(p => p.LicenseId == SessionVariables.LicenseId)).OrderBy(p => p.TermName).ToList();

@@ -12,7 +12,7 @@ namespace Galrotro.UILibrary.Components.MiniComponent
 
         protected override void OnInitialized()
         {
-            var x = Allowed.Aggregate("", (current, a) => current + $"{a}, ");
+            var x = Allowed.Aggregate("", (current, a) => current + $"{(int)a}, ");
             Roles = x.TrimEnd([',', ' ']);
         }
     }

@@ -1,7 +1,5 @@
 using AsyncAwaitBestPractices;
-using CommonLibrary.EnumType;
 using CommonLibrary.Models;
-using CommonLibrary.Models.Account;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
 using CommunityToolkit.Mvvm.Messaging;

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Radzen;
 using Radzen.Blazor;
-using SystemProcessors;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
 using UIApplicationLayer.Processors;
@@ -48,14 +47,14 @@ public partial class ViewClassArms
     {
         _roles = SessionVariables.Roles();
 
-        _allClasses = await ClassDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, take: 5000);
+        _allClasses = await ClassDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, limit: 5000);
 
         _classIds = _allClasses
             .OrderBy(p => p.ClassName)
             .Select(p => p.Id)
             .ToList();
 
-        _allClassArms = await ArmsDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, take: 5000);
+        _allClassArms = await ArmsDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, limit: 5000);
 
         _allClassArms = [.. _allClassArms.OrderBy(p => _classIds.IndexOf(p.ClassId))
                            .ThenBy(p => p.Name)];
@@ -66,7 +65,7 @@ public partial class ViewClassArms
             {
                 if (!w.IsActionSuccessful) return;
 
-                var armList = await ArmsDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, take: 5000);
+                var armList = await ArmsDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, limit: 5000);
                 _allClassArms = [.. armList.OrderBy(p => _classIds.IndexOf(p.ClassId))
                            .ThenBy(p => p.Name)];
                 StateHasChanged();
@@ -134,7 +133,7 @@ public partial class ViewClassArms
                                 Message = "Error connecting to server"
                             });
                         }
-                        else if (results.StatusCode == StatusCodes.Status200OK)
+                        else if (results.StatusCode == QueryMessage.Status.Success)
                         {
                             await ArmsDb.Delete(p => p.Id == obj.Data.Id);
 
@@ -147,7 +146,7 @@ public partial class ViewClassArms
                                 Message = results.Message
                             });
 
-                            var armList = await ArmsDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, take: 5000);
+                            var armList = await ArmsDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, limit: 5000);
                             _allClassArms = [.. armList.OrderBy(p => _classIds.IndexOf(p.ClassId))
                              .ThenBy(p => p.Name)];
                             StateHasChanged();

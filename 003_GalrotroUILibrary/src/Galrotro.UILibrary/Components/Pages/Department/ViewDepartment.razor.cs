@@ -90,7 +90,7 @@ namespace Galrotro.UILibrary.Components.Pages.Department
                         }
                         else
                         {
-                            if (result.StatusCode == CommonLibrary.StaticClasses.ClientMessagesStatus.Response200Ok)
+                            if (result.StatusCode == QueryMessage.Status.Success)
                             {
                                 await Sync.SynchroniseDepartment();
 

@@ -1,4 +1,3 @@
-using Galrotro.UILibrary.Dialogs.RegistrationNumber;
 using CommonLibrary.Models;
 using CommonLibrary.Models.ApplicationRoles;
 using CommonLibrary.Models.Notification;
@@ -127,7 +126,7 @@ namespace Galrotro.UILibrary.Components.Pages.RegistrationNumber
                                         Variant = Variant.Filled,
                                         AllowClose = false
                                     });
-                                else if (message.StatusCode == CommonLibrary.Models.StatusCode.Successful)
+                                else if (message.StatusCode == QueryMessage.Status.Success)
                                 {
                                     await Sync.SynchroniseRegistrationNumber();
                                     WeakReferenceMessenger.Default.Send(new AlertDisplayModel()

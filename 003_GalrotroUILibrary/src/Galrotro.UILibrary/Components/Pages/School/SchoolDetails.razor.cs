@@ -464,7 +464,7 @@ public class SchoolDetails : ComponentBase
         {
             Summary = "School Details",
             Detail = m.Message,
-            Severity = m.StatusCode == HttpStatusCode.Ok ? NotificationSeverity.Success : NotificationSeverity.Warning,
+            Severity = m.StatusCode == QueryMessage.Status.Success ? NotificationSeverity.Success : NotificationSeverity.Warning,
             CloseOnClick = true,
             Duration = 5000
         });

@@ -100,7 +100,7 @@ public partial class Settings : ComponentBase
             return;
         }
 
-        if (send.StatusCode == QueryMessage.ResultType.Ok)
+        if (send.StatusCode == QueryMessage.Status.Success)
         {
             await Sync.SynchroniseSchoolSettings();
 
@@ -110,7 +110,7 @@ public partial class Settings : ComponentBase
         WeakReferenceMessenger.Default.Send(new AlertDisplayModel()
         {
             Message = send.Message,
-            AlertStyle = send.StatusCode == QueryMessage.ResultType.Ok ? AlertStyle.Success : AlertStyle.Warning
+            AlertStyle = send.StatusCode == QueryMessage.Status.Success ? AlertStyle.Success : AlertStyle.Warning
         });
 
         Functions.ShowLoader(false);

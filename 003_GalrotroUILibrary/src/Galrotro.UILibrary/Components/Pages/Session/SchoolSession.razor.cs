@@ -95,7 +95,7 @@ public partial class SchoolSession
 
                     Functions.ShowLoader(true);
 
-                    var qm = await HttpClient.HttpClientDelete<QueryMessage, SessionId>(obj.Data.Id, "Session", "Delete", token: token);
+                    var qm = await HttpClient.HttpClientDelete<QueryMessage, SessionId>(obj.Data.Id, "Session", "Delete", ctl: token);
 
                     if (qm is null)
                     {
@@ -109,7 +109,7 @@ public partial class SchoolSession
                         
                         Functions.ShowLoader(false);
                     }
-                    else if (qm.StatusCode == QueryMessageHttpStatusResult.SuccessfulActionWithMessage)
+                    else if (qm.StatusCode == QueryMessage.Status.Success)
                     {
                         await SessionDb.Delete(p => p.Id == obj.Data.Id);
                         
@@ -158,7 +158,7 @@ public partial class SchoolSession
 
                     Functions.ShowLoader(true);
 
-                    var qm1 = await HttpClient.HttpClientQueryGet<QueryMessage>($"{obj.Data.Id}", "Session", "Activate", token: token1);
+                    var qm1 = await HttpClient.HttpClientQueryGet<QueryMessage>($"{obj.Data.Id}", "Session", "Activate", ctl: token1);
 
                     if (qm1 is null)
                     {
@@ -172,7 +172,7 @@ public partial class SchoolSession
                         
                         Functions.ShowLoader(false);
                     }
-                    else if (qm1.StatusCode == QueryMessageHttpStatusResult.SuccessfulActionWithMessage)
+                    else if (qm1.StatusCode == QueryMessage.Status.Success)
                     {
                         await Sync.SynchroniseSession();
 

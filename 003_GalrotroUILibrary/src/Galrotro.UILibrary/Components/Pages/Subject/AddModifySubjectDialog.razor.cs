@@ -1,7 +1,7 @@
 using AsyncAwaitBestPractices;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
-using CommonLibrary.Models.SubjectModel;
+using static CommonLibrary.Models.SubjectModel;
 using CommonLibrary.Processor;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.AspNetCore.Authorization;

@@ -13,7 +13,6 @@ using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
 using UIApplicationLayer.Models;
 using UIApplicationLayer.Processors;
-using static UILibrary.StaticClasses.EnumsAndIntConversions;
 
 namespace Galrotro.UILibrary.Components.Pages.Session;
 
@@ -237,7 +236,7 @@ public class AddModifySessionDialog : ComponentBase
             return;
         }
 
-        if (message.StatusCode != ResponseStatusCode.Ok)
+        if (message.StatusCode != QueryMessage.Status.Success)
         {
             WeakReferenceMessenger.Default.Send(new AlertDisplayModel { Message = message.Message, AllowClose = true, AlertStyle = Radzen.AlertStyle.Info, Variant = Radzen.Variant.Filled });
             WeakReferenceMessenger.Default.Send(new ShowLoaderModel { ShowLoader = false });

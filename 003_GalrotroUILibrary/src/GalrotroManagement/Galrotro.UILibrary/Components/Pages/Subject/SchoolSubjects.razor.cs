@@ -114,7 +114,7 @@ namespace Galrotro.UILibrary.Components.Pages.Subject
             builder.AddComponentParameter(39, "Title", "Category");
             builder.AddComponentParameter(40, "Template", (RenderFragment<SubjectModel>)(sub => content =>
             {
-                content.AddContent(41, EnumExtensions.DisplayName(sub.SubjectCategory));
+                content.AddContent(41, sub.SubjectCategory.DisplayName());
             }));
             builder.CloseComponent();
 
@@ -208,10 +208,10 @@ namespace Galrotro.UILibrary.Components.Pages.Subject
                         {
                             var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2)).Token;
                             WeakReferenceMessenger.Default.Send(new ShowLoaderModel() { ShowLoader = true });
-                            var query = await HttpClient.HttpClientDelete<QueryMessage, SubjectId>(obj.Data.Id, endpoint: "Subject", controller: "Delete", cts);
+                            var query = await HttpClient.HttpClientDelete<QueryMessage, SubjectId>(obj.Data.Id, "Subject", "Delete", cts);
                             if (query != null)
                             {
-                                if (query.StatusCode == StatusCodes.OperationSuccessful)
+                                if (query.StatusCode == QueryMessage.Status.Success)
                                 {
                                     await Sync.SynchroniseSubject();
                                     WeakReferenceMessenger.Default.Send(new AlertDisplayModel() { AllowClose = false, AlertStyle = AlertStyle.Success, Variant = Variant.Filled, Message = query.Message });

@@ -1,6 +1,0 @@
-namespace CommonLibrary.Models;
-
-public class ResponseStatus
-{
-    public static bool Success { get; set; }
-}
