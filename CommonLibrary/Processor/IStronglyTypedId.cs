@@ -35,7 +35,7 @@ public static class IdMapping
     private static int _registered;
 
     /// <summary>
-    /// Maps every id type to a Guid in LiteDB's global mapper (the one each local database uses).
+    /// Maps every id type to a Guid, and DateOnly to a date, in LiteDB's global mapper (the one each local database uses).
     /// </summary>
     public static void RegisterLiteDbIds()
     {
@@ -48,6 +48,8 @@ public static class IdMapping
             var from = type.GetMethod("From", BindingFlags.Public | BindingFlags.Static)!;
             BsonMapper.Global.RegisterType(type, o => new BsonValue((Guid)value.GetValue(o)!), b => from.Invoke(null, [b.IsNull ? Guid.Empty : b.AsGuid])!);
         }
+
+        BsonMapper.Global.RegisterType(d => new BsonValue(d.ToDateTime(TimeOnly.MinValue)), b => DateOnly.FromDateTime(b.AsDateTime));
 
         // The school's settings have no id of their own: there is one record per licence.
         BsonMapper.Global.Entity<Models.SchoolSettingsModel>().Id(p => p.LicenseId, false);

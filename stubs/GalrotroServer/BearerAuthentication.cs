@@ -17,8 +17,7 @@ public class BearerAuthentication(RequestDelegate next)
             return;
         }
 
-        var header = context.Request.Headers.Authorization.ToString();
-        var token = header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : string.Empty;
+        var token = context.BearerToken();
         var issued = string.IsNullOrEmpty(token) ? null : store.Tokens.FindOne(p => p.Id == token && !p.IsRefresh);
         if (issued is null || issued.Expires <= DateTimeOffset.UtcNow)
         {
@@ -34,4 +33,7 @@ public class BearerAuthentication(RequestDelegate next)
 public static class CallerExtensions
 {
     public static Caller Caller(this HttpContext context) => (Caller)context.Items[nameof(Caller)]!;
+
+    public static string BearerToken(this HttpContext context)
+        => context.Request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : string.Empty;
 }

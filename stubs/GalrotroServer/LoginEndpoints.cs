@@ -41,7 +41,10 @@ public static class LoginEndpoints
             store.Staff.FindById(context.Caller().UserId.Value) is { } staff ? Results.Json(staff with { Password = string.Empty }) : Results.NotFound());
 
         app.MapGet("/User/Roles/{id:guid}", (Guid id, HttpContext context, ServerStore store) =>
-            store.Roles.FindOne(p => p.UserId == new UserId(id) && p.LicenseId == context.Caller().LicenseId) is { } roles ? Results.Json(roles) : Results.NotFound());
+        {
+            var (userId, school) = (new UserId(id), context.Caller().LicenseId);
+            return store.Roles.FindOne(p => p.UserId == userId && p.LicenseId == school) is { } roles ? Results.Json(roles) : Results.NotFound();
+        });
 
         app.MapGet("/School/QuerySettings", (HttpContext context, ServerStore store) =>
             store.Settings.FindById(context.Caller().LicenseId.Value));

@@ -16,6 +16,8 @@ namespace GalrotroServer
             var app = builder.Build();
             app.UseMiddleware<BearerAuthentication>();
             app.MapLogin();
+            app.MapSync();
+            app.MapSetup();
             return app;
         }
     }

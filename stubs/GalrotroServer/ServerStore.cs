@@ -18,7 +18,7 @@ public class IssuedToken
     public DateTimeOffset Expires { get; set; }
 }
 
-public sealed class ServerStore : IDisposable
+public sealed partial class ServerStore : IDisposable
 {
     private readonly IConfiguration _settings;
 

@@ -64,6 +64,7 @@ public class LoginTests
         ui.Services.AddSingleton(session);
         ui.Services.AddTransient(_ => host.Get<ILocalDataAccess<StaffModel>>());
         ui.Services.AddTransient(_ => host.Get<ILocalDataAccess<SchoolSessionModel>>());
+        ui.Services.AddTransient(_ => host.Get<ILocalDataAccess<TermModel>>());
         ui.Services.AddRadzenComponents();
         ui.JSInterop.Mode = JSRuntimeMode.Loose;
 

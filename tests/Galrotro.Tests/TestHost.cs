@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
+using LiteDB.Async;
 using UIApplicationLayer;
 using UIApplicationLayer.HttpClientServices;
 using UIApplicationLayer.DataAccess;
@@ -53,6 +54,8 @@ public sealed class TestHost : IAsyncDisposable
     {
         new GetUserDb().Disposed();
         SecureCredentials.DeleteData();
+        foreach (var file in Directory.GetFiles(Functions.DatabaseDirectory, "*.db"))
+            File.Delete(file);
 
         var server = GalrotroServerApp.Create(["--urls", "http://127.0.0.1:0", "--Galrotro:Database", Path.Combine(DocumentRoot, $"server-{Guid.NewGuid():N}.db")]);
         await server.StartAsync();
@@ -94,6 +97,57 @@ public sealed class TestHost : IAsyncDisposable
             Id = RefreshTokenId.New(), UserId = AdminId, LicenseId = SchoolLicense, JwtToken = tokens.JwtToken, RefreshToken = tokens.RefreshToken, Expired = tokens.RefreshExpired
         });
         await Get<ILocalDataAccess<UserRolesModel>>().Update(new UserRolesModel { Id = AdminId, UserId = AdminId, LicenseId = SchoolLicense, Roles = [.. System.Enum.GetValues<ApplicationRoles.Roles>()] });
+    }
+
+    public ServerStore Store => Server.Services.GetRequiredService<ServerStore>();
+
+    /// <summary>The session that a login leaves, on the state that <see cref="SignedInStateAsync"/> builds.</summary>
+    public async Task<UserLocalData> SignedInSessionAsync()
+    {
+        await SignedInStateAsync();
+        var tokens = (await Get<ILocalDataAccess<RefreshTokenModel>>().SelectOne(p => p.UserId == AdminId))!;
+        return Session(Get<UserLocalData>(), tokens.JwtToken, tokens.RefreshToken);
+    }
+
+    /// <summary>
+    /// Another program instance of the same school, signed in with its own tokens, with a local database of its own in memory
+    /// (the program keeps one local database a process).
+    /// </summary>
+    public async Task<ServiceProvider> SecondClientAsync()
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["ServerUrl"] = ServerUrl }).Build());
+        services.AddLogging();
+        services.RegisterAllServices();
+        services.AddSingleton<IUserDb>(new MemoryUserDb());
+        services.RegisterDbApplicationServices();
+        var client = services.BuildServiceProvider();
+
+        var admin = ServerSettings.GetSection("Administrator");
+        var signIn = await client.GetRequiredService<IHttpClientService>().HttpClientQuery<QueryMessage>(new StaffModel { Email = admin["Email"]!, Password = admin["Password"]! }, "Login", "Login", CancellationToken.None);
+        var tokens = JsonSerializer.Deserialize<UserSignedInResponseModel>(signIn.Message)!;
+        Session(client.GetRequiredService<UserLocalData>(), tokens.JwtToken, tokens.RefreshToken);
+        return client;
+    }
+
+    private UserLocalData Session(UserLocalData session, string jwtToken, string refreshToken)
+    {
+        session.UserId = AdminId;
+        session.LicenseId = SchoolLicense;
+        session.JwtToken = jwtToken;
+        session.RefreshToken = refreshToken;
+        session.IsLoggedIn = true;
+        session.Roles(System.Enum.GetValues<ApplicationRoles.Roles>());
+        return session;
+    }
+
+    private sealed class MemoryUserDb : IUserDb
+    {
+        private readonly LiteDatabaseAsync _db = new(new LiteDB.LiteDatabase(new MemoryStream()), disposeDatabase: true);
+
+        public ILiteDatabaseAsync Database() => _db;
+
+        public void Disposed() => _db.Dispose();
     }
 
     public async ValueTask DisposeAsync()

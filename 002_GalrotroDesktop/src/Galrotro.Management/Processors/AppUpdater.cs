@@ -60,7 +60,7 @@ public class AppUpdater(IHttpClientService httpClient) : IAppUpdater
                     .GetName()
                     .Version;
 
-            if (currentVersion == null || currentVersion == latestRelease.Version)
+            if (currentVersion == null || currentVersion >= latestRelease.Version)
                 return;
 
             WeakReferenceMessenger.Default.Send(

@@ -47,6 +47,8 @@ public class ClientServerSynchronise(IServiceProvider serviceProvider, IHttpClie
         var db = serviceProvider.GetRequiredService<ILocalDataAccess<T>>();
         var lastModified = typeof(T).GetProperty(nameof(DepartmentModel.LastModified))!;
         var roles = sessionVariables.Roles();
+        var newest = await db.LastSync(Newest<T>(lastModified));
+        var since = newest is null ? default : (DateTimeOffset)lastModified.GetValue(newest)!;
 
         if (sync.UploadRoles.Any(roles.Contains))
         {
@@ -67,8 +69,6 @@ public class ClientServerSynchronise(IServiceProvider serviceProvider, IHttpClie
             }
         }
 
-        var newest = await db.LastSync(Newest<T>(lastModified));
-        var since = newest is null ? default : (DateTimeOffset)lastModified.GetValue(newest)!;
         var changes = await httpClient.HttpClientQuery<List<T>>(new DataQueryModel<List<T>> { TypeEnum = since == default ? QueryTypeEnum.GetAll : QueryTypeEnum.GetAllSinceLastUpdated, LastModified = since },
             sync.Controller, sync.Action, new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token);
 

@@ -139,7 +139,14 @@ public partial class SynchroniseClientWithServer(
         {
             if(!showProgress)
             {
-                await item.Value;
+                try
+                {
+                    await item.Value;
+                }
+                catch (Exception)
+                {
+                    // as below: one failed sync neither stops the others nor keeps the lock
+                }
                 continue;
             }
 
@@ -275,6 +282,6 @@ public partial class SynchroniseClientWithServer(
             await _studentSubjectDb.FlushCollection();
         }
 
-        await StartUpSync();
+        StartUpSync().SafeFireAndForget();
     }
 }

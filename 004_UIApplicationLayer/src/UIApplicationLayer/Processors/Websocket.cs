@@ -292,6 +292,9 @@ public class Websocket: IWebSocketConnection
                     await _studentFeeDb.Delete(p => p.Id == studentFeeId);
                     break;
                 case ClientServerSyncType.ClassTeacher:
+                    var classTeacherId = new ClassTeacherId(item.DeletedId);
+                    await _classTeacherDb.Delete(p => p.Id == classTeacherId);
+                    break;
                 case ClientServerSyncType.UnitMeasurement:
                     var unitId = new UnitId(item.DeletedId);
                     await _unitDb.Delete(p => p.Id == unitId);
@@ -840,7 +843,7 @@ public class Websocket: IWebSocketConnection
                         queryModel = new ClientServerSyncModel()
                         {
                             LastModified = lastAffective?.LastModified ?? default,
-                            SyncType = ClientServerSyncType.ClassTeacher
+                            SyncType = ClientServerSyncType.Affective
                         };
                     }
 
@@ -864,7 +867,7 @@ public class Websocket: IWebSocketConnection
                         queryModel = new ClientServerSyncModel()
                         {
                             LastModified = lastPsycho?.LastModified ?? default,
-                            SyncType = ClientServerSyncType.ClassTeacher
+                            SyncType = ClientServerSyncType.AffectivePsychomotor
                         };
                     }
 

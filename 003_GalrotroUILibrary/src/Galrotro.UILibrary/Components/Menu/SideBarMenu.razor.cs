@@ -15,7 +15,7 @@ namespace Galrotro.UILibrary.Components.Menu;
 [Authorize]
 public partial class SideBarMenu
 {
-    [Inject] private ILocalDataAccess<SchoolSessionModel> TermDb { get; set; }
+    [Inject] private ILocalDataAccess<TermModel> TermDb { get; set; }
     [Inject] private ILocalDataAccess<SchoolSessionModel> SessionDb { get; set; }
     [Inject] private IJSRuntime Js { get; set; }
     [Inject] private UserLocalData SessionData { get; set; }
@@ -41,7 +41,7 @@ public partial class SideBarMenu
     protected override async Task OnInitializedAsync()
     {
         var session = await SessionDb.SelectOne(p => p.IsSessionActive, nameof(OnInitializedAsync));
-        var term = await TermDb.SelectOne(p => p.IsSessionActive == true, nameof(OnInitializedAsync));
+        var term = await TermDb.SelectOne(p => p.IsActive == true, nameof(OnInitializedAsync));
         if (SessionData.IsDefaultPassword) return; // to prevent from filling the parent value since it will populate directly
         foreach (var g in PanelMenuModel.AllPanels.GroupBy(p => p.Parent).ToList())
         {

@@ -1,0 +1,44 @@
+using System.Text.RegularExpressions;
+using AngleSharp.Dom;
+using Bunit;
+using CommonLibrary.Processor;
+using Galrotro.UILibrary.Components.Pages.RegistrationNumber;
+
+namespace Galrotro.Tests;
+
+public class RegNumberFormatTests
+{
+    private static void Add(IRenderedComponent<CreateModifyRegNumberDialog> dialog, string part, Action fill)
+    {
+        Button(dialog, part).Click();
+        fill();
+        Button(dialog, "check_circle").Click();
+    }
+
+    private static IElement Button(IRenderedComponent<CreateModifyRegNumberDialog> dialog, string text)
+        => dialog.FindAll("button").Single(b => b.TextContent.Contains(text));
+
+    [Fact]
+    public async Task EachPartKindWritesItsPieceOfThePreview()
+    {
+        await using var host = await TestHost.StartAsync();
+        await host.SignedInStateAsync();
+        using var ui = new PageContext(host);
+        var dialog = ui.Render<CreateModifyRegNumberDialog>(p => p.Add(d => d.Id, RegNumberId.Empty));
+
+        Add(dialog, "Static Text", () => dialog.Find("input.text-uppercase").Change("edu"));
+        Add(dialog, "Seperator", () => dialog.Find("[aria-label='Forward Slash (/)']").Click());
+        Add(dialog, "Year", () => dialog.Find("[aria-label='4 Digit Year']").Click());
+        Add(dialog, "Seperator", () => dialog.Find("[aria-label='Hyphen (-)']").Click());
+        Add(dialog, "Incremental Numbers", () => dialog.Find("input[placeholder='Maximum Increment Count']").Change("4"));
+        Add(dialog, "Random Numbers", () => dialog.Find("input[placeholder='Total Random Number to Generate']").Change("3"));
+        Add(dialog, "Random Characters", () =>
+        {
+            dialog.Find("input[type='text']:not(.text-uppercase)").Change("2");
+            dialog.Find("input.text-uppercase").Change("x,y");
+        });
+
+        var preview = Regex.Match(dialog.Markup, "<p>Preview: </p>([^<]*)").Groups[1].Value;
+        Assert.Matches($"^EDU/{DateTime.Now.Year}-0001[0-9]{{3}}[XY]{{2}}$", preview);
+    }
+}
