@@ -46,7 +46,7 @@ public partial class ViewClass : ComponentBase
                 if (w.IsActionSuccessful)
                 {
                     _allClasses = (await ClassDb.Select(p => p.LicenseId == SessionVariables.LicenseId)).OrderBy(p => p.ClassType).ThenBy(p => p.ClassName).ToList();
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
                 }
             });
     }

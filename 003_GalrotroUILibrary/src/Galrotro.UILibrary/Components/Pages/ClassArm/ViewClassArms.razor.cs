@@ -68,7 +68,7 @@ public partial class ViewClassArms
                 var armList = await ArmsDb.Select(p => p.LicenseId == SessionVariables.LicenseId, skip: 0, limit: 5000);
                 _allClassArms = [.. armList.OrderBy(p => _classIds.IndexOf(p.ClassId))
                            .ThenBy(p => p.Name)];
-                StateHasChanged();
+                await InvokeAsync(StateHasChanged);
             });
         }
     }

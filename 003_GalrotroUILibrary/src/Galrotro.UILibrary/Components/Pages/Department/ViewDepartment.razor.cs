@@ -41,7 +41,7 @@ namespace Galrotro.UILibrary.Components.Pages.Department
                     if (w.IsActionSuccessful)
                     {
                         _allDepartments = (await DepartmentDb.Select(p => p.LicenseId == SessionVariables.LicenseId, 0, 5000)).OrderBy(p => p.DepartmentName).ToList();
-                        StateHasChanged();
+                        await InvokeAsync(StateHasChanged);
                     }
                        
 

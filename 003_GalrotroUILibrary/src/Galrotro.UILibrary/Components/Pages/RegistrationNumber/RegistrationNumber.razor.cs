@@ -50,7 +50,7 @@ namespace Galrotro.UILibrary.Components.Pages.RegistrationNumber
                     {
                         _classes = await ClassDb.Select(p => p.LicenseId == SessionVariables.LicenseId);
                         _allRegs = await RegDb.Select(p => p.LicenseId == SessionVariables.LicenseId);
-                        StateHasChanged();
+                        await InvokeAsync(StateHasChanged);
                     }
                 });
             }

@@ -145,7 +145,7 @@ namespace Galrotro.UILibrary.Components.Pages.Subject
                     {
                         _allSubjects = (await SubjectDb.Select(p => p.Id != SubjectId.Empty)).OrderBy(p => p.SubjectName).ToList();
                         _allDept = await DeptDb.Select(p => p.Id != DepartmentId.Empty);
-                        this.StateHasChanged();
+                        await InvokeAsync(StateHasChanged);
                     }
                 });
             }
