@@ -6,15 +6,14 @@ public class SchoolSettingsModel
     public LicenseId LicenseId { get; set; }
     public int MaximumCaPerTerm { get; set; }
     public int MaximumExamPerTerm { get; set; }
-    public string NextTermBegin { get; set; } = string.Empty;
+    public DateTime? NextTermBegin { get; set; }
     public byte[] PrincipalSignature { get; set; } = [];
 
     /// <summary>The settings the Settings page lists, each by the property it edits.</summary>
     public static List<SettingsList> Settings { get; } =
     [
         new() { PropertyName = nameof(MaximumCaPerTerm), DisplayName = "Maximum CA per Term", Description = "How many continuous assessments a subject may have in a term", SettingsType = SettingsList.SettingsTypeEnum.Int },
-        new() { PropertyName = nameof(MaximumExamPerTerm), DisplayName = "Maximum Examinations per Term", Description = "How many examinations a subject may have in a term", SettingsType = SettingsList.SettingsTypeEnum.Int },
-        new() { PropertyName = nameof(NextTermBegin), DisplayName = "Next Term Begins", Description = "The date printed on the results as the start of the next term", SettingsType = SettingsList.SettingsTypeEnum.String }
+        new() { PropertyName = nameof(MaximumExamPerTerm), DisplayName = "Maximum Examinations per Term", Description = "How many examinations a subject may have in a term", SettingsType = SettingsList.SettingsTypeEnum.Int }
     ];
 }
 

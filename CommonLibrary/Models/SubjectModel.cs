@@ -11,9 +11,10 @@ public record SubjectModel
     public SubjectId SubjectId { get; set; }
     public string SubjectName { get; set; } = string.Empty;
 
+    /// <summary>Starts at 1: the default value stands for "no category chosen".</summary>
     public enum Category
     {
-        ALevel,
+        ALevel = 1,
         Both,
         CollegeDegree,
         Crèche,

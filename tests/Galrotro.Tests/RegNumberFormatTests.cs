@@ -11,6 +11,7 @@ public class RegNumberFormatTests
     private static void Add(IRenderedComponent<CreateModifyRegNumberDialog> dialog, string part, Action fill)
     {
         Button(dialog, part).Click();
+        dialog.WaitForAssertion(() => Button(dialog, "check_circle"));
         fill();
         Button(dialog, "check_circle").Click();
     }
@@ -25,6 +26,7 @@ public class RegNumberFormatTests
         await host.SignedInStateAsync();
         using var ui = new PageContext(host);
         var dialog = ui.Render<CreateModifyRegNumberDialog>(p => p.Add(d => d.Id, RegNumberId.Empty));
+        dialog.WaitForAssertion(() => Button(dialog, "Static Text"));
 
         Add(dialog, "Static Text", () => dialog.Find("input.text-uppercase").Change("edu"));
         Add(dialog, "Seperator", () => dialog.Find("[aria-label='Forward Slash (/)']").Click());

@@ -1,6 +1,8 @@
 using Bunit;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
+using Galrotro.UILibrary.Components.Pages.Class;
+using Galrotro.UILibrary.Components.Pages.ClassArm;
 using Galrotro.UILibrary.Components.Pages.Department;
 using GalrotroServer;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,8 +18,7 @@ public class SchoolSetupTests
     private static async Task<TestHost> SignedInAsync()
     {
         var host = await TestHost.StartAsync();
-        await host.SignedInStateAsync();
-        await host.Get<Galrotro.Desktop.Processors.ApplicationStartUp>().LoadStartUp();
+        await host.SignedInSessionAsync();
         return host;
     }
 
@@ -100,5 +101,62 @@ public class SchoolSetupTests
         var menu = ui.Render<SideBarMenu>();
         menu.WaitForAssertion(() => Assert.Contains("Inventory and Sales", menu.Markup));
         Assert.DoesNotContain(ui.Alerts, p => p.StartsWith("Kindly"));
+    }
+
+    [Fact]
+    public async Task AClassWithArmsAndAnArmOfItAreAddedThroughTheirDialogsAndReachTheServer()
+    {
+        await using var host = await SignedInAsync();
+        using var ui = new PageContext(host);
+
+        var classDialog = ui.Render<AddModifyClassDialog>(p => p.Add(d => d.Id, ClassId.Empty));
+        classDialog.WaitForElement("input[placeholder='Enter Class name']").Change("SS 1");
+        classDialog.Find(".rz-dropdown").Click();
+        classDialog.FindAll("li.rz-dropdown-item").First(li => li.TextContent == "SeniorSecondary").Click();
+        classDialog.Find(".rz-switch").Click();
+        classDialog.FindAll("button").Last().Click();
+        var cls = await Eventually(() => Task.FromResult(host.Store.Changed<SchoolClassesModel>(host.SchoolLicense).SingleOrDefault()));
+        Assert.Equal(("SS 1", SchoolClassesModel.ClassTypeEnum.SeniorSecondary, true), (cls.ClassName, cls.ClassType, cls.HasArm));
+
+        var armDialog = ui.Render<AddModifyClassArmDialog>(p => p.Add(d => d.Id, ClassArmId.Empty));
+        armDialog.WaitForElement("input[placeholder='Enter Class Arm name']").Change("Gold");
+        armDialog.Find(".rz-dropdown").Click();
+        armDialog.FindAll("li.rz-dropdown-item").First(li => li.TextContent == "SS 1").Click();
+        armDialog.FindAll("button").Last().Click();
+        var arm = await Eventually(() => Task.FromResult(host.Store.Changed<ClassArmsModel>(host.SchoolLicense).SingleOrDefault()));
+        Assert.Equal(("Gold", cls.Id), (arm.Name, arm.ClassId));
+    }
+
+    [Fact]
+    public async Task SchoolDetailsWithALogoAndTheSettingsComeBackFromTheServer()
+    {
+        await using var host = await SignedInAsync();
+        var server = host.Get<IHttpClientService>();
+        var sync = host.Get<IClientServerSynchronise>();
+        var logo = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+
+        var details = await server.HttpClientQuery<QueryMessage>(new SchoolDetailsDto
+        {
+            Id = 1, Name = "Galrotro College", Address = "12 Marina Road", Emails = ["office@galrotro.school", "", ""], Phones = ["", "", ""],
+            LogoUploads = [new LogoUpload { Extension = ".png", Logo = logo, RandomId = Guid.NewGuid() }]
+        }, "School", "UpdateSchoolDetails", CancellationToken.None);
+        Assert.Equal(QueryMessage.Status.Success, details.StatusCode);
+        await sync.SynchroniseSchoolDetails();
+
+        var local = Assert.Single(await host.Get<ILocalDataAccess<SchoolDetailsModel>>().Select(p => true));
+        Assert.Equal(("Galrotro College", "12 Marina Road", "office@galrotro.school"), (local.Name, local.Address, Assert.Single(local.Emails)));
+        using var browser = new HttpClient();
+        Assert.Equal(logo, await browser.GetByteArrayAsync(Assert.Single(local.Logos).DirectUrl));
+
+        // As the Settings page does when the settings are not held locally yet.
+        await host.Get<IClientServerSynchronization>().SynchroniseSchoolSettings();
+        var settings = (await host.Get<ILocalDataAccess<SchoolSettingsModel>>().SelectOne(p => p.LicenseId == host.SchoolLicense))!;
+        settings.MaximumCaPerTerm = 4;
+        settings.PrincipalSignature = logo;
+        Assert.Equal(QueryMessage.Status.Success, (await server.HttpClientQuery<QueryMessage>(settings, "School", "UpdateSettings", CancellationToken.None)).StatusCode);
+        await host.Get<IClientServerSynchronization>().SynchroniseSchoolSettings();
+        var saved = (await host.Get<ILocalDataAccess<SchoolSettingsModel>>().SelectOne(p => p.LicenseId == host.SchoolLicense))!;
+        Assert.Equal(4, saved.MaximumCaPerTerm);
+        Assert.Equal(logo, saved.PrincipalSignature);
     }
 }

@@ -14,6 +14,7 @@ using UIApplicationLayer;
 using UIApplicationLayer.HttpClientServices;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.Interfaces;
+using UIApplicationLayer.Processors;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -153,6 +154,10 @@ public sealed class TestHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         Get<UserLocalData>().IsLoggedIn = false;
+        // A start-up sync still running in the background (the program starts them without waiting) ends before the
+        // next test opens its local database: this one waits for it, and for the lock it holds.
+        if (SecureCredentials.GetData() is not null)
+            await Get<IClientServerSynchronization>().StartUpSync();
         await Services.DisposeAsync();
         new GetUserDb().Disposed();
         SecureCredentials.DeleteData();

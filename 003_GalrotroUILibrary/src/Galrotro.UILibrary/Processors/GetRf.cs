@@ -11,7 +11,16 @@ public class GetRf
 
     public static async Task<BrowserSizeEnum> GetBrowserSize(IJSRuntime jsRuntime)
     {
-        BrowserDimension dimension = await jsRuntime.InvokeAsync<BrowserDimension>("getDimensions");
+        BrowserDimension dimension;
+        try
+        {
+            dimension = await jsRuntime.InvokeAsync<BrowserDimension>("getDimensions");
+        }
+        catch (InvalidOperationException)
+        {
+            // Prerendering: the page has no window to measure yet.
+            dimension = null;
+        }
 
         if (dimension is null)
             return BrowserSizeEnum.Medium;
