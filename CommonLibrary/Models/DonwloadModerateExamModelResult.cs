@@ -1,5 +1,0 @@
-namespace CommonLibrary.Models;
-
-public class DonwloadModerateExamModelResult
-{
-}
