@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using CommonLibrary.Models;
@@ -5,7 +6,6 @@ using CommonLibrary.Processor;
 using Microsoft.Extensions.DependencyInjection;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
-using UIApplicationLayer.Processors.Extensions;
 
 namespace UIApplicationLayer.Processors;
 
@@ -76,17 +76,15 @@ public class ClientServerSynchronise(IServiceProvider serviceProvider, IHttpClie
             await db.Update(item);
     }
 
-    private static System.Linq.Expressions.Expression<Func<T, bool>> Pending<T>(PropertyInfo lastModified)
+    private static Expression<Func<T, bool>> Pending<T>(PropertyInfo lastModified)
     {
-        var p = System.Linq.Expressions.Expression.Parameter(typeof(T), "p");
-        return System.Linq.Expressions.Expression.Lambda<Func<T, bool>>(
-            System.Linq.Expressions.Expression.Equal(System.Linq.Expressions.Expression.Property(p, lastModified), System.Linq.Expressions.Expression.Constant(default(DateTimeOffset))), p);
+        var p = Expression.Parameter(typeof(T), "p");
+        return Expression.Lambda<Func<T, bool>>(Expression.Equal(Expression.Property(p, lastModified), Expression.Constant(default(DateTimeOffset))), p);
     }
 
-    private static System.Linq.Expressions.Expression<Func<T, object>> Newest<T>(PropertyInfo lastModified)
+    private static Expression<Func<T, object>> Newest<T>(PropertyInfo lastModified)
     {
-        var p = System.Linq.Expressions.Expression.Parameter(typeof(T), "p");
-        return System.Linq.Expressions.Expression.Lambda<Func<T, object>>(
-            System.Linq.Expressions.Expression.Convert(System.Linq.Expressions.Expression.Property(p, lastModified), typeof(object)), p);
+        var p = Expression.Parameter(typeof(T), "p");
+        return Expression.Lambda<Func<T, object>>(Expression.Convert(Expression.Property(p, lastModified), typeof(object)), p);
     }
 }

@@ -21,7 +21,7 @@ public static class HttpModelManipulations<T> where T : new()
     {
         var parameter = Expression.Parameter(typeof(T), "p");
         var id = Expression.Property(parameter, "Id");
-        var match = Expression.Lambda<Func<T, bool>>(Expression.Equal(id, Expression.Constant(id.Member is System.Reflection.PropertyInfo info ? info.GetValue(item) : null, id.Type)), parameter);
+        var match = Expression.Lambda<Func<T, bool>>(Expression.Equal(id, Expression.Constant(((System.Reflection.PropertyInfo)id.Member).GetValue(item), id.Type)), parameter);
         return db.Delete(match);
     }
 }
