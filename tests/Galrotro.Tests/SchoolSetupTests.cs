@@ -4,6 +4,8 @@ using CommonLibrary.Processor;
 using Galrotro.UILibrary.Components.Pages.Class;
 using Galrotro.UILibrary.Components.Pages.ClassArm;
 using Galrotro.UILibrary.Components.Pages.Department;
+using Galrotro.UILibrary.Components.Pages.Session;
+using Bunit.TestDoubles;
 using GalrotroServer;
 using Microsoft.Extensions.DependencyInjection;
 using UIApplicationLayer.DataAccess;
@@ -158,5 +160,27 @@ public class SchoolSetupTests
         var saved = (await host.Get<ILocalDataAccess<SchoolSettingsModel>>().SelectOne(p => p.LicenseId == host.SchoolLicense))!;
         Assert.Equal(4, saved.MaximumCaPerTerm);
         Assert.Equal(logo, saved.PrincipalSignature);
+    }
+
+    [Fact]
+    public async Task ASaveWithAStaleSessionsPageRegisteredUpdatesInPlaceWithoutNavigating()
+    {
+        await using var host = await SignedInAsync();
+        var stale = new PageContext(host);
+        stale.Render<SchoolSession>();
+        var staleNavigation = stale.Services.GetRequiredService<BunitNavigationManager>();
+        stale.Dispose();
+
+        using var ui = new PageContext(host);
+        var sessions = ui.Render<SchoolSession>();
+        var dialog = ui.Render<AddModifyDepartmentDialog>(p => p.Add(d => d.Id, DepartmentId.Empty));
+        dialog.FindAll("input")[0].Change("Arts");
+        dialog.FindAll("input")[1].Change("Arts and Humanities");
+        dialog.Find("button").Click();
+
+        await Eventually(() => Task.FromResult(host.Store.Changed<DepartmentModel>(host.SchoolLicense).FirstOrDefault()));
+        Assert.Empty(staleNavigation.History);
+        Assert.Empty(ui.Services.GetRequiredService<BunitNavigationManager>().History);
+        Assert.Contains("Create Session", sessions.Markup);
     }
 }

@@ -41,7 +41,7 @@ public partial class SchoolSession
                     _sessions = (await SessionDb.Select(p => p.LicenseId == SessionVariables.LicenseId))
                         .OrderBy(p => p.IsSessionActive).ToList();
                     
-                    NavManager.Refresh();
+                    await InvokeAsync(StateHasChanged);
                 }
             });
         }
