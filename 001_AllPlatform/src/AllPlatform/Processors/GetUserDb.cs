@@ -5,6 +5,7 @@ using Microsoft.Maui.Storage;
 using System;
 using System.IO;
 using System.Text.Json;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using System.Threading.Tasks;
 using UIApplicationLayer.Processors;
 using CommonLibrary.Processor;

@@ -2,14 +2,12 @@ using CommonLibrary.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using Radzen.Blazor;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using UIApplicationLayer.Interfaces;
-using Page = Microsoft.Maui.Controls.Page;
 using Radzen;
 using CommonLibrary.Processor;
 

@@ -18,7 +18,6 @@ using UIApplicationLayer.Interfaces;
 using UIApplicationLayer.Models;
 using UIApplicationLayer.Processors;
 using Galrotro.UILibrary.Components.MiniComponent;
-using Page = Microsoft.Maui.Controls.Page;
 using Galrotro.AllPlatform.Processors;
 using CommonLibrary.Processor;
 

@@ -31,7 +31,7 @@ public class Routes : ComponentBase
         };
 
         builder.OpenComponent<Router>(0);
-        builder.AddComponentParameter(1, nameof(Router.AppAssembly), typeof(MauiProgram).Assembly);
+        builder.AddComponentParameter(1, nameof(Router.AppAssembly), typeof(Routes).Assembly);
         builder.AddComponentParameter(2, nameof(Router.AdditionalAssemblies), new[] { typeof(Galrotro.UILibrary.Home).Assembly });
         builder.AddAttribute(3, nameof(Router.Found), found);
         builder.CloseComponent();
