@@ -183,4 +183,26 @@ public class SchoolSetupTests
         Assert.Empty(ui.Services.GetRequiredService<BunitNavigationManager>().History);
         Assert.Contains("Create Session", sessions.Markup);
     }
+
+    [Fact]
+    public async Task ADeletedDepartmentLeavesTheOpenListAtOnce()
+    {
+        await using var host = await TestHost.StartAsync();
+        var session = await host.SignedInSessionAsync();
+        (session.SessionId, session.TermId) = (SessionId.New(), TermId.New());
+        var arts = host.Store.Store(host.SchoolLicense, [new DepartmentModel { Id = DepartmentId.New(), DepartmentName = "Arts", Description = "Arts" }]).Single();
+        await host.Get<IClientServerSynchronise>().SynchroniseDepartment();
+        var socket = host.Get<IWebSocketConnection>();
+        var connection = socket.ConnectWebSocket();
+        using var ui = new PageContext(host);
+        ui.AddAuthorization().SetAuthorized("admin");
+        var list = ui.Render<ViewDepartment>();
+        list.WaitForAssertion(() => Assert.Contains("Arts", list.Markup));
+
+        await host.Get<IHttpClientService>().HttpClientDelete<QueryMessage, DepartmentId>(arts.Id, "Department", "Delete", CancellationToken.None);
+
+        list.WaitForAssertion(() => Assert.DoesNotContain("Arts", list.Markup), TimeSpan.FromSeconds(10));
+        await socket.Disconnect();
+        await connection;
+    }
 }

@@ -309,6 +309,8 @@ public class Websocket: IWebSocketConnection
                     break;
             }
         }
+
+        WeakReferenceMessenger.Default.Send(new SuccessfulActionModel { IsActionSuccessful = true });
     }
 
     private async Task ProcessUserSync(WebsocketTransactionModel data)
