@@ -6,7 +6,7 @@ public class ExaminationModel
     public MainExamModel.ExaminationTypeEnum ExaminationType { get; set; }
     public ExamId Id { get; set; }
     public DateTimeOffset LastModified { get; set; }
-    public string Questions { get; set; } = string.Empty;
+    public List<ModerationQuestionIdModel> Questions { get; set; } = [];
     public SubjectId SubjectId { get; set; }
     public DateTime WrittenDate { get; set; }
 }

@@ -13,7 +13,7 @@ public enum QuestionType
 
 public enum QuestionDisplayType
 {
-	ViewQuestion,
-	DependentViewQuestion,
-	PrepareExam
+	View,
+	Dependent,
+	Exam
 }

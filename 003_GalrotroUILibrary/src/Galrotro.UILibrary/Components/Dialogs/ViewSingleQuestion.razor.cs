@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Galrotro.UILibrary.Components.Shared;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
@@ -62,7 +61,7 @@ public class ViewSingleQuestion : ComponentBase
         builder.CloseComponent();
         builder.CloseElement();
 
-        if (_question != null && !_question.HasDependent && Type == QuestionType.ObjectiveQuestion)
+        if (_question != null && !_question.HasDependent && Type == QuestionType.Objective)
         {
             RenderOption(builder, 6, "my-2", "Option 1", _question.Option1, null);
             RenderOption(builder, 7, "d-block d-md-none my-2", "Option 2", _question.Option2, null);
@@ -72,13 +71,13 @@ public class ViewSingleQuestion : ComponentBase
 
         switch (Type)
         {
-            case QuestionType.ObjectiveQuestion:
+            case QuestionType.Objective:
                 if (!_question.HasDependent)
-                    RenderModifyButton(builder, 10, QuestionType.ObjectiveQuestion);
+                    RenderModifyButton(builder, 10, QuestionType.Objective);
                 break;
-            case QuestionType.TheoryQuestion:
+            case QuestionType.Theory:
                 if (!_theoryQuestion.HasDependent)
-                    RenderModifyButton(builder, 11, QuestionType.TheoryQuestion);
+                    RenderModifyButton(builder, 11, QuestionType.Theory);
                 break;
         }
 
@@ -93,7 +92,7 @@ public class ViewSingleQuestion : ComponentBase
         builder.AddComponentParameter(2, "class", "previewMaths overflow-hidden");
         builder.AddAttribute(3, "ChildContent", (RenderFragment)(text =>
         {
-            if (Type == QuestionType.ObjectiveQuestion)
+            if (Type == QuestionType.Objective)
             {
                 if (_question.DependentQuestionId != QuestionId.Empty)
                 {
@@ -102,7 +101,7 @@ public class ViewSingleQuestion : ComponentBase
                 }
                 text.AddContent(2, (MarkupString)_question.Question);
             }
-            else if (Type == QuestionType.TheoryQuestion)
+            else if (Type == QuestionType.Theory)
             {
                 if (_theoryQuestion.DependentQuestionId != QuestionId.Empty)
                 {
@@ -208,7 +207,7 @@ public class ViewSingleQuestion : ComponentBase
     {
         if (Id != QuestionId.Empty)
         {
-            if (Type == QuestionType.ObjectiveQuestion)
+            if (Type == QuestionType.Objective)
             {
                 var question = await QuestionDb.SelectOne(p => p.Id == Id);
                 if (question == null)
@@ -230,7 +229,7 @@ public class ViewSingleQuestion : ComponentBase
                     .Select(a => a.QuestionId).Any(q => q == question.Id));
                 _canModify = exam == null;
             }
-            else if (Type == QuestionType.TheoryQuestion)
+            else if (Type == QuestionType.Theory)
             {
                 var question2 = await TheoryQuestionDb.SelectOne(p => p.Id == Id);
                 if (question2 == null)
@@ -260,6 +259,6 @@ public class ViewSingleQuestion : ComponentBase
     private void ModifyQuestion(QuestionType type)
     {
         NavManager.NavigateTo(
-            $"Question/{type switch { QuestionType.ObjectiveQuestion => "Modify", QuestionType.TheoryQuestion => "ModifyTheory", _ => null }}/{Id.Value}");
+            $"Question/{type switch { QuestionType.Objective => "Modify", QuestionType.Theory => "ModifyTheory", _ => null }}/{Id.Value}");
     }
 }

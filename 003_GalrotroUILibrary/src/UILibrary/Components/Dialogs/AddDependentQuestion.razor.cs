@@ -1,4 +1,4 @@
-using Galrotro.UILibrary.Components.Pages.Question.DependentQuestion;
+using static Galrotro.UILibrary.Components.Pages.Question.DependentQuestion;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;

@@ -50,7 +50,7 @@ namespace Galrotro.UILibrary.Components.Pages.Question
                 QuestionId qnsId = new(DependentQuestionId);
                 switch (Type)
                 {
-                    case QuestionType.MCQ:
+                    case QuestionType.Objective:
                         QuestionModel? mcqResult = await QuestionDb.SelectOne(p => p.Id == qnsId);
                         if (mcqResult != null)
                         {
@@ -79,7 +79,7 @@ namespace Galrotro.UILibrary.Components.Pages.Question
                 QuestionId qnsId = new(DependentQuestionId);
                 switch (Type)
                 {
-                    case QuestionType.MCQ:
+                    case QuestionType.Objective:
                         QuestionModel? mcqResult = await QuestionDb.SelectOne(p => p.Id == qnsId);
                         if (mcqResult != null)
                         {
