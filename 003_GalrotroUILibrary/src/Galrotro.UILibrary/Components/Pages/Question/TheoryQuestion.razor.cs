@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Galrotro.UILibrary.Components.AAAComponent;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
-using CommonLibrary.Models.Pages;
 using CommonLibrary.Processor;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -16,7 +15,7 @@ using Radzen;
 using Radzen.Blazor;
 using TinyMCE.Blazor;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.QuestionFeature.TheoryQuestion;
+using UIApplicationLayer.Models;
 using static CommonLibrary.Processor.Functions;
 
 namespace Galrotro.UILibrary.Components.Pages.Question;
@@ -235,7 +234,7 @@ public class TheoryQuestion : ComponentBase
             var cls = await TheoryQuestionDb.SelectOne(p => p.Id == _mainQuestionId);
             if (cls == null)
             {
-                NavManager.NavigateTo($"Question/DependentQns/{PageName.TheoryQuestions}");
+                NavManager.NavigateTo($"Question/DependentQns/{(int)QuestionType.Theory}");
                 return;
             }
 
@@ -306,7 +305,7 @@ public class TheoryQuestion : ComponentBase
                 AlertStyle = AlertStyle.Success,
                 Variant = Variant.Filled
             });
-            NavManager.NavigateTo($"/Question/ViewQuestion/{PageName.TheoryQuestions}");
+            NavManager.NavigateTo($"/Question/ViewQuestion/{(int)QuestionType.Theory}");
             return;
         }
 
@@ -322,7 +321,7 @@ public class TheoryQuestion : ComponentBase
 
         //Check question if already exist
         if (await TheoryQuestionDb
-                .SelectOne(p => p.Question == qns.Question, Functions.GetIncludes(p => p.Id)) !=
+                .SelectOne(p => p.Question == qns.Question, Functions.GetIncludes<TheoryQuestionModel>(p => p.Id)) !=
             null)
         {
             var result = await DialogService.Confirm("Similar Question already exist. Do you wish to Continue?",
@@ -351,7 +350,7 @@ public class TheoryQuestion : ComponentBase
                 AlertStyle = AlertStyle.Success,
                 Variant = Variant.Filled
             });
-            NavManager.NavigateTo($"Question/DependentQns/{qns.DependentQuestionId}/{PageName.TheoryQuestions}");
+            NavManager.NavigateTo($"Question/DependentQns/{qns.DependentQuestionId}/{(int)QuestionType.Theory}");
         }
         else
         {

@@ -1,11 +1,9 @@
 using System.Linq.Expressions;
 using Galrotro.UILibrary.Components.AAAComponent;
-using Galrotro.UILibrary.Provider;
 using CommonLibrary.Processor;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.Extensions.Localization;
 using Radzen;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
@@ -16,7 +14,7 @@ namespace Galrotro.UILibrary.Components.Pages.Question;
 
 [Authorize]
 [Route("/Question/ViewQuestion")]
-[Route("/Question/ViewQuestion/{Type}")]
+[Route("/Question/ViewQuestion/{Type:int}")]
 public class ViewQuestion : ComponentBase
 {
     [Parameter] public QuestionType Type { get; set; }
@@ -72,7 +70,7 @@ public class ViewQuestion : ComponentBase
 
             switch (Type)
             {
-                case QuestionType.Select:
+                case QuestionType.Objective:
                     content.OpenComponent<QuestionDisplayComponent>(27);
                     content.AddComponentParameter(28, "DisplayType", QuestionDisplayType.View);
                     content.AddComponentParameter(29, "HideClassSelector", true);
@@ -95,13 +93,13 @@ public class ViewQuestion : ComponentBase
 
     protected override void OnInitialized()
     {
-        Type = QuestionType.Select;
+        Type = QuestionType.Objective;
         base.OnInitialized();
     }
 
     private void TheoryChecked(bool check)
     {
-        Type = check ? QuestionType.Theory : QuestionType.Select;
+        Type = check ? QuestionType.Theory : QuestionType.Objective;
         InvokeAsync(StateHasChanged);
     }
 }

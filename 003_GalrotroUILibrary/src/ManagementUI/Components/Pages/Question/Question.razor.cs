@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Radzen;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.MessagingService;
 using UIApplicationLayer.Processors;
 
 namespace Galrotro.UILibrary.Components.Pages.Question;
@@ -63,9 +62,9 @@ public partial class Question : ComponentBase
     
     protected override async Task OnInitializedAsync()
     {
-        _termList = await TermDb.Select(p=>p.Id != TermId.Empty, take:5000);
-        _classList = await ClassDb.Select(p => p.Id != ClassId.Empty, take:5000);
-        _subjectList = await SubjectDb.Select(p => p.Id != SubjectId.Empty, take:5000);
+        _termList = await TermDb.Select(p=>p.Id != TermId.Empty, limit:5000);
+        _classList = await ClassDb.Select(p => p.Id != ClassId.Empty, limit:5000);
+        _subjectList = await SubjectDb.Select(p => p.Id != SubjectId.Empty, limit:5000);
         
         if (QnsId != Guid.Empty)
         {
