@@ -232,6 +232,9 @@ public partial class SynchroniseClientWithServer(
     public async Task<bool> SynchroniseQuestion()
     {
         CancellationToken cancellationToken = new CancellationToken();
+        // The questions written here and not yet on the server go up first (as SynchroniseTheoryQuestion does).
+        var uploads = (await _questionDb.Select(p => p.LicenseId == _sessionVariables.LicenseId && p.IsSynchronize == false)).Select(p => p.Id).ToList();
+        await SynchroniseQuestion(uploads, true, cancellationToken);
 
         var question = await _httpClient.HttpClientQueryGet<List<QuestionModel>>
             (HttpClientServices.ModelsToController.Question,
