@@ -49,8 +49,7 @@ public class ViewQuestion : ComponentBase
             content.AddAttribute(14, "class", "col-md-2 text-center mt-md-0 mt-2");
 
             content.OpenComponent<RadzenLabel>(15);
-            content.AddComponentParameter(16, "TextStyle", "TextStyle.Subtitle2");
-            content.AddComponentParameter(17, "TagName", "TagName.H5");
+            content.AddComponentParameter(16, "TextStyle", TextStyle.Subtitle2);
             content.AddComponentParameter(18, "Text", "Show Theory");
             content.AddComponentParameter(19, "class", "me-3");
             content.CloseComponent();
