@@ -62,6 +62,8 @@ public class PanelMenuModel
         Page(ParentMenuEnum.Examination, "Add Objective Question", "post_add", "/Question/Add"),
         Page(ParentMenuEnum.Examination, "Add Theory Question", "edit_note", "/Question/AddTheory"),
         Page(ParentMenuEnum.Examination, "View Questions", "list_alt", "/Question/ViewQuestion"),
+        Page(ParentMenuEnum.Examination, "Objective Passages", "article", "/Question/DependentQns/100"),
+        Page(ParentMenuEnum.Examination, "Theory Passages", "subject", "/Question/DependentQns/110"),
         Page(ParentMenuEnum.Examination, "Examinations", "assignment", "/Examination/Dashboard"),
         Page(ParentMenuEnum.Examination, "View Examinations", "visibility", "/Examination/ViewExam"),
         Page(ParentMenuEnum.Examination, "Moderators", "groups_2", "/Examination/ModeratorTeam"),

@@ -123,7 +123,7 @@ public abstract class QuestionDisplayBase : ComponentBase, IDisposable
         builder.AddMarkupContent(2, $"<b>{number}.</b> {(row.HasDependent ? "<i>(Passage)</i> " : "")}");
         builder.AddContent(3, (MarkupString)row.Question);
         for (var o = 0; o < row.Options.Length; o++)
-            builder.AddMarkupContent(4 + o, $"<div class=\"{(row.Options[o] == row.Answer ? "fw-bold text-success" : "")}\">{(char)('A' + o)}. {row.Options[o]}</div>");
+            builder.AddMarkupContent(4 + o, $"<div class=\"d-flex gap-1 {(row.Options[o] == row.Answer ? "fw-bold text-success" : "")}\">{(char)('A' + o)}. {row.Options[o]}</div>");
         builder.CloseElement();
 
         switch (DisplayType)
@@ -132,7 +132,7 @@ public abstract class QuestionDisplayBase : ComponentBase, IDisposable
                 Button(builder, 10, "View", "visibility", () => DialogService.OpenAsync<ViewSingleQuestion>("View Question",
                     new Dictionary<string, object> { { "Id", row.Id }, { "Type", Type } }));
                 break;
-            case QuestionDisplayType.Dependent:
+            case QuestionDisplayType.Dependent when row.HasDependent:
                 var dependents = _rows.Where(p => p.DependentQuestionId == row.Id).ToList();
                 for (var d = 0; d < dependents.Count; d++)
                 {
