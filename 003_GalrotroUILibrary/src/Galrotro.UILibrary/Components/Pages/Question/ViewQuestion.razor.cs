@@ -1,11 +1,9 @@
 using System.Linq.Expressions;
 using Galrotro.UILibrary.Components.AAAComponent;
-using Galrotro.UILibrary.Provider;
 using CommonLibrary.Processor;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.Extensions.Localization;
 using Radzen;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
@@ -16,7 +14,7 @@ namespace Galrotro.UILibrary.Components.Pages.Question;
 
 [Authorize]
 [Route("/Question/ViewQuestion")]
-[Route("/Question/ViewQuestion/{Type}")]
+[Route("/Question/ViewQuestion/{Type:int}")]
 public class ViewQuestion : ComponentBase
 {
     [Parameter] public QuestionType Type { get; set; }
@@ -51,8 +49,7 @@ public class ViewQuestion : ComponentBase
             content.AddAttribute(14, "class", "col-md-2 text-center mt-md-0 mt-2");
 
             content.OpenComponent<RadzenLabel>(15);
-            content.AddComponentParameter(16, "TextStyle", "TextStyle.Subtitle2");
-            content.AddComponentParameter(17, "TagName", "TagName.H5");
+            content.AddComponentParameter(16, "TextStyle", TextStyle.Subtitle2);
             content.AddComponentParameter(18, "Text", "Show Theory");
             content.AddComponentParameter(19, "class", "me-3");
             content.CloseComponent();
@@ -72,7 +69,7 @@ public class ViewQuestion : ComponentBase
 
             switch (Type)
             {
-                case QuestionType.Select:
+                case QuestionType.Objective:
                     content.OpenComponent<QuestionDisplayComponent>(27);
                     content.AddComponentParameter(28, "DisplayType", QuestionDisplayType.View);
                     content.AddComponentParameter(29, "HideClassSelector", true);
@@ -95,13 +92,13 @@ public class ViewQuestion : ComponentBase
 
     protected override void OnInitialized()
     {
-        Type = QuestionType.Select;
+        Type = QuestionType.Objective;
         base.OnInitialized();
     }
 
     private void TheoryChecked(bool check)
     {
-        Type = check ? QuestionType.Theory : QuestionType.Select;
+        Type = check ? QuestionType.Theory : QuestionType.Objective;
         InvokeAsync(StateHasChanged);
     }
 }
