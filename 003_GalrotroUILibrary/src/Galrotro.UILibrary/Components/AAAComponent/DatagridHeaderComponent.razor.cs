@@ -327,12 +327,12 @@ namespace Galrotro.UILibrary.Components.AAAComponent
                 };
             }
 
-            _allSubjects = await SubjectDb.Select(lViewModel: p => p.LicenseId == SessionVariables.LicenseId);
-            _classList = await ClassDb.Select(lViewModel : p => p.LicenseId == SessionVariables.LicenseId);
+            _allSubjects = await SubjectDb.Select(p => p.LicenseId == SessionVariables.LicenseId);
+            _classList = await ClassDb.Select(p => p.LicenseId == SessionVariables.LicenseId);
 
             if(IsClassTeacher)
             {
-                var classTeacher = await ClassTeacherDb.SelectOne(lViewModel: p => p.TeacherId == SessionVariables.UserId);
+                var classTeacher = await ClassTeacherDb.SelectOne(p => p.TeacherId == SessionVariables.UserId);
                 if (classTeacher != null)
                 {
                     var teacherClass = _classList
@@ -348,7 +348,7 @@ namespace Galrotro.UILibrary.Components.AAAComponent
 
             if (IsTeacherSubject)
             {
-                var teacherSubjects = await TeacherSubjectDb.SelectOne(lViewModel: p => p.SessionId == SessionVariables.SessionId && 
+                var teacherSubjects = await TeacherSubjectDb.SelectOne(p => p.SessionId == SessionVariables.SessionId && 
                                                                        p.TermId == SessionVariables.TermId && 
                                                                        p.TeacherId == SessionVariables.UserId);
 
@@ -356,7 +356,7 @@ namespace Galrotro.UILibrary.Components.AAAComponent
                 {
                     await Sync.SynchroniseTeacherSubject(SessionVariables.UserId);
 
-                    teacherSubjects = await TeacherSubjectDb.SelectOne(lViewModel: p => p.SessionId == SessionVariables.SessionId &&
+                    teacherSubjects = await TeacherSubjectDb.SelectOne(p => p.SessionId == SessionVariables.SessionId &&
                                                                            p.TermId == SessionVariables.TermId &&
                                                                            p.TeacherId == SessionVariables.UserId);
                 }
@@ -473,10 +473,10 @@ namespace Galrotro.UILibrary.Components.AAAComponent
 
                             if (IsClassTeacher)
                             {
-                                var classTeacher = await ClassTeacherDb.SelectOne(lViewModel: p => p.TeacherId == SessionVariables.UserId);
+                                var classTeacher = await ClassTeacherDb.SelectOne(p => p.TeacherId == SessionVariables.UserId);
                                 if (classTeacher != null)
                                 {
-                                    var clsarm = await ClassArmDb.SelectOne(lViewModel: p => p.Id == classTeacher.ClassArmId 
+                                    var clsarm = await ClassArmDb.SelectOne(p => p.Id == classTeacher.ClassArmId 
                                                             && p.ClassId == Class);
                                     if (clsarm != null)
                                     {
@@ -489,7 +489,7 @@ namespace Galrotro.UILibrary.Components.AAAComponent
                             if(IsTeacherSubject || ViewAllStudent)
                             {
                                 var _classArmList = arms;
-                                var allSchArms = await ClassArmDb.Select(lViewModel: p => p.ClassId == Class);
+                                var allSchArms = await ClassArmDb.Select(p => p.ClassId == Class);
 
                                 _classArmList.AddRange(allSchArms);
                             }
