@@ -14,6 +14,7 @@ public record ModerateExamModel
     public ExamId Id { get; set; }
     public bool IsSentForModeration { get; set; }
     public DateTimeOffset LastModified { get; set; }
+    public UserId Moderator { get; set; }
     public LicenseId LicenseId { get; set; }
     public List<ObjectiveQuestionModerationModel> ObjectiveQuestions { get; set; } = [];
     public SessionId SessionId { get; set; }

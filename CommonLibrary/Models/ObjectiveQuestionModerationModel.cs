@@ -1,19 +1,15 @@
 namespace CommonLibrary.Models;
 
-public record ObjectiveQuestionModerationModel
+public record ObjectiveQuestionModerationModel : ModerationQuestionIdModel
 {
     public string Answer { get; set; } = string.Empty;
-    public string Comment { get; set; } = string.Empty;
     public string CourseOutlineId { get; set; } = string.Empty;
     public QuestionId DependentQuestionId { get; set; }
     public CommonLibrary.DatabaseLayer.SqlClient.Utility Direction { get; set; }
     public CommonLibrary.EntryFramework.EntryStatus EntryStatus { get; set; }
     public ExamId ExamId { get; set; }
-    public bool HasDependent { get; set; }
     public int Id { get; set; }
     public string Instruction { get; set; } = string.Empty;
-    public bool IsAccepted { get; set; }
-    public bool IsModerated { get; set; }
     public bool IsSelected { get; set; }
     public DateTimeOffset LastModified { get; set; }
     public CommonLibrary.Enums.ModerationAction ModerationAction { get; set; }
@@ -33,7 +29,6 @@ public record ObjectiveQuestionModerationModel
     public string QuestionBankId { get; set; } = string.Empty;
     public string QuestionBankSubject { get; set; } = string.Empty;
     public string QuestionBankSuggestions { get; set; } = string.Empty;
-    public QuestionId QuestionId { get; set; }
     public OptionId SelectedOption { get; set; }
     public string SpecialCharacterPassage { get; set; } = string.Empty;
     public string SpecialCharacterTitle { get; set; } = string.Empty;

@@ -48,6 +48,13 @@ public static class Functions
         return JsonSerializer.Deserialize<T>(data.AsSpan(4, length));
     }
 
+    /// <summary>A duration in seconds as hours, minutes and seconds (1h 30m).</summary>
+    public static string SecondsToReadableTime(double seconds)
+    {
+        var time = TimeSpan.FromSeconds(seconds);
+        return string.Join(' ', new[] { ((int)time.TotalHours, "h"), (time.Minutes, "m"), (time.Seconds, "s") }.Where(p => p.Item1 > 0).Select(p => $"{p.Item1}{p.Item2}").DefaultIfEmpty("0m"));
+    }
+
     public static List<Expression<Func<T, object>>> GetIncludes<T>(params Expression<Func<T, object>>[] includes)
         => [.. includes];
 

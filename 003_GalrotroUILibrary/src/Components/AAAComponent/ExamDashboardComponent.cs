@@ -16,9 +16,10 @@ public partial class ExamDashboardComponent : ComponentBase
 
         if (ShowExamination)
         {
+            _termExamination = [];
             foreach (var item in _encryptExamList)
             {
-                _termExamination.Add(Functions.MapData<ModerateExamModel, EncryptExaminationModel>(item));
+                _termExamination.Add(Functions.MapData<EncryptExaminationModel, ModerateExamModel>(item));
             }
         }
         else if (IsModerator)
@@ -79,7 +80,7 @@ public partial class ExamDashboardComponent : ComponentBase
                         await ExamModerateDb.Update(moderationItem);
                     }
                 }
-                _termExamination = moderationItemCollection.Where((p) => moderationSubjectList.Subjects.Contains(p.SubjectName)).ToList();
+                _termExamination = moderationItemCollection.Where((p) => moderationSubjectList.Access.Exists(a => a.ClassId == p.ClassId && a.SubjectId == p.SubjectId)).ToList();
 
                 foreach (var item in _termExamination)
                 {
@@ -113,7 +114,7 @@ public partial class ExamDashboardComponent : ComponentBase
                 );
                 if (eCollection.Count > 0)
                 {
-                    _termExamination = eCollection.Where((p) => teacher.Subjects.Contains(p.SubjectName)).ToList();
+                    _termExamination = eCollection.Where((p) => teacher.Subjects.Exists(a => a.ClassId == p.ClassId && a.SubjectId == p.SubjectId)).ToList();
 
                     List<QuestionId> objQnsIds = [];
                     _termExamination.ForEach(p => objQnsIds.AddRange(p.ObjectiveQuestions?.Select(moderationQuestionIdModel => moderationQuestionIdModel.QuestionId) ?? []));

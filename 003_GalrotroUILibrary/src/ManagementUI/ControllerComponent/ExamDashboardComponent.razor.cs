@@ -20,30 +20,6 @@ public partial class ExamDashboardComponent
 
     private string ObjectiveQuestionType { get; set; } = QuestionType.Objective.GetValue().ToString();
     private string TheoryQuestionType { get; set; } = QuestionType.Theory.GetValue().ToString();
-    private void ImportData()
-    {
-        ObjectiveQuestionType = QuestionType.Objective.ToString();
-        TheoryQuestionType = QuestionType.Theory.ToString();
-        MainExaminationForSubjectTeacherList = new ObservableCollection<ModerateExamModel>(
-            
-            _Scoll.MainExaminationStorage.Where(p => p.IsSentForModeration!)
-        );        
-        MainExaminationForSetupList = new ObservableCollection<ModerateExamModel>(
-            _Scoll.MainExaminationStorage.Where(p => p.IsSentForModeration!)
-        );        
-        MainExaminationForModerationList = new ObservableCollection<ModerateExamModel>(
-            _Scoll.MainExaminationStorage.Where(p => p.IsSentForModeration!)
-        );
-        MainExaminationList = new ObservableCollection<ModerateExamModel>(
-            _Scoll.MainExaminationStorage
-        );
-        EncryptExaminationList = _Scoll.EncryptExaminationStorage.ToList();
-        _termList = [.. _Scoll.TermStorage];
-        _sessionList = [.. _Scoll.SessionStorage];
-        _allClasses = [.. _Scoll.ClassStorage];
-        _allSubjects = [.. _Scoll.SubjectStorage];
-    }    
-
     private static bool HasNoQuestions(ModerateExamModel exam) =>
         exam.ObjectiveQuestions.Count <= 0 && exam.TheoryQuestions.Count <= 0;
 
@@ -103,7 +79,7 @@ public partial class ExamDashboardComponent
     private RenderFragment ModerateExamButton(ModerateExamModel exam) => builder =>
     {
         builder.OpenComponent<RadzenSplitButton>(0);
-        builder.AddComponentParameter(1, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => ViewExamination(args, exam.Id)));
+        builder.AddComponentParameter(1, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => ViewExamination(exam.Id, args)));
         builder.AddComponentParameter(2, "Icon", "add_task");
         builder.AddComponentParameter(3, "AlwaysOpenPopup", true);
         builder.AddComponentParameter(4, "ButtonStyle", ButtonStyle.Info);
@@ -118,7 +94,7 @@ public partial class ExamDashboardComponent
     {
         builder.OpenComponent<RadzenButton>(0);
         builder.AddComponentParameter(1, "Icon", "reply_all");
-        builder.AddComponentParameter(2, "Click", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, _ => SendExamForCorrection(exam.Id)));
+        builder.AddComponentParameter(2, "Click", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, _ => SendForCorrection(exam.Id)));
         builder.AddComponentParameter(3, "ButtonStyle", ButtonStyle.Warning);
         builder.AddComponentParameter(4, "Disabled", HasNoQuestions(exam));
         builder.AddComponentParameter(5, "MouseEnter", EventCallback.Factory.Create<ElementReference>(this, ShowSendForCorrectionTooltip));
@@ -140,7 +116,7 @@ public partial class ExamDashboardComponent
     private RenderFragment ViewExamButton(ModerateExamModel exam) => builder =>
     {
         builder.OpenComponent<RadzenSplitButton>(0);
-        builder.AddComponentParameter(1, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => ViewExamination(args, exam.Id)));
+        builder.AddComponentParameter(1, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => ViewExamination(exam.Id, args)));
         builder.AddComponentParameter(2, "Icon", "add_task");
         builder.AddComponentParameter(3, "AlwaysOpenPopup", true);
         builder.AddComponentParameter(4, "Size", ButtonSize.Small);

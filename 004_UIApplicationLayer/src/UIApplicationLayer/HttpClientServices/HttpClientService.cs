@@ -545,7 +545,7 @@ namespace UIApplicationLayer.HttpClientServices
             return await DownloadExporterFile(param, controller, route, ext, ctl);
         }
 
-        public async Task<string> ExporterGetToFile(string param, string controller, string route, CancellationToken ctl)
+        public async Task<string> ExporterGetToFile(string param, string controller, string route, CancellationToken ctl = default)
         {
             return await DownloadExporterFile(param, controller, route, ".pdf", ctl);
         }

@@ -1,3 +1,12 @@
+using CommonLibrary.Models;
+using CommonLibrary.Models.Notification;
+using CommonLibrary.Processor;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Radzen;
+using UIApplicationLayer.DataAccess;
+
 namespace Galrotro.UILibrary.Components.PartialRenderer;
 
 [Authorize]

@@ -37,8 +37,8 @@ public partial class ExamDashboardComponent : ComponentBase
         var token = new CancellationTokenSource(TimeSpan.FromMinutes(3)).Token;
         var emptyObj = new List<QuestionId>();
         var emptyTheoryObj = new List<QuestionId>();
-        var objectiveModel = new List<ModerationQuestionIdModel>();
-        var theoryModel = new List<ModerationQuestionIdModel>();
+        var objectiveModel = new List<ObjectiveQuestionModerationModel>();
+        var theoryModel = new List<TheoryQuestionModerationModel>();
         foreach (var t in moderatedExam.ObjectiveQuestions)
         {
             var q = await QuestionDb.SelectOne(p => p.Id == t.QuestionId, "PushExamination");
@@ -133,7 +133,7 @@ public partial class ExamDashboardComponent : ComponentBase
             return;
         };
 
-        if (appResponse.StatusCode != ResponseCodes.Success)
+        if (appResponse.StatusCode != QueryMessage.Status.Success)
         {
             _ = WeakReferenceMessenger.Default.Send(new AlertDisplayModel
             {

@@ -1,6 +1,4 @@
-using Galrotro.UILibrary.ApplicationLogic.ComponentService;
 using CommonLibrary.Models;
-using CommonLibrary.Models.Exam.ModeratorModel;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
 using CommunityToolkit.Mvvm.Messaging;
@@ -24,10 +22,6 @@ using System.Threading.Tasks;
 using UIApplicationLayer;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.Models;
-using UIApplicationLayer.Service;
-using UIApplicationLayer.State.Route;
-
-using static CommonLibrary.DTO.MessageExchange;
 
 
 namespace Galrotro.UILibrary.Components.AAAComponent;
@@ -141,8 +135,8 @@ public partial class ExamDashboardComponent : ComponentBase
         }
 
         exam = objective
-            ? exam with { ObjectiveQuestions = new List<ModerationQuestionIdModel>() }
-            : exam with { TheoryQuestions = new List<ModerationQuestionIdModel>() };
+            ? exam with { ObjectiveQuestions = [] }
+            : exam with { TheoryQuestions = [] };
 
         await ExamModerateDb.Update(exam);
         await SetUp();

@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using AsyncAwaitBestPractices;
-using Galrotro.UIApplicationLayer.DataAccess;
-using Galrotro.UIApplicationLayer.Models;
+using UIApplicationLayer.Models;
 using Galrotro.UILibrary.Components.MiniComponent;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
@@ -169,7 +168,7 @@ partial class ExamDashboardComponent
         }
         catch (Exception ex)
         {
-            AddPageException(ex);
+            await Functions.LogErrorToDbAsync(ex, GetType().Name);
         }
     }
 }

@@ -131,8 +131,8 @@ namespace Galrotro.UILibrary.Components.Dialogs
                 _canModerate = true;
                 _nonDependentQuestions = Type switch
                 {
-                    QuestionType.ObjQuestion => [.. (await ModerationQnsDb.Select(p => _exam.ObjectiveQuestions.Select(q=>q.QuestionId).Any(a => a == p.QuestionId))).Where(p => !p.HasDependent)],
-                    QuestionType.TheoryQuestion => [.. (await ModerationQnsDb.Select(p => _exam.TheoryQuestions.Select(q=>q.QuestionId).Any(a => a == p.QuestionId))).Where(p => !p.HasDependent)],
+                    QuestionType.Objective => [.. (await ModerationQnsDb.Select(p => _exam.ObjectiveQuestions.Select(q=>q.QuestionId).Any(a => a == p.QuestionId))).Where(p => !p.HasDependent)],
+                    QuestionType.Theory => [.. (await ModerationQnsDb.Select(p => _exam.TheoryQuestions.Select(q=>q.QuestionId).Any(a => a == p.QuestionId))).Where(p => !p.HasDependent)],
                     _ => _nonDependentQuestions
                 };
             }
@@ -140,7 +140,7 @@ namespace Galrotro.UILibrary.Components.Dialogs
             {
                 switch (Type)
                 {
-                    case QuestionType.ObjQuestion:
+                    case QuestionType.Objective:
 
                         var qnsList = _exam.ObjectiveQuestions.Select(p => p.QuestionId).ToList();
 
@@ -160,7 +160,7 @@ namespace Galrotro.UILibrary.Components.Dialogs
                             LastModified = a.LastModified,
                         }));
                         break;
-                    case QuestionType.TheoryQuestion:
+                    case QuestionType.Theory:
                         var qnsList2 = _exam.TheoryQuestions.Select(p => p.QuestionId).ToList();
 
                         _nonDependentQuestions.AddRange((await TheoryQuestionDb.Select(p => qnsList2.Any(a => a == p.Id) && p.HasDependent == false))
@@ -206,7 +206,7 @@ namespace Galrotro.UILibrary.Components.Dialogs
 
                 switch (Type)
                 {
-                    case QuestionType.ObjQuestion:
+                    case QuestionType.Objective:
 
                         var qns = await QuestionDb.SelectOne(p => p.Id == qnsId);
 
@@ -240,7 +240,7 @@ namespace Galrotro.UILibrary.Components.Dialogs
 
                         return [qnsData];
 
-                    case QuestionType.TheoryQuestion:
+                    case QuestionType.Theory:
 
                         var qns2 = await TheoryQuestionDb.SelectOne(p => p.Id == qnsId);
 

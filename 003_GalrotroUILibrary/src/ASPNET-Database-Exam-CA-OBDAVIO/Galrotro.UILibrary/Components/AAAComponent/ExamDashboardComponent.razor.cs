@@ -143,7 +143,7 @@ public partial class ExamDashboardComponent
                 panel.AddComponentParameter(53, "PageSizeOptions", Functions.PageSizeOptions);
                 panel.AddComponentParameter(54, "class", "rz-mt-4");
                 panel.AddComponentParameter(55, "Template",
-                    (RenderFragment<ModerateExamModel>)(exam => item => BuildExamTemplate(item, exam)));
+                    (RenderFragment<ModerateExamModel>)(exam => item => GetExaminationRenderFragment(exam)(item)));
                 panel.CloseComponent();
             }));
             fieldset.CloseComponent();
@@ -152,98 +152,8 @@ public partial class ExamDashboardComponent
     }
 
     #endregion
-    protected override async Task OnInitializedAsync()
-    {
-        await SetUp();
-    }
 
-    private async Task SetUp()
-    {
-        string extra = "Type = 1, Type = 2";
 
-        if (IsModerator)
-        {
-            string? user = SessionVariables.DataToken!.UserId?.Replace("'", "''");
-            var subjects = (await TeacherSubjectDb.ReadTableAsync($"TeacherId = '{user}'")).ToList();
-            var classes = (await ClassDb.ReadTableAsync())!.ToList();
-            var moderatorRequests = new List<string>();
-            foreach (var sub in subjects)
-            {
-                foreach (var @class in (await UIApplicationLayer.Processors.EnumerableExtensions.GetByPropertiesWithAsync(classes, "ClassId", sub.ClassId)).ToList())
-                {
-                    string moderatorRequest = $"CreatedBy = '{EscapeSqlLiteral(sub.TeacherId)}' AND ClassId = '{EscapeSqlLiteral(@class.ClassId)}' AND SubjectId = '{EscapeSqlLiteral(sub.SubjectId)}'";
-                    if (extra.Contains(moderatorRequest) == false && string.IsNullOrWhiteSpace(moderatorRequest) == false)
-                        moderatorRequests.Add(moderatorRequest);
-                }
-            }
-            UIApplicationLayer.Processors.EnumerableExtensions.Each(moderatorRequests, data => { extra = extra.Insert(0, $"{data} OR "); });
-        }
-
-        var term = (await UIApplicationLayer.Processors.EnumerableExtensions.ReadDataWith((IEnumerable<TermModel>)await TermDb.ReadTableAsync(), x => x.IsCurrentTerm)).FirstOrDefault(new TermModel());
-
-        _termExamination = (await ExamModerateDb.ReadTableAsync($"TermId = {term.TermId} AND SessionId = {term.SessionId} AND ({extra})")).ToList();
-        _encryptExamList = (await EncryptExamDb.ReadTableAsync($"TermId = {term.TermId} AND SessionId = {term.SessionId} AND ({extra})")).ToList();
-        foreach (ModerateExamModel model in _termExamination)
-        {
-            _allClasses = (await ClassDb.ReadTableAsync(id: model.ClassId)).ToList();
-            _allSubjects = (await SubjectDb.ReadTableAsync(id: model.SubjectId)).ToList();
-
-            if (IsModerator == false)
-            {
-                continue;
-            }
-
-            var teacherSubjects = (await TeacherSubjectDb.ReadTableAsync(
-                $"TeacherId = '{SessionVariables.DataToken!.UserId?.Replace("'", "''")}' " +
-                $"AND ClassId = '{EscapeSqlLiteral(model.ClassId)}' AND SubjectId = '{EscapeSqlLiteral(model.SubjectId)}'")).FirstOrDefault();
-
-            if(teacherSubjects != null)
-            {
-                model.CreatedBy = $"{teacherSubjects.TeacherId}";
-            }
-            if (model.EncryptExam == false) continue;
-
-            if (string.IsNullOrWhiteSpace(model.EncryptedExamPw))
-                continue;
-
-            string? result = await ModeratorTeamDb.ExecuteQuery($"SELECT EncryptCode FROM tblModerators " +
-                $"WHERE EncryptCode = '{model.EncryptedExamPw.Replace("'", "''")}'");
-            if (string.IsNullOrWhiteSpace(result) == false)
-                model.EncryptedExamPw =  result;
-        }
-    }
-
-    private async Task SetExamination(ExamId examId, bool changePassword)
-    {
-        var response = await DialogService.OpenAsync<EncryptExaminationPopupComponent>(
-            "Encrypt Examination",
-            new() 
-            {
-               { "ExamId", examId }, 
-               { "DisableExam", changePassword }
-            },
-            new()
-            {
-                Resizable = false,
-                Draggable = true,
-                CloseDialogOnEsc = true,
-                CloseDialogOnOverlayClick = false,
-                ShowClose = true,
-                ShowTitle = true,
-                Style = "width: 40%; height: auto"
-
-            } );
-
-        if(response != null && response is SuccessfulActionModel w )
-            if (w.IsActionSuccessful)
-            {
-                await SetUp();
-
-                StateHasChanged();
-    
-            }
-
-    }
 
 
     #region View
@@ -265,138 +175,6 @@ public partial class ExamDashboardComponent
 
     }
 
-    private async Task AddQuestion(RadzenSplitButtonItem splitButton, ExamId examId)
-    {
-
-        int caQuestions = await TheoryQuestionDb.ExecuteQuery<int>("SELECT CASE WHEN EXISTS (SELECT 1 FROM tblTheoryQuestions WHERE ExamId = '" +
-            EscapeSqlLiteral(examId) + "') THEN 1 ELSE 0 END");
-        switch (splitButton.Value)
-        {
-            case "single":
-                await DialogService.OpenAsync<QuestionSingleGenerateBulkDataComponent>("Add Manual Question",
-                    new() {
-                        { "ExamId", $"{examId}" },
-                        { "Sync", $"{Sync}" }
-                    },
-                    new DialogOptions()
-                    {
-                        Resizable = false,
-                        Draggable = true,
-                        CloseDialogOnEsc = true,
-                        CloseDialogOnOverlayClick = false,
-                        ShowClose = true,
-                        ShowTitle = true,
-                        Style = "max-width: 80%; max-height:90%"
-                    });
-                break;
-            case "bulk":
-
-                if (caQuestions > 0)
-                {
-                    CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.
-                        WeakReferenceMessenger.Default, new CommonLibrary.Models.Notification.AlertDisplayModel()
-                        {
-                            Message = "You can not use the attached format for *C.A* questions. " +
-                                $"Try [Manual Question Generation]"
-                        });
-
-                    return;
-                }
-
-                await DialogService.OpenAsync<QuestionSingleGenerateBulkDataComponent>(
-                    splitButton.Text ?? "Add Bulk Question Via Excel",
-                    new() {
-                        {"ExamId", $"{examId}"},
-                        {"Sync", $"{Sync}"},
-                        {"IsBulk", true}},
-                    new()
-                    {
-                        Resizable = false,
-                        Draggable = true,
-                        CloseDialogOnEsc = true,
-                        CloseDialogOnOverlayClick = false,
-                        ShowClose = true,
-                        ShowTitle = true,
-                        Style = $"max-width: 50%; max-height:80%"
-                    });
-                break;
-
-            case "theory_question":
-                if (caQuestions > 0)
-                {
-                    CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.
-                        WeakReferenceMessenger.Default, new CommonLibrary.Models.Notification.AlertDisplayModel()
-                        {
-                            Message = "You can not use the attached format for *C.A* questions. " +
-                                $"Try [Manual Question Generation]"
-                        });
-
-                    return;
-                }
-
-                await DialogService.OpenAsync<TheoryQuestionPopupComponent>("Add Theoretical Questions",
-                    new()
-                    {
-                        { "ExamId", $"{examId}" },
-                        { "Sync", $"{Sync}" }
-                    },
-                    new()
-                    {
-                        Resizable = false,
-                        Draggable = true,
-                        CloseDialogOnEsc = true,
-                        CloseDialogOnOverlayClick = false,
-                        ShowClose = true,
-                        ShowTitle = true,
-                        Style = $"max-width: 80%; max-height: 90%"
-                    });
-
-                break;
-            case "view_quest":
-
-                if(caQuestions > 0)
-                {
-                    await DialogService.OpenAsync<TheoryQuestionViewComponent>("View Uploaded Questions",
-                        new()
-                        {
-                            {"ExamId", $"{examId}"},
-                            {"Sync", $"{Sync}"},
-                            {"DeleteQuestion", true}},
-                        new()
-                        {
-                            Resizable = false,
-                            Draggable = true,
-                            CloseDialogOnEsc = true,
-                            CloseDialogOnOverlayClick = false,
-                            ShowClose = true,
-                            ShowTitle = true,
-                            Style = $"max-width: 80%; max-height:90%"
-                        });
-
-                    break;
-
-                }
-
-                await DialogService.OpenAsync<ViewUploadedQuestionsComponent>("View Uploaded Question",
-                    new()
-                    {
-                        { "ExamId", $"{examId}" },
-                        { "RemoveAll", false }
-                    },
-                    new()
-                    {
-                        Resizable = false,
-                        Draggable = true,
-                        CloseDialogOnEsc = true,
-                        CloseDialogOnOverlayClick = false,
-                        ShowClose = true,
-                        ShowTitle = true,
-                        Style = $"max-width: 80%; max-height:90%"
-                    });
-
-                break;
-        }
-    }
 
     private async Task ExportMainExam(RadzenSplitButtonItem splitButton, ExamId examId)
     {
@@ -405,13 +183,7 @@ public partial class ExamDashboardComponent
         switch (splitButton.Value)
         {
             case "download_ques":
-                objective = await QuestionDb.ExecuteQuery<int>("SELECT CASE WHEN EXISTS (SELECT 1 FROM tblQuestions WHERE ExamId = '" +
-                    EscapeSqlLiteral(examId) + "') THEN 1 ELSE 0 END");
-                if (objective <= 0)
-                {
-                    objective = await TheoryQuestionDb.ExecuteQuery<int>("SELECT CASE WHEN EXISTS (SELECT 1 FROM tblTheoryQuestions WHERE ExamId = '" +
-                        EscapeSqlLiteral(examId) + "') THEN 1 ELSE 0 END");
-                }
+                objective = _termExamination.First(p => p.Id == examId).ObjectiveQuestions.Count;
                 generatedFile = await Client.ExporterGetToFile($"{examId}", "ExportMainExamQuestion",
                     $"{(objective > 0 ? "Objective" : "Theory")}Questions");
                 if (string.IsNullOrWhiteSpace(generatedFile))
@@ -427,8 +199,7 @@ public partial class ExamDashboardComponent
 
                 break;
             case "questions":
-                objective = await QuestionDb.ExecuteQuery<int>("SELECT CASE WHEN EXISTS (SELECT 1 FROM tblQuestions WHERE ExamId = '" +
-                    EscapeSqlLiteral(examId) + "') THEN 1 ELSE 0 END");
+                objective = _termExamination.First(p => p.Id == examId).ObjectiveQuestions.Count;
                 generatedFile = await Client.ExporterGetToFile($"{examId}", "ExportMainExam", 
                         $"{(objective > 0 ? "Objective" : "Theory")}Exam");
 
@@ -601,120 +372,13 @@ public partial class ExamDashboardComponent
 
     #region Modifier
 
-    private async Task PushExamination(ExamId id)
-    {
-        var examination = (await ExamModerateDb.ReadTableAsync(id: id)).FirstOrDefault();
-        if (examination == null)
-            return;
-
-        var response = await DialogService.OpenAsync<PublishExamPopupComponent>($"Publish [ {examination} ]",
-            new()
-            {
-                { "ExamId", examination.MainExamId }
-            },
-            new()
-            {
-                Resizable = false,
-                Draggable = true,
-                CloseDialogOnEsc = false,
-                CloseDialogOnOverlayClick = false,
-                ShowClose = true,
-                ShowTitle = true,
-                Style = "max-width: 50%; max-height: 70%"
-            });
-
-        await SetUp();
-
-        StateHasChanged();
-
-    }
-
-    private async Task ClearExamQns(ExamId examId, bool objective)
-    {
-        if (objective)
-        {
-            if (await DialogService.ConfirmAsync("Are you sure you want clear all objective question attached to this examination") == true)
-            {
-                await ExamModerateDb.PostRequestToServer(CommonLibrary.Processor.ModifyProcessor.Set(),
-                    "TruncateSubTableWithMainIdentityAsync", 
-                    "tblExamModerate", "tblQuestions", string.Empty, string.Empty);
-            }
-        }
-        else
-        {
-            if (await DialogService.ConfirmAsync("Are you sure you want to clear all theory question attached to this exam?") == true)
-            {
-                await ExamModerateDb.PostRequestToServer(CommonLibrary.Processor.ModifyProcessor.Set(), 
-                    "TruncateSubTableWithMainIdentityAsync", 
-                    "tblExamModerate", 
-                    "tblTheoryQuestions", string.Empty, string.Empty);
-            }
-
-        }
-    }
 
 
-    private async Task DeleteExam(ExamId id)
-    {
-        if (await DialogService.ConfirmAsync("Are you sure you want to delete this Examination") != true)
-            return;
 
-        await ExamModerateDb.PostRequestToServer(CommonLibrary.Processor.ModifyProcessor.Set(), 
-            "DeleteAllExamWithMainIdentityAsync", 
-            "tblExamModerate", 
-            "tblQuestions", "tblExamModerate", id.ToString());
-
-        await SetUp();
-        StateHasChanged();
-    }
-    private async Task DeleteMainExam(ExamId id)
-    {
-        if (await DialogService.ConfirmAsync("Are you sure you want to delete this Examination") != true)
-            return;
-
-        await ExamModerateDb.PostRequestToServer(CommonLibrary.Processor.ModifyProcessor.Set(),
-            "DeleteAllTableWithMainIdentityAsync",
-            "tblExamModerate",
-            "*", ":tblExamModerate", id.ToString());
-
-        await SetUp();
-        StateHasChanged();
-    }
     #endregion
 
     #region send for correction (dates)
 
-    private async Task SendExamForCorrection(ExamId examId)
-    {
-        var response = await DialogService.OpenAsync<ExamDateTimePopupComponent>(
-            "Exam Schedule",
-            new()
-            {
-                { "ExamId", examId }
-            },
-            new()
-            {
-                Resizable = false,
-                Draggable = true,
-                CloseDialogOnEsc = false,
-                CloseDialogOnOverlayClick = false,
-                ShowClose = true,
-                ShowTitle = true,
-                Style = "max-width: 40%; max-height: 70%"
-            });
-
-        if (response != null && response is SuccessfulActionModel result)
-        {
-            if (result.IsActionSuccessful)
-            {
-                await SetUp();
-                DialogService.Close();
-                StateHasChanged();
-            }
-        }
-
-
-    }
 
 
 
@@ -729,7 +393,7 @@ public partial class ExamDashboardComponent
         {
             await SetUp();
             DialogService.Close();
-            StateHasChanged();
+            await InvokeAsync(StateHasChanged);
         }
     }
 }

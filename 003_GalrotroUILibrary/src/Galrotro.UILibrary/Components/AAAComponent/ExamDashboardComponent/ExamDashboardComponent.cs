@@ -1,4 +1,3 @@
-using CommonLibrary.Enum;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
@@ -7,14 +6,10 @@ using Microsoft.AspNetCore.Components;
 using Radzen;
 using System;
 using Microsoft.AspNetCore.Components.Authorization;
-using UIApplicationLayer.Contract;
 using UIApplicationLayer.DataAccess;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
-using CommonLibrary.State;
-using UIApplicationLayer.Synchronise;
 using CommunityToolkit.Mvvm.Messaging;
-using TinyMCE.Blazor;
 
 namespace Galrotro.UILibrary.Components.AAAComponent;
 
@@ -49,8 +44,8 @@ public partial class ExamDashboardComponent:ComponentBase
 
                 Functions.ShowLoader(showLoader: true);
                 var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(2)).Token;
-                var msg = await Client.HttpClientQuery<QueryMessage>(mExam, api: "Moderation",
-                    action: "PushExam", cancellationToken: cts);
+                var msg = await Client.HttpClientQuery<QueryMessage>(mExam, controller: "Moderation",
+                    route: "PushExam", ctl: cts);
 
                 if (msg == null) 
                    WeakReferenceMessenger.Default.Send( new AlertDisplayModel
@@ -58,7 +53,7 @@ public partial class ExamDashboardComponent:ComponentBase
                         AllowClose = false, AlertStyle = AlertStyle.Info, Variant = Variant.Filled,
                         Message = "Error connecting to server"
                     });
-                else if(msg.StatusCode != Status.Ok)
+                else if(msg.StatusCode != QueryMessage.Status.Success)
                     WeakReferenceMessenger.Default.Send( new AlertDisplayModel
                     {
                         AllowClose = false, AlertStyle = AlertStyle.Warning, Variant = Variant.Filled,
@@ -113,7 +108,7 @@ public partial class ExamDashboardComponent:ComponentBase
 
         _encryptExamPassword = string.Empty;
         dynamic confirmEncrypt =
-            await DialogService.OpenAsync("Examination Protection Password", _passwordTemplate,
+            await DialogService.OpenAsync("Examination Protection Password", ExportPasswordDialogContent,
                 new DialogOptions() {ShowClose = true, CloseDialogOnEsc = true, CloseDialogOnOverlayClick = false, ShowTitle = true});
 
 
@@ -142,9 +137,9 @@ public partial class ExamDashboardComponent:ComponentBase
 
         //Send query for encryption
         var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-        var response = await Client.HttpClientQuery<QueryMessage>(encryptExam, api: "Examination",
-            action: changePassword ? "ChangePassword" : "Set",
-            cancellationToken: cts);
+        var response = await Client.HttpClientQuery<QueryMessage>(encryptExam, controller: "Examination",
+            route: changePassword ? "ChangePassword" : "Set",
+            ctl: cts);
 
         if (response == null)
         {
@@ -157,7 +152,7 @@ public partial class ExamDashboardComponent:ComponentBase
             return;
         }
 
-        if (response.StatusCode != Status.Ok)
+        if (response.StatusCode != QueryMessage.Status.Success)
         {
             WeakReferenceMessenger.Default.Send( new AlertDisplayModel()
             {

@@ -302,7 +302,19 @@ namespace Galrotro.UILibrary.Components.Pages.Examination
                             __builder4.AddComponentParameter(46, "Text", "Examination Time");
                             __builder4.CloseComponent();
                             __builder4.AddMarkupContent(47, "\r\n            ");
-                            __Blazor.Galrotro.UILibrary.Components.Pages.Examination.CreateExaminationDialog.TypeInference.CreateRadzenTimeSpanPicker_0<TimeSpan>(__builder4, 48, 49, "RadzenTimeSpanPickerMinMax", 50, new TimeSpan(0, 0, 0), 51, new TimeSpan(7, 0, 0), 52, true, 53, true, 54, "text-center", 55, "rz-text-align-center text-center", 56, "width: 100%", 57, ExamTime, 58, EventCallback.Factory.Create<TimeSpan>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => ExamTime = __value, ExamTime)), 59, () => ExamTime);
+                            __builder4.OpenComponent<Radzen.Blazor.RadzenTimeSpanPicker<TimeSpan>>(48);
+                            __builder4.AddComponentParameter(49, "Name", "RadzenTimeSpanPickerMinMax");
+                            __builder4.AddComponentParameter(50, "Min", new TimeSpan(0, 0, 0));
+                            __builder4.AddComponentParameter(51, "Max", new TimeSpan(7, 0, 0));
+                            __builder4.AddComponentParameter(52, "PadTimeValues", true);
+                            __builder4.AddComponentParameter(53, "ShowConfirmationButton", true);
+                            __builder4.AddComponentParameter(54, "InputClass", "text-center");
+                            __builder4.AddAttribute(55, "class", "rz-text-align-center text-center");
+                            __builder4.AddAttribute(56, "style", "width: 100%");
+                            __builder4.AddComponentParameter(57, "Value", ExamTime);
+                            __builder4.AddComponentParameter(58, "ValueChanged", EventCallback.Factory.Create<TimeSpan>(this, __value => ExamTime = __value));
+                            __builder4.AddComponentParameter(59, "ValueExpression", (System.Linq.Expressions.Expression<Func<TimeSpan>>)(() => ExamTime));
+                            __builder4.CloseComponent();
                         }
                         ));
                         __builder3.CloseComponent();

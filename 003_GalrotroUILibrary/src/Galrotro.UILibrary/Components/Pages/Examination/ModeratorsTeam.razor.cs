@@ -154,7 +154,7 @@ public class ModeratorsTeam : ComponentBase
         set
         {
             if (Equals(_target, value)) return;
-            _target = value?.OrderBy(p => p.ClassName).ThenBy(p => _subjectIds.IndexOf(p.SubjectId))
+            _target = (IEnumerable<ClassSubjectViewModel>?)value?.OrderBy(p => p.ClassName).ThenBy(p => _subjectIds.IndexOf(p.SubjectId))
                       ?? Array.Empty<ClassSubjectViewModel>();
         }
     }
@@ -165,7 +165,7 @@ public class ModeratorsTeam : ComponentBase
         set
         {
             if (Equals(_source, value)) return;
-            _source = value?.OrderBy(p => p.ClassName).ThenBy(p =>
+            _source = (IEnumerable<ClassSubjectViewModel>?)value?.OrderBy(p => p.ClassName).ThenBy(p =>
                 _subjectIds.IndexOf(p.SubjectId)) ?? Array.Empty<ClassSubjectViewModel>();
         }
     }
@@ -275,7 +275,7 @@ public class ModeratorsTeam : ComponentBase
             return;
         }
 
-        if (message.StatusCode is not ResponseStatus.Success)
+        if (message.StatusCode is not QueryMessage.Status.Success)
         {
             WeakReferenceMessenger.Default.Send(new AlertDisplayModel
             {

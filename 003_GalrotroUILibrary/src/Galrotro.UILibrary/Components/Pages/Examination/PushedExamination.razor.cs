@@ -124,7 +124,7 @@ public class PushedExamination : ComponentBase
                     column.AddContent(1, exam.ExaminationName);
                     column.CloseElement();
                     column.AddContent(2, " - ");
-                    column.AddContent(3, EnumExtensions.Description(exam.ExaminationType));
+                    column.AddContent(3, EnumDisplayExtensions.Description(exam.ExaminationType));
                 }));
                 row.CloseComponent();
             }));
@@ -140,7 +140,7 @@ public class PushedExamination : ComponentBase
     void RenderExamDetails(RenderTreeBuilder builder, ExamCommonModel exam)
     {
         AddDetailColumn(builder, 0, 4, "rz-mb-0", "Type");
-        AddDetailColumn(builder, 1, 8, "rz-mb-0 font-italic", EnumExtensions.Description(exam.ExaminationType));
+        AddDetailColumn(builder, 1, 8, "rz-mb-0 font-italic", EnumDisplayExtensions.Description(exam.ExaminationType));
         AddDetailColumn(builder, 2, 4, "rz-mb-0", "Session");
         AddDetailColumn(builder, 3, 8, "rz-mb-0 font-italic", _sessionList.FirstOrDefault(p => p.Id == exam.SessionId)?.SessionName);
         AddDetailColumn(builder, 4, 4, "rz-mb-0", "Term");

@@ -1,5 +1,4 @@
 using Galrotro.UILibrary.Components.AAAComponent;
-using Galrotro.UILibrary.Components.Shared;
 using BootstrapBlazor.Components;
 using CommonLibrary.Models;
 using Microsoft.AspNetCore.Authorization;

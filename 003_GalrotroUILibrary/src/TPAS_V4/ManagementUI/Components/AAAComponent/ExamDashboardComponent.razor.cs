@@ -1,5 +1,4 @@
 using CommonLibrary.Models;
-using CommonLibrary.ModelsAndResponse;
 using CommonLibrary.Processor;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -8,10 +7,8 @@ using Radzen;
 using Radzen.Blazor;
 using System.Security.Claims;
 using UIApplicationLayer.Models;
-using IFileService = CommonLibrary.Processor.IFileService;
 
 namespace Galrotro.UILibrary.Components.AAAComponent;
-using LayoutComponentBase = BootstrapBlazor.Components.LayoutComponentBase;
 
 /// <summary>
 /// ExamDashboardComponent for User Component
@@ -26,7 +23,7 @@ public partial class ExamDashboardComponent
             return Task.Delay(0);
         }
 
-        qnsSetValue.Name = qnsSetValue.Value.Where(a => string.IsNullOrEmpty(a?.Value)).Any() ? "ErrorMsg" : "";
+        qnsSetValue.Name = qnsSetValue.Value.Any(a => a == QuestionId.Empty) ? "ErrorMsg" : "";
 
         return Task.Delay(0);
     }
@@ -35,7 +32,7 @@ public partial class ExamDashboardComponent
         => __builder7 =>
         {
             __builder7.OpenComponent<RadzenSplitButton>(444);
-            __builder7.AddComponentParameter(445, "Click", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<RadzenSplitButtonItem>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => AddQuestion(args, exam.Id))));
+            __builder7.AddComponentParameter(445, "Click", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<RadzenSplitButtonItem>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => AddQuestion(exam.Id, args))));
             __builder7.AddComponentParameter(446, "Icon", "add_circle_outline");
             __builder7.AddComponentParameter(447, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonSize>(ButtonSize.Small));
             __builder7.AddComponentParameter(448, "AlwaysOpenPopup", true);
@@ -68,7 +65,7 @@ public partial class ExamDashboardComponent
         __builder8.OpenComponent<RadzenButton>(467);
         __builder8.AddComponentParameter(468, "Icon", "compare_arrows");
         __builder8.AddComponentParameter(469, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonSize>(ButtonSize.Small));
-        __builder8.AddComponentParameter(470, "Click", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, a => PushExamination(exam.Id))));
+        __builder8.AddComponentParameter(470, "Click", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, a => OnModerateExam(exam.Id))));
         __builder8.AddComponentParameter(471, "ButtonStyle", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ButtonStyle>(ButtonStyle.Danger));
         __builder8.AddComponentParameter(472, "Disabled", exam.ObjectiveQuestions.Count <= 0 && exam.TheoryQuestions.Count <= 0 || exam.IsSentForModeration);
         __builder8.AddComponentParameter(473, "MouseEnter", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<Microsoft.AspNetCore.Components.ElementReference>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ElementReference>(this, args => ShowTooltip(args, $"Push {exam.ExaminationType.DisplayName()} for Moderation"))));

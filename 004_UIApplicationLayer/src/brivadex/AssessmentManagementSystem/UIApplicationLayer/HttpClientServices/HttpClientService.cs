@@ -11,7 +11,7 @@ namespace UIApplicationLayer.HttpClientServices
         Task<string> ExporterPostToFile(object query, string controller, string route, CancellationToken ctl);
         Task<string> ExporterGetToFile(string param, string controller, string route, string ext, CancellationToken ctl);
         Task<byte[]> ExporterGet(string param, string controller, string route, CancellationToken ctl);
-        Task<string> ExporterGetToFile(string param, string controller, string route, CancellationToken ctl);
+        Task<string> ExporterGetToFile(string param, string controller, string route, CancellationToken ctl = default);
         bool IsUserLoggedOut();
     }
 }

@@ -1,5 +1,4 @@
 using Galrotro.UILibrary.Components.AAAComponent;
-using CommonLibrary.DataAccess;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using CommunityToolkit.Mvvm.Messaging;

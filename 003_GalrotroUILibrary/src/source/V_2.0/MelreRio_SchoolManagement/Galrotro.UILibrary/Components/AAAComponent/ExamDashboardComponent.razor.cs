@@ -3,7 +3,6 @@ using CommonLibrary.Processor;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.AspNetCore.Components;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.Pages.Logic;
 
 namespace Galrotro.UILibrary.Components.AAAComponent;
 
@@ -12,7 +11,7 @@ public partial class ExamDashboardComponent : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         if (!WeakReferenceMessenger.Default.IsRegistered<SuccessfulActionModel>(this))
-            WeakReferenceMessenger.Default.Register<SuccessfulActionModel>(this, Messenger_OnSuccessfulActionAsync);
+            WeakReferenceMessenger.Default.Register<SuccessfulActionModel>(this, OnActionCompleted);
 
         var mod = await ModeratorTeamDb.SelectOne(p => p.UserId == SessionVariables.UserId);
 
