@@ -102,6 +102,7 @@ public partial class ExamDashboardComponent : ComponentBase
         }
         else
         {
+            _termExamination = [];
             TeachersSubjectModel teacher = await TeacherSubjectDb.SelectOne(p => p.SessionId == SessionVariables.SessionId
                 && p.TermId == SessionVariables.TermId
                 && p.TeacherId == SessionVariables.UserId);

@@ -130,7 +130,7 @@ namespace Galrotro.UILibrary.Components.Pages.Examination
                 && p.LicenseId == SessionVariables.LicenseId
                 && (int)p.ExaminationType == (int)ExamType, nameof(CreateExam));
 
-            if ((ExamType == MainExamModel.ExaminationTypeEnum.CA && examCount >= schoolSettings.MaximumCaPerTerm)
+            if ((ExamType == MainExamModel.ExaminationTypeEnum.CaExamination && examCount >= schoolSettings.MaximumCaPerTerm)
                 || ((int)ExamType == (int)MainExamModel.ExaminationTypeEnum.Examination && examCount >= schoolSettings.MaximumExamPerTerm))
             {
                 WeakReferenceMessenger.Default.Send(new AlertModalModel()

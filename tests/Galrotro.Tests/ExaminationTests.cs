@@ -1,0 +1,241 @@
+using AngleSharp.Dom;
+using Bunit;
+using CommonLibrary.Models;
+using CommonLibrary.Processor;
+using Galrotro.UILibrary.Components.AAAComponent;
+using Galrotro.UILibrary.Components.Pages.Examination;
+using Galrotro.UILibrary.Components.PartialRenderer;
+using Radzen.Blazor;
+using UIApplicationLayer.DataAccess;
+using UIApplicationLayer.HttpClientServices;
+using UIApplicationLayer.Models;
+using UIApplicationLayer.Processors;
+using ExamType = CommonLibrary.Models.MainExamModel.ExaminationTypeEnum;
+
+namespace Galrotro.Tests;
+
+public class ExaminationTests
+{
+    /// <summary>
+    /// The signed-in administrator teaching (and moderating) Mathematics in JSS 1 this term, with one CA test and one
+    /// examination allowed a term, and two objective questions and a theory question of his on the device and on the server.
+    /// </summary>
+    private sealed class School : IAsyncDisposable
+    {
+        public TestHost Host { get; private init; } = null!;
+        public PageContext Ui { get; private init; } = null!;
+        public UserLocalData Session { get; private init; } = null!;
+        public ClassId Class { get; } = ClassId.New();
+        public SubjectId Subject { get; } = SubjectId.New();
+        public List<QuestionModel> Objective { get; private init; } = [];
+        public TheoryQuestionModel Theory { get; private init; } = null!;
+        public ILocalDataAccess<ModerateExamModel> Exams => Host.Get<ILocalDataAccess<ModerateExamModel>>();
+
+        public static async Task<School> StartAsync()
+        {
+            var host = await TestHost.StartAsync();
+            var session = await host.SignedInSessionAsync();
+            (session.SessionId, session.TermId) = (SessionId.New(), TermId.New());
+            var school = new School
+            {
+                Host = host, Ui = new PageContext(host), Session = session,
+                Objective = [.. new[] { "2 + 2 =", "3 x 3 =" }.Select(q => new QuestionModel { Id = QuestionId.New(), Question = q, Option1 = "4", Option2 = "9", Option3 = "6", Option4 = "1", Answer = q[0] == '2' ? "4" : "9", IsSynchronize = true })],
+                Theory = new TheoryQuestionModel { Id = QuestionId.New(), Question = "Prove that 2 + 2 = 4", IsSynchronize = true }
+            };
+            await host.Get<ILocalDataAccess<SchoolClassesModel>>().Update(new SchoolClassesModel { Id = school.Class, ClassName = "JSS 1", LicenseId = host.SchoolLicense });
+            await host.Get<ILocalDataAccess<SubjectModel>>().Update(new SubjectModel { Id = school.Subject, SubjectName = "Mathematics", LicenseId = host.SchoolLicense });
+            await host.Get<ILocalDataAccess<SchoolSettingsModel>>().Update(new SchoolSettingsModel { LicenseId = host.SchoolLicense, MaximumCaPerTerm = 1, MaximumExamPerTerm = 1 });
+            await host.Get<ILocalDataAccess<TeachersSubjectModel>>().Update(new TeachersSubjectModel
+            {
+                Id = 1, TeacherId = host.AdminId, SessionId = session.SessionId, TermId = session.TermId, LicenseId = host.SchoolLicense,
+                Subjects = [new TeacherSubject { ClassId = school.Class, SubjectId = school.Subject }]
+            });
+            await host.Get<ILocalDataAccess<ModerationTeamModel>>().Update(new ModerationTeamModel
+            {
+                Id = ModerationTeamId.New(), UserId = host.AdminId, LicenseId = host.SchoolLicense, Access = [new ClassSubjectModel { ClassId = school.Class, SubjectId = school.Subject }]
+            });
+            foreach (var q in school.Objective)
+                await host.Get<ILocalDataAccess<QuestionModel>>().Update(q);
+            await host.Get<ILocalDataAccess<TheoryQuestionModel>>().Update(school.Theory);
+            host.Store.Store(host.SchoolLicense, school.Objective);
+            host.Store.Store(host.SchoolLicense, [school.Theory]);
+            return school;
+        }
+
+        /// <summary>An exam as the create dialog and the question picker leave it on the device.</summary>
+        public async Task<ModerateExamModel> ExamAsync(string name, ExamType type)
+        {
+            var exam = new ModerateExamModel
+            {
+                Id = ExamId.New(), ExaminationName = name, ExaminationType = type, ClassId = Class, SubjectId = Subject, SessionId = Session.SessionId, TermId = Session.TermId,
+                LicenseId = Host.SchoolLicense, AddedBy = Host.AdminId, TotalTime = new TimeOnly(1, 30), TheoryQuestionInstructions = "Answer one question",
+                ObjectiveQuestions = [.. Objective.Select(q => new ObjectiveQuestionModerationModel { QuestionId = q.Id, ExamId = ExamId.Empty })],
+                TheoryQuestions = [new TheoryQuestionModerationModel { QuestionId = Theory.Id }]
+            };
+            await Exams.Insert(exam);
+            return exam;
+        }
+
+        public IRenderedComponent<ExamDashboardComponent> Dashboard(bool moderator = false, bool setExams = false)
+        {
+            var dashboard = Ui.Render<ExamDashboardComponent>(p => p.Add(d => d.IsModerator, moderator).Add(d => d.IsVisible, true).Add(d => d.ShowExamination, setExams));
+            dashboard.WaitForAssertion(() => Assert.Contains("Mathematics", dashboard.Markup), TimeSpan.FromSeconds(10));
+            return dashboard;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            Ui.Dispose();
+            await Host.DisposeAsync();
+        }
+    }
+
+    private static IElement Button<T>(IRenderedComponent<T> part, string iconOrText) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        part.WaitForAssertion(() => Assert.Contains(part.FindAll("button"), b => b.TextContent.Contains(iconOrText)), TimeSpan.FromSeconds(10));
+        return part.FindAll("button").First(b => b.TextContent.Contains(iconOrText));
+    }
+
+    private static async Task<T> Eventually<T>(Func<Task<T?>> probe) where T : class
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; await Task.Delay(100))
+            if (await probe() is { } found)
+                return found;
+        throw new TimeoutException("The record did not arrive");
+    }
+
+    private static Task Alert(School school, string text) => Eventually(() => Task.FromResult(school.Ui.Alerts.FirstOrDefault(p => p.Contains(text))));
+
+    [Fact]
+    public async Task ATeacherCreatesACaTestAndAnExamUpToTheTermsMaximum()
+    {
+        await using var school = await School.StartAsync();
+        async Task Create(ExamType type, string name)
+        {
+            var dialog = school.Ui.Render<CreateExaminationDialog>(p => p.Add(d => d.ExamId, ExamId.Empty).Add(d => d.ExamType, type));
+            dialog.WaitForAssertion(() => dialog.Find("input[placeholder^='Enter Examination Name']"));
+            dialog.Find("input[placeholder^='Enter Examination Name']").Change(name);
+            await dialog.InvokeAsync(() => dialog.FindComponent<RadzenDropDown<ClassId>>().Instance.ValueChanged.InvokeAsync(school.Class));
+            await dialog.InvokeAsync(() => dialog.FindComponent<RadzenDropDown<SubjectId>>().Instance.ValueChanged.InvokeAsync(school.Subject));
+            var alerts = school.Ui.Alerts.Count;
+            Button(dialog, "Create").Click();
+            await Eventually(() => Task.FromResult(school.Ui.Alerts.Count > alerts ? school.Ui.Alerts : null));
+        }
+
+        await Create(ExamType.CaExamination, "first test");
+        await Create(ExamType.Examination, "first term exam");
+        await Create(ExamType.CaExamination, "second test");
+
+        var exams = await school.Exams.Select(p => p.TermId == school.Session.TermId);
+        Assert.Equal(["First Term Exam", "First Test"], exams.Select(p => p.ExaminationName).Order());
+        Assert.All(exams, p => Assert.Equal((school.Class, school.Subject, school.Host.AdminId), (p.ClassId, p.SubjectId, p.AddedBy)));
+        Assert.Contains(school.Ui.Alerts, p => p.StartsWith("Maximum of 1 CaExamination has been created for JSS 1"));
+    }
+
+    [Fact]
+    public async Task AnExamIsPushedForModerationModeratedAndSentBackForCorrection()
+    {
+        await using var school = await School.StartAsync();
+        var exam = await school.ExamAsync("First Test", ExamType.CaExamination);
+        school.Ui.Render<RadzenDialog>();
+
+        Button(school.Dashboard(), "compare_arrows").Click();
+        var pushed = await Eventually(() => Task.FromResult(school.Host.Store.Changed<ModerateExamModel>(school.Host.SchoolLicense).FirstOrDefault(p => p.IsSentForModeration)));
+        Assert.Equal(exam.Id, pushed.Id);
+
+        // The moderator receives it, accepts the first question and rejects the second with a reason.
+        await school.Host.Get<IClientServerSynchronization>().SynchroniseModerationExamination();
+        Assert.True((await school.Exams.SelectOne(p => p.Id == exam.Id))!.IsSentForModeration);
+        var dialogs = school.Ui.Render<RadzenDialog>();
+        IRenderedComponent<ViewOrModeratePartial> Question(QuestionModel q) => school.Ui.Render<ViewOrModeratePartial>(p => p
+            .Add(d => d.Question, new ObjectiveQuestionModerationModel { QuestionId = q.Id }).Add(d => d.Type, QuestionType.Objective).Add(d => d.Exam, exam).Add(d => d.CanModerate, true));
+        var first = Question(school.Objective[0]);
+        Button(first, "done").Click();
+        Button(first, "restart_alt");
+        var second = Question(school.Objective[1]);
+        Button(second, "cancel").Click();
+        dialogs.WaitForElement("textarea").Change("Two options are right");
+        Button(dialogs, "Save").Click();
+        Button(second, "restart_alt");
+
+        var moderated = (await school.Exams.SelectOne(p => p.Id == exam.Id))!;
+        Assert.Equal([(true, true, ""), (true, false, "Two options are right")], moderated.ObjectiveQuestions.Select(p => (p.IsModerated, p.IsAccepted, p.Comment)));
+
+        // A rejected question sends the exam back to its teacher.
+        var moderator = school.Dashboard(moderator: true);
+        Button(moderator, "reply_all").Click();
+        Button(dialogs, "Yes").Click();
+        var corrected = await Eventually(() => Task.FromResult(school.Host.Store.Changed<ModerateExamModel>(school.Host.SchoolLicense).FirstOrDefault(p => !p.IsSentForModeration)));
+        Assert.Equal(school.Host.AdminId, corrected.Moderator);
+        Assert.Equal("Two options are right", corrected.ObjectiveQuestions[1].Comment);
+    }
+
+    [Fact]
+    public async Task ASetExamOpensOnlyWithItsPasswordOfSixCharactersAtLeast()
+    {
+        await using var school = await School.StartAsync();
+        var exam = await school.ExamAsync("First Term Exam", ExamType.Examination);
+        var server = school.Host.Get<IHttpClientService>();
+        await server.HttpClientQuery<QueryMessage>(exam with { IsSentForModeration = true }, "Moderation", "PushExam", CancellationToken.None);
+        Task<QueryMessage> Post(string route, string password) => server.HttpClientQuery<QueryMessage>(new EncryptExamModel { ExamId = exam.Id, Password = password }, "Examination", route, CancellationToken.None);
+
+        Assert.Equal("Encryption Password cannot be less than 6 characters", (await Post("Set", "12345")).Message);
+        Assert.Equal(QueryMessage.Status.Success, (await Post("Set", "maths1")).StatusCode);
+        Assert.Equal(QueryMessage.Status.HttpError, (await Post("Set", "maths2")).StatusCode);
+        Assert.Equal("Examination Password is wrong", (await Post("TestPassword", "maths2")).Message);
+        Assert.Equal(QueryMessage.Status.Success, (await Post("TestPassword", "maths1")).StatusCode);
+        Assert.Equal(QueryMessage.Status.Success, (await Post("ChangePassword", "algebra")).StatusCode);
+        Assert.Equal(QueryMessage.Status.HttpError, (await Post("TestPassword", "maths1")).StatusCode);
+
+        var pdf = await server.ExporterPostToFile(new EncryptExamModel { ExamId = exam.Id, Password = "algebra" }, "ExportExam", "ExportMainExam/false", CancellationToken.None);
+        Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Functions.PreviewDirectory, pdf))[..4]);
+        Assert.True(string.IsNullOrEmpty(await server.ExporterPostToFile(new EncryptExamModel { ExamId = exam.Id, Password = "maths1" }, "ExportExam", "ExportMainExam/false", CancellationToken.None)));
+    }
+
+    [Fact]
+    public async Task TheTeacherSetsTheExamAndExportsItAfterThePasswordTest()
+    {
+        await using var school = await School.StartAsync();
+        var exam = await school.ExamAsync("First Term Exam", ExamType.Examination);
+        await school.Exams.Update(exam with
+        {
+            ObjectiveQuestions = [.. exam.ObjectiveQuestions.Select(p => p with { IsModerated = true, IsAccepted = true })],
+            TheoryQuestions = [.. exam.TheoryQuestions.Select(p => p with { IsModerated = true, IsAccepted = true })]
+        });
+        await school.Host.Get<IHttpClientService>().HttpClientQuery<QueryMessage>(exam, "Moderation", "PushExam", CancellationToken.None);
+        var dialogs = school.Ui.Render<RadzenDialog>();
+
+        Button(school.Dashboard(), "send").Click();
+        dialogs.WaitForElement("input[type='password']").Change("maths1");
+        Button(dialogs, "Export").Click();
+        await Eventually(() => school.Host.Get<ILocalDataAccess<EncryptExaminationModel>>().SelectOne(p => p.Id == exam.Id));
+
+        var set = school.Dashboard(setExams: true);
+        async Task Export(string password)
+        {
+            set.FindAll("li").First(p => p.TextContent.Contains("Examination")).Click();
+            dialogs.WaitForElement("input[type='password']").Change(password);
+            Button(dialogs, "Submit").Click();
+        }
+
+        await Export("maths2");
+        await Alert(school, "Examination Password is wrong");
+        await Export("maths1");
+        dialogs.WaitForAssertion(() => Assert.Contains("Preview Pdf", dialogs.Markup), TimeSpan.FromSeconds(10));
+        Assert.Contains(Directory.GetFiles(Functions.PreviewDirectory, "*.pdf"), p => File.ReadAllText(p).StartsWith("%PDF") && File.GetLastWriteTimeUtc(p) > DateTime.UtcNow.AddMinutes(-1));
+    }
+
+    [Fact]
+    public async Task ATeacherDeletesACaTestNotYetModerated()
+    {
+        await using var school = await School.StartAsync();
+        await school.ExamAsync("First Test", ExamType.CaExamination);
+        var dialogs = school.Ui.Render<RadzenDialog>();
+
+        Button(school.Dashboard(), "delete_forever").Click();
+        Button(dialogs, "Delete").Click();
+
+        await Alert(school, "CaExamination deleted successfully");
+        Assert.Equal(0, await school.Exams.SearchCount());
+    }
+}
