@@ -64,6 +64,7 @@ public class PanelMenuModel
         Page(ParentMenuEnum.Examination, "View Questions", "list_alt", "/Question/ViewQuestion"),
         Page(ParentMenuEnum.Examination, "Examinations", "assignment", "/Examination/Dashboard"),
         Page(ParentMenuEnum.Examination, "View Examinations", "visibility", "/Examination/ViewExam"),
+        Page(ParentMenuEnum.Examination, "Moderate Examinations", "fact_check", "/Examination/Moderate", Roles.Moderator, Roles.AcademicModerator, Roles.ExamModerator),
         Page(ParentMenuEnum.Examination, "Moderators", "groups_2", "/Examination/ModeratorTeam"),
         Page(ParentMenuEnum.Examination, "Pushed Examinations", "send", "/Examination/PushExamList"),
         Page(ParentMenuEnum.Examination, "Student Examinations", "manage_search", "/Examination/QueryStudentExam"),
