@@ -42,8 +42,8 @@ public class ExaminationTests
                 Objective = [.. new[] { "2 + 2 =", "3 x 3 =" }.Select(q => new QuestionModel { Id = QuestionId.New(), Question = q, Option1 = "4", Option2 = "9", Option3 = "6", Option4 = "1", Answer = q[0] == '2' ? "4" : "9", IsSynchronize = true })],
                 Theory = new TheoryQuestionModel { Id = QuestionId.New(), Question = "Prove that 2 + 2 = 4", IsSynchronize = true }
             };
-            await host.Get<ILocalDataAccess<SchoolClassesModel>>().Update(new SchoolClassesModel { Id = school.Class, ClassName = "JSS 1", LicenseId = host.SchoolLicense });
-            await host.Get<ILocalDataAccess<SubjectModel>>().Update(new SubjectModel { Id = school.Subject, SubjectName = "Mathematics", LicenseId = host.SchoolLicense });
+            await host.Get<ILocalDataAccess<SchoolClassesModel>>().Update(new SchoolClassesModel { Id = school.Class, ClassName = "JSS 1", ClassType = SchoolClassesModel.ClassTypeEnum.JHS, LicenseId = host.SchoolLicense });
+            await host.Get<ILocalDataAccess<SubjectModel>>().Update(new SubjectModel { Id = school.Subject, SubjectName = "Mathematics", SubjectCategory = SubjectModel.Category.JHS, LicenseId = host.SchoolLicense });
             await host.Get<ILocalDataAccess<SchoolSettingsModel>>().Update(new SchoolSettingsModel { LicenseId = host.SchoolLicense, MaximumCaPerTerm = 1, MaximumExamPerTerm = 1 });
             await host.Get<ILocalDataAccess<TeachersSubjectModel>>().Update(new TeachersSubjectModel
             {
@@ -190,6 +190,9 @@ public class ExaminationTests
         var pdf = await server.ExporterPostToFile(new EncryptExamModel { ExamId = exam.Id, Password = "algebra" }, "ExportExam", "ExportMainExam/false", CancellationToken.None);
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Functions.PreviewDirectory, pdf))[..4]);
         Assert.True(string.IsNullOrEmpty(await server.ExporterPostToFile(new EncryptExamModel { ExamId = exam.Id, Password = "maths1" }, "ExportExam", "ExportMainExam/false", CancellationToken.None)));
+
+        var pushed = school.Ui.Render<PushedExamination>();
+        pushed.WaitForAssertion(() => Assert.Contains("First Term Exam", pushed.Markup), TimeSpan.FromSeconds(10));
     }
 
     [Fact]
@@ -223,6 +226,35 @@ public class ExaminationTests
         await Export("maths1");
         dialogs.WaitForAssertion(() => Assert.Contains("Preview Pdf", dialogs.Markup), TimeSpan.FromSeconds(10));
         Assert.Contains(Directory.GetFiles(Functions.PreviewDirectory, "*.pdf"), p => File.ReadAllText(p).StartsWith("%PDF") && File.GetLastWriteTimeUtc(p) > DateTime.UtcNow.AddMinutes(-1));
+    }
+
+    [Fact]
+    public async Task AModeratorIsGivenAClassSubjectAndLeavesTheTeamWithNone()
+    {
+        await using var school = await School.StartAsync();
+        var staff = new StaffModel { Id = UserId.New(), LicenseId = school.Host.SchoolLicense, Firstname = "Ngozi", Lastname = "Eze" };
+        await school.Host.Get<ILocalDataAccess<StaffModel>>().Update(staff);
+        var english = SubjectId.New();
+        await school.Host.Get<ILocalDataAccess<SubjectModel>>().Update(new SubjectModel { Id = english, SubjectName = "English", SubjectCategory = SubjectModel.Category.JHS, LicenseId = school.Host.SchoolLicense });
+        await school.Host.Get<ILocalDataAccess<SubjectModel>>().Update(new SubjectModel { Id = SubjectId.New(), SubjectName = "Basic Science", SubjectCategory = SubjectModel.Category.JHS, LicenseId = school.Host.SchoolLicense });
+        var page = school.Ui.Render<ModeratorsTeam>();
+        async Task Assign(Func<ModeratorsTeam.ClassSubjectViewModel, bool> which)
+        {
+            var staffPicker = page.WaitForComponent<RadzenDropDown<UserId>>().Instance;
+            await page.InvokeAsync(() => staffPicker.ValueChanged.InvokeAsync(staff.Id));
+            await page.InvokeAsync(() => staffPicker.Change.InvokeAsync(staff.Id));
+            var pickList = page.WaitForComponent<RadzenPickList<ModeratorsTeam.ClassSubjectViewModel>>().Instance;
+            await page.InvokeAsync(() => pickList.TargetChanged.InvokeAsync([.. pickList.Source.Concat(pickList.Target ?? []).Where(which)]));
+            Button(page, "Save").Click();
+        }
+
+        await Assign(p => p.SubjectName == "English");
+        var team = await Eventually(() => Task.FromResult(school.Host.Store.Changed<ModerationTeamModel>(school.Host.SchoolLicense).FirstOrDefault(p => p.UserId == staff.Id)));
+        Assert.Equal([(school.Class, english)], team.Access.Select(p => (p.ClassId, p.SubjectId)));
+
+        await Assign(_ => false);
+        await Alert(school, "Moderator removed from the team");
+        Assert.DoesNotContain(school.Host.Store.Changed<ModerationTeamModel>(school.Host.SchoolLicense), p => p.UserId == staff.Id);
     }
 
     [Fact]
