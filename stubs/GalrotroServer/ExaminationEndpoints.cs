@@ -113,7 +113,7 @@ public static class ExaminationEndpoints
             {
                 var school = context.Caller().LicenseId;
                 var exams = store.Changed<EncryptExaminationModel>(school);
-                return store.Written.Find(p => p.LicenseId == school && p.StudentId == new StudentId(studentId)).ToList()
+                return store.Written.FindAll().Where(p => p.LicenseId == school && p.StudentId.Value == studentId)
                     .Where(p => p.SessionId.Value == sessionId && p.TermId.Value == termId && p.ClassId.Value == classId)
                     .Select(p => exams.FirstOrDefault(e => e.Id == p.ExamId) is { } e
                         ? new ExaminationModel { Id = e.Id, SubjectId = e.SubjectId, ExaminationName = e.ExaminationName, ExaminationType = e.ExaminationType, WrittenDate = p.WrittenDate }
@@ -125,7 +125,7 @@ public static class ExaminationEndpoints
         app.MapGet("/Examination/GetStudentExaminations/{examId:guid}/{studentId:guid}", (Guid examId, Guid studentId, HttpContext context) =>
         {
             var school = context.Caller().LicenseId;
-            var written = store.Written.FindOne(p => p.LicenseId == school && p.ExamId == new ExamId(examId) && p.StudentId == new StudentId(studentId));
+            var written = store.Written.FindAll().FirstOrDefault(p => p.LicenseId == school && p.ExamId.Value == examId && p.StudentId.Value == studentId);
             var objective = store.Changed<QuestionModel>(school);
             var theory = store.Changed<TheoryQuestionModel>(school);
             return (written?.Answers ?? []).Select(a =>
@@ -182,7 +182,7 @@ public static class ExaminationEndpoints
                 return Results.NotFound();
             var students = store.Changed<StudentDetailsModel>(context.Caller().LicenseId);
             var report = new PdfReport($"{set.Exam.ExaminationName}: {kind.ToLowerInvariant()} results");
-            foreach (var written in store.Written.Find(p => p.ExamId == new ExamId(id)).ToList())
+            foreach (var written in store.Written.FindAll().Where(p => p.ExamId.Value == id).ToList())
             {
                 var name = students.FirstOrDefault(p => p.Id == written.StudentId) is { } s ? $"{s.Surname} {s.Firstname}" : $"{written.StudentId}";
                 if (kind == "Objective")
@@ -202,7 +202,7 @@ public static class ExaminationEndpoints
             if (Exam(store, context, id) is not { } set)
                 return Results.NotFound();
             var report = Heading(store, context, set.Exam, $"{set.Exam.ExaminationName}: summary");
-            var written = store.Written.Find(p => p.ExamId == new ExamId(id)).ToList();
+            var written = store.Written.FindAll().Where(p => p.ExamId.Value == id).ToList();
             report.Line($"Objective questions: {set.Objective.Count}    Theory questions: {set.Theory.Count}    Written by: {written.Count} students");
             var students = store.Changed<StudentDetailsModel>(context.Caller().LicenseId);
             report.Table(["Student", "Written", "Objective score"], written.Select(w => (IReadOnlyList<string>)

@@ -3,8 +3,8 @@ using Bunit;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using Galrotro.UILibrary.Components.AAAComponent;
+using Galrotro.UILibrary.Components.Dialogs;
 using Galrotro.UILibrary.Components.Pages.Examination;
-using Galrotro.UILibrary.Components.PartialRenderer;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
@@ -147,19 +147,25 @@ public class ExaminationTests
         await school.Host.Get<IClientServerSynchronization>().SynchroniseModerationExamination();
         Assert.True((await school.Exams.SelectOne(p => p.Id == exam.Id))!.IsSentForModeration);
         var dialogs = school.Ui.Render<RadzenDialog>();
-        IRenderedComponent<ViewOrModeratePartial> Question(QuestionModel q) => school.Ui.Render<ViewOrModeratePartial>(p => p
-            .Add(d => d.Question, new ObjectiveQuestionModerationModel { QuestionId = q.Id }).Add(d => d.Type, QuestionType.Objective).Add(d => d.Exam, exam).Add(d => d.CanModerate, true));
-        var first = Question(school.Objective[0]);
-        Button(first, "done").Click();
-        Button(first, "restart_alt");
-        var second = Question(school.Objective[1]);
-        Button(second, "cancel").Click();
+        school.Dashboard(moderator: true);
+        var moderation = school.Host.Get<ILocalDataAccess<ObjectiveQuestionModerationModel>>();
+        await Eventually(async () => await moderation.Select(p => true) is var all && school.Objective.All(q => all.Exists(p => p.QuestionId == q.Id && p.Question == q.Question)) ? moderation : null);
+        var view = school.Ui.Render<ViewOrModerateExamQuestion>(p => p.Add(d => d.ExamId, exam.Id).Add(d => d.Type, QuestionType.Objective));
+        view.WaitForAssertion(() => Assert.Contains(school.Objective, q => view.Markup.Contains(q.Question)), TimeSpan.FromSeconds(10));
+        var accepted = school.Objective.First(q => view.Markup.Contains(q.Question));
+        var rejected = school.Objective.First(q => q != accepted);
+        Button(view, "done").Click();
+        Button(view, "restart_alt");
+        await view.InvokeAsync(() => view.FindComponent<RadzenPager>().Instance.PageChanged.InvokeAsync(new Radzen.PagerEventArgs { PageIndex = 1, Skip = 1, Top = 1 }));
+        view.WaitForAssertion(() => Assert.Contains(rejected.Question, view.Markup), TimeSpan.FromSeconds(10));
+        Button(view, "cancel").Click();
         dialogs.WaitForElement("textarea").Change("Two options are right");
         Button(dialogs, "Save").Click();
-        Button(second, "restart_alt");
+        Button(view, "restart_alt");
 
         var moderated = (await school.Exams.SelectOne(p => p.Id == exam.Id))!;
-        Assert.Equal([(true, true, ""), (true, false, "Two options are right")], moderated.ObjectiveQuestions.Select(p => (p.IsModerated, p.IsAccepted, p.Comment)));
+        Assert.Equal([(accepted.Id, true, true, ""), (rejected.Id, true, false, "Two options are right")],
+            moderated.ObjectiveQuestions.Select(p => (p.QuestionId, p.IsModerated, p.IsAccepted, p.Comment)).OrderBy(p => p.QuestionId != accepted.Id));
 
         // A rejected question sends the exam back to its teacher.
         var moderator = school.Dashboard(moderator: true);
@@ -167,7 +173,7 @@ public class ExaminationTests
         Button(dialogs, "Yes").Click();
         var corrected = await Eventually(() => Task.FromResult(school.Host.Store.Changed<ModerateExamModel>(school.Host.SchoolLicense).FirstOrDefault(p => !p.IsSentForModeration)));
         Assert.Equal(school.Host.AdminId, corrected.Moderator);
-        Assert.Equal("Two options are right", corrected.ObjectiveQuestions[1].Comment);
+        Assert.Equal("Two options are right", corrected.ObjectiveQuestions.Single(p => p.QuestionId == rejected.Id).Comment);
     }
 
     [Fact]
@@ -191,8 +197,32 @@ public class ExaminationTests
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Functions.PreviewDirectory, pdf))[..4]);
         Assert.True(string.IsNullOrEmpty(await server.ExporterPostToFile(new EncryptExamModel { ExamId = exam.Id, Password = "maths1" }, "ExportExam", "ExportMainExam/false", CancellationToken.None)));
 
+        foreach (var (controller, route) in new[] { ("ExportMainExamQuestion", "ObjectiveQuestions"), ("ExportMainExam", "TheoryExam"), ("ExportMainExam", "FillAbleExam"), ("ExportExam", "ExamSummary"), ("ExporterExaminationResult", "Objective") })
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Functions.PreviewDirectory, await server.ExporterGetToFile($"{exam.Id}", controller, route) is { Length: > 0 } f ? f : route))[..4]);
+
         var pushed = school.Ui.Render<PushedExamination>();
         pushed.WaitForAssertion(() => Assert.Contains("First Term Exam", pushed.Markup), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task AStudentsWrittenExamIsMarkedAgainstTheRightAnswers()
+    {
+        await using var school = await School.StartAsync();
+        var exam = await school.ExamAsync("First Term Exam", ExamType.Examination);
+        var server = school.Host.Get<IHttpClientService>();
+        await server.HttpClientQuery<QueryMessage>(exam, "Moderation", "PushExam", CancellationToken.None);
+        await server.HttpClientQuery<QueryMessage>(new EncryptExamModel { ExamId = exam.Id, Password = "maths1" }, "Examination", "Set", CancellationToken.None);
+        var student = StudentId.New();
+        school.Host.Store.Written.Insert(new GalrotroServer.StudentExamRecord
+        {
+            Id = Guid.NewGuid(), LicenseId = school.Host.SchoolLicense, ExamId = exam.Id, StudentId = student, SessionId = exam.SessionId, TermId = exam.TermId, ClassId = exam.ClassId,
+            WrittenDate = DateTime.UtcNow, Answers = [new() { QuestionId = school.Objective[0].Id, Answer = "4" }, new() { QuestionId = school.Objective[1].Id, Answer = "6" }]
+        });
+
+        var written = await server.HttpClientQueryGet<List<ExaminationModel>>($"{exam.SessionId}/{exam.TermId}/{exam.ClassId}/{student}", "Examination", "GetStudentExaminationsSummary");
+        Assert.Equal(exam.Id, Assert.Single(written).Id);
+        var answers = await server.HttpClientQueryGet<List<StudentExaminationDisplayDto>>($"{exam.Id}/{student}", "Examination", "GetStudentExaminations");
+        Assert.Equal([("2 + 2 =", true), ("3 x 3 =", false)], answers.Select(p => (p.Question, p.IsCorrect)));
     }
 
     [Fact]

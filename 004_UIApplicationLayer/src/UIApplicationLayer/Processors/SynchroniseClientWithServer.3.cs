@@ -101,7 +101,9 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                         SpecialCharacterPassage = p.SpecialCharacterPassage,
                                         QuestionBankSuggestions = p.QuestionBankSuggestions,
                                         WordingId = p.WordingId,
-                                        Obedient = p.Obedient
+                                        Obedient = p.Obedient,
+                                        Question = p.Question, Option1 = p.Option1, Option2 = p.Option2, Option3 = p.Option3, Option4 = p.Option4, Answer = p.Answer,
+                                        HasDependent = p.HasDependent, DependentQuestionId = p.DependentQuestionId
 
                                     }))
                                     {
@@ -155,7 +157,8 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                         PassageId = p.PassageId,
                                         Title = p.Title,
                                         SpecialCharacterTitle = p.SpecialCharacterTitle,
-                                        SpecialCharacterPassage = p.SpecialCharacterPassage
+                                        SpecialCharacterPassage = p.SpecialCharacterPassage,
+                                        Question = p.Question, HasDependent = p.HasDependent, DependentQuestionId = p.DependentQuestionId
                                     }))
                                     {
                                         await Ldm.Update(item);
