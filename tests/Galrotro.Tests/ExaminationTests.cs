@@ -25,8 +25,8 @@ public class ExaminationTests
         public TestHost Host { get; private init; } = null!;
         public PageContext Ui { get; private init; } = null!;
         public UserLocalData Session { get; private init; } = null!;
-        public ClassId Class { get; } = ClassId.New();
-        public SubjectId Subject { get; } = SubjectId.New();
+        public ClassId Class { get; private init; }
+        public SubjectId Subject { get; private init; }
         public List<QuestionModel> Objective { get; private init; } = [];
         public TheoryQuestionModel Theory { get; private init; } = null!;
         public ILocalDataAccess<ModerateExamModel> Exams => Host.Get<ILocalDataAccess<ModerateExamModel>>();
@@ -36,11 +36,13 @@ public class ExaminationTests
             var host = await TestHost.StartAsync();
             var session = await host.SignedInSessionAsync();
             (session.SessionId, session.TermId) = (SessionId.New(), TermId.New());
+            var (classId, subjectId) = (ClassId.New(), SubjectId.New());
             var school = new School
             {
+                Class = classId, Subject = subjectId,
                 Host = host, Ui = new PageContext(host), Session = session,
-                Objective = [.. new[] { "2 + 2 =", "3 x 3 =" }.Select(q => new QuestionModel { Id = QuestionId.New(), Question = q, Option1 = "4", Option2 = "9", Option3 = "6", Option4 = "1", Answer = q[0] == '2' ? "4" : "9", IsSynchronize = true })],
-                Theory = new TheoryQuestionModel { Id = QuestionId.New(), Question = "Prove that 2 + 2 = 4", IsSynchronize = true }
+                Objective = [.. new[] { "2 + 2 =", "3 x 3 =" }.Select(q => new QuestionModel { Id = QuestionId.New(), Question = q, ClassId = classId, SubjectId = subjectId, Option1 = "4", Option2 = "9", Option3 = "6", Option4 = "1", Answer = q[0] == '2' ? "4" : "9", IsSynchronize = true })],
+                Theory = new TheoryQuestionModel { Id = QuestionId.New(), Question = "Prove that 2 + 2 = 4", ClassId = classId, SubjectId = subjectId, IsSynchronize = true }
             };
             await host.Get<ILocalDataAccess<SchoolClassesModel>>().Update(new SchoolClassesModel { Id = school.Class, ClassName = "JSS 1", ClassType = SchoolClassesModel.ClassTypeEnum.JHS, LicenseId = host.SchoolLicense });
             await host.Get<ILocalDataAccess<SubjectModel>>().Update(new SubjectModel { Id = school.Subject, SubjectName = "Mathematics", SubjectCategory = SubjectModel.Category.JHS, LicenseId = host.SchoolLicense });
@@ -130,6 +132,24 @@ public class ExaminationTests
         Assert.Equal(["First Term Exam", "First Test"], exams.Select(p => p.ExaminationName).Order());
         Assert.All(exams, p => Assert.Equal((school.Class, school.Subject, school.Host.AdminId), (p.ClassId, p.SubjectId, p.AddedBy)));
         Assert.Contains(school.Ui.Alerts, p => p.StartsWith("Maximum of 1 CaExamination has been created for JSS 1"));
+    }
+
+    [Fact]
+    public async Task ATeacherAddsObjectiveAndTheoryQuestionsOfTheClassAndSubjectToTheExam()
+    {
+        await using var school = await School.StartAsync();
+        var exam = await school.ExamAsync("First Test", ExamType.CaExamination) with { ObjectiveQuestions = [], TheoryQuestions = [] };
+        await school.Exams.Update(exam);
+        foreach (var type in new[] { QuestionType.Objective, QuestionType.Theory })
+        {
+            var page = school.Ui.Render<PrepareExam>(p => p.Add(d => d.Id, exam.Id.Value).Add(d => d.Type, type));
+            var box = page.WaitForComponent<RadzenCheckBox<bool>>();
+            await page.InvokeAsync(() => box.Instance.ValueChanged.InvokeAsync(true));
+        }
+
+        var prepared = await Eventually(async () => await school.Exams.SelectOne(p => p.Id == exam.Id) is { TheoryQuestions.Count: 1 } e ? e : null);
+        Assert.Contains(school.Objective, q => q.Id == Assert.Single(prepared.ObjectiveQuestions).QuestionId);
+        Assert.Equal(school.Theory.Id, prepared.TheoryQuestions[0].QuestionId);
     }
 
     [Fact]
