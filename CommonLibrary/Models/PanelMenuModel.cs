@@ -66,6 +66,7 @@ public class PanelMenuModel
         Page(ParentMenuEnum.Examination, "Theory Passages", "subject", "/Question/DependentQns/110"),
         Page(ParentMenuEnum.Examination, "Examinations", "assignment", "/Examination/Dashboard"),
         Page(ParentMenuEnum.Examination, "View Examinations", "visibility", "/Examination/ViewExam"),
+        Page(ParentMenuEnum.Examination, "Moderate Examinations", "fact_check", "/Examination/Moderate", Roles.Moderator, Roles.AcademicModerator, Roles.ExamModerator),
         Page(ParentMenuEnum.Examination, "Moderators", "groups_2", "/Examination/ModeratorTeam"),
         Page(ParentMenuEnum.Examination, "Pushed Examinations", "send", "/Examination/PushExamList"),
         Page(ParentMenuEnum.Examination, "Student Examinations", "manage_search", "/Examination/QueryStudentExam"),

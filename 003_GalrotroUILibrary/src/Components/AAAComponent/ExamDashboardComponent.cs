@@ -16,9 +16,10 @@ public partial class ExamDashboardComponent : ComponentBase
 
         if (ShowExamination)
         {
+            _termExamination = [];
             foreach (var item in _encryptExamList)
             {
-                _termExamination.Add(Functions.MapData<ModerateExamModel, EncryptExaminationModel>(item));
+                _termExamination.Add(Functions.MapData<EncryptExaminationModel, ModerateExamModel>(item));
             }
         }
         else if (IsModerator)
@@ -79,7 +80,7 @@ public partial class ExamDashboardComponent : ComponentBase
                         await ExamModerateDb.Update(moderationItem);
                     }
                 }
-                _termExamination = moderationItemCollection.Where((p) => moderationSubjectList.Subjects.Contains(p.SubjectName)).ToList();
+                _termExamination = moderationItemCollection.Where((p) => moderationSubjectList.Access.Exists(a => a.ClassId == p.ClassId && a.SubjectId == p.SubjectId)).ToList();
 
                 foreach (var item in _termExamination)
                 {
@@ -101,6 +102,7 @@ public partial class ExamDashboardComponent : ComponentBase
         }
         else
         {
+            _termExamination = [];
             TeachersSubjectModel teacher = await TeacherSubjectDb.SelectOne(p => p.SessionId == SessionVariables.SessionId
                 && p.TermId == SessionVariables.TermId
                 && p.TeacherId == SessionVariables.UserId);
@@ -113,7 +115,7 @@ public partial class ExamDashboardComponent : ComponentBase
                 );
                 if (eCollection.Count > 0)
                 {
-                    _termExamination = eCollection.Where((p) => teacher.Subjects.Contains(p.SubjectName)).ToList();
+                    _termExamination = eCollection.Where((p) => teacher.Subjects.Exists(a => a.ClassId == p.ClassId && a.SubjectId == p.SubjectId)).ToList();
 
                     List<QuestionId> objQnsIds = [];
                     _termExamination.ForEach(p => objQnsIds.AddRange(p.ObjectiveQuestions?.Select(moderationQuestionIdModel => moderationQuestionIdModel.QuestionId) ?? []));
