@@ -3,5 +3,5 @@ namespace CommonLibrary.Models;
 public class AssessmentCaPost
 {
     public AssessmentId AssessmentId { get; set; }
-    public decimal Score { get; set; }
+    public int Score { get; set; }
 }

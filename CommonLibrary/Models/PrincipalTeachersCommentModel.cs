@@ -13,5 +13,7 @@ public class PrincipalTeachersCommentModel
     {
         Principal,
         PrincipalSenior,
+        ClassTeacher,
+        Addendum,
     }
 }

@@ -3,7 +3,7 @@ namespace CommonLibrary.Models;
 public record StudentAssessmentModel
 {
     public ClassId ClassId { get; set; }
-    public int Id { get; set; }
+    public StudentAssessmentId Id { get; set; }
     public DateTimeOffset LastModified { get; set; }
     public LicenseId LicenseId { get; set; }
     public SessionId SessionId { get; set; }

@@ -209,6 +209,15 @@ public readonly record struct StudentId(Guid Value) : IStronglyTypedId<StudentId
     public override string ToString() => Value.ToString();
 }
 
+[JsonConverter(typeof(IdJsonConverter<StudentAssessmentId>))]
+public readonly record struct StudentAssessmentId(Guid Value) : IStronglyTypedId<StudentAssessmentId>
+{
+    public static readonly StudentAssessmentId Empty = default;
+    public static StudentAssessmentId New() => new(Guid.NewGuid());
+    public static StudentAssessmentId From(Guid value) => new(value);
+    public override string ToString() => Value.ToString();
+}
+
 [JsonConverter(typeof(IdJsonConverter<StudentSubjectId>))]
 public readonly record struct StudentSubjectId(Guid Value) : IStronglyTypedId<StudentSubjectId>
 {

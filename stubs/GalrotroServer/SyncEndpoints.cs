@@ -21,7 +21,7 @@ public static class SyncEndpoints
         app.MapRecords<ClassTeacherModel>("Teacher/SyncClassTeacher");
         app.MapRecords<AffectiveTypesModel>("AffectivePsychomotor/SyncAffective");
         app.MapRecords<AffectivePsychMotorModel>("AffectivePsychomotor/SyncPsychomotor");
-        app.MapRecords<ContinuousAssessmentModel>("Assessment/SyncAssessment");
+        app.MapRecords<ContinuousAssessmentModel>("Assessment/SyncAssessment", AssessmentEndpoints.RefreshAssessmentModels);
         app.MapRecords<StudentAssessmentModel>("Assessment/SyncStudentAssessment");
         app.MapRecords<SchoolFeeModel>("SchoolFees/SyncSchoolFees");
         app.MapRecords<StudentSchoolFeesModel>("SchoolFees/SyncStudentFees");
@@ -84,12 +84,17 @@ public static class SyncEndpoints
     }
 
     /// <summary>A route of the form of the [SyncServer] declarations: uploads are stored, GetAll and GetAllSinceLastUpdated read.</summary>
-    private static void MapRecords<T>(this WebApplication app, string route)
-        => app.MapPost($"/{route}", (DataQueryModel<List<T>> query, HttpContext context, ServerStore store) => query.TypeEnum switch
+    private static void MapRecords<T>(this WebApplication app, string route, Action<ServerStore, LicenseId>? beforeRead = null)
+        => app.MapPost($"/{route}", (DataQueryModel<List<T>> query, HttpContext context, ServerStore store) =>
         {
-            QueryTypeEnum.GetAll => store.Changed<T>(context.Caller().LicenseId),
-            QueryTypeEnum.GetAllSinceLastUpdated => store.Changed<T>(context.Caller().LicenseId, query.LastModified),
-            _ => store.Store(context.Caller().LicenseId, query.Data ?? [], context.BearerToken()),
+            if (query.TypeEnum is QueryTypeEnum.GetAll or QueryTypeEnum.GetAllSinceLastUpdated)
+                beforeRead?.Invoke(store, context.Caller().LicenseId);
+            return query.TypeEnum switch
+            {
+                QueryTypeEnum.GetAll => store.Changed<T>(context.Caller().LicenseId),
+                QueryTypeEnum.GetAllSinceLastUpdated => store.Changed<T>(context.Caller().LicenseId, query.LastModified),
+                _ => store.Store(context.Caller().LicenseId, query.Data ?? [], context.BearerToken()),
+            };
         });
 
     /// <summary>

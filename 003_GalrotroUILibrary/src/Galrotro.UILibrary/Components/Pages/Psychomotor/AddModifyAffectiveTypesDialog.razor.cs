@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using AsyncAwaitBestPractices;
-using Galrotro.UILibrary.Provider;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;

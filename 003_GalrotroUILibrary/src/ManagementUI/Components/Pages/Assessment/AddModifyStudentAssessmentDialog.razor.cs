@@ -15,6 +15,7 @@ using Radzen;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.Processors;
+using EnumExtensions = CommonLibrary.Processor.EnumDisplayExtensions;
 
 namespace Galrotro.UILibrary.Components.Pages.Assessment;
 

@@ -112,7 +112,7 @@ public class AffectiveTypes : ComponentBase
 
     private async Task LoadData()
     {
-        _affectiveTypes = await AffectiveTypesDb.Select(p => p.LicenseId == SessionVariables.LicenseId, take: 5000);
+        _affectiveTypes = await AffectiveTypesDb.Select(p => p.LicenseId == SessionVariables.LicenseId, limit: 5000);
     }
     protected override async Task OnInitializedAsync()
     {
@@ -219,5 +219,7 @@ public class AffectiveTypes : ComponentBase
                                                           CloseDialogOnEsc = true,
                                                           CloseDialogOnOverlayClick = false,
                                                       });
+        await LoadData();
+        await InvokeAsync(StateHasChanged);
     }
 }
