@@ -52,6 +52,7 @@ public class PanelMenuModel
         Page(ParentMenuEnum.Staff, "Class Teachers", "supervisor_account", "/Teacher/AssignClassTeacher"),
         Page(ParentMenuEnum.Students, "Students", "person_add", "/Students/AddStudent"),
         Page(ParentMenuEnum.Students, "Student Subjects", "library_books", "/Students/AssignSubject"),
+        Page(ParentMenuEnum.Assessment, "Enter Scores", "edit_note", "/Teacher/Assessment"),
         Page(ParentMenuEnum.Assessment, "Continuous Assessment", "fact_check", "/Teacher/VerifyCa"),
         Page(ParentMenuEnum.Assessment, "Affective Domains", "psychology", "/Teacher/Affective"),
         Page(ParentMenuEnum.Assessment, "Psychomotor", "sports_handball", "/Teacher/Psychomotor", Roles.Add_Psychomotor, Roles.Teacher_Student_Affective_Psychomotor, Roles.Admin_Student_Affective_Psychomotor, Roles.Delete_Psychomotor),

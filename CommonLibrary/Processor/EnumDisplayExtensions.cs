@@ -26,10 +26,7 @@ public static class FullnameExtension
 {
     public static string Fullname(this CommonUserModel user)
         => string.Join(' ', new[] { user.Lastname, user.Firstname, user.Othernames }.Where(p => !string.IsNullOrWhiteSpace(p)));
-}
 
-public static class MapDataExtension
-{
-    /// <summary>A copy of the source as TDest, property by property of the same name (as <see cref="Functions.MapData{TSource, TDest}"/>).</summary>
-    public static TDest MapData<TDest, TSource>(this TSource source) => Functions.MapData<TSource, TDest>(source);
+    public static string Fullname(this StudentDetailsModel student)
+        => string.Join(' ', new[] { student.Surname, student.Firstname, student.Othernames }.Where(p => !string.IsNullOrWhiteSpace(p)));
 }

@@ -78,6 +78,79 @@ public static class AssessmentEndpoints
 
         app.MapDelete("/Result/Delete/{sessionId:guid}/{termId:guid}/{classId:guid}", (Guid sessionId, Guid termId, Guid classId, HttpContext context) =>
             store.Result(context.Caller().LicenseId, new(sessionId), new(termId), new(classId)) is { } result && store.Results.Delete(result.Id) ? Done("Result deleted") : Refused("Result not found"));
+
+        app.MapGet("/ExportReport/DownloadResult/{sessionId:guid}/{termId:guid}/{classId:guid}/{studentId:guid}", (Guid sessionId, Guid termId, Guid classId, Guid studentId, HttpContext context) =>
+        {
+            var school = context.Caller().LicenseId;
+            var result = store.Result(school, new(sessionId), new(termId), new(classId));
+            var students = result?.Students.Where(p => studentId == Guid.Empty || p.StudentId.Value == studentId).ToList() ?? [];
+            return students.Count == 0 ? Results.NotFound() : Results.File(ReportCards(store, school, result!, students), "application/pdf", "result.pdf");
+        });
+
+        // A filled score sheet of a class and subject: the scores it holds beside those stored, for the teacher to confirm.
+        app.MapPost("/Assessment/UploadCa/{classId:guid}/{subjectId:guid}", (Guid classId, Guid subjectId, byte[] sheet, HttpContext context) =>
+            ReadScoreSheet(store, context.Caller(), new ClassId(classId), new SubjectId(subjectId), sheet));
+    }
+
+    /// <summary>The report cards of a class's generated result (or of one student of it): scores, total, average, place, ratings and remarks.</summary>
+    public static byte[] ReportCards(ServerStore store, LicenseId school, GeneratedResult result, IEnumerable<StudentResult> students)
+    {
+        var (session, term, @class) = (result.Summary.SessionId, result.Summary.TermId, result.Summary.ClassId);
+        var details = store.Changed<StudentDetailsModel>(school);
+        var subjects = store.Changed<SubjectModel>(school);
+        var traits = store.Changed<AffectiveTypesModel>(school);
+        var scores = store.Changed<StudentAssessmentModel>(school).Where(p => p.SessionId == session && p.TermId == term && p.ClassId == @class).ToList();
+        var ratings = store.Changed<AffectivePsychMotorModel>(school).Where(p => p.SessionId == session && p.TermId == term).ToList();
+        var assessments = store.Changed<ContinuousAssessmentModel>(school).Where(p => p.AffectedClasses.Contains(@class)).OrderBy(p => p.Type).ToList();
+        var heading = $"{store.Changed<SchoolClassesModel>(school).FirstOrDefault(p => p.Id == @class)?.ClassName}, {store.Changed<SchoolSessionModel>(school).FirstOrDefault(p => p.Id == session)?.SessionName}, {store.Changed<TermModel>(school).FirstOrDefault(p => p.Id == term)?.TermName}";
+
+        var report = new PdfReport($"{store.SchoolName}: Term Result");
+        foreach (var student in students)
+        {
+            var detail = details.FirstOrDefault(p => p.Id == student.StudentId);
+            var subjectScores = scores.FirstOrDefault(p => p.StudentId == student.StudentId)?.SubjectsAssessment ?? [];
+            var rating = ratings.FirstOrDefault(p => p.StudentId == student.StudentId);
+            report.Line($"{detail?.Surname} {detail?.Firstname} {detail?.Othernames}  ({detail?.RegistrationNumber})", true).Line(heading)
+                .Table(["Subject", .. assessments.Select(a => a.Type.ShortName()), "Total"], student.Subjects.Select(p => (IReadOnlyList<string>)
+                    [subjects.FirstOrDefault(s => s.Id == p.SubjectId)?.SubjectName ?? string.Empty,
+                     .. assessments.Select(a => $"{subjectScores.FirstOrDefault(s => s.SubjectId == p.SubjectId)?.Assessments.FirstOrDefault(s => s.AssessmentId == a.Id)?.Score}"), $"{p.Total}"]))
+                .Line($"Total: {student.Total}    Average: {student.Average}    Position: {student.Position} of {result.Students.Count}", true);
+            if (rating is not null)
+                report.Table(["Trait", "Group", "Rating"], rating.AffectivePsych.Select(p => (IReadOnlyList<string>)
+                    [traits.FirstOrDefault(t => t.Id == p.AffectivePsychId)?.Name ?? string.Empty, traits.FirstOrDefault(t => t.Id == p.AffectivePsychId)?.Group ?? string.Empty, p.Rating.DisplayName()]));
+            report.Line($"Class teacher's remark: {rating?.ClassTeacherComment}").Line($"Principal's remark: {rating?.PrincipalComment}").Line(string.Empty);
+        }
+        return report.ToBytes();
+    }
+
+    /// <summary>
+    /// The rows of a score sheet (a column RegistrationNumber, and a column an assessment of the class headed by its short name, name or type)
+    /// as the students' scores of the subject; rows of students not in the class and scores outside an assessment's range are left out.
+    /// </summary>
+    public static CaUploadResponseDto ReadScoreSheet(ServerStore store, Caller caller, ClassId @class, SubjectId subject, byte[] sheet)
+    {
+        var session = store.Changed<SchoolSessionModel>(caller.LicenseId).FirstOrDefault(p => p.IsSessionActive)?.Id ?? default;
+        var term = store.Changed<TermModel>(caller.LicenseId).FirstOrDefault(p => p.IsActive)?.Id ?? default;
+        var students = store.Changed<StudentDetailsModel>(caller.LicenseId).Where(p => p.CurrentClassId == @class).ToList();
+        var assessments = store.Changed<ContinuousAssessmentModel>(caller.LicenseId).Where(p => p.AffectedClasses.Contains(@class)).ToList();
+        var uploaded = new List<StudentAssessmentModel>();
+        foreach (IDictionary<string, object?> row in MiniExcelLibs.MiniExcel.Query(new MemoryStream(sheet), useHeaderRow: true))
+        {
+            var cells = row.ToDictionary(p => p.Key.Replace(" ", string.Empty), p => $"{p.Value}".Trim(), StringComparer.OrdinalIgnoreCase);
+            if (students.FirstOrDefault(p => p.RegistrationNumber == cells.GetValueOrDefault("RegistrationNumber")) is not { } student)
+                continue;
+            var scores = assessments.Select(a => (a, text: new[] { a.Type.ShortName(), a.Type.DisplayName(), a.Type.ToString() }.Select(h => cells.GetValueOrDefault(h.Replace(" ", string.Empty))).FirstOrDefault(v => v is not null)))
+                .Where(p => int.TryParse(p.text, out var score) && score >= 0 && score <= p.a.TotalScore)
+                .Select(p => new AssessmentCaPost { AssessmentId = p.a.Id, Score = int.Parse(p.text!) }).ToList();
+            uploaded.Add(new StudentAssessmentModel
+            {
+                Id = StudentAssessmentId.New(), LicenseId = caller.LicenseId, ClassId = @class, SessionId = session, TermId = term, StudentId = student.Id,
+                SubjectsAssessment = [new SubjectAssessmentModel { SubjectId = subject, Posted = DateTime.UtcNow, PostedBy = caller.UserId, Assessments = scores }]
+            });
+        }
+
+        var former = store.Changed<StudentAssessmentModel>(caller.LicenseId).Where(p => p.SessionId == session && p.TermId == term && uploaded.Any(u => u.StudentId == p.StudentId)).ToList();
+        return new CaUploadResponseDto { ClassId = @class, SubjectId = subject, UploadedAssessment = uploaded, FormerAssessment = former };
     }
 
     /// <summary>

@@ -147,4 +147,7 @@ public enum Roles
     ViewAllStudent = 139,
     ViewClass = 140,
     ViewStudentResult = 141,
+    SchoolAdministrator = 142,
+    SchoolTeacher = 143,
+    Webmaster = 144,
 }

@@ -15,6 +15,8 @@ using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.Processors;
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Messaging;
+using Gender = CommonLibrary.Models.StudentDetailsModel.GenderEnum;
+using StaffCommentType = CommonLibrary.Models.PrincipalTeachersCommentModel.CommentTypeEnum;
 
 
 namespace Galrotro.UILibrary.Components.Pages.Psychomotor;

@@ -422,7 +422,7 @@ public class Psychomotor : ComponentBase
 
                             if (response != null)
                             {
-                                if (response.StatusCode == QueryMessage.Status.Successfully || response.StatusCode == QueryMessage.Status.Servering_LocalData)
+                                if (response.StatusCode == QueryMessage.Status.Success || response.StatusCode == QueryMessage.Status.Servering_LocalData)
                                 {
 
                                     await AffectivePsychDb.Delete(p => p.Id == obj.Data.Id);

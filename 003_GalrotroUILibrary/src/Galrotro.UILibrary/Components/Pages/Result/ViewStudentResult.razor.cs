@@ -58,11 +58,11 @@ public partial class ViewStudentResult
     {
         LoadClass();
 
-        _sessions = await SessionDb.Select(p => p.LicenseId == SessionVariables.LicenseId, commandTimeOut: 5000);
-        _terms = await TermDb.Select(p => p.LicenseId == SessionVariables.LicenseId, commandTimeOut: 5000);
+        _sessions = await SessionDb.Select(p => p.LicenseId == SessionVariables.LicenseId, limit: 5000);
+        _terms = await TermDb.Select(p => p.LicenseId == SessionVariables.LicenseId, limit: 5000);
         
-        _classList = await ClassDb.Select(p => p.LicenseId == SessionVariables.LicenseId, commandTimeOut: 5000);
-        _armsList = await ArmDb.Select(p => p.LicenseId == SessionVariables.LicenseId, commandTimeOut: 5000);
+        _classList = await ClassDb.Select(p => p.LicenseId == SessionVariables.LicenseId, limit: 5000);
+        _armsList = await ArmDb.Select(p => p.LicenseId == SessionVariables.LicenseId, limit: 5000);
     }
     ClassId _selectedClass;
     ClassId SelectedClass
@@ -99,7 +99,7 @@ public partial class ViewStudentResult
         _studentResultsList = results ?? [];
         
         _studentList = await StudentDb.Select(p => p.LicenseId == SessionVariables.LicenseId &&
-        _studentResultsList.Select(a=> a.StudentId).Any(q=> q== p.Id), commandTimeOut: 5000);
+        _studentResultsList.Select(a=> a.StudentId).Any(q=> q== p.Id), limit: 5000);
 
         _isGridLoading = false;
         await InvokeAsync(StateHasChanged);
@@ -114,7 +114,7 @@ public partial class ViewStudentResult
         {
             CancellationToken token = new CancellationTokenSource(TimeSpan.FromMinutes(20)).Token;
             var filename = await Client.ExporterGetToFile($"{result.SessionId}/{result.TermId}/{result.ClassId}/{result.StudentId}",
-            controller: "ExportReport", "DownloadResult", token: token);
+            controller: "ExportReport", "DownloadResult", ctl: token);
             if (string.IsNullOrWhiteSpace(filename))
             {
                 WeakReferenceMessenger.Default.Send(new AlertDisplayModel { Message = "Error Downloading Result" });

@@ -241,7 +241,7 @@ namespace Galrotro.UILibrary.Components.Pages.Teacher
 
             WeakReferenceMessenger.Default.Send(new AlertDisplayModel { Message = "", Close = true, AlertStyle = AlertStyle.Info });
 
-            var classStudents = await StudentDb.Select(p => p.CurrentClassId == SelectedClass && (p.Status == (int) StudentStatusEnum.ActiveStudent || p.Status == (int)StudentStatusEnum.InactiveStudent));
+            var classStudents = await StudentDb.Select(p => p.CurrentClassId == SelectedClass && p.Status == StudentDetailsModel.StatusEnum.Active);
 
             var assessments = await StudentAssessmentDb.Select(p => classStudents.Select(q => q.Id).Any(studentId => studentId == p.StudentId));
 

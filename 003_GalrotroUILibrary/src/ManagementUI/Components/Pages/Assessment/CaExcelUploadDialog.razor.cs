@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Radzen;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.Helper;
 
 
 namespace Galrotro.UILibrary.Components.Pages.Assessment

@@ -255,7 +255,7 @@ public class GenerateResultComponent : ComponentBase
                             WeakReferenceMessenger.Default.Send(new AlertDisplayModel
                             {
                                 AllowClose = false,
-                                AlertStyle = res.StatusCode == ResponseState.Success
+                                AlertStyle = res.StatusCode == QueryMessage.Status.Success
                                     ? Radzen.AlertStyle.Success
                                     : Radzen.AlertStyle.Warning,
                                 Variant = Radzen.Variant.Filled,
@@ -305,12 +305,12 @@ public class GenerateResultComponent : ComponentBase
         WeakReferenceMessenger.Default.Send(new AlertDisplayModel
         {
             AllowClose = true,
-            AlertStyle = res.StatusCode == ResponseState.Success ? Radzen.AlertStyle.Success : Radzen.AlertStyle.Warning,
+            AlertStyle = res.StatusCode == QueryMessage.Status.Success ? Radzen.AlertStyle.Success : Radzen.AlertStyle.Warning,
             Variant = Radzen.Variant.Filled,
             Message = res.Message
         });
 
-        if (res.StatusCode == ResponseState.Success)
+        if (res.StatusCode == QueryMessage.Status.Success)
         {
             var allSessionTermResults =
                 await Client.HttpClientQueryGet<List<ResultSummaryDto>>(
