@@ -177,7 +177,8 @@ namespace Galrotro.UILibrary.Components.Pages.Assessment
 
         protected override async Task OnInitializedAsync()
         {
-            _allStudents = await StudentDb.Select(p => Response.UploadedAssessment.Any(q => q.StudentId == p.Id));
+            var studentIds = Response.UploadedAssessment.Select(q => q.StudentId).ToList();
+            _allStudents = await StudentDb.Select(p => studentIds.Contains(p.Id));
             
             _assessmentList = await AssessmentDb.Select(p => p.LicenseId == SessionVariables.LicenseId );
             var @class = await ClassDb.SelectOne(p => p.Id == Response.ClassId);
