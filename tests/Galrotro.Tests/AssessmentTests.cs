@@ -169,7 +169,7 @@ public class AssessmentTests
     }
 
     [Fact]
-    public async Task TwoTraitsAreDefinedAndAStudentIsRatedWithAClassTeacherRemark()
+    public async Task TwoTraitsAreDefinedAndAStudentIsRatedWithTheClassTeacherAndPrincipalRemarks()
     {
         await using var host = await TestHost.StartAsync();
         var school = await SchoolAsync(host);
@@ -202,6 +202,16 @@ public class AssessmentTests
         Assert.Contains(rating.StudentId, school.Students.Select(p => p.Id));
         Assert.Equal("A diligent pupil.", rating.ClassTeacherComment);
         Assert.Equal([AffectivePsychModel.RatingsKeyEnum.Excellent, AffectivePsychModel.RatingsKeyEnum.Fair], rating.AffectivePsych.Select(p => p.Rating).Order());
+
+        // The principal's remark, from the dialog the PrincipalRemark page opens for the class; the page sends it up.
+        var rated = school.Students.Single(p => p.Id == rating.StudentId);
+        await ScoresAsync(host, school, rated, school.Maths, 18, 15, 50);
+        ui.Render<PrincipalRemark>();
+        var principal = ui.Render<AddModifyPrincipalRemarkDialog>(p => p.Add(d => d.ClassId, school.Class).Add(d => d.StudentId, StudentId.Empty));
+        principal.WaitForAssertion(() => Assert.Contains(rated.Fullname(), principal.Markup), TimeSpan.FromSeconds(15));
+        principal.FindAll("input.form-control").First(p => p.GetAttribute("placeholder") == "Enter Principal Remark").Change("Promoted with distinction.");
+        principal.FindAll("button").Single(b => b.TextContent.Contains("Save")).Click();
+        await Eventually(() => Task.FromResult(host.Store.Changed<AffectivePsychMotorModel>(host.SchoolLicense).Single().PrincipalComment == "Promoted with distinction."));
     }
 
     [Fact]
@@ -220,9 +230,12 @@ public class AssessmentTests
         page.WaitForAssertion(() => Assert.Contains("2025/2026", page.Markup));
         Assert.Contains("Result of 2 students generated", ui.Alerts);
 
+        var view = ui.Render<ViewStudentResult>();
+        Choose(view, "JSS 1");
+        view.WaitForAssertion(() => Assert.Contains("Bello Amina", view.Markup), TimeSpan.FromSeconds(15));
+        Assert.Contains("Adebayo Tunde", view.Markup);
+
         var client = host.Get<IHttpClientService>();
-        var results = await client.HttpClientQueryGet<List<ResultModel>>($"{school.Session.SessionId}/{school.Session.TermId}/{school.Class}", "Result", "GetResult", CancellationToken.None);
-        Assert.Equal(2, results!.Count);
         var file = await client.ExporterGetToFile($"{school.Session.SessionId}/{school.Session.TermId}/{school.Class}/{school.Students[0].Id}", "ExportReport", "DownloadResult", CancellationToken.None);
         var text = PdfText(Path.Combine(Functions.PreviewDirectory, file));
         Assert.Contains("Adebayo Tunde", text);

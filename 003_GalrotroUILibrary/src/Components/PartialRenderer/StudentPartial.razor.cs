@@ -20,7 +20,7 @@ namespace Galrotro.UILibrary.Components.PartialRenderer
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            builder.AddContent(0, _student.Fullname());
+            builder.AddContent(0, _student?.Fullname());
         }
 
         protected override async Task OnInitializedAsync()

@@ -90,7 +90,7 @@ namespace Galrotro.UILibrary.Components.Pages.Teacher
                                     __builder5.AddMarkupContent(44, "\r\n                            ");
                                     global::__Blazor.Galrotro.UILibrary.Components.Pages.Teacher.AddModifyPrincipalRemarkDialog.TypeInference.CreateRadzenDataGridColumn_5<global::CommonLibrary.Models.SubjectAssessmentModel>(__builder5, 45, __typeInferenceArg_3___arg3, 46, "Grade", 47, (global::CommonLibrary.Models.SubjectAssessmentModel student) => (__builder6) => {
                                         var total = assessment.SubjectsAssessment.FirstOrDefault(p => p.SubjectId == student.SubjectId)?.Assessments.Sum(p => p.Score) ?? 0;
-                                        if(_classDetails?.ClassType == SchoolClassesModel.ClassTypeEnum.Senior)
+                                        if(_classDetails?.ClassType == SchoolClassesModel.ClassTypeEnum.SeniorSecondary)
                                         {
                                             __builder6.AddContent(48, LocalStaticHelpers.GradeMarkSenior(Convert.ToInt32(total)));
                                         }
@@ -139,7 +139,7 @@ namespace Galrotro.UILibrary.Components.Pages.Teacher
                             });
                             __builder4.AddMarkupContent(85, "\r\n                ");
                             global::__Blazor.Galrotro.UILibrary.Components.Pages.Teacher.AddModifyPrincipalRemarkDialog.TypeInference.CreateRadzenDataGridColumn_12<global::CommonLibrary.Models.StudentAssessmentModel>(__builder4, 86, __typeInferenceArg_2___arg4, 87, "Final Grade", 88, (global::CommonLibrary.Models.StudentAssessmentModel data) => (__builder5) => {
-                                if(_classDetails?.ClassType == SchoolClassesModel.ClassTypeEnum.Senior)
+                                if(_classDetails?.ClassType == SchoolClassesModel.ClassTypeEnum.SeniorSecondary)
                                 {
                                     __builder5.AddContent(89, LocalStaticHelpers.GradeMarkSenior(Convert.ToInt32(data.SubjectsAssessment.Sum(p => p.Assessments.Sum(a => a.Score)) / data.SubjectsAssessment.Count)));
                                 }
