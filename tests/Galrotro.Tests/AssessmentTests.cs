@@ -82,9 +82,10 @@ public class AssessmentTests
             Assert.True(DateTime.UtcNow < until, "The record did not arrive");
     }
 
-    private static void Choose<T>(IRenderedComponent<T> page, string item) where T : Microsoft.AspNetCore.Components.IComponent
+    private static void Choose<T>(IRenderedComponent<T> page, string item, int dropdown = 0) where T : Microsoft.AspNetCore.Components.IComponent
     {
-        page.WaitForElement(".rz-dropdown").Click();
+        page.WaitForAssertion(() => Assert.True(page.FindAll(".rz-dropdown").Count > dropdown));
+        page.FindAll(".rz-dropdown")[dropdown].Click();
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("li.rz-dropdown-item"), li => li.TextContent == item));
         page.FindAll("li.rz-dropdown-item").First(li => li.TextContent == item).Click();
     }
@@ -102,7 +103,12 @@ public class AssessmentTests
         var school = await SchoolAsync(host);
         using var ui = new PageContext(host);
         var student = school.Students[0];
+        var page = ui.Render<ClassAssessment>();
+        Choose(page, "JSS 1");
+        Choose(page, "Mathematics", 1);
+        page.WaitForAssertion(() => Assert.Contains("Chukwu Ifeanyi", page.Markup));
 
+        // The dialog the page's edit button opens; the page sends the saved scores up.
         var dialog = ui.Render<AddModifyStudentAssessmentDialog>(p => p.Add(d => d.Id, student.Id).Add(d => d.SubjectId, school.Maths));
         const string scores = "input.rz-spinner-input, input.rz-numeric-input, input[inputmode]";
         dialog.WaitForAssertion(() => Assert.Equal(3, dialog.FindAll(scores).Count));
@@ -114,10 +120,11 @@ public class AssessmentTests
         foreach (var (index, score) in new[] { (0, "18"), (1, "15"), (2, "50") })
             dialog.FindAll(scores)[index].Change(score);
         dialog.Find("form").Submit();
-        await Eventually(async () => await host.Get<ILocalDataAccess<StudentAssessmentModel>>().SearchCount() == 1);
+        await Eventually(() => Task.FromResult(host.Store.Changed<StudentAssessmentModel>(host.SchoolLicense).Count == 1));
 
-        var stored = await OnServerAsync(host, student.Id);
+        var stored = host.Store.Changed<StudentAssessmentModel>(host.SchoolLicense).Single();
         Assert.Equal([18, 15, 50], Assert.Single(stored.SubjectsAssessment, p => p.SubjectId == school.Maths).Assessments.Select(p => p.Score));
+        page.WaitForAssertion(() => Assert.Contains(">83<", page.Markup));
     }
 
     [Fact]
