@@ -149,6 +149,7 @@ public class AssessmentTests
         var preview = ui.Render<CaExcelUploadDialog>(p => p.Add(d => d.Response, response));
         preview.WaitForAssertion(() => Assert.Contains("Old: 50", preview.Markup));
         preview.FindAll("button").Single(b => b.TextContent.Contains("Save Upload Data")).Click();
+        await Eventually(async () => (await host.Get<ILocalDataAccess<StudentAssessmentModel>>().Select(p => p.LastModified == default)).Count == 2);
 
         Assert.Equal([17, 19, 55], (await OnServerAsync(host, school.Students[0].Id)).SubjectsAssessment.Single(p => p.SubjectId == school.English).Assessments.Select(p => p.Score));
         // 30 is above the second test's maximum of 20: that score is left out.
