@@ -213,6 +213,8 @@ public class AssessmentTests
 
         // The principal's remark, from the dialog the PrincipalRemark page opens for the class; the page sends it up.
         var rated = school.Students.Single(p => p.Id == rating.StudentId);
+        var ratings = ui.Render<Galrotro.UILibrary.Components.Pages.Psychomotor.Psychomotor>();
+        ratings.WaitForAssertion(() => Assert.Contains(rated.Fullname(), ratings.Markup), TimeSpan.FromSeconds(15));
         await ScoresAsync(host, school, rated, school.Maths, 18, 15, 50);
         ui.Render<PrincipalRemark>();
         var principal = ui.Render<AddModifyPrincipalRemarkDialog>(p => p.Add(d => d.ClassId, school.Class).Add(d => d.StudentId, StudentId.Empty));
