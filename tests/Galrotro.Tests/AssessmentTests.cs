@@ -253,6 +253,9 @@ public class AssessmentTests
         Assert.Contains("Total: 83", text);
         Assert.Contains("Position: 2 of 2", text);
 
+        var empty = await client.HttpClientQueryGet<QueryMessage>($"{ClassId.New()}", "Result", "GenerateResult", CancellationToken.None);
+        Assert.Equal((QueryMessage.Status.HttpError, "No assessment has been recorded for this class"), (empty!.StatusCode, empty.Message));
+
         var deleted = await client.HttpClientDelete<QueryMessage, ClassId>(school.Class, "Result", $"Delete/{school.Session.SessionId}/{school.Session.TermId}", CancellationToken.None);
         Assert.Equal(QueryMessage.Status.Success, deleted!.StatusCode);
         Assert.Empty((await client.HttpClientQueryGet<List<ResultSummaryDto>>($"{school.Session.SessionId}/{school.Session.TermId}", "Result", "GetResultSummary", CancellationToken.None))!);
