@@ -20,6 +20,7 @@ namespace GalrotroServer
             app.MapSetup();
             app.MapQuestion();
             app.MapExamination();
+            app.MapAssessment();
             return app;
         }
     }
