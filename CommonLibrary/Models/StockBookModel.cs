@@ -5,6 +5,6 @@ public class StockBookModel
     public ItemId ItemId { get; set; }
     public DateTimeOffset LastModified { get; set; }
     public LicenseId LicenseId { get; set; }
-    public int Quantity { get; set; }
+    public int StockCount { get; set; }
     public UnitId UnitId { get; set; }
 }

@@ -8,5 +8,5 @@ public record StockModel
     public string Narration { get; set; } = string.Empty;
     public DateTime Posted { get; set; }
     public UserId PostedBy { get; set; }
-    public List<StockBookModel> Stocks { get; set; } = [];
+    public List<StockListModel> Stocks { get; set; } = [];
 }

@@ -53,5 +53,7 @@ public static class IdMapping
 
         // The school's settings have no id of their own: there is one record per licence.
         BsonMapper.Global.Entity<Models.SchoolSettingsModel>().Id(p => p.LicenseId, false);
+        // The stock book has one record per item.
+        BsonMapper.Global.Entity<Models.StockBookModel>().Id(p => p.ItemId, false);
     }
 }

@@ -28,9 +28,9 @@ public static class SyncEndpoints
         app.MapRecords<UnitModel>("Inventory/SyncUnits");
         app.MapRecords<UnitConversionModel>("Inventory/SyncUnitConv");
         app.MapRecords<ItemsModel>("Inventory/SyncItems");
-        app.MapRecords<StockModel>("Inventory/SyncStocks");
+        app.MapRecords<StockModel>("Inventory/SyncStocks", InventoryEndpoints.PostStockBooks);
         app.MapRecords<StockBookModel>("Inventory/SyncStockBooks");
-        app.MapRecords<StudentSalesModel>("Sales/SyncStudentSales");
+        app.MapRecords<StudentSalesModel>("Sales/SyncStudentSales", InventoryEndpoints.PostStockBooks);
         app.MapRecords<StudentDetailsModel>("Student/Sync");
         app.MapRecords<PrincipalTeachersCommentModel>("School/AutoComment");
         app.MapRecords<PaymentReceiptDto>("SchoolFees/SyncFeeReceipt");
@@ -83,14 +83,23 @@ public static class SyncEndpoints
         app.Map("/Websocket/Connect", Connect);
     }
 
-    /// <summary>A route of the form of the [SyncServer] declarations: uploads are stored, GetAll and GetAllSinceLastUpdated read.</summary>
-    private static void MapRecords<T>(this WebApplication app, string route)
+    /// <summary>
+    /// A route of the form of the [SyncServer] declarations: uploads are stored (then <paramref name="stored"/> runs, for what the
+    /// server keeps from them), GetAll and GetAllSinceLastUpdated read.
+    /// </summary>
+    private static void MapRecords<T>(this WebApplication app, string route, Action<ServerStore, LicenseId>? stored = null)
         => app.MapPost($"/{route}", (DataQueryModel<List<T>> query, HttpContext context, ServerStore store) => query.TypeEnum switch
         {
             QueryTypeEnum.GetAll => store.Changed<T>(context.Caller().LicenseId),
             QueryTypeEnum.GetAllSinceLastUpdated => store.Changed<T>(context.Caller().LicenseId, query.LastModified),
-            _ => store.Store(context.Caller().LicenseId, query.Data ?? [], context.BearerToken()),
+            _ => Stored(store.Store(context.Caller().LicenseId, query.Data ?? [], context.BearerToken()), () => stored?.Invoke(store, context.Caller().LicenseId)),
         });
+
+    private static List<T> Stored<T>(List<T> records, Action then)
+    {
+        then();
+        return records;
+    }
 
     /// <summary>
     /// The program's web socket (the bearer token was checked before): it answers DeleteListItem with the school's deletions and each

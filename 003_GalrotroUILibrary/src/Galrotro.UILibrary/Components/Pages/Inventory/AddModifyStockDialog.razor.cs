@@ -20,6 +20,8 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory
 
         private bool _isVisible;
 
+        private bool _isGridInitialized;
+
         private string _narration = string.Empty;
 
         private string _title = string.Empty;
@@ -125,9 +127,11 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender && _stocksEditGrid is not null && _addModify.Count > 0)
+            // The rows come after the first render (OnInitializedAsync waits on the local database): they are put in edit mode once there.
+            if (!_isGridInitialized && _stocksEditGrid is not null && _addModify.Count > 0)
             {
                 await _stocksEditGrid.EditRows(_addModify);
+                _isGridInitialized = true;
             }
         }
 

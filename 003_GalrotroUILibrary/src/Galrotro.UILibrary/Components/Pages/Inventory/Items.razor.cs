@@ -109,7 +109,7 @@ public partial class Items : ComponentBase
                     Sync.SynchroniseItems().SafeFireAndForget();
                     Sync.SynchroniseStockBooks().SafeFireAndForget();
                     await LoadItems();
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
 
                     DialogService.Close();
                 }
@@ -166,6 +166,7 @@ public partial class Items : ComponentBase
                     await ItemDb.Update(row);
                     Sync.SynchroniseItems().SafeFireAndForget();
                     await LoadItems();
+                    StateHasChanged();
                     break;
                 case 2:
                     await Add(obj.Data.Id);
@@ -198,7 +199,7 @@ public partial class Items : ComponentBase
                         }
                         else
                         {
-                            if (message.StatusCode == HttpStatusCode.OK)
+                            if (message.StatusCode == QueryMessage.Status.Success)
                             {
                                 await ItemDb.Delete(p => p.Id == obj.Data.Id);
 

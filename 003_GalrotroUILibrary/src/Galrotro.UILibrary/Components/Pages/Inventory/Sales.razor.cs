@@ -53,7 +53,7 @@ public partial class Sales : ComponentBase
                Sync.SynchroniseStudentSales().SafeFireAndForget();
                Sync.SynchroniseStockBooks().SafeFireAndForget();
                await LoadSales(_skip, _pageSize, true);
-               StateHasChanged();
+               await InvokeAsync(StateHasChanged);
                DialogService.Close();
            }
        });

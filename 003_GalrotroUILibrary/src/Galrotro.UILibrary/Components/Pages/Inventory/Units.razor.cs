@@ -151,7 +151,7 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory
                     {
                         await LoadUnits();
                         DialogService.Close();
-                        StateHasChanged();
+                        await InvokeAsync(StateHasChanged);
                     }
                 });
 
@@ -211,7 +211,7 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory
 
                         if (result is not null)
                         {
-                            if (result.StatusCode == GlobalStaticStatusCodes.StatusCode1000SuccessfulOperation)
+                            if (result.StatusCode == QueryMessage.Status.Success)
                             {
                                 await UnitDb.Delete(p => p.Id == obj.Data.Id);
 

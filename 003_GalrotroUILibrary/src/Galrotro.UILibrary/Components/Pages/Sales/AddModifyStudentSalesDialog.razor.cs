@@ -87,11 +87,11 @@ public partial class AddModifyStudentSalesDialog : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        _unitLists = (await UnitDb.Select(a => a.LicenseId == SessionVariables.LicenseId, take: 5000)).ToList();
-        _itemLists = (await ItemDb.Select(a => a.LicenseId == SessionVariables.LicenseId, take: 5000)).ToList();
+        _unitLists = (await UnitDb.Select(a => a.LicenseId == SessionVariables.LicenseId, limit: 5000)).ToList();
+        _itemLists = (await ItemDb.Select(a => a.LicenseId == SessionVariables.LicenseId, limit: 5000)).ToList();
         var includes = GetIncludes<StudentDetailsModel>(p => p.Id, p => p.Surname, p => p.Firstname, p => p.Othernames);
-        var studentList = await StudentDb.Include(p => p.LicenseId == SessionVariables.LicenseId, include: includes,
-            orderBy: p => p.Surname, ascending: true, take: 5000);
+        var studentList = await StudentDb.Include(p => p.LicenseId == SessionVariables.LicenseId, includes,
+            sort: p => p.Surname, isAscending: true, limit: 5000);
 
         foreach (var st in studentList)
         {
@@ -103,7 +103,7 @@ public partial class AddModifyStudentSalesDialog : ComponentBase
         }
 
         var stockStored = await StockBookDb.Select(p => _itemLists.Select(a => a.Id).Any(q => q == p.ItemId),
-            take: 5000);
+            limit: 5000);
 
         foreach (var i in _itemLists)
         {
@@ -192,9 +192,9 @@ public partial class AddModifyStudentSalesDialog : ComponentBase
                         continue;
                     }
 
-                    _addModify[index].MaxQuantity = stockCheck.Sales.FirstOrDefault(p => p.ItemId == i.ItemId)
+                    _addModify[index].MaxQuantity = stockCheck.Sales.FirstOrDefault(p => p.ItemId == _addModify[index].ItemId)
                                                        ?.Quantity ??
-                                                   _itemsToSelect.FirstOrDefault(p => p.ItemId == i.ItemId)?.StockCount ??
+                                                   _itemsToSelect.FirstOrDefault(p => p.ItemId == _addModify[index].ItemId)?.StockCount ??
                                                    0;
                 }
 
@@ -214,7 +214,7 @@ public partial class AddModifyStudentSalesDialog : ComponentBase
                 continue;
             }
 
-            _addModify[index].MaxQuantity = _itemsToSelect.FirstOrDefault(p => p.ItemId == i.ItemId)?.StockCount ?? 0;
+            _addModify[index].MaxQuantity = _itemsToSelect.FirstOrDefault(p => p.ItemId == _addModify[index].ItemId)?.StockCount ?? 0;
         }
     }
 

@@ -236,7 +236,7 @@ public class Stock : ComponentBase
                 #pragma warning restore AsyncAwaitBestPractices
                 
                 await LoadStock(_skip, _pageSize, true);
-                StateHasChanged();
+                await InvokeAsync(StateHasChanged);
                 DialogService.Close();
             });
 
