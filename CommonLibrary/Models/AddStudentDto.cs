@@ -1,6 +1,6 @@
 namespace CommonLibrary.Models;
 
-public class AddStudentDto
+public record AddStudentDto
 {
     public UserId AddedBy { get; set; }
     public bool CanWriteExam { get; set; }

@@ -32,6 +32,7 @@ public record StudentDetailsModel
     {
         Empty,
         Male,
+        Female,
     }
 
     public enum StatusEnum

@@ -38,7 +38,7 @@ public static class SyncEndpoints
         // Students captured on a device become the school's students.
         app.MapPost("/Student/SyncStudent", (DataQueryModel<List<AddStudentDto>> query, HttpContext context, ServerStore store) =>
         {
-            store.Store(context.Caller().LicenseId, query.Data.Select(Functions.MapData<AddStudentDto, StudentDetailsModel>), context.BearerToken());
+            store.Store(context.Caller().LicenseId, query.Data.Select(p => StudentEndpoints.Admit(store, context.Caller().LicenseId, p)), context.BearerToken());
             return query.Data;
         });
 

@@ -363,7 +363,7 @@ public class AddModifyStudentDialog : ComponentBase
                     _addModify.PassportBase64String.IndexOf("base64,", StringComparison.Ordinal) + 7));
             }
 
-            var modify = check.MapData<AddStudentDto, StudentDetailsModel>() with
+            var modify = Functions.MapData<StudentDetailsModel, AddStudentDto>(check) with
             {
                 CurrentClassId = _addModify.CurrentClassId,
                 ClassArmId = _addModify.ClassArmId,

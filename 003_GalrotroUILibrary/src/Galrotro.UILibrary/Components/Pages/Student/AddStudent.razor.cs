@@ -237,7 +237,7 @@ public class AddStudent : ComponentBase
 		builder.AddAttribute(38, "Width", "100px");
 		builder.AddAttribute(39, "WhiteSpace", WhiteSpace.Wrap);
 		builder.AddAttribute(40, "Template", (RenderFragment<StudentDetailsModel>)(student => row =>
-			row.AddContent(0, EnumExtensions.DisplayName(student.Gender))));
+			row.AddContent(0, EnumDisplayExtensions.DisplayName(student.Gender))));
 		builder.CloseComponent();
 
 		builder.OpenComponent<RadzenDataGridColumn<StudentDetailsModel>>(41);
@@ -284,7 +284,7 @@ public class AddStudent : ComponentBase
 			builder.AddAttribute(68, "Groupable", false);
 			builder.AddAttribute(69, "Reorderable", false);
 			builder.AddAttribute(70, "Template", (RenderFragment<StudentDetailsModel>)(student => row =>
-				row.AddContent(0, EnumExtensions.DisplayName(student.Status))));
+				row.AddContent(0, EnumDisplayExtensions.DisplayName(student.Status))));
 			builder.CloseComponent();
 		}
 
@@ -504,7 +504,7 @@ public class AddStudent : ComponentBase
 						Message = "Error connecting to server"
 					});
 				}
-				else if (result.StatusCode is ApplicationMessages.StatusCodes.Status1000Ok)
+				else if (result.StatusCode is QueryMessage.Status.Success)
 				{
 					await StudentDb.Delete(p => p.Id == obj.Data.Id);
 					Sync2.SynchroniseStudents().SafeFireAndForget();
@@ -541,7 +541,7 @@ public class AddStudent : ComponentBase
 	}
 	private async Task Export(ExportTypeEnum type)
 	{
-		if (type == ExportTypeEnum.Pdf)
+		if (type == ExportTypeEnum.DownloadPdf)
 		{
 			ShowLoader(true);
 

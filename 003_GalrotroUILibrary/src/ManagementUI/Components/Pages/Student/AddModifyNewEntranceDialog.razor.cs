@@ -130,7 +130,7 @@ public partial class AddModifyNewEntranceDialog : ComponentBase
 		{ WeakReferenceMessenger.Default.Send(new AlertModalModel { Title = "Empty Name", Message = "Surname or Firstname cannot be empty", OkText = "Ok" }); return; }
 		if (Id == StudentId.Empty && (string.IsNullOrWhiteSpace(_addModify.PassportBase64String) || !_addModify.PassportBase64String.Contains("base64,")))
 		{ WeakReferenceMessenger.Default.Send(new AlertModalModel { Title = "Passport Required", Message = "Student Passport is required", OkText = "Ok" }); return; }
-		if (_addModify.Gender is GenderEnum.Undefined)
+		if (_addModify.Gender is GenderEnum.Empty)
 		{ WeakReferenceMessenger.Default.Send(new AlertModalModel { Title = "Gender", Message = "Select Gender", OkText = "Ok" }); return; }
 		if (_addModify.DateOfBirth == default)
 		{ WeakReferenceMessenger.Default.Send(new AlertModalModel { Title = "Added of Birth", Message = "Added of Birth cannot be empty", OkText = "Ok" }); return; }
@@ -196,7 +196,7 @@ public partial class AddModifyNewEntranceDialog : ComponentBase
 				vv = Convert.FromBase64String(_addModify.PassportBase64String[(passmark + 7)..]);
 			}
 
-			var student = CommonLibrary.Processor.Functions.MapData<AddStudentDto, StudentDetailsModel>(vb) with
+			var student = CommonLibrary.Processor.Functions.MapData<StudentDetailsModel, AddStudentDto>(vb) with
 			{
 				CurrentClassId = _addModify.CurrentClassId,
 				ClassArmId = _addModify.ClassArmId,
