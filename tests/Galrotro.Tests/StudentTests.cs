@@ -2,6 +2,7 @@ using Bunit;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using Galrotro.UILibrary.Components.Pages.Student;
+using Galrotro.UILibrary.Processors;
 using Microsoft.AspNetCore.Components;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
@@ -34,9 +35,9 @@ public class StudentTests
     }
 
     /// <summary>What choosing a value in a Radzen input does: its ValueChanged, then its Change where it takes the value.</summary>
-    private static async Task Set<TComponent>(IRenderedComponent<AddModifyStudentDialog> dialog, object value) where TComponent : IComponent
+    private static async Task Set<TComponent>(IRenderedComponent<IComponent> dialog, object value) where TComponent : IComponent
     {
-        var input = dialog.FindComponent<TComponent>().Instance;
+        var input = dialog.FindComponents<TComponent>().First().Instance;
         foreach (var callback in new[] { "ValueChanged", "Change" }.Select(p => typeof(TComponent).GetProperty(p)!.GetValue(input)!))
             if (callback.GetType().GetMethod("InvokeAsync", [value.GetType()]) is { } invoke)
                 await dialog.InvokeAsync(() => (Task)invoke.Invoke(callback, [value])!);
@@ -87,5 +88,56 @@ public class StudentTests
         var stored = await Eventually(() => Task.FromResult(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense) is { Count: 2 } all ? all : null));
         Assert.Equal("JS/001", stored.Single(p => p.Surname == "Okafor").RegistrationNumber);
         Assert.Equal("B/001", stored.Single(p => p.Surname == "Bello").RegistrationNumber);
+    }
+
+    /// <summary>Students captured here (as the dialog leaves them) and sent by the program's student sync.</summary>
+    private static async Task<List<StudentDetailsModel>> RegisteredAsync(TestHost host, params AddStudentDto[] captures)
+    {
+        foreach (var capture in captures)
+            await host.Get<ILocalDataAccess<AddStudentDto>>().Insert(capture with { Id = StudentId.New(), LicenseId = host.SchoolLicense, Passport = [1] });
+        await host.Get<IClientServerSynchronization>().SynchroniseStudents();
+        return await host.Get<ILocalDataAccess<StudentDetailsModel>>().Select(p => p.LicenseId == host.SchoolLicense);
+    }
+
+    [Fact]
+    public async Task TheListIsFilteredByClassAndSubjectAndSearchedAndExportsTheListedStudentsAsAPdf()
+    {
+        await using var host = await SchoolAsync();
+        var session = host.Get<UserLocalData>();
+        (session.SessionId, session.TermId) = (SessionId.New(), TermId.New());
+        var maths = new SubjectModel { Id = SubjectId.New(), SubjectName = "Mathematics", SubjectCategory = SubjectModel.Category.School };
+        host.Store.Store(host.SchoolLicense, [maths]);
+        await host.Get<IClientServerSynchronise>().SynchroniseSubject();
+        var students = await RegisteredAsync(host, new() { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA },
+            new() { Surname = "Eze", Firstname = "Obi", CurrentClassId = Jss1, ClassArmId = ArmA }, new() { Surname = "Bello", Firstname = "Sam", CurrentClassId = Jss2, RegistrationNumber = "B/001" });
+        await host.Get<ILocalDataAccess<StudentSubjectModel>>().Insert(new StudentSubjectModel
+        {
+            Id = StudentSubjectId.New(), LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId, ClassId = Jss1,
+            StudentId = students.Single(p => p.Surname == "Okafor").Id, SubjectList = [maths.Id]
+        });
+
+        using var ui = new PageContext(host);
+        ui.JSInterop.Setup<BrowserDimension>("getDimensions").SetResult(new BrowserDimension { Width = 1400 });
+        var page = ui.Render<AddStudent>();
+        page.WaitForAssertion(() => Assert.Contains("Bello", page.Markup));
+
+        await Set<RadzenDropDown<ClassId>>(page, Jss1);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Bello", page.Markup));
+        Assert.Contains("Eze", page.Markup);
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindComponent<RadzenDropDown<SubjectId>>().Instance.Data.Cast<object>().Count()));
+        await Set<RadzenDropDown<SubjectId>>(page, maths.Id);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Eze", page.Markup));
+        Assert.Contains("Okafor", page.Markup);
+
+        await Set<RadzenDropDown<SubjectId>>(page, SubjectId.Empty);
+        page.Find("input[type='search']").Input("Ez");
+        page.WaitForAssertion(() => Assert.DoesNotContain("Okafor", page.Markup));
+        Assert.Contains("Eze", page.Markup);
+
+        var export = page.InvokeAsync(() => page.FindComponent<Galrotro.UILibrary.Components.AAAComponent.DatagridHeaderComponent>().Instance.ExportChanged.InvokeAsync(UIApplicationLayer.Models.ExportTypeEnum.DownloadPdf));
+        var file = await Eventually(() => Task.FromResult(Directory.GetFiles(Functions.PreviewDirectory, "*.pdf").FirstOrDefault()));
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(await File.ReadAllBytesAsync(file));
+        var text = string.Concat(pdf.GetPages().Select(p => p.Text));
+        Assert.Contains("Okafor Ada", text.Replace("\n", " "));
     }
 }
