@@ -124,6 +124,7 @@ public class InventoryTests
         await using var host = await SignedInAsync();
         var (_, _, pen, ruler) = await SetUpAsync(host);
         using var ui = new PageContext(host);
+        var stocks = ui.Render<Stock>();
 
         var dialog = ui.Render<AddModifyStockDialog>(p => p.Add(d => d.Id, StockId.Empty));
         dialog.WaitForElement("input[placeholder='Enter Stock Narration']", TimeSpan.FromSeconds(10)).Change("First supply");
@@ -143,6 +144,7 @@ public class InventoryTests
         var summary = ui.Render<StockSummary>();
         summary.WaitForAssertion(() => Assert.Contains("title=\"24\"", summary.Markup), TimeSpan.FromSeconds(10));
         Assert.Contains("title=\"5\"", summary.Markup);
+        stocks.WaitForAssertion(() => Assert.Contains("Okafor Adaeze", stocks.Markup), TimeSpan.FromSeconds(10));
     }
 
     [Fact]
@@ -150,13 +152,14 @@ public class InventoryTests
     {
         await using var host = await SignedInAsync();
         var (piece, _, pen, _) = await SetUpAsync(host);
-        var student = new StudentDetailsModel { Id = StudentId.New(), LicenseId = host.SchoolLicense, Surname = "Okafor", Firstname = "Ada" };
+        var student = new StudentDetailsModel { Id = StudentId.New(), LicenseId = host.SchoolLicense, Surname = "Bello", Firstname = "Tunde" };
         await host.Get<ILocalDataAccess<StudentDetailsModel>>().Insert(student);
         await host.Get<ILocalDataAccess<StockModel>>().Insert(new StockModel { Id = StockId.New(), LicenseId = host.SchoolLicense, Stocks = [new() { ItemId = pen.Id, UnitId = piece.Id, Quantity = 10 }] });
         var sync = host.Get<IClientServerSynchronise>();
         await sync.SynchroniseStock();
         await sync.SynchroniseStockBooks();
         using var ui = new PageContext(host);
+        var sales = ui.Render<Galrotro.UILibrary.Components.Pages.Inventory.Sales>();
 
         var dialog = ui.Render<AddModifyStudentSalesDialog>(p => p.Add(d => d.Id, SalesId.Empty));
         Pick(dialog, 1, "Pen");
@@ -173,6 +176,7 @@ public class InventoryTests
         var summary = ui.Render<StockSummary>();
         summary.WaitForAssertion(() => Assert.Contains("Pen", summary.Markup), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain("title=\"10\"", summary.Markup);
+        sales.WaitForAssertion(() => Assert.Contains("Bello Tunde", sales.Markup), TimeSpan.FromSeconds(10));
 
         var deleted = await host.Get<IHttpClientService>().HttpClientDelete<QueryMessage, SalesId>(sale.Id, "Sales", "DeleteStudentSales", CancellationToken.None);
         Assert.Equal(QueryMessage.Status.Success, deleted.StatusCode);

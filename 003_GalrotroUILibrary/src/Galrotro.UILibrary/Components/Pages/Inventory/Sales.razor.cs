@@ -1,3 +1,15 @@
+using System.Linq.Expressions;
+using AsyncAwaitBestPractices;
+using CommonLibrary.Models;
+using CommonLibrary.Processor;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Radzen;
+using Radzen.Blazor;
+using UIApplicationLayer.DataAccess;
+using UIApplicationLayer.HttpClientServices;
+using UIApplicationLayer.Processors;
 using Galrotro.UILibrary.Components.MiniComponent;
 using Galrotro.UILibrary.Components.Pages.Sales;
 

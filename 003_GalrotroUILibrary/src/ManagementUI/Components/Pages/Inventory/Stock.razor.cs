@@ -354,7 +354,7 @@ public class Stock : ComponentBase
                             Duration = 4000
                         });
                     }
-                    else if (message.StatusCode == HttpStatusCode.OK)
+                    else if (message.StatusCode == QueryMessage.Status.Success)
                     {
                         await StockDb.Delete(p => p.Id == obj.Data.Id);
                         #pragma warning disable AsyncAwaitBestPractices
