@@ -89,6 +89,14 @@ public class InventoryTests
         Assert.Equal(("Carton", "Piece", 12d), (units.Single(p => p.Id == stored.MainUnitId).Name, units.Single(p => p.Id == stored.TargetUnitId).Name, stored.ConversionFactor));
         var page = ui.Render<UnitConverter>();
         page.WaitForAssertion(() => Assert.Contains("Carton", page.Markup), TimeSpan.FromSeconds(10));
+
+        // The pages' deletions: done once, refused for what the school does not hold.
+        var server = host.Get<IHttpClientService>();
+        Assert.Equal(QueryMessage.Status.Success, (await server.HttpClientDelete<QueryMessage, UnitConversionId>(stored.Id, "Inventory", "DeleteUnitConv", CancellationToken.None)).StatusCode);
+        Assert.Equal(QueryMessage.Status.HttpError, (await server.HttpClientDelete<QueryMessage, UnitConversionId>(stored.Id, "Inventory", "DeleteUnitConv", CancellationToken.None)).StatusCode);
+        Assert.Equal(QueryMessage.Status.Success, (await server.HttpClientDelete<QueryMessage, UnitId>(stored.MainUnitId, "Inventory", "DeleteUnit", CancellationToken.None)).StatusCode);
+        Assert.Equal(["Piece"], host.Store.Changed<UnitModel>(host.SchoolLicense).Select(p => p.Name));
+        Assert.Empty(host.Store.Changed<UnitConversionModel>(host.SchoolLicense));
     }
 
     [Fact]
@@ -145,6 +153,11 @@ public class InventoryTests
         summary.WaitForAssertion(() => Assert.Contains("title=\"24\"", summary.Markup), TimeSpan.FromSeconds(10));
         Assert.Contains("title=\"5\"", summary.Markup);
         stocks.WaitForAssertion(() => Assert.Contains("Okafor Adaeze", stocks.Markup), TimeSpan.FromSeconds(10));
+
+        // A receipt deleted takes its stock out of the book.
+        var receipt = host.Store.Changed<StockModel>(host.SchoolLicense).Single();
+        Assert.Equal(QueryMessage.Status.Success, (await host.Get<IHttpClientService>().HttpClientDelete<QueryMessage, StockId>(receipt.Id, "Inventory", "DeleteStock", CancellationToken.None)).StatusCode);
+        Assert.Equal((0, 0), (InStock(host, pen), InStock(host, ruler)));
     }
 
     [Fact]
