@@ -132,7 +132,6 @@ public class InventoryTests
         await using var host = await SignedInAsync();
         var (_, _, pen, ruler) = await SetUpAsync(host);
         using var ui = new PageContext(host);
-        var stocks = ui.Render<Stock>();
 
         var dialog = ui.Render<AddModifyStockDialog>(p => p.Add(d => d.Id, StockId.Empty));
         dialog.WaitForElement("input[placeholder='Enter Stock Narration']", TimeSpan.FromSeconds(10)).Change("First supply");
@@ -145,13 +144,14 @@ public class InventoryTests
         dialog.FindAll("button").Last().Click();
 
         await Eventually(() => host.Get<ILocalDataAccess<StockModel>>().Select(p => true).Result.SingleOrDefault());
-        // As the Stock page does on the dialog's success.
+        // As the Stock page does on the dialog's success (it is shown after, so that its own synchronisation does not race the deletion below).
         await host.Get<IClientServerSynchronise>().SynchroniseStock();
         await host.Get<IClientServerSynchronise>().SynchroniseStockBooks();
         Assert.Equal((24, 5), (InStock(host, pen), InStock(host, ruler)));
         var summary = ui.Render<StockSummary>();
         summary.WaitForAssertion(() => Assert.Contains("title=\"24\"", summary.Markup), TimeSpan.FromSeconds(10));
         Assert.Contains("title=\"5\"", summary.Markup);
+        var stocks = ui.Render<Stock>();
         stocks.WaitForAssertion(() => Assert.Contains("Okafor Adaeze", stocks.Markup), TimeSpan.FromSeconds(10));
 
         // A receipt deleted takes its stock out of the book.
@@ -172,7 +172,6 @@ public class InventoryTests
         await sync.SynchroniseStock();
         await sync.SynchroniseStockBooks();
         using var ui = new PageContext(host);
-        var sales = ui.Render<Galrotro.UILibrary.Components.Pages.Inventory.Sales>();
 
         var dialog = ui.Render<AddModifyStudentSalesDialog>(p => p.Add(d => d.Id, SalesId.Empty));
         Pick(dialog, 1, "Pen");
@@ -183,12 +182,14 @@ public class InventoryTests
         // The quantity field holds the line to the 10 in stock.
         var sale = await Eventually(() => host.Get<ILocalDataAccess<StudentSalesModel>>().Select(p => p.StudentId == student.Id).Result.SingleOrDefault());
         Assert.Equal(10, Assert.Single(sale.Sales).Quantity);
+        // As the Sales page does on the dialog's success.
         await sync.SynchroniseStudentSales();
         await sync.SynchroniseStockBooks();
         Assert.Equal(0, InStock(host, pen));
         var summary = ui.Render<StockSummary>();
         summary.WaitForAssertion(() => Assert.Contains("Pen", summary.Markup), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain("title=\"10\"", summary.Markup);
+        var sales = ui.Render<Galrotro.UILibrary.Components.Pages.Inventory.Sales>();
         sales.WaitForAssertion(() => Assert.Contains("Bello Tunde", sales.Markup), TimeSpan.FromSeconds(10));
 
         var deleted = await host.Get<IHttpClientService>().HttpClientDelete<QueryMessage, SalesId>(sale.Id, "Sales", "DeleteStudentSales", CancellationToken.None);
