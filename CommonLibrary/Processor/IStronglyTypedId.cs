@@ -6,13 +6,15 @@ using LiteDB;
 namespace CommonLibrary.Processor;
 
 /// <summary>
-/// A Guid id with a type of its own (ClassId, UserId...): written as the bare Guid in JSON and in LiteDB.
+/// A Guid id with a type of its own (ClassId, UserId...): written as the bare Guid in JSON and in LiteDB, ordered as its Guid.
 /// </summary>
-public interface IStronglyTypedId<TSelf> where TSelf : struct, IStronglyTypedId<TSelf>
+public interface IStronglyTypedId<TSelf> : IComparable<TSelf> where TSelf : struct, IStronglyTypedId<TSelf>
 {
     Guid Value { get; }
 
     static abstract TSelf From(Guid value);
+
+    int IComparable<TSelf>.CompareTo(TSelf other) => Value.CompareTo(other.Value);
 }
 
 public sealed class IdJsonConverter<T> : JsonConverter<T> where T : struct, IStronglyTypedId<T>
@@ -53,5 +55,7 @@ public static class IdMapping
 
         // The school's settings have no id of their own: there is one record per licence.
         BsonMapper.Global.Entity<Models.SchoolSettingsModel>().Id(p => p.LicenseId, false);
+        // The stock book has one record per item.
+        BsonMapper.Global.Entity<Models.StockBookModel>().Id(p => p.ItemId, false);
     }
 }

@@ -21,6 +21,8 @@ namespace GalrotroServer
             app.MapQuestion();
             app.MapExamination();
             app.MapAssessment();
+            app.MapInventory();
+            app.MapStudents();
             return app;
         }
     }

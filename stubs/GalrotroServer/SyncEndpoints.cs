@@ -28,9 +28,9 @@ public static class SyncEndpoints
         app.MapRecords<UnitModel>("Inventory/SyncUnits");
         app.MapRecords<UnitConversionModel>("Inventory/SyncUnitConv");
         app.MapRecords<ItemsModel>("Inventory/SyncItems");
-        app.MapRecords<StockModel>("Inventory/SyncStocks");
+        app.MapRecords<StockModel>("Inventory/SyncStocks", stored: InventoryEndpoints.PostStockBooks);
         app.MapRecords<StockBookModel>("Inventory/SyncStockBooks");
-        app.MapRecords<StudentSalesModel>("Sales/SyncStudentSales");
+        app.MapRecords<StudentSalesModel>("Sales/SyncStudentSales", stored: InventoryEndpoints.PostStockBooks);
         app.MapRecords<StudentDetailsModel>("Student/Sync");
         app.MapRecords<PrincipalTeachersCommentModel>("School/AutoComment");
         app.MapRecords<PaymentReceiptDto>("SchoolFees/SyncFeeReceipt");
@@ -38,7 +38,7 @@ public static class SyncEndpoints
         // Students captured on a device become the school's students.
         app.MapPost("/Student/SyncStudent", (DataQueryModel<List<AddStudentDto>> query, HttpContext context, ServerStore store) =>
         {
-            store.Store(context.Caller().LicenseId, query.Data.Select(Functions.MapData<AddStudentDto, StudentDetailsModel>), context.BearerToken());
+            store.Store(context.Caller().LicenseId, query.Data.Select(p => StudentEndpoints.Admit(store, context.Caller().LicenseId, p)), context.BearerToken());
             return query.Data;
         });
 
@@ -83,8 +83,11 @@ public static class SyncEndpoints
         app.Map("/Websocket/Connect", Connect);
     }
 
-    /// <summary>A route of the form of the [SyncServer] declarations: uploads are stored, GetAll and GetAllSinceLastUpdated read.</summary>
-    private static void MapRecords<T>(this WebApplication app, string route, Action<ServerStore, LicenseId>? beforeRead = null)
+    /// <summary>
+    /// A route of the form of the [SyncServer] declarations: uploads are stored (then <paramref name="stored"/> runs, for what the
+    /// server keeps from them), GetAll and GetAllSinceLastUpdated read (after <paramref name="beforeRead"/>).
+    /// </summary>
+    private static void MapRecords<T>(this WebApplication app, string route, Action<ServerStore, LicenseId>? beforeRead = null, Action<ServerStore, LicenseId>? stored = null)
         => app.MapPost($"/{route}", (DataQueryModel<List<T>> query, HttpContext context, ServerStore store) =>
         {
             if (query.TypeEnum is QueryTypeEnum.GetAll or QueryTypeEnum.GetAllSinceLastUpdated)
@@ -93,9 +96,15 @@ public static class SyncEndpoints
             {
                 QueryTypeEnum.GetAll => store.Changed<T>(context.Caller().LicenseId),
                 QueryTypeEnum.GetAllSinceLastUpdated => store.Changed<T>(context.Caller().LicenseId, query.LastModified),
-                _ => store.Store(context.Caller().LicenseId, query.Data ?? [], context.BearerToken()),
+                _ => Stored(store.Store(context.Caller().LicenseId, query.Data ?? [], context.BearerToken()), () => stored?.Invoke(store, context.Caller().LicenseId)),
             };
         });
+
+    private static List<T> Stored<T>(List<T> records, Action then)
+    {
+        then();
+        return records;
+    }
 
     /// <summary>
     /// The program's web socket (the bearer token was checked before): it answers DeleteListItem with the school's deletions and each

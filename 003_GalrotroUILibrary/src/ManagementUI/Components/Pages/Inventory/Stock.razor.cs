@@ -236,7 +236,7 @@ public class Stock : ComponentBase
                 #pragma warning restore AsyncAwaitBestPractices
                 
                 await LoadStock(_skip, _pageSize, true);
-                StateHasChanged();
+                await InvokeAsync(StateHasChanged);
                 DialogService.Close();
             });
 
@@ -354,7 +354,7 @@ public class Stock : ComponentBase
                             Duration = 4000
                         });
                     }
-                    else if (message.StatusCode == HttpStatusCode.OK)
+                    else if (message.StatusCode == QueryMessage.Status.Success)
                     {
                         await StockDb.Delete(p => p.Id == obj.Data.Id);
                         #pragma warning disable AsyncAwaitBestPractices
