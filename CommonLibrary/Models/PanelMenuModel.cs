@@ -47,6 +47,7 @@ public class PanelMenuModel
         Page(ParentMenuEnum.Settings, "Registration Numbers", "pin", "/School/RegistrationNumber", Roles.EditingRegNumberFormats, Roles.DeleteRegNumberFormats),
         Page(ParentMenuEnum.Settings, "School Details", "school", "/School/SchoolDetails", Roles.ModifySchoolDetails),
         Page(ParentMenuEnum.Settings, "Settings", "tune", "/School/Settings", Roles.Admin),
+        Page(ParentMenuEnum.Staff, "Staff", "badge", "/Staff/ViewStaff", Roles.RegisterStaff),
         Page(ParentMenuEnum.Staff, "Staff Roles", "admin_panel_settings", "/Staff/Roles"),
         Page(ParentMenuEnum.Staff, "Teacher Subjects", "assignment_ind", "/Teacher/AssignSubject"),
         Page(ParentMenuEnum.Staff, "Class Teachers", "supervisor_account", "/Teacher/AssignClassTeacher"),

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace CommonLibrary.Models;
 
 public record StaffModel : CommonUserModel
@@ -5,7 +7,7 @@ public record StaffModel : CommonUserModel
     public StaffModel.UserCategory Category { get; set; }
     public string DbName { get; set; } = string.Empty;
     public string DbPassword { get; set; } = string.Empty;
-    public StudentDetailsModel.GenderEnum Gender { get; set; }
+    public Sex Gender { get; set; }
     public bool IsAccountActive { get; set; }
     public bool IsPasswordReset { get; set; }
     public DateTimeOffset LastModified { get; set; }
@@ -16,10 +18,16 @@ public record StaffModel : CommonUserModel
     public enum Sex
     {
         None,
+        Male,
+        Female,
     }
 
     public enum UserCategory
     {
         None,
+        [Display(Name = "Teaching Staff")]
+        Teaching,
+        [Display(Name = "Non-Teaching Staff")]
+        NonTeaching,
     }
 }

@@ -10,9 +10,8 @@ public static class SyncEndpoints
 {
     public static void MapSync(this WebApplication app)
     {
-        // The [SyncServer] declarations of the program, then the hand-written syncs of the same form.
+        // The [SyncServer] declarations of the program (User/Synchronise: StaffEndpoints), then the hand-written syncs of the same form.
         app.MapRecords<SchoolDetailsModel>("School/SyncSchoolDetails");
-        app.MapRecords<StaffModel>("User/Synchronise");
         app.MapRecords<SchoolClassesModel>("Class/SyncClass");
         app.MapRecords<ClassArmsModel>("Class/SyncClassArm");
         app.MapRecords<DepartmentModel>("Department/Synchronise");
@@ -47,7 +46,7 @@ public static class SyncEndpoints
         app.MapGet("/Question/All", (HttpContext context, ServerStore store) => store.Changed<QuestionModel>(context.Caller().LicenseId));
         app.MapGet("/Moderation/Moderators", (HttpContext context, ServerStore store) => store.Changed<ModerationTeamModel>(context.Caller().LicenseId));
         app.MapGet("/Teacher/QuerySubject/{id:guid}", (Guid id, HttpContext context, ServerStore store) =>
-            store.Changed<TeachersSubjectModel>(context.Caller().LicenseId).Where(p => p.TeacherId.Value == id));
+            store.Changed<TeachersSubjectModel>(context.Caller().LicenseId).Where(p => p.TeacherId.Value == id || StaffEndpoints.IsAdministrator(store, new UserId(id))));
         app.MapGet("/School/QueryRegNumber/{skip:int}/{take:int}", (int skip, int take, HttpContext context, ServerStore store) =>
             store.Changed<RegistrationNumberModel>(context.Caller().LicenseId).Skip(skip).Take(take));
 

@@ -88,7 +88,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 13 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using ManagementUI;
     
     #line default
     #line hidden
@@ -96,7 +95,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 14 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using ManagementUI.Layout;
     
     #line default
     #line hidden
@@ -104,7 +102,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 15 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using ManagementUI.Layout.NavMenu;
     
     #line default
     #line hidden
@@ -128,7 +125,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 18 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Microsoft.AspNetCore.Components.QuickGrid;
     
     #line default
     #line hidden
@@ -136,7 +132,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 19 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Galrotro.UILibrary.Layout;
     
     #line default
     #line hidden
@@ -168,7 +163,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 23 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using UIApplicationLayer.JavaScriptInterops;
     
     #line default
     #line hidden
@@ -176,7 +170,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 24 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using UIApplicationLayer.Processors.Events;
     
     #line default
     #line hidden
@@ -192,7 +185,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 26 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using UIApplicationLayer.DataAccess.DbAccess;
     
     #line default
     #line hidden
@@ -200,7 +192,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 27 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using PSC.Blazor.Components.BrowserDetect;
     
     #line default
     #line hidden
@@ -216,7 +207,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 29 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Blazored.LocalStorage;
     
     #line default
     #line hidden
@@ -224,7 +214,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 31 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using BootstrapBlazor.PdfReader;
     
     #line default
     #line hidden
@@ -232,7 +221,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 32 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Microsoft.AspNetCore.Components.Web.Extensions;
     
     #line default
     #line hidden
@@ -240,7 +228,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 33 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using BootstrapBlazor.PdfViewer;
     
     #line default
     #line hidden
@@ -248,7 +235,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 34 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using CommonLibrary.Validators;
     
     #line default
     #line hidden
@@ -319,7 +305,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 43 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using BootstrapBlazor.Components;
     
     #line default
     #line hidden
@@ -335,7 +320,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 45 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Galrotro.UILibrary.Components.Pages.Academic;
     
     #line default
     #line hidden
@@ -357,7 +341,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 51 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Galrotro.UILibrary.Components.Pages.Student;
     
     #line default
     #line hidden
@@ -373,7 +356,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 53 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Galrotro.UILibrary.Components.Pages.Finance;
     
     #line default
     #line hidden
@@ -381,7 +363,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 54 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Galrotro.UILibrary.Components.Pages.Setup;
     
     #line default
     #line hidden
@@ -389,7 +370,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 55 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using Galrotro.UILibrary.Layout.NavMenu;
     
     #line default
     #line hidden
@@ -405,7 +385,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 57 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using TinyMCE.Blazor;
     
     #line default
     #line hidden
@@ -468,7 +447,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 88 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using BootstrapBlazor.ChartJs;
     
     #line default
     #line hidden
@@ -515,7 +493,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 94 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using CommonLibrary.ResultModels;
     
     #line default
     #line hidden
@@ -523,7 +500,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 95 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using CommonLibrary._Helper.GeneralModal;
     
     #line default
     #line hidden
@@ -547,7 +523,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 98 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using CommonLibrary.Templates;
     
     #line default
     #line hidden
@@ -563,7 +538,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 100 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\_Imports.razor"
-    using CommonLibrary.ResultModels.Student;
     
     #line default
     #line hidden
@@ -571,7 +545,6 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     
     #nullable restore
     #line 2 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\Components\Pages\Staff\StaffRole.razor"
-    using CommonLibrary._Helper.DateResources;
     
     #line default
     #line hidden
@@ -946,7 +919,7 @@ staff.Othernames
                         __builder4.AddContent(97, 
 #nullable restore
 #line 50 "D:\AllProgram\GalrotroSchoolManagement\Galrotro.UILibrary\Components\Pages\Staff\StaffRole.razor"
-                                   role.GetDisplayDescription()
+                                   role.Description()
 
 #line default
 #line hidden
@@ -1081,7 +1054,7 @@ IEnumerable<Roles>? _target;
 
             });
         }
-        else if (response.StatusCode == QueryStatus.success)
+        else if (response.StatusCode == QueryMessage.Status.Success)
         {
             Sync.SynchroniseStaff().SafeFireAndForget();
             Sync1.SynchroniseRole().SafeFireAndForget();
@@ -1116,7 +1089,7 @@ IEnumerable<Roles>? _target;
     }
 
 
-    private void ShowTooltip(ElementReference elementReference, Roles role) => TooltipService.Open(elementReference, role.GetDisplayDescription());        
+    private void ShowTooltip(ElementReference elementReference, Roles role) => TooltipService.Open(elementReference, role.Description());        
 
 #line default
 #line hidden

@@ -197,7 +197,7 @@ public class AssignClassTeacher : ComponentBase
     {
         if (firstRender)
         {
-            var browserType = await JsRuntime.GetBrowserSize();
+            var browserType = await GetRf.GetBrowserSize(JsRuntime);
             _wrap = browserType is BrowserSizeEnum.Small or BrowserSizeEnum.Medium ? FlexWrap.Wrap : FlexWrap.NoWrap;
         }
     }

@@ -1,6 +1,3 @@
-using Galrotro.UILibrary.Components.Helpers;
-using CommonLibrary.Authentication;
-using CommonLibrary.Delegates;
 using CommonLibrary.Models;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
@@ -117,6 +114,7 @@ public partial class AssignSubject
     private async Task PrepareTemplate()
     {
         List<TeachersSubjectModel> assignedSubjects = await TeacherSubjectDb.Select(p => p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId);
+        _allTeacherSubjects = assignedSubjects;
 
         _alreadyAssignedSubjects.Clear();
         if (assignedSubjects.Count > 0)
@@ -239,7 +237,7 @@ public partial class AssignSubject
         }
         else
         {
-            if (response.StatusCode != LoginResultMessageEnum.Success)
+            if (response.StatusCode != QueryMessage.Status.Success)
             {
                 WeakReferenceMessenger.Default.Send(new AlertDisplayModel
                 {
