@@ -94,4 +94,34 @@ public class StaffTests
         var result = await login.Login(new CommonUserModel { Email = "amina@galrotro.school", Password = mail.Password }, CancellationToken.None);
         Assert.Equal("/Login?Error=disabled", Assert.IsType<RedirectResult>(result).Url);
     }
+
+    [Fact]
+    public async Task TheAdministratorGivesAMemberTheRolesOfASubjectTeacherAndTheirRolesChange()
+    {
+        var (host, session) = await SignedInAsync();
+        await using var _host = host;
+        using var ui = new PageContext(host);
+        var bello = (await TwoStaffAsync(host, ui))[0];
+
+        var page = ui.Render<StaffRole>();
+        page.WaitForElement(".rz-dropdown");
+        Pick(page, 0, "Bello Amina");
+        foreach (var role in new[] { Roles.SubjectTeacher, Roles.Teacher })
+        {
+            page.WaitForElement($".rz-picklist-source-wrapper li[aria-label='{role}']").Click();
+            page.FindAll(".rz-picklist button").First(b => b.TextContent.Trim() == "keyboard_arrow_right").Click();
+        }
+        page.FindAll("button").First(b => b.TextContent.Contains("Save")).Click();
+        page.WaitForAssertion(() => Assert.Contains("Roles of Bello Amina saved", ui.Alerts), TimeSpan.FromSeconds(15));
+
+        var roles = await host.Get<IHttpClientService>().HttpClientQueryGet<UserRolesModel>($"{bello.Id}", "User", "Roles", CancellationToken.None);
+        Assert.Equal([Roles.SubjectTeacher, Roles.Teacher], roles!.Roles.Order());
+
+        // Only an administrator gets the role editor: any other user sees the roles they hold.
+        session.ClearRoles();
+        session.Roles([Roles.Teacher]);
+        var own = ui.Render<StaffRole>();
+        Assert.DoesNotContain("Select Staff", own.Markup);
+        Assert.Contains("Teacher", own.Find(".rz-data-grid").TextContent);
+    }
 }
