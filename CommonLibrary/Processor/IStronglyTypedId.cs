@@ -6,13 +6,15 @@ using LiteDB;
 namespace CommonLibrary.Processor;
 
 /// <summary>
-/// A Guid id with a type of its own (ClassId, UserId...): written as the bare Guid in JSON and in LiteDB.
+/// A Guid id with a type of its own (ClassId, UserId...): written as the bare Guid in JSON and in LiteDB, ordered as its Guid.
 /// </summary>
-public interface IStronglyTypedId<TSelf> where TSelf : struct, IStronglyTypedId<TSelf>
+public interface IStronglyTypedId<TSelf> : IComparable<TSelf> where TSelf : struct, IStronglyTypedId<TSelf>
 {
     Guid Value { get; }
 
     static abstract TSelf From(Guid value);
+
+    int IComparable<TSelf>.CompareTo(TSelf other) => Value.CompareTo(other.Value);
 }
 
 public sealed class IdJsonConverter<T> : JsonConverter<T> where T : struct, IStronglyTypedId<T>

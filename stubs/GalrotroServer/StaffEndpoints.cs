@@ -18,6 +18,7 @@ public class SentMail
 
 public static class StaffEndpoints
 {
+    private static readonly Lock NewAccounts = new();
     private const string PasswordCharacters = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789#@";
 
     private static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
@@ -35,10 +36,14 @@ public static class StaffEndpoints
             if (query.TypeEnum is QueryTypeEnum.GetAll or QueryTypeEnum.GetAllSinceLastUpdated)
                 return store.Changed<StaffModel>(school, query.TypeEnum == QueryTypeEnum.GetAll ? default : query.LastModified);
 
-            var staff = (query.Data ?? []).Select(member => store.Staff.FindById(member.Id.Value) is { } old
-                ? member with { IsPasswordReset = old.IsPasswordReset, DbName = old.DbName }
-                : NewAccount(store, logger, member));
-            return store.Store(school, staff.ToList(), context.BearerToken());
+            // One upload at a time, so that a member uploaded twice at once gets one account.
+            lock (NewAccounts)
+            {
+                var staff = (query.Data ?? []).Select(member => store.Staff.FindById(member.Id.Value) is { } old
+                    ? member with { IsPasswordReset = old.IsPasswordReset, DbName = old.DbName }
+                    : NewAccount(store, logger, member));
+                return store.Store(school, staff.ToList(), context.BearerToken());
+            }
         });
 
         app.MapPost("/User/SetPassword", (StaffModel request, HttpContext context) =>
