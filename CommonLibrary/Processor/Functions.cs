@@ -65,14 +65,14 @@ public static class Functions
     public static async Task LogErrorToDbAsync(Exception ex, string source)
         => await LogError.ErrorLog(source, 0, string.Empty, ex.GetType().Name, ex.Message);
 
-    /// <summary>A list position written in Roman numerals (1 → I, 4 → IV); lower case when upperCase is false.</summary>
+    /// <summary>The number in Roman numerals (4 -> IV), upper or lower case.</summary>
     public static string ToRomanNumeral(int number, bool upperCase = true)
     {
-        (int Value, string Numeral)[] numerals = [(1000, "M"), (900, "CM"), (500, "D"), (400, "CD"), (100, "C"), (90, "XC"), (50, "L"), (40, "XL"), (10, "X"), (9, "IX"), (5, "V"), (4, "IV"), (1, "I")];
-        var roman = new System.Text.StringBuilder();
-        foreach (var (value, numeral) in numerals)
+        var roman = string.Empty;
+        foreach (var (value, numeral) in new[] { (1000, "M"), (900, "CM"), (500, "D"), (400, "CD"), (100, "C"), (90, "XC"),
+                     (50, "L"), (40, "XL"), (10, "X"), (9, "IX"), (5, "V"), (4, "IV"), (1, "I") })
             for (; number >= value; number -= value)
-                roman.Append(numeral);
-        return upperCase ? roman.ToString() : roman.ToString().ToLowerInvariant();
+                roman += numeral;
+        return upperCase ? roman : roman.ToLowerInvariant();
     }
 }
