@@ -4,7 +4,7 @@ public record TeachersSubjectModel
 {
     public DateTime Added { get; set; }
     public ClassId ClassId { get; set; }
-    public TeacherSubjectId Id { get; set; }
+    public int Id { get; set; }
     public DateTimeOffset LastModified { get; set; }
     public LicenseId LicenseId { get; set; }
     public SessionId SessionId { get; set; }

@@ -262,12 +262,3 @@ public readonly record struct UserId(Guid Value) : IStronglyTypedId<UserId>
     public static UserId From(Guid value) => new(value);
     public override string ToString() => Value.ToString();
 }
-
-[JsonConverter(typeof(IdJsonConverter<TeacherSubjectId>))]
-public readonly record struct TeacherSubjectId(Guid Value) : IStronglyTypedId<TeacherSubjectId>
-{
-    public static readonly TeacherSubjectId Empty = default;
-    public static TeacherSubjectId New() => new(Guid.NewGuid());
-    public static TeacherSubjectId From(Guid value) => new(value);
-    public override string ToString() => Value.ToString();
-}

@@ -18,7 +18,7 @@ public class SentMail
 
 public static class StaffEndpoints
 {
-    private static readonly Lock NewAccounts = new();
+    private static readonly Lock Allocating = new();
     private const string PasswordCharacters = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789#@";
 
     private static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
@@ -37,7 +37,7 @@ public static class StaffEndpoints
                 return store.Changed<StaffModel>(school, query.TypeEnum == QueryTypeEnum.GetAll ? default : query.LastModified);
 
             // One upload at a time, so that a member uploaded twice at once gets one account.
-            lock (NewAccounts)
+            lock (Allocating)
             {
                 var staff = (query.Data ?? []).Select(member => store.Staff.FindById(member.Id.Value) is { } old
                     ? member with { IsPasswordReset = old.IsPasswordReset, DbName = old.DbName }
@@ -89,8 +89,13 @@ public static class StaffEndpoints
             if (store.Changed<StaffModel>(school).FirstOrDefault(p => p.Id == request.TeacherId) is not { } teacher)
                 return Refused("Teacher not found");
 
-            var old = store.Changed<TeachersSubjectModel>(school).FirstOrDefault(p => p.TeacherId == request.TeacherId && p.SessionId == request.SessionId && p.TermId == request.TermId);
-            store.Store(school, [request with { Id = old?.Id ?? request.Id, Added = old?.Added ?? request.Added }], context.BearerToken());
+            lock (Allocating)
+            {
+                // A teacher's first record of the term gets the next number of the records' ids.
+                var old = store.Changed<TeachersSubjectModel>(school).FirstOrDefault(p => p.TeacherId == request.TeacherId && p.SessionId == request.SessionId && p.TermId == request.TermId);
+                var id = old?.Id ?? store.Records(typeof(TeachersSubjectModel)).FindAll().Select(d => d["_id"].AsInt32).DefaultIfEmpty().Max() + 1;
+                store.Store(school, [request with { Id = id, Added = old?.Added ?? request.Added }], context.BearerToken());
+            }
             return Done($"{request.Subjects.Count} subject(s) assigned to {teacher.Fullname()}");
         });
 

@@ -208,7 +208,6 @@ public partial class AssignSubject
         {
             selectedTeacher = new TeachersSubjectModel
             {
-                Id = TeacherSubjectId.New(),
                 Added = DateTime.Now,
                 LicenseId = SessionVariables.LicenseId,
                 SessionId = SessionVariables.SessionId,
