@@ -23,6 +23,7 @@ namespace GalrotroServer
             app.MapAssessment();
             app.MapInventory();
             app.MapStudents();
+            app.MapStaff();
             return app;
         }
     }
