@@ -75,7 +75,7 @@ public sealed class PdfReport
             if (header)
                 _page.DrawRectangle(XBrushes.LightGray, box);
             _page.DrawRectangle(XPens.Gray, box);
-            _page.DrawString(Fit(i < cells.Count ? cells[i] : string.Empty, header ? _bold : _font, widths[i] - 6), header ? _bold : _font, XBrushes.Black, x + 3, _y + 11);
+            _page.DrawString(Fit(i < cells.Count ? cells[i] ?? string.Empty : string.Empty, header ? _bold : _font, widths[i] - 6), header ? _bold : _font, XBrushes.Black, x + 3, _y + 11);
             x += widths[i];
         }
         _y += RowHeight;

@@ -74,7 +74,7 @@ public static class StudentEndpoints
             return student;
 
         var format = store.Changed<RegistrationNumberModel>(school).FirstOrDefault(p => p.ClassIds.Contains(student.CurrentClassId));
-        var numbered = students.Count(p => p.Id != student.Id && format?.ClassIds.Contains(p.CurrentClassId) == true && p.RegistrationNumber != string.Empty);
+        var numbered = students.Count(p => p.Id != student.Id && format?.ClassIds.Contains(p.CurrentClassId) == true && !string.IsNullOrEmpty(p.RegistrationNumber));
         return student with { RegistrationNumber = old?.RegistrationNumber is { Length: > 0 } kept ? kept : format is null ? string.Empty : RegistrationNumber(format, numbered) };
     }
 

@@ -4,6 +4,8 @@ using CommonLibrary.Processor;
 using Galrotro.UILibrary.Components.Pages.Student;
 using Galrotro.UILibrary.Processors;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
+using UIApplicationLayer.HttpClientServices;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.Processors;
@@ -94,7 +96,7 @@ public class StudentTests
     private static async Task<List<StudentDetailsModel>> RegisteredAsync(TestHost host, params AddStudentDto[] captures)
     {
         foreach (var capture in captures)
-            await host.Get<ILocalDataAccess<AddStudentDto>>().Insert(capture with { Id = StudentId.New(), LicenseId = host.SchoolLicense, Passport = [1] });
+            await host.Get<ILocalDataAccess<AddStudentDto>>().Insert(capture with { Id = StudentId.New(), LicenseId = host.SchoolLicense, Passport = [1], Gender = StudentDetailsModel.GenderEnum.Male, DateOfBirth = new DateOnly(2014, 1, 1) });
         await host.Get<IClientServerSynchronization>().SynchroniseStudents();
         return await host.Get<ILocalDataAccess<StudentDetailsModel>>().Select(p => p.LicenseId == host.SchoolLicense);
     }
@@ -139,5 +141,70 @@ public class StudentTests
         using var pdf = UglyToad.PdfPig.PdfDocument.Open(await File.ReadAllBytesAsync(file));
         var text = string.Concat(pdf.GetPages().Select(p => p.Text));
         Assert.Contains("Okafor Ada", text.Replace("\n", " "));
+        Assert.DoesNotContain("Bello", text);
+    }
+
+    [Fact]
+    public async Task AStudentIsModifiedAndSuspendedInTheDialogAndDeletedFromTheListsContextMenu()
+    {
+        await using var host = await SchoolAsync();
+        var students = await RegisteredAsync(host, new() { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA }, new() { Surname = "Bello", Firstname = "Sam", CurrentClassId = Jss2, RegistrationNumber = "B/001" });
+        using var ui = new PageContext(host);
+        ui.JSInterop.Setup<BrowserDimension>("getDimensions").SetResult(new BrowserDimension { Width = 1400 });
+
+        var dialog = ui.Render<AddModifyStudentDialog>(p => p.Add(d => d.Id, students.Single(p => p.Surname == "Okafor").Id));
+        dialog.WaitForElement("input[placeholder='Enter Firstname']").Change("adaeze");
+        await Set<RadzenRadioButtonList<StudentDetailsModel.StatusEnum>>(dialog, StudentDetailsModel.StatusEnum.Suspended);
+        dialog.Find("button[type='submit']").Click();
+        var modified = await Eventually(() => Task.FromResult(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense).SingleOrDefault(p => p.Firstname == "Adaeze")));
+        Assert.Equal((StudentDetailsModel.StatusEnum.Suspended, "JS/001", 1), (modified.Status, modified.RegistrationNumber, modified.Passport.Length));
+
+        var menu = ui.Render<RadzenContextMenu>();
+        var confirm = ui.Render<RadzenDialog>();
+        var page = ui.Render<AddStudent>();
+        page.WaitForAssertion(() => Assert.Contains("Bello", page.Markup));
+        await page.InvokeAsync(() => page.FindAll("td").First(p => p.TextContent.Contains("Bello")).ContextMenu());
+        menu.WaitForElement("li.rz-navigation-item");
+        menu.FindAll("li.rz-navigation-item").Single(p => p.TextContent.Contains("Delete")).Click();
+        confirm.WaitForElement("button");
+        confirm.FindAll("button").Single(p => p.TextContent.Trim() == "Delete").Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Bello", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense), p => p.Surname == "Bello");
+    }
+
+    [Fact]
+    public async Task AStudentCapturedWhileTheServerIsUnreachableStaysHereAndIsSentOnceItAnswers()
+    {
+        await using var host = await SchoolAsync();
+        var settings = host.Get<IConfiguration>();
+        var serverUrl = settings["ServerUrl"];
+        settings["ServerUrl"] = "http://127.0.0.1:9";
+        await RegisteredAsync(host, new AddStudentDto { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA });
+        Assert.Empty(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense));
+        Assert.Single(await host.Get<ILocalDataAccess<AddStudentDto>>().Select(p => true));
+
+        settings["ServerUrl"] = serverUrl;
+        await host.Get<IClientServerSynchronization>().SynchroniseStudents();
+        var sent = Assert.Single(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense));
+        await host.Get<IClientServerSynchronization>().SynchroniseStudents();
+        Assert.Equal(sent.LastModified, Assert.Single(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense)).LastModified);
+        Assert.Empty(await host.Get<ILocalDataAccess<AddStudentDto>>().Select(p => true));
+        Assert.Single(await host.Get<ILocalDataAccess<StudentDetailsModel>>().Select(p => p.LicenseId == host.SchoolLicense));
+    }
+
+    [Fact]
+    public async Task TheServerNumbersStudentsOfAFormattedClassInTurnAndKeepsNumbersGivenOrAlreadyMade()
+    {
+        await using var host = await SchoolAsync();
+        AddStudentDto[] captures = [.. new[] { (Jss1, ""), (Jss1, ""), (Jss1, "OWN/7"), (Jss2, "") }.Select((p, i) => new AddStudentDto
+            { Id = StudentId.New(), Surname = $"S{i}", Firstname = "F", CurrentClassId = p.Item1, RegistrationNumber = p.Item2 })];
+        Task<List<AddStudentDto>?> Send(params AddStudentDto[] students) => host.Get<IHttpClientService>().HttpClientQuery<List<AddStudentDto>>(
+            new DataQueryModel<List<AddStudentDto>> { TypeEnum = QueryTypeEnum.Create, Data = [.. students] }, "Student", "SyncStudent", CancellationToken.None);
+
+        await Send(captures);
+        await Send(captures[0] with { Firstname = "Modified" });
+
+        var stored = host.Store.Changed<StudentDetailsModel>(host.SchoolLicense).OrderBy(p => p.Surname);
+        Assert.Equal(["JS/001", "JS/002", "OWN/7", ""], stored.Select(p => p.RegistrationNumber ?? ""));
     }
 }
