@@ -19,6 +19,7 @@ namespace GalrotroServer
             app.MapSync();
             app.MapSetup();
             app.MapStudents();
+            app.MapQuestion();
             return app;
         }
     }
