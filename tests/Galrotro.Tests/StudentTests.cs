@@ -207,4 +207,61 @@ public class StudentTests
         var stored = host.Store.Changed<StudentDetailsModel>(host.SchoolLicense).OrderBy(p => p.Surname);
         Assert.Equal(["JS/001", "JS/002", "OWN/7", ""], stored.Select(p => p.RegistrationNumber ?? ""));
     }
+
+    /// <summary>
+    /// A class teacher of JSS 1 A signed in (the state a teacher's sign-in leaves) in the school's current session and term, with two
+    /// students of his class, two subjects, and their subjects of the last term on the server.
+    /// </summary>
+    private static async Task<(TestHost, List<StudentDetailsModel>, SubjectModel[])> ClassTeacherAsync()
+    {
+        var host = await SchoolAsync();
+        var students = await RegisteredAsync(host, new AddStudentDto { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA },
+            new AddStudentDto { Surname = "Eze", Firstname = "Obi", CurrentClassId = Jss1, ClassArmId = ArmA });
+        var session = host.Get<UserLocalData>();
+        (session.AdminId, session.UserId, session.SessionId, session.TermId) = (host.AdminId, UserId.New(), SessionId.New(), TermId.New());
+        SubjectModel[] subjects = [new() { Id = SubjectId.New(), SubjectName = "Mathematics", SubjectCategory = SubjectModel.Category.Both }, new() { Id = SubjectId.New(), SubjectName = "English", SubjectCategory = SubjectModel.Category.Both }];
+        host.Store.Store(host.SchoolLicense, subjects);
+        host.Store.Store(host.SchoolLicense, [new SchoolSessionModel { Id = session.SessionId, SessionName = "2026/2027", IsSessionActive = true }]);
+        host.Store.Store(host.SchoolLicense, [new TermModel { Id = session.TermId, TermName = "Second Term", IsActive = true }]);
+        host.Store.Store(host.SchoolLicense, students.Select(p => new StudentSubjectModel
+            { Id = StudentSubjectId.New(), StudentId = p.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = TermId.New(), SubjectList = [subjects[0].Id] }));
+        await host.Get<IClientServerSynchronise>().SynchroniseSubject();
+        await host.Get<ILocalDataAccess<ClassTeacherModel>>().Insert(new ClassTeacherModel
+            { Id = ClassTeacherId.New(), LicenseId = host.SchoolLicense, TeacherId = session.UserId, ClassId = Jss1, ClassArmId = ArmA, SessionId = session.SessionId, TermId = session.TermId });
+        return (host, students, subjects);
+    }
+
+    private static List<StudentSubjectModel> CurrentSubjects(TestHost host)
+        => host.Store.Changed<StudentSubjectModel>(host.SchoolLicense).Where(p => p.TermId == host.Get<UserLocalData>().TermId).ToList();
+
+    [Fact]
+    public async Task AClassTeacherAssignsSubjectsToTwoStudentsAndRemovesOneAssignment()
+    {
+        var (host, students, subjects) = await ClassTeacherAsync();
+        await using var _ = host;
+        using var ui = new PageContext(host);
+        var menu = ui.Render<RadzenContextMenu>();
+        var confirm = ui.Render<RadzenDialog>();
+        var page = ui.Render<AssignStudentSubject>();
+
+        foreach (var student in students)
+        {
+            page.WaitForAssertion(() => Assert.Contains(student.Firstname, page.FindComponent<RadzenDropDown<StudentId>>().Markup));
+            await Set<RadzenDropDown<StudentId>>(page, student.Id);
+            await Set<RadzenDropDown<IEnumerable<SubjectId>>>(page, subjects.Select(p => p.Id).ToList());
+            page.FindAll("button").Single(p => p.TextContent.Contains("Save")).Click();
+            await Eventually(() => Task.FromResult(CurrentSubjects(host).FirstOrDefault(p => p.StudentId == student.Id)));
+        }
+        Assert.All(CurrentSubjects(host), p => Assert.Equal(subjects.Select(q => q.Id).Order(), p.SubjectList.Order()));
+
+        page.WaitForAssertion(() => Assert.Contains("Eze", page.Find(".rz-data-grid").TextContent));
+        await page.InvokeAsync(() => page.FindAll(".rz-data-grid td div").First(p => p.TextContent.Contains("Eze")).ContextMenu());
+        menu.WaitForElement("li.rz-navigation-item");
+        menu.FindAll("li.rz-navigation-item").Single(p => p.TextContent.Contains("Delete")).Click();
+        confirm.WaitForElement("button");
+        confirm.FindAll("button").Single(p => p.TextContent.Trim() == "Delete").Click();
+
+        page.WaitForAssertion(() => Assert.DoesNotContain("Eze", page.Find(".rz-data-grid").TextContent));
+        Assert.Equal([students.Single(p => p.Surname == "Okafor").Id], CurrentSubjects(host).Select(p => p.StudentId));
+    }
 }

@@ -30,3 +30,10 @@ public class IosContextMenuModel
     public Guid Id { get; set; }
     public Microsoft.AspNetCore.Components.Web.MouseEventArgs MouseEvent { get; set; } = new();
 }
+
+/// <summary>The items of a student row's context menu.</summary>
+public enum StudentContextMenuModel
+{
+    Modify,
+    Delete
+}

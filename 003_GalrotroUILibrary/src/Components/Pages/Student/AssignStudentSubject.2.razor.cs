@@ -1,7 +1,6 @@
 using AsyncAwaitBestPractices;
 using BootstrapBlazor.Components;
 using CommonLibrary.Enums;
-using CommonLibrary.Events;
 using CommunityToolkit.Mvvm.Messaging;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
@@ -13,19 +12,20 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.Event;
 
 namespace Galrotro.UILibrary.Components.Pages.Student;
 
 [Authorize]
-[Route("/Students/AssignSubject")]
-public partial class AssignStudentSubject : ComponentBase
+public partial class AssignStudentSubject : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages (its OnSave closes the open dialog).
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     protected override async Task OnInitializedAsync()
     {
         if (!WeakReferenceMessenger.Default.IsRegistered<SuccessfulActionModel>(this))
         {
-            WeakReferenceMessenger.Default.Register<SuccessfulActionModel>(this, LoadStudentSubjects);
+            WeakReferenceMessenger.Default.Register<SuccessfulActionModel>(this, OnSave);
         }
 
         _subjects = await SubjectDb.Select(p => p.LicenseId == SessionVariables.LicenseId);

@@ -1,6 +1,5 @@
 using AsyncAwaitBestPractices;
 using CommonLibrary.Models;
-using CommonLibrary.Models.ApplicationUser;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
 using CommunityToolkit.Mvvm.Messaging;
@@ -18,7 +17,6 @@ using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
 using UIApplicationLayer.Models;
 using UIApplicationLayer.Processors;
-using UIApplicationLayer.ViewModel;
 
 namespace Galrotro.UILibrary.Components.Pages.Student;
 
@@ -153,92 +151,10 @@ public partial class AssignStudentSubject
     private bool _isVisible;
 
 
-    private async Task LoadAssignedSubjects()
-    {
-        _target = [];
-        _source = [];
-
-        var loadingSubject = new List<SubjectModel>();
-
-        var res = await ClassTeacherDb.GetUserClassTeacherForTheTerm(SessionVariables.Session);
-
-        if (res == null)
-        {
-            _isVisible = false;
-            return;
-        }
-
-        _classTeacher = res;
-
-        var selectedClassResult = await ClassDb.GetRecordById(_classTeacher.ClassId);
-        var selectedArm = await ArmDb.GetRecordById(_classTeacher.ClassArmId);
-
-        _allClassesArm = await ArmDb.GetAllRecords();
-
-        _allClassStudents = await StudentDb.GetAllRecords();
-
-        _allClassStudents = _allClassStudents.Where(x => x.ClassId == _classTeacher.ClassId)
-            .Where(x => x.ArmId == _classTeacher.ClassArmId).Where(x => x.SessionId == _classTeacher.SessionId)
-            .Where(x => x.Left == false).ToList();
-
-        _assignedClassStudents = _allClassStudents;
-
-        loadingSubject = await SubjectDb.GetAllRecords();
-
-        _classStudents = _allClassStudents;
-
-        _subjects = loadingSubject;
-
-
-        _assignedClassSubjectsList = await StudentSubjectDb.GetAllRecords();
 
 
 
-        _arrangedSubjectsIds = new List<SubjectId>();
 
-        var arrangedSubjects = new List<SubjectModel>();
-        var total = 0;
-        var studentCount = _allClassStudents.Count;
-        var arrangedSubjectTaker = new Dictionary<SubjectModel, int>();
-
-        foreach (var subjectModel in _subjects)
-        {
-            var takeForEach = _assignedClassSubjectsList.Count(p =>
-                p.AdmissionNumber == subjectModel.AdmissionNumber && p.SessionId == _classTeacher.SessionId);
-
-            arrangedSubjectTaker.Add(subjectModel, takeForEach);
-
-            total += takeForEach;
-        }
-
-        var sortedTaker = arrangedSubjectTaker.OrderByDescending(p => p.Value);
-
-        foreach (var sort in sortedTaker)
-        {
-            arrangedSubjects.Add(sort.Key);
-            _arrangedSubjectsIds.Add(sort.Key.SubjectId);
-        }
-
-        _source = _subjects.Select(p => p.SubjectId).ToList();
-
-
-        _isVisible = true;
-    }
-
-
-    protected override async Task OnInitializedAsync()
-    {
-    }
-
-
-    private async Task LoadAdminInterface()
-    {
-        _allClassesArm = await ArmDb.GetAllRecords();
-
-        _allClassStudents = await StudentDb.GetAllRecords();
-
-        _classes = await ClassDb.GetAllRecords();
-    }
 
     private async Task StudentSelected()
     {
@@ -262,14 +178,11 @@ public partial class AssignStudentSubject
     }
 
 
-    private async Task Save()
-    {
-    }
 
 
     private void RowRightClick(DataGridCellMouseEventArgs<StudentDetailsModel> obj)
     {
-        ContextMenu(obj, obj.Data);
+        RowContextMenu(obj).SafeFireAndForget();
     }
 
     private void IosContextMenu(IosContextMenuModel obj)

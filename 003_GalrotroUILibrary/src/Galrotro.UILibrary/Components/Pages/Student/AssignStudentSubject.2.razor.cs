@@ -1,11 +1,8 @@
 using AsyncAwaitBestPractices;
 using BootstrapBlazor.Components;
-using Galrotro.UILibrary.Components.Dialog;
 using CommonLibrary.Models;
-using CommonLibrary.Models.Extensions;
 using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
-using CommonLibrary.Protos;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -16,11 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using UIApplicationLayer.Authentication;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.Events;
-using UIApplicationLayer.Logger;
-using UIApplicationLayer.Mapper;
 
 using SchoolClassesModel = CommonLibrary.Models.SchoolClassesModel;
 using UserModel = CommonLibrary.Models.UserModel;
@@ -30,7 +23,6 @@ using UserLocalData = CommonLibrary.Processor.UserLocalData;
 namespace Galrotro.UILibrary.Components.Pages.Student
 {
     [Authorize]
-    [Route("/Students/AssignSubject")]
     public partial class AssignStudentSubject : ComponentBase
     {
         private async Task StudentSelected(StudentId studentId)
@@ -82,6 +74,7 @@ namespace Galrotro.UILibrary.Components.Pages.Student
 
             await StudentSubjectDb.Update(studentSubject1, nameof(Save));
             Sync.SynchroniseStudentSubject().SafeFireAndForget();
+            WeakReferenceMessenger.Default.Send(new SuccessfulActionModel { IsActionSuccessful = true });
             WeakReferenceMessenger.Default.Send(new AlertDisplayModel { AllowClose = false, AlertStyle = Radzen.AlertStyle.Success, Variant = Radzen.Variant.Filled, Message = "Student Subjects Updated" });
             _selectedStudent = StudentId.Empty;
             await InvokeAsync(StateHasChanged);

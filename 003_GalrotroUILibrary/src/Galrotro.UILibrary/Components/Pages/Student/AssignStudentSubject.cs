@@ -14,7 +14,6 @@ using CommonLibrary.Processor;
 namespace Galrotro.UILibrary.Components.Pages.Student
 {
     [Authorize]
-    [Microsoft.AspNetCore.Components.Route("/Students/AssignSubject")]
     public partial class AssignStudentSubject : ComponentBase
     {
         async Task LoadAdminInterface()

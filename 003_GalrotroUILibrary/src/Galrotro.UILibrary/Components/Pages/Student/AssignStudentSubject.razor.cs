@@ -13,7 +13,7 @@ namespace Galrotro.UILibrary.Components.Pages.Student
     public partial class AssignStudentSubject : ComponentBase
     {
         // This method is called when a row is right-clicked
-        async Task RowContextMenu(DataGridRowMouseEventArgs<StudentDetailsModel> args)
+        async Task RowContextMenu(DataGridCellMouseEventArgs<StudentDetailsModel> args)
         {
             // Prevent the context menu from opening automatically
             ContextMenuService.Close();
@@ -82,11 +82,13 @@ namespace Galrotro.UILibrary.Components.Pages.Student
 
                                     #endregion****Fail to Connect****
                                 }
-                                else if (delete.StatusCode == QueryMessage.Status.OK || delete.StatusCode == QueryMessage.Status.AlreadyExists)
+                                else if (delete.StatusCode == QueryMessage.Status.Success || delete.StatusCode == QueryMessage.Status.AlreadyExists)
                                 {
 
                                     ////Synchronise local Data
+                                    await StudentSubjectDb.Delete(p => p.Id == studentSubject.Id);
                                     Sync.SynchroniseStudentSubject().SafeFireAndForget();
+                                    WeakReferenceMessenger.Default.Send(new SuccessfulActionModel { IsActionSuccessful = true });
 
                                     //Display notification
                                     WeakReferenceMessenger.Default.Send(new NotificationMessage()
@@ -120,7 +122,7 @@ namespace Galrotro.UILibrary.Components.Pages.Student
                             case 1:
                                 //Display Edit Student Subject
                                 _selectedStudent = studentSubject.StudentId;
-                                await StudentSelected();
+                                await StudentSelected(_selectedStudent);
                                 break;
                         }
                     }
@@ -135,65 +137,6 @@ namespace Galrotro.UILibrary.Components.Pages.Student
         }
 
         //Load Subject based on current selected Student
-        async Task StudentSelected()
-        {
-            try
-            {
-                #region StudentClassSubject
-                var studentSubject = _assignedClassSubjectsList.FirstOrDefault(p => p.StudentId == _selectedStudent);
-
-                if (studentSubject != null)
-                {
-                    #region GetDefaulted Subjects
-
-                    _assignSubjectForm = new AssignSubjectsModel()
-                    {
-                        Id = studentSubject.Id,
-                        StudentId = studentSubject.StudentId,
-                        SessionId = studentSubject.SessionId,
-                        TermId = studentSubject.TermId,
-                        ClassId = studentSubject.ClassId,
-                        SubjectList = studentSubject.SubjectList,
-                    };
-
-
-                    //Update Scores list
-                    _scores.Clear();
-                    if (studentSubject.SubjectList.Count > 0)
-                    {
-                        _subjects = _subjects.Where(p => !studentSubject.SubjectList.Exists(q => q == p.Id)).ToList();
-                        //Change Button to Update
-                        _submit = "Update";
-                    }
-
-                    await GetAssessmentRecords(false);
-
-                    #endregion
-                }
-                else
-                {
-                    _assignSubjectForm = new AssignSubjectsModel();
-
-                    //Reload Assigned Subjects
-                    await LoadAssignedSubjects();
-                    _subjects = _classSubjects;
-                    _scores = _classTeacher.AssessmentSetting.Select(p => new ScoreModel() { SheetName = p.SheetName, OutOf = p.OutOf, }).ToList();
-
-                    //Change Button to Assign
-                    _submit = "Assign";
-
-                    //Call GetScoresAsync
-                    await GetScoresAsync();
-                }
-
-                _currentStepIndex = 0;
-                #endregion
-            }
-            catch (Exception ex)
-            {
-                Functions.LogErrorToDbAsync(ex, GetType().Name);
-            }
-        }
 
         #region **************Students Subject class*************
 

@@ -1,15 +1,12 @@
-using Galrotro.UILibrary.Components.Controls.Base;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.Services.SignalRService;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 
 namespace Galrotro.UILibrary.Components.Pages.Student;
 
 [Authorize]
-[Route("/Students/AssignSubject")]
 public partial class AssignStudentSubject : ComponentBase
 {
     #region Query Filters
@@ -35,7 +32,7 @@ public partial class AssignStudentSubject : ComponentBase
                 || p.Othernames.Contains(search))
             && _assignedClassSubjectsList.Select(a => a.StudentId).Any(a => a == p.Id),
             0, 5000,
-            source: "AdminSearchBox");
+            callerMethod: "AdminSearchBox");
         _assignedClassStudents = result
             .OrderBy(p => p.Surname)
             .ThenBy(p => p.Firstname)
@@ -69,7 +66,7 @@ public partial class AssignStudentSubject : ComponentBase
             _expression = _expression.AndAlso(p => selectedSubjectStudents.Select(studentSubjectModel => studentSubjectModel.StudentId).Any(q => q == p.Id));
         }
 
-        var result = await StudentDb.Select(_expression, 0, 5000, source: "AdminQueryStudent");
+        var result = await StudentDb.Select(_expression, 0, 5000, callerMethod: "AdminQueryStudent");
         _assignedClassStudents = result
             .Where(p => _assignedClassSubjectsList.Any(q => q.StudentId == p.Id))
             .OrderBy(p => p.Surname)
