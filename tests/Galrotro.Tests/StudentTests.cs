@@ -79,7 +79,7 @@ public class StudentTests
         dialog.Find("button[type='submit']").Click();
         await Fill(dialog, "Bello", "Sam", Jss2);
         dialog.Find("button[type='submit']").Click();
-        Assert.Equal(["Surname or Firstname cannot be empty", "Registration Number cannot be empty if Registration Number Format has been declared."], ui.Alerts);
+        dialog.WaitForAssertion(() => Assert.Equal(["Surname or Firstname cannot be empty", "Registration Number cannot be empty if Registration Number Format has been declared."], ui.Alerts.ToArray()));
 
         await Fill(dialog, "okafor", "ada", Jss1);
         dialog.Find("button[type='submit']").Click();
@@ -223,8 +223,9 @@ public class StudentTests
         host.Store.Store(host.SchoolLicense, subjects);
         host.Store.Store(host.SchoolLicense, [new SchoolSessionModel { Id = session.SessionId, SessionName = "2026/2027", IsSessionActive = true }]);
         host.Store.Store(host.SchoolLicense, [new TermModel { Id = session.TermId, TermName = "Second Term", IsActive = true }]);
+        var lastTerm = TermId.New();
         host.Store.Store(host.SchoolLicense, students.Select(p => new StudentSubjectModel
-            { Id = StudentSubjectId.New(), StudentId = p.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = TermId.New(), SubjectList = [subjects[0].Id] }));
+            { Id = StudentSubjectId.New(), StudentId = p.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = lastTerm, SubjectList = [subjects[0].Id] }));
         await host.Get<IClientServerSynchronise>().SynchroniseSubject();
         await host.Get<ILocalDataAccess<ClassTeacherModel>>().Insert(new ClassTeacherModel
             { Id = ClassTeacherId.New(), LicenseId = host.SchoolLicense, TeacherId = session.UserId, ClassId = Jss1, ClassArmId = ArmA, SessionId = session.SessionId, TermId = session.TermId });
@@ -263,5 +264,27 @@ public class StudentTests
 
         page.WaitForAssertion(() => Assert.DoesNotContain("Eze", page.Find(".rz-data-grid").TextContent));
         Assert.Equal([students.Single(p => p.Surname == "Okafor").Id], CurrentSubjects(host).Select(p => p.StudentId));
+    }
+
+    [Fact]
+    public async Task AClassTeacherMigratesLastTermsSubjectsOfHisStudentsToTheCurrentTerm()
+    {
+        var (host, students, subjects) = await ClassTeacherAsync();
+        await using var _ = host;
+        using var ui = new PageContext(host);
+        var dialogs = ui.Render<RadzenDialog>();
+        var page = ui.Render<AssignStudentSubject>();
+
+        page.WaitForAssertion(() => Assert.Contains("Migrate Previous Subjects", page.Markup));
+        page.FindAll("button").Single(p => p.TextContent.Contains("Migrate Previous Subjects")).Click();
+        dialogs.WaitForState(() => dialogs.FindComponents<RadzenPickList<StudentSubjectModel>>().Count == 1);
+        var pickList = dialogs.FindComponent<RadzenPickList<StudentSubjectModel>>();
+        dialogs.WaitForAssertion(() => Assert.Equal(2, pickList.Instance.Source.Count()));
+        await dialogs.InvokeAsync(() => pickList.Instance.TargetChanged.InvokeAsync(pickList.Instance.Source));
+        dialogs.FindAll("button").Single(p => p.TextContent.Contains("Save")).Click();
+
+        await Eventually(() => Task.FromResult(CurrentSubjects(host) is { Count: 2 } moved ? moved : null));
+        Assert.All(CurrentSubjects(host), p => Assert.Equal([subjects[0].Id], p.SubjectList));
+        Assert.Equal(students.Select(p => p.Id).Order(), CurrentSubjects(host).Select(p => p.StudentId).Order());
     }
 }

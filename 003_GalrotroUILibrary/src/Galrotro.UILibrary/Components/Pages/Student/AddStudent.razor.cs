@@ -23,8 +23,11 @@ namespace Galrotro.UILibrary.Components.Pages.Student;
 
 [Authorize]
 [Route("/Students/AddStudent")]
-public class AddStudent : ComponentBase
+public class AddStudent : ComponentBase, IDisposable
 {
+	// A page left behind stops hearing the saves of other pages.
+	public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
 	[Inject] private UserLocalData SessionVariables { get; set; } = null!;
 	[Inject] private ILocalDataAccess<ClassArmsModel> ArmDb { get; set; } = default!;
 	[Inject] private ILocalDataAccess<SchoolClassesModel> ClassDb { get; set; } = default!;
