@@ -102,16 +102,20 @@ public class StudentTests
     }
 
     [Fact]
-    public async Task TheListIsFilteredByClassAndSubjectAndSearchedAndExportsTheListedStudentsAsAPdf()
+    public async Task TheListIsFilteredByClassArmAndSubjectAndSearchedAndExportsTheListedStudentsAsAPdf()
     {
         await using var host = await SchoolAsync();
         var session = host.Get<UserLocalData>();
         (session.SessionId, session.TermId) = (SessionId.New(), TermId.New());
         var maths = new SubjectModel { Id = SubjectId.New(), SubjectName = "Mathematics", SubjectCategory = SubjectModel.Category.School };
+        var armB = new ClassArmsModel { Id = ClassArmId.New(), ClassId = Jss1, Name = "B" };
+        host.Store.Store(host.SchoolLicense, [armB]);
         host.Store.Store(host.SchoolLicense, [maths]);
         await host.Get<IClientServerSynchronise>().SynchroniseSubject();
+        await host.Get<IClientServerSynchronise>().SynchroniseClassArm();
         var students = await RegisteredAsync(host, new() { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA },
-            new() { Surname = "Eze", Firstname = "Obi", CurrentClassId = Jss1, ClassArmId = ArmA }, new() { Surname = "Bello", Firstname = "Sam", CurrentClassId = Jss2, RegistrationNumber = "B/001" });
+            new() { Surname = "Eze", Firstname = "Obi", CurrentClassId = Jss1, ClassArmId = ArmA }, new() { Surname = "Bello", Firstname = "Sam", CurrentClassId = Jss2, RegistrationNumber = "B/001" },
+            new() { Surname = "Musa", Firstname = "Ali", CurrentClassId = Jss1, ClassArmId = armB.Id });
         await host.Get<ILocalDataAccess<StudentSubjectModel>>().Insert(new StudentSubjectModel
         {
             Id = StudentSubjectId.New(), LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId, ClassId = Jss1,
@@ -125,6 +129,10 @@ public class StudentTests
 
         await Set<RadzenDropDown<ClassId>>(page, Jss1);
         page.WaitForAssertion(() => Assert.DoesNotContain("Bello", page.Markup));
+        Assert.Contains("Musa", page.Markup);
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindComponent<RadzenDropDown<ClassArmId>>().Instance.Data.Cast<object>().Count()));
+        await Set<RadzenDropDown<ClassArmId>>(page, ArmA);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Musa", page.Markup));
         Assert.Contains("Eze", page.Markup);
         page.WaitForAssertion(() => Assert.Equal(2, page.FindComponent<RadzenDropDown<SubjectId>>().Instance.Data.Cast<object>().Count()));
         await Set<RadzenDropDown<SubjectId>>(page, maths.Id);
