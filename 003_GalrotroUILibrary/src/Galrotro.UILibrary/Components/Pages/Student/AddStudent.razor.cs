@@ -364,7 +364,6 @@ public class AddStudent : ComponentBase, IDisposable
 				_count = _studentIds.Count;
 				_isGridLoading = false;
 
-				await studentGrid.Reload();
 				await InvokeAsync(StateHasChanged);
 			});
 		}

@@ -142,7 +142,8 @@ namespace Galrotro.UILibrary.Components.Pages.Student
 
         private async void OnSave(object sender, SuccessfulActionModel result)
         {
-            if (!result.IsActionSuccessful) return;
+            // The administrator's view has no class of its own to reload (and reads none).
+            if (!result.IsActionSuccessful || _classTeacher is null) return;
 
             //Close Dialog
             DialogService.Close();
