@@ -18,7 +18,10 @@ public class StudentTests
     private static readonly ClassId Jss1 = ClassId.New(), Jss2 = ClassId.New();
     private static readonly ClassArmId ArmA = ClassArmId.New();
 
-    /// <summary>Signed in, with two classes (JSS 1 with an arm and a registration-number format, JSS 2 without either) on the server and here.</summary>
+    /// <summary>
+    /// Signed in, with two classes (JSS 1 with an arm and a registration-number format, JSS 2 without either) on the server and here,
+    /// and the format of another class read first.
+    /// </summary>
     private static async Task<TestHost> SchoolAsync()
     {
         var host = await TestHost.StartAsync();
@@ -29,7 +32,7 @@ public class StudentTests
         {
             Id = RegNumberId.New(), ClassIds = [Jss1],
             Formats = [new() { Format = Formatter.TextFormatter, Value = "js" }, new() { Format = Formatter.Separator, Value = "slash" }, new() { Format = Formatter.IncrementalNumberFormatter, AdditionalValue = 3 }]
-        }]);
+        }, new RegistrationNumberModel { Id = new(new Guid("00000000-0000-0000-0000-000000000001")), ClassIds = [ClassId.New()], Formats = [new() { Format = Formatter.TextFormatter, Value = "ss" }] }]);
         await host.Get<IClientServerSynchronise>().SynchroniseClass();
         await host.Get<IClientServerSynchronise>().SynchroniseClassArm();
         await host.Get<IClientServerSynchronization>().SynchroniseRegistrationNumber();

@@ -257,7 +257,7 @@ public class AddModifyStudentDialog : ComponentBase
             return;
         }
 
-        var checkRegNumber = await RegDb.SelectOne(p => p.LicenseId == SessionVariables.LicenseId);
+        var checkRegNumber = await RegDb.SelectOne(p => p.LicenseId == SessionVariables.LicenseId && p.ClassIds.Contains(_addModify.CurrentClassId));
 
         if (checkRegNumber is null || !checkRegNumber.ClassIds.Contains(_addModify.CurrentClassId))
         {
