@@ -40,14 +40,15 @@ public static class StudentEndpoints
             return earlier.Where(p => p.SessionId == last?.SessionId && p.TermId == last.TermId).ToList();
         });
 
-        // Each student's subjects of an earlier term become his subjects of the current term, unless he has some already.
+        // Each student's subjects of an earlier term become his subjects of the current term in his current class, unless he has some already.
         app.MapPost("/Student/MigratePreviousSubjects", (List<StudentSubjectModel> subjects, HttpContext context) =>
         {
             var school = context.Caller().LicenseId;
             var (session, term) = Current(store, school);
             var assigned = store.Changed<StudentSubjectModel>(school).Where(p => p.SessionId == session && p.TermId == term).Select(p => p.StudentId).ToHashSet();
+            var classes = store.Changed<StudentDetailsModel>(school).ToDictionary(p => p.Id, p => p.CurrentClassId);
             var moved = store.Store(school, subjects.Where(p => !assigned.Contains(p.StudentId)).DistinctBy(p => p.StudentId)
-                .Select(p => p with { Id = StudentSubjectId.New(), SessionId = session, TermId = term }), context.BearerToken());
+                .Select(p => p with { Id = StudentSubjectId.New(), SessionId = session, TermId = term, ClassId = classes.GetValueOrDefault(p.StudentId, p.ClassId) }), context.BearerToken());
             return Done($"{moved.Count} student(s) subjects migrated");
         });
 
