@@ -4,6 +4,8 @@ using CommonLibrary.Processor;
 using Galrotro.UILibrary.Components.Pages.Student;
 using Galrotro.UILibrary.Processors;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
+using UIApplicationLayer.HttpClientServices;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.Processors;
@@ -16,7 +18,10 @@ public class StudentTests
     private static readonly ClassId Jss1 = ClassId.New(), Jss2 = ClassId.New();
     private static readonly ClassArmId ArmA = ClassArmId.New();
 
-    /// <summary>Signed in, with two classes (JSS 1 with an arm and a registration-number format, JSS 2 without either) on the server and here.</summary>
+    /// <summary>
+    /// Signed in, with two classes (JSS 1 with an arm and a registration-number format, JSS 2 without either) on the server and here,
+    /// and the format of another class read first.
+    /// </summary>
     private static async Task<TestHost> SchoolAsync()
     {
         var host = await TestHost.StartAsync();
@@ -27,7 +32,7 @@ public class StudentTests
         {
             Id = RegNumberId.New(), ClassIds = [Jss1],
             Formats = [new() { Format = Formatter.TextFormatter, Value = "js" }, new() { Format = Formatter.Separator, Value = "slash" }, new() { Format = Formatter.IncrementalNumberFormatter, AdditionalValue = 3 }]
-        }]);
+        }, new RegistrationNumberModel { Id = new(new Guid("00000000-0000-0000-0000-000000000001")), ClassIds = [ClassId.New()], Formats = [new() { Format = Formatter.TextFormatter, Value = "ss" }] }]);
         await host.Get<IClientServerSynchronise>().SynchroniseClass();
         await host.Get<IClientServerSynchronise>().SynchroniseClassArm();
         await host.Get<IClientServerSynchronization>().SynchroniseRegistrationNumber();
@@ -77,7 +82,7 @@ public class StudentTests
         dialog.Find("button[type='submit']").Click();
         await Fill(dialog, "Bello", "Sam", Jss2);
         dialog.Find("button[type='submit']").Click();
-        Assert.Equal(["Surname or Firstname cannot be empty", "Registration Number cannot be empty if Registration Number Format has been declared."], ui.Alerts);
+        dialog.WaitForAssertion(() => Assert.Equal(["Surname or Firstname cannot be empty", "Registration Number cannot be empty if Registration Number Format has been declared."], ui.Alerts.ToArray()));
 
         await Fill(dialog, "okafor", "ada", Jss1);
         dialog.Find("button[type='submit']").Click();
@@ -94,22 +99,26 @@ public class StudentTests
     private static async Task<List<StudentDetailsModel>> RegisteredAsync(TestHost host, params AddStudentDto[] captures)
     {
         foreach (var capture in captures)
-            await host.Get<ILocalDataAccess<AddStudentDto>>().Insert(capture with { Id = StudentId.New(), LicenseId = host.SchoolLicense, Passport = [1] });
+            await host.Get<ILocalDataAccess<AddStudentDto>>().Insert(capture with { Id = StudentId.New(), LicenseId = host.SchoolLicense, Passport = [1], Gender = StudentDetailsModel.GenderEnum.Male, DateOfBirth = new DateOnly(2014, 1, 1) });
         await host.Get<IClientServerSynchronization>().SynchroniseStudents();
         return await host.Get<ILocalDataAccess<StudentDetailsModel>>().Select(p => p.LicenseId == host.SchoolLicense);
     }
 
     [Fact]
-    public async Task TheListIsFilteredByClassAndSubjectAndSearchedAndExportsTheListedStudentsAsAPdf()
+    public async Task TheListIsFilteredByClassArmAndSubjectAndSearchedAndExportsTheListedStudentsAsAPdf()
     {
         await using var host = await SchoolAsync();
         var session = host.Get<UserLocalData>();
         (session.SessionId, session.TermId) = (SessionId.New(), TermId.New());
         var maths = new SubjectModel { Id = SubjectId.New(), SubjectName = "Mathematics", SubjectCategory = SubjectModel.Category.School };
+        var armB = new ClassArmsModel { Id = ClassArmId.New(), ClassId = Jss1, Name = "B" };
+        host.Store.Store(host.SchoolLicense, [armB]);
         host.Store.Store(host.SchoolLicense, [maths]);
         await host.Get<IClientServerSynchronise>().SynchroniseSubject();
+        await host.Get<IClientServerSynchronise>().SynchroniseClassArm();
         var students = await RegisteredAsync(host, new() { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA },
-            new() { Surname = "Eze", Firstname = "Obi", CurrentClassId = Jss1, ClassArmId = ArmA }, new() { Surname = "Bello", Firstname = "Sam", CurrentClassId = Jss2, RegistrationNumber = "B/001" });
+            new() { Surname = "Eze", Firstname = "Obi", CurrentClassId = Jss1, ClassArmId = ArmA }, new() { Surname = "Bello", Firstname = "Sam", CurrentClassId = Jss2, RegistrationNumber = "B/001" },
+            new() { Surname = "Musa", Firstname = "Ali", CurrentClassId = Jss1, ClassArmId = armB.Id });
         await host.Get<ILocalDataAccess<StudentSubjectModel>>().Insert(new StudentSubjectModel
         {
             Id = StudentSubjectId.New(), LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId, ClassId = Jss1,
@@ -123,6 +132,10 @@ public class StudentTests
 
         await Set<RadzenDropDown<ClassId>>(page, Jss1);
         page.WaitForAssertion(() => Assert.DoesNotContain("Bello", page.Markup));
+        Assert.Contains("Musa", page.Markup);
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindComponent<RadzenDropDown<ClassArmId>>().Instance.Data.Cast<object>().Count()));
+        await Set<RadzenDropDown<ClassArmId>>(page, ArmA);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Musa", page.Markup));
         Assert.Contains("Eze", page.Markup);
         page.WaitForAssertion(() => Assert.Equal(2, page.FindComponent<RadzenDropDown<SubjectId>>().Instance.Data.Cast<object>().Count()));
         await Set<RadzenDropDown<SubjectId>>(page, maths.Id);
@@ -139,5 +152,150 @@ public class StudentTests
         using var pdf = UglyToad.PdfPig.PdfDocument.Open(await File.ReadAllBytesAsync(file));
         var text = string.Concat(pdf.GetPages().Select(p => p.Text));
         Assert.Contains("Okafor Ada", text.Replace("\n", " "));
+        Assert.DoesNotContain("Bello", text);
+    }
+
+    [Fact]
+    public async Task AStudentIsModifiedAndSuspendedInTheDialogAndDeletedFromTheListsContextMenu()
+    {
+        await using var host = await SchoolAsync();
+        var students = await RegisteredAsync(host, new() { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA }, new() { Surname = "Bello", Firstname = "Sam", CurrentClassId = Jss2, RegistrationNumber = "B/001" });
+        using var ui = new PageContext(host);
+        ui.JSInterop.Setup<BrowserDimension>("getDimensions").SetResult(new BrowserDimension { Width = 1400 });
+
+        var dialog = ui.Render<AddModifyStudentDialog>(p => p.Add(d => d.Id, students.Single(p => p.Surname == "Okafor").Id));
+        dialog.WaitForElement("input[placeholder='Enter Firstname']").Change("adaeze");
+        await Set<RadzenRadioButtonList<StudentDetailsModel.StatusEnum>>(dialog, StudentDetailsModel.StatusEnum.Suspended);
+        dialog.Find("button[type='submit']").Click();
+        var modified = await Eventually(() => Task.FromResult(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense).SingleOrDefault(p => p.Firstname == "Adaeze")));
+        Assert.Equal((StudentDetailsModel.StatusEnum.Suspended, "JS/001", 1), (modified.Status, modified.RegistrationNumber, modified.Passport.Length));
+
+        var menu = ui.Render<RadzenContextMenu>();
+        var confirm = ui.Render<RadzenDialog>();
+        var page = ui.Render<AddStudent>();
+        page.WaitForAssertion(() => Assert.Contains("Bello", page.Markup));
+        await page.InvokeAsync(() => page.FindAll("td").First(p => p.TextContent.Contains("Bello")).ContextMenu());
+        menu.WaitForElement("li.rz-navigation-item");
+        menu.FindAll("li.rz-navigation-item").Single(p => p.TextContent.Contains("Delete")).Click();
+        confirm.WaitForElement("button");
+        confirm.FindAll("button").Single(p => p.TextContent.Trim() == "Delete").Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Bello", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense), p => p.Surname == "Bello");
+    }
+
+    [Fact]
+    public async Task AStudentCapturedWhileTheServerIsUnreachableStaysHereAndIsSentOnceItAnswers()
+    {
+        await using var host = await SchoolAsync();
+        var settings = host.Get<IConfiguration>();
+        var serverUrl = settings["ServerUrl"];
+        settings["ServerUrl"] = "http://127.0.0.1:9";
+        await RegisteredAsync(host, new AddStudentDto { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA });
+        Assert.Empty(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense));
+        Assert.Single(await host.Get<ILocalDataAccess<AddStudentDto>>().Select(p => true));
+
+        settings["ServerUrl"] = serverUrl;
+        await host.Get<IClientServerSynchronization>().SynchroniseStudents();
+        var sent = Assert.Single(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense));
+        await host.Get<IClientServerSynchronization>().SynchroniseStudents();
+        Assert.Equal(sent.LastModified, Assert.Single(host.Store.Changed<StudentDetailsModel>(host.SchoolLicense)).LastModified);
+        Assert.Empty(await host.Get<ILocalDataAccess<AddStudentDto>>().Select(p => true));
+        Assert.Single(await host.Get<ILocalDataAccess<StudentDetailsModel>>().Select(p => p.LicenseId == host.SchoolLicense));
+    }
+
+    [Fact]
+    public async Task TheServerNumbersStudentsOfAFormattedClassInTurnAndKeepsNumbersGivenOrAlreadyMade()
+    {
+        await using var host = await SchoolAsync();
+        AddStudentDto[] captures = [.. new[] { (Jss1, ""), (Jss1, ""), (Jss1, "OWN/7"), (Jss2, "") }.Select((p, i) => new AddStudentDto
+            { Id = StudentId.New(), Surname = $"S{i}", Firstname = "F", CurrentClassId = p.Item1, RegistrationNumber = p.Item2 })];
+        Task<List<AddStudentDto>?> Send(params AddStudentDto[] students) => host.Get<IHttpClientService>().HttpClientQuery<List<AddStudentDto>>(
+            new DataQueryModel<List<AddStudentDto>> { TypeEnum = QueryTypeEnum.Create, Data = [.. students] }, "Student", "SyncStudent", CancellationToken.None);
+
+        await Send(captures);
+        await Send(captures[0] with { Firstname = "Modified" });
+
+        var stored = host.Store.Changed<StudentDetailsModel>(host.SchoolLicense).OrderBy(p => p.Surname);
+        Assert.Equal(["JS/001", "JS/002", "OWN/7", ""], stored.Select(p => p.RegistrationNumber ?? ""));
+    }
+
+    /// <summary>
+    /// A class teacher of JSS 1 A signed in (the state a teacher's sign-in leaves) in the school's current session and term, with two
+    /// students of his class, two subjects, and their subjects of the last term on the server.
+    /// </summary>
+    private static async Task<(TestHost, List<StudentDetailsModel>, SubjectModel[])> ClassTeacherAsync()
+    {
+        var host = await SchoolAsync();
+        var students = await RegisteredAsync(host, new AddStudentDto { Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, ClassArmId = ArmA },
+            new AddStudentDto { Surname = "Eze", Firstname = "Obi", CurrentClassId = Jss1, ClassArmId = ArmA });
+        var session = host.Get<UserLocalData>();
+        (session.AdminId, session.UserId, session.SessionId, session.TermId) = (host.AdminId, UserId.New(), SessionId.New(), TermId.New());
+        SubjectModel[] subjects = [new() { Id = SubjectId.New(), SubjectName = "Mathematics", SubjectCategory = SubjectModel.Category.Both }, new() { Id = SubjectId.New(), SubjectName = "English", SubjectCategory = SubjectModel.Category.Both }];
+        host.Store.Store(host.SchoolLicense, subjects);
+        host.Store.Store(host.SchoolLicense, [new SchoolSessionModel { Id = session.SessionId, SessionName = "2026/2027", IsSessionActive = true }]);
+        host.Store.Store(host.SchoolLicense, [new TermModel { Id = session.TermId, TermName = "Second Term", IsActive = true }]);
+        var lastTerm = TermId.New();
+        host.Store.Store(host.SchoolLicense, students.Select(p => new StudentSubjectModel
+            { Id = StudentSubjectId.New(), StudentId = p.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = lastTerm, SubjectList = [subjects[0].Id] }));
+        await host.Get<IClientServerSynchronise>().SynchroniseSubject();
+        await host.Get<ILocalDataAccess<ClassTeacherModel>>().Insert(new ClassTeacherModel
+            { Id = ClassTeacherId.New(), LicenseId = host.SchoolLicense, TeacherId = session.UserId, ClassId = Jss1, ClassArmId = ArmA, SessionId = session.SessionId, TermId = session.TermId });
+        return (host, students, subjects);
+    }
+
+    private static List<StudentSubjectModel> CurrentSubjects(TestHost host)
+        => host.Store.Changed<StudentSubjectModel>(host.SchoolLicense).Where(p => p.TermId == host.Get<UserLocalData>().TermId).ToList();
+
+    [Fact]
+    public async Task AClassTeacherAssignsSubjectsToTwoStudentsAndRemovesOneAssignment()
+    {
+        var (host, students, subjects) = await ClassTeacherAsync();
+        await using var _ = host;
+        using var ui = new PageContext(host);
+        var menu = ui.Render<RadzenContextMenu>();
+        var confirm = ui.Render<RadzenDialog>();
+        var page = ui.Render<AssignStudentSubject>();
+
+        foreach (var student in students)
+        {
+            page.WaitForAssertion(() => Assert.Contains(student.Firstname, page.FindComponent<RadzenDropDown<StudentId>>().Markup));
+            await Set<RadzenDropDown<StudentId>>(page, student.Id);
+            await Set<RadzenDropDown<IEnumerable<SubjectId>>>(page, subjects.Select(p => p.Id).ToList());
+            page.FindAll("button").Single(p => p.TextContent.Contains("Save")).Click();
+            await Eventually(() => Task.FromResult(CurrentSubjects(host).FirstOrDefault(p => p.StudentId == student.Id)));
+        }
+        Assert.All(CurrentSubjects(host), p => Assert.Equal(subjects.Select(q => q.Id).Order(), p.SubjectList.Order()));
+
+        page.WaitForAssertion(() => Assert.Contains("Eze", page.Find(".rz-data-grid").TextContent));
+        await page.InvokeAsync(() => page.FindAll(".rz-data-grid td div").First(p => p.TextContent.Contains("Eze")).ContextMenu());
+        menu.WaitForElement("li.rz-navigation-item");
+        menu.FindAll("li.rz-navigation-item").Single(p => p.TextContent.Contains("Delete")).Click();
+        confirm.WaitForElement("button");
+        confirm.FindAll("button").Single(p => p.TextContent.Trim() == "Delete").Click();
+
+        page.WaitForAssertion(() => Assert.DoesNotContain("Eze", page.Find(".rz-data-grid").TextContent));
+        Assert.Equal([students.Single(p => p.Surname == "Okafor").Id], CurrentSubjects(host).Select(p => p.StudentId));
+    }
+
+    [Fact]
+    public async Task AClassTeacherMigratesLastTermsSubjectsOfHisStudentsToTheCurrentTerm()
+    {
+        var (host, students, subjects) = await ClassTeacherAsync();
+        await using var _ = host;
+        using var ui = new PageContext(host);
+        var dialogs = ui.Render<RadzenDialog>();
+        var page = ui.Render<AssignStudentSubject>();
+
+        page.WaitForAssertion(() => Assert.Contains("Migrate Previous Subjects", page.Markup));
+        page.FindAll("button").Single(p => p.TextContent.Contains("Migrate Previous Subjects")).Click();
+        dialogs.WaitForState(() => dialogs.FindComponents<RadzenPickList<StudentSubjectModel>>().Count == 1);
+        var pickList = dialogs.FindComponent<RadzenPickList<StudentSubjectModel>>();
+        dialogs.WaitForAssertion(() => Assert.Equal(2, pickList.Instance.Source.Count()));
+        await dialogs.InvokeAsync(() => pickList.Instance.TargetChanged.InvokeAsync(pickList.Instance.Source));
+        dialogs.FindAll("button").Single(p => p.TextContent.Contains("Save")).Click();
+
+        await Eventually(() => Task.FromResult(CurrentSubjects(host) is { Count: 2 } moved ? moved : null));
+        Assert.All(CurrentSubjects(host), p => Assert.Equal([subjects[0].Id], p.SubjectList));
+        Assert.Equal(students.Select(p => p.Id).Order(), CurrentSubjects(host).Select(p => p.StudentId).Order());
     }
 }
