@@ -55,7 +55,7 @@ public sealed class TestHost : IAsyncDisposable
     {
         new GetUserDb().Disposed();
         SecureCredentials.DeleteData();
-        foreach (var file in Directory.GetFiles(Functions.DatabaseDirectory, "*.db"))
+        foreach (var file in Directory.GetFiles(Functions.DatabaseDirectory, "*.db").Concat(Directory.GetFiles(Functions.PreviewDirectory)))
             File.Delete(file);
 
         var server = GalrotroServerApp.Create(["--urls", "http://127.0.0.1:0", "--Galrotro:Database", Path.Combine(DocumentRoot, $"server-{Guid.NewGuid():N}.db")]);
