@@ -4,7 +4,7 @@ public class PaymentReceiptDto
 {
     public string Extension { get; set; } = string.Empty;
     public StudentFeesId FeeId { get; set; }
-    public int Id { get; set; }
+    public ReceiptId Id { get; set; }
     public DateTimeOffset LastModified { get; set; }
     public LicenseId LicenseId { get; set; }
     public byte[] Receipt { get; set; } = [];

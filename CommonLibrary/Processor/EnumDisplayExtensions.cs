@@ -26,4 +26,7 @@ public static class FullnameExtension
 {
     public static string Fullname(this CommonUserModel user)
         => string.Join(' ', new[] { user.Lastname, user.Firstname, user.Othernames }.Where(p => !string.IsNullOrWhiteSpace(p)));
+
+    public static string Fullname(this StudentDetailsModel student)
+        => string.Join(' ', new[] { student.Surname, student.Firstname, student.Othernames }.Where(p => !string.IsNullOrWhiteSpace(p)));
 }

@@ -182,6 +182,15 @@ public readonly record struct StaffId(Guid Value) : IStronglyTypedId<StaffId>
     public override string ToString() => Value.ToString();
 }
 
+[JsonConverter(typeof(IdJsonConverter<ReceiptId>))]
+public readonly record struct ReceiptId(Guid Value) : IStronglyTypedId<ReceiptId>
+{
+    public static readonly ReceiptId Empty = default;
+    public static ReceiptId New() => new(Guid.NewGuid());
+    public static ReceiptId From(Guid value) => new(value);
+    public override string ToString() => Value.ToString();
+}
+
 [JsonConverter(typeof(IdJsonConverter<StockId>))]
 public readonly record struct StockId(Guid Value) : IStronglyTypedId<StockId>
 {

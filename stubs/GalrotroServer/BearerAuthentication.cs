@@ -7,7 +7,7 @@ public record Caller(UserId UserId, LicenseId LicenseId);
 
 public class BearerAuthentication(RequestDelegate next)
 {
-    private static readonly string[] Anonymous = ["/Login/", "/Software/", "/School/Logo/"];
+    private static readonly string[] Anonymous = ["/Login/", "/Software/", "/School/Logo/", "/SchoolFees/Receipt/"];
 
     public async Task InvokeAsync(HttpContext context, ServerStore store)
     {

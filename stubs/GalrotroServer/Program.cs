@@ -18,6 +18,7 @@ namespace GalrotroServer
             app.MapLogin();
             app.MapSync();
             app.MapSetup();
+            app.MapSchoolFees();
             return app;
         }
     }

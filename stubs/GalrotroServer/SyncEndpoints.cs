@@ -24,7 +24,6 @@ public static class SyncEndpoints
         app.MapRecords<ContinuousAssessmentModel>("Assessment/SyncAssessment");
         app.MapRecords<StudentAssessmentModel>("Assessment/SyncStudentAssessment");
         app.MapRecords<SchoolFeeModel>("SchoolFees/SyncSchoolFees");
-        app.MapRecords<StudentSchoolFeesModel>("SchoolFees/SyncStudentFees");
         app.MapRecords<UnitModel>("Inventory/SyncUnits");
         app.MapRecords<UnitConversionModel>("Inventory/SyncUnitConv");
         app.MapRecords<ItemsModel>("Inventory/SyncItems");
@@ -33,7 +32,6 @@ public static class SyncEndpoints
         app.MapRecords<StudentSalesModel>("Sales/SyncStudentSales");
         app.MapRecords<StudentDetailsModel>("Student/Sync");
         app.MapRecords<PrincipalTeachersCommentModel>("School/AutoComment");
-        app.MapRecords<PaymentReceiptDto>("SchoolFees/SyncFeeReceipt");
 
         // Students captured on a device become the school's students.
         app.MapPost("/Student/SyncStudent", (DataQueryModel<List<AddStudentDto>> query, HttpContext context, ServerStore store) =>

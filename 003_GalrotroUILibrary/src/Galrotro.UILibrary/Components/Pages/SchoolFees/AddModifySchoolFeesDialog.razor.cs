@@ -22,7 +22,7 @@ namespace Galrotro.UILibrary.Components.Pages.SchoolFees
 	public class AddModifySchoolFeesDialog : ComponentBase
 	{
 		private bool _isVisible;
-		private Popup _popup;
+		private RadzenPopup _popup;
 		private RadzenCheckBoxList<ClassId> _checkBoxRef;
 
 		[Inject]
@@ -61,7 +61,7 @@ namespace Galrotro.UILibrary.Components.Pages.SchoolFees
 		{
 			builder.AddMarkupContent(0, "<style type=\"text/css\">\r\n    .my-popup {\r\n        display: none;\r\n        position: absolute;\r\n        overflow: hidden;\r\n        height: 360px;\r\n        width: 600px;\r\n        border: var(--rz-panel-border);\r\n        background-color: var(--rz-panel-background-color);\r\n        box-shadow: var(--rz-panel-shadow);\r\n        border-radius: var(--rz-border-radius)\r\n    }\r\n</style>\r\n\r\n");
 
-			builder.OpenComponent<Popup>(1);
+			builder.OpenComponent<RadzenPopup>(1);
 			builder.AddComponentParameter(2, "id", "popup");
 			builder.AddComponentParameter(3, "AutoFocusFirstElement", false);
 			builder.AddComponentParameter(4, "class", "my-popup");
@@ -87,7 +87,7 @@ namespace Galrotro.UILibrary.Components.Pages.SchoolFees
 				}));
 				popupContent.CloseComponent();
 			}));
-			builder.AddComponentReferenceCapture(21, reference => _popup = (Popup)reference);
+			builder.AddComponentReferenceCapture(21, reference => _popup = (RadzenPopup)reference);
 			builder.CloseComponent();
 
 			builder.AddMarkupContent(22, "\r\n");

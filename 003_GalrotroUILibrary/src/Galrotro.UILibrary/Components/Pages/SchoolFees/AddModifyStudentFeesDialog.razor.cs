@@ -155,9 +155,9 @@ public class AddModifyStudentFeesDialog : ComponentBase
                 template.OpenComponent<RadzenText>(58);
                 template.AddComponentParameter(59, "TextStyle", TextStyle.Subtitle2);
                 template.AddComponentParameter(60, "TagName", TagName.H5);
-                template.AddComponentParameter(61, "Text", selected!.Fullname);
                 template.AddAttribute(62, "ChildContent", (RenderFragment)(text =>
                 {
+                    text.AddContent(67, selected!.Fullname);
                     text.OpenComponent<RadzenBadge>(63);
                     text.AddComponentParameter(64, "Style", "font-size: 0.6rem");
                     text.AddComponentParameter(65, "Text", bal);

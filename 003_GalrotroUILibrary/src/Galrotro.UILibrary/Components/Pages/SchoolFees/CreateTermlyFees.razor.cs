@@ -156,7 +156,7 @@ public class CreateTermlyFees : ComponentBase
                 if (w.IsActionSuccessful)
                 {
                     await LoadTermlyFees();
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
                     DialogService?.Close(null);
                 }
             });
@@ -213,10 +213,10 @@ public class CreateTermlyFees : ComponentBase
                                 CloseOnClick = true,
                                 Duration = 4000
                             });
-                        else if (message.StatusCode == ApiStatusCodes.Success)
+                        else if (message.StatusCode == QueryMessage.Status.Success)
                         {
                             await SchoolFeesDb.Delete(p => p.Id == obj.Data.Id);
-                            Sync.SynchroniseStaff().SafeFireAndForget();
+                            Sync.SynchroniseSchoolFees().SafeFireAndForget();
                             WeakReferenceMessenger.Default.Send(new NotificationMessage
                             {
                                 Summary = "Delete School Fee",

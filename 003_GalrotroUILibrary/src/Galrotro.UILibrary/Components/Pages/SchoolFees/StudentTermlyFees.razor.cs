@@ -229,7 +229,7 @@ public class StudentTermlyFees : ComponentBase
                 {
                     await LoadTermlyFees();
                     await LoadClass(); 
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
                 }
             });
         }
@@ -385,7 +385,7 @@ public class StudentTermlyFees : ComponentBase
                                                                         Summary     = "Delete Student School Fee", Detail = "Error connecting to server", Severity = NotificationSeverity.Error,
                                                                         CloseOnClick = true,              Duration  = 4000
                                                                     });
-                                                                else if (deletedQueryMessage.StatusCode == StatusCodes.Status210ResetContent)
+                                                                else if (deletedQueryMessage.StatusCode == QueryMessage.Status.Success)
                                                                 {
                                                                     await StudentFeesDb.Delete(p => p.Id == obj.Data.Id);
                                                                     Sync.SynchroniseStudentFees().SafeFireAndForget();

@@ -1,0 +1,174 @@
+using AngleSharp.Dom;
+using Bunit;
+using CommonLibrary.Models;
+using CommonLibrary.Processor;
+using Galrotro.UILibrary.Components.Pages.SchoolFees;
+using Microsoft.AspNetCore.Components.Forms;
+using Radzen;
+using Radzen.Blazor;
+using UIApplicationLayer.DataAccess;
+
+namespace Galrotro.Tests;
+
+public class SchoolFeesTests
+{
+    private static readonly ClassId Jss1 = ClassId.New(), Ss1 = ClassId.New();
+    private static readonly ClassArmId Gold = ClassArmId.New(), Blue = ClassArmId.New();
+    private static readonly StudentId Ada = StudentId.New(), Bola = StudentId.New(), Chidi = StudentId.New();
+
+    /// <summary>The signed-in state with a current session and term, JSS 1, SS 1 with two arms, and three students.</summary>
+    private static async Task<(TestHost Host, UserLocalData Session)> SchoolAsync()
+    {
+        var host = await TestHost.StartAsync();
+        var session = await host.SignedInSessionAsync();
+        (session.SessionId, session.TermId, session.IsInternetAvailable) = (SessionId.New(), TermId.New(), true);
+        var school = host.SchoolLicense;
+        var now = DateTimeOffset.UtcNow;
+        await host.Get<ILocalDataAccess<SchoolClassesModel>>().InsertMany([
+            new() { Id = Jss1, ClassName = "JSS 1", LicenseId = school, LastModified = now },
+            new() { Id = Ss1, ClassName = "SS 1", HasArm = true, LicenseId = school, LastModified = now }]);
+        await host.Get<ILocalDataAccess<ClassArmsModel>>().InsertMany([
+            new() { Id = Gold, ClassId = Ss1, Name = "Gold", LicenseId = school, LastModified = now },
+            new() { Id = Blue, ClassId = Ss1, Name = "Blue", LicenseId = school, LastModified = now }]);
+        await host.Get<ILocalDataAccess<StudentDetailsModel>>().InsertMany([
+            new() { Id = Ada, Surname = "Okafor", Firstname = "Ada", CurrentClassId = Jss1, LicenseId = school, LastModified = now },
+            new() { Id = Bola, Surname = "Bello", Firstname = "Bola", CurrentClassId = Jss1, LicenseId = school, LastModified = now },
+            new() { Id = Chidi, Surname = "Eze", Firstname = "Chidi", CurrentClassId = Ss1, ClassArmId = Gold, LicenseId = school, LastModified = now }]);
+        return (host, session);
+    }
+
+    /// <summary>JSS 1's fee (part payment allowed) and SS 1 Gold's (whole fee only), as the fees dialog leaves them.</summary>
+    private static async Task<(SchoolFeeModel Jss1Fee, SchoolFeeModel GoldFee)> FeesAsync(TestHost host, UserLocalData session)
+    {
+        var jss1Fee = new SchoolFeeModel { Id = SchoolFeeId.New(), Description = "JSS 1 fees", Classes = [Jss1], Fee = 50000, AcceptPartPayment = true, LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId };
+        var goldFee = new SchoolFeeModel { Id = SchoolFeeId.New(), Description = "SS 1 fees", Classes = [Ss1], Arms = [Gold], Fee = 60000, LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId };
+        await host.Get<ILocalDataAccess<SchoolFeeModel>>().InsertMany([jss1Fee, goldFee]);
+        return (jss1Fee, goldFee);
+    }
+
+    private static async Task<T> Eventually<T>(Func<T?> probe) where T : class
+    {
+        var until = DateTime.UtcNow.AddSeconds(15);
+        while (true)
+        {
+            if (probe() is { } found)
+                return found;
+            if (DateTime.UtcNow > until)
+                throw new TimeoutException("The record did not arrive");
+            await Task.Delay(100);
+        }
+    }
+
+    private static Task<string> Alert(PageContext ui, int count) => Eventually(() => ui.Alerts.Count >= count ? ui.Alerts[count - 1] : null);
+
+    private static void Check(IRenderedComponent<AddModifySchoolFeesDialog> dialog, string label) => dialog.Find($"div.rz-checkbox[aria-label='{label}']").Click();
+
+    [Fact]
+    public async Task FeesForJss1AndAnArmOfSs1ReachTheServerAndAFeesClassesAreNotOfferedAgain()
+    {
+        var (host, _) = await SchoolAsync();
+        await using var _ = host;
+        using var ui = new PageContext(host);
+
+        var dialog = ui.Render<AddModifySchoolFeesDialog>(p => p.Add(d => d.Id, SchoolFeeId.Empty));
+        dialog.WaitForElement("input[placeholder='Enter Fee Description']");
+        dialog.FindAll("button").Last().Click();
+        dialog.Find("input[placeholder='Enter Fee Description']").Change("JSS 1 fees");
+        dialog.FindAll("button").Last().Click();
+        await Eventually(() => ui.Alerts.Count == 2 ? ui.Alerts : null);
+        Assert.Equal(["Fees Description cannot be empty", "Kindly Check Classes"], ui.Alerts);
+
+        Check(dialog, "JSS 1");
+        dialog.Find("input[placeholder='Enter Total School Fees']").Change("50000");
+        dialog.FindAll("div.rz-chkbox").Single(p => p.QuerySelector("input[name='AllowPartPayment']") is not null).Click();
+        dialog.FindAll("button").Last().Click();
+        var jss1Fee = await Eventually(() => host.Store.Changed<SchoolFeeModel>(host.SchoolLicense).SingleOrDefault());
+        Assert.Equal((Jss1, 50000m, true), (Assert.Single(jss1Fee.Classes), jss1Fee.Fee, jss1Fee.AcceptPartPayment));
+
+        // JSS 1 has its fee; SS 1 is offered, and of its arms the one chosen is charged.
+        dialog = ui.Render<AddModifySchoolFeesDialog>(p => p.Add(d => d.Id, SchoolFeeId.Empty));
+        dialog.WaitForElement("div.rz-checkbox[aria-label='SS 1']");
+        Assert.Empty(dialog.FindAll("div.rz-checkbox[aria-label='JSS 1']"));
+        dialog.Find("input[placeholder='Enter Fee Description']").Change("SS 1 fees");
+        Check(dialog, "SS 1");
+        Check(dialog, "Gold");
+        dialog.Find("input[placeholder='Enter Total School Fees']").Change("60000");
+        dialog.FindAll("button").Last().Click();
+        var goldFee = await Eventually(() => host.Store.Changed<SchoolFeeModel>(host.SchoolLicense).SingleOrDefault(p => p.Id != jss1Fee.Id));
+        Assert.Equal((Ss1, Gold, false), (Assert.Single(goldFee.Classes), Assert.Single(goldFee.Arms), goldFee.AcceptPartPayment));
+
+        // SS 1 Blue still has no fee, so SS 1 stays on offer.
+        dialog = ui.Render<AddModifySchoolFeesDialog>(p => p.Add(d => d.Id, SchoolFeeId.Empty));
+        dialog.WaitForElement("div.rz-checkbox[aria-label='SS 1']");
+    }
+
+    private static void Choose<T>(IRenderedComponent<T> dialog, int dropDown, string text) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        dialog.WaitForAssertion(() => dialog.FindAll(".rz-dropdown")[dropDown].Click(), TimeSpan.FromSeconds(10));
+        dialog.FindAll("li.rz-dropdown-item").First(li => li.TextContent.StartsWith(text)).Click();
+    }
+
+    private static async Task<IRenderedComponent<AddModifyStudentFeesDialog>> Pay(PageContext ui, string className, string student, decimal amount, byte[]? receipt = null)
+    {
+        var dialog = ui.Render<AddModifyStudentFeesDialog>(p => p.Add(d => d.Id, StudentFeesId.Empty));
+        Choose(dialog, 0, className);
+        dialog.WaitForAssertion(() => Assert.DoesNotContain("rz-state-disabled", dialog.FindAll(".rz-dropdown")[1].ClassName));
+        Choose(dialog, 1, student);
+        dialog.WaitForAssertion(() => dialog.Find("input[placeholder='Enter Amount']:not([disabled])").Change(amount.ToString()));
+        if (receipt is not null)
+            await dialog.InvokeAsync(() => dialog.FindComponent<RadzenUpload>().Instance.Change.InvokeAsync(new UploadChangeEventArgs { Files = [new Radzen.FileInfo(new Receipt(receipt))] }));
+        dialog.FindAll("button").Last().Click();
+        return dialog;
+    }
+
+    [Fact]
+    public async Task PaymentsUpToTheBalanceAreRecordedWithTheirReceiptsAndTheRestAreRefused()
+    {
+        var (host, session) = await SchoolAsync();
+        await using var _ = host;
+        var (jss1Fee, goldFee) = await FeesAsync(host, session);
+        using var ui = new PageContext(host);
+        var payments = host.Get<ILocalDataAccess<StudentSchoolFeesModel>>();
+
+        await Pay(ui, "JSS 1", "Okafor Ada", 20000);
+        await Eventually(() => host.Store.Changed<StudentSchoolFeesModel>(host.SchoolLicense).SingleOrDefault());
+        Assert.Equal(["Bello BolaPaid: ₦0.00, Bal: ₦50,000.00", "Okafor AdaPaid: ₦20,000.00, Bal: ₦30,000.00"], Students(ui, "JSS 1"));
+        var refused = await Pay(ui, "JSS 1", "Okafor Ada", 40000);
+        refused.WaitForAssertion(() => Assert.Contains("Amount cannot be greater than 30000", refused.Markup));
+        await Pay(ui, "JSS 1", "Okafor Ada", 30000);
+        await Pay(ui, "SS 1", "Eze Chidi", 30000);
+        Assert.Equal("Amount cannot be less than ₦60,000.00. Part Payment is not permitted", await Alert(ui, 1));
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+        await Pay(ui, "SS 1", "Eze Chidi", 60000, png);
+
+        var stored = await Eventually(() => host.Store.Changed<StudentSchoolFeesModel>(host.SchoolLicense) is { Count: 3 } all && all.Any(p => p.DirectUrl != "") ? all : null);
+        Assert.Equal(50000m, stored.Where(p => p.StudentId == Ada).Sum(p => p.Amount));
+        var chidis = stored.Single(p => p.StudentId == Chidi);
+        Assert.Equal((goldFee.Id, 60000m), (chidis.SchoolFeeId, chidis.Amount));
+        using var browser = new HttpClient();
+        Assert.Equal(png, await browser.GetByteArrayAsync(chidis.DirectUrl));
+        Assert.Single(ui.Alerts);
+
+        // Ada has paid the whole fee, so only Bola is left in JSS 1.
+        Assert.Equal(["Bello BolaPaid: ₦0.00, Bal: ₦50,000.00"], Students(ui, "JSS 1"));
+    }
+
+    /// <summary>The students the payment dialog offers in a class, with what each has paid and owes.</summary>
+    private static List<string> Students(PageContext ui, string className)
+    {
+        var dialog = ui.Render<AddModifyStudentFeesDialog>(p => p.Add(d => d.Id, StudentFeesId.Empty));
+        Choose(dialog, 0, className);
+        dialog.WaitForAssertion(() => Assert.DoesNotContain("rz-state-disabled", dialog.FindAll(".rz-dropdown")[1].ClassName));
+        dialog.FindAll(".rz-dropdown")[1].Click();
+        return [.. dialog.FindAll("li.rz-dropdown-item h5").Select(li => li.TextContent.Trim()).Order()];
+    }
+
+    private sealed class Receipt(byte[] bytes) : IBrowserFile
+    {
+        public string Name => "receipt.png";
+        public DateTimeOffset LastModified => DateTimeOffset.UtcNow;
+        public long Size => bytes.Length;
+        public string ContentType => "image/png";
+        public Stream OpenReadStream(long maxAllowedSize = 512000, CancellationToken cancellationToken = default) => new MemoryStream(bytes);
+    }
+}
