@@ -19,6 +19,7 @@ namespace GalrotroServer
             app.MapSync();
             app.MapSetup();
             app.MapSchoolFees();
+            app.MapStudents();
             return app;
         }
     }
