@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Radzen;
 using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
+using UIApplicationLayer.Processors;
 
 namespace Galrotro.Tests;
 
@@ -161,6 +162,48 @@ public class SchoolFeesTests
         dialog.WaitForAssertion(() => Assert.DoesNotContain("rz-state-disabled", dialog.FindAll(".rz-dropdown")[1].ClassName));
         dialog.FindAll(".rz-dropdown")[1].Click();
         return [.. dialog.FindAll("li.rz-dropdown-item h5").Select(li => li.TextContent.Trim()).Order()];
+    }
+
+    /// <summary>Right-click a grid's row, choose Delete and confirm it.</summary>
+    private static void Delete<T>(IRenderedComponent<T> page, string row, IRenderedComponent<RadzenContextMenu> menu, IRenderedComponent<RadzenDialog> dialogs) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        page.FindAll("tbody tr").Single(r => r.TextContent.Contains(row)).QuerySelectorAll("td")[1].ContextMenu();
+        menu.WaitForAssertion(() => menu.FindAll("li").Single(li => li.TextContent.Contains("Delete")).Click());
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Delete").Click());
+    }
+
+    [Fact]
+    public async Task TheListsShowFeesAndPaymentsAReceiptIsViewedAndAPaymentAndAFeeAreDeleted()
+    {
+        var (host, session) = await SchoolAsync();
+        await using var _ = host;
+        var (jss1Fee, goldFee) = await FeesAsync(host, session);
+        var sync = host.Get<IClientServerSynchronise>();
+        await sync.SynchroniseSchoolFees();
+        using var ui = new PageContext(host);
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+        await Pay(ui, "SS 1", "Eze Chidi", 60000, png);
+        var paid = await Eventually(() => host.Store.Changed<StudentSchoolFeesModel>(host.SchoolLicense).SingleOrDefault(p => p.DirectUrl != ""));
+        await sync.SynchroniseStudentFees();
+        var dialogs = ui.Render<RadzenDialog>();
+        var menu = ui.Render<RadzenContextMenu>();
+
+        var fees = ui.Render<CreateTermlyFees>();
+        fees.WaitForAssertion(() => Assert.Contains("SS 1 (<em>Gold</em>)", fees.Markup));
+        Assert.Equal(["JSS 1 feesJSS 1₦50,000.00Yes", "SS 1 feesSS 1 (Gold)₦60,000.00No"], fees.FindAll("tbody tr").Select(r => string.Concat(r.QuerySelectorAll("td").Skip(1).Take(6).Select(td => td.TextContent.Trim()))).Order());
+        var payments = ui.Render<StudentTermlyFees>();
+        payments.WaitForAssertion(() => Assert.Contains("Eze Chidi", payments.Markup));
+        payments.FindAll("button").Single(b => b.TextContent.Trim() == "preview").Click();
+        dialogs.WaitForAssertion(() => dialogs.Find($"img[src='{paid.DirectUrl}']"));
+        dialogs.Find(".rz-dialog-titlebar-close").Click();
+
+        Delete(payments, "Eze Chidi", menu, dialogs);
+        payments.WaitForAssertion(() => Assert.Contains("No records to display.", payments.Markup), TimeSpan.FromSeconds(10));
+        Assert.Empty(host.Store.Changed<StudentSchoolFeesModel>(host.SchoolLicense));
+        Delete(fees, "JSS 1 fees", menu, dialogs);
+        fees.WaitForAssertion(() => Assert.DoesNotContain("JSS 1 fees", fees.Markup), TimeSpan.FromSeconds(10));
+        Assert.Equal(goldFee.Id, Assert.Single(host.Store.Changed<SchoolFeeModel>(host.SchoolLicense)).Id);
+        Assert.Equal(goldFee.Id, Assert.Single(await host.Get<ILocalDataAccess<SchoolFeeModel>>().Select(p => true)).Id);
     }
 
     private sealed class Receipt(byte[] bytes) : IBrowserFile
