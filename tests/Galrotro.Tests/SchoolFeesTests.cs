@@ -206,6 +206,30 @@ public class SchoolFeesTests
         Assert.Equal(goldFee.Id, Assert.Single(await host.Get<ILocalDataAccess<SchoolFeeModel>>().Select(p => true)).Id);
     }
 
+    [Fact]
+    public async Task AReceiptThatReachesTheServerAfterItsPaymentIsLinkedAndPushedBackToTheClient()
+    {
+        var (host, session) = await SchoolAsync();
+        await using var _ = host;
+        var socket = host.Get<IWebSocketConnection>();
+        var connection = socket.ConnectWebSocket();
+        await host.Get<IClientServerSynchronization>().StartUpSync();
+        var payments = host.Get<ILocalDataAccess<StudentSchoolFeesModel>>();
+        var payment = new StudentSchoolFeesModel { Id = StudentFeesId.New(), StudentId = Chidi, Amount = 60000, LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId };
+        await payments.Insert(payment);
+        await host.Get<IClientServerSynchronise>().SynchroniseStudentFees();
+        Assert.Equal("", Assert.Single(host.Store.Changed<StudentSchoolFeesModel>(host.SchoolLicense)).DirectUrl);
+
+        await host.Get<ILocalDataAccess<PaymentReceiptDto>>().Insert(new PaymentReceiptDto { Id = ReceiptId.New(), FeeId = payment.Id, Extension = ".pdf", Receipt = "%PDF-1.4"u8.ToArray(), LicenseId = host.SchoolLicense });
+        await host.Get<IClientServerSynchronization>().SyncSchoolFeeReceipt();
+
+        var linked = await Eventually(() => payments.SelectOne(p => p.Id == payment.Id).Result is { DirectUrl.Length: > 0 } p ? p : null);
+        Assert.Equal($"{payment.Id}.pdf", linked.FileName);
+        Assert.Empty(await host.Get<ILocalDataAccess<PaymentReceiptDto>>().Select(p => true));
+        await socket.Disconnect();
+        await connection;
+    }
+
     private sealed class Receipt(byte[] bytes) : IBrowserFile
     {
         public string Name => "receipt.png";

@@ -555,9 +555,15 @@ public class Websocket: IWebSocketConnection
                 await _sync2.SynchroniseClassArm();
                 break;
             
-            case ClientServerSyncType.Question:
             case ClientServerSyncType.SchoolFee:
+                await _sync2.SynchroniseSchoolFees();
+                break;
+
             case ClientServerSyncType.StudentFees:
+                await _sync2.SynchroniseStudentFees();
+                break;
+
+            case ClientServerSyncType.Question:
             case ClientServerSyncType.ClassTeacher:
                 await _sync.SynchroniseStudents();
                 await _sync.SynchroniseRole();
