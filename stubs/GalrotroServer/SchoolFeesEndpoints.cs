@@ -20,7 +20,7 @@ public static class SchoolFeesEndpoints
         {
             QueryTypeEnum.GetAll => store.Changed<StudentSchoolFeesModel>(context.Caller().LicenseId),
             QueryTypeEnum.GetAllSinceLastUpdated => store.Changed<StudentSchoolFeesModel>(context.Caller().LicenseId, query.LastModified),
-            _ => store.Store(context.Caller().LicenseId, (query.Data ?? []).Select(p => WithReceipt(store, context, p)), context.BearerToken()),
+            _ => Linking(() => store.Store(context.Caller().LicenseId, (query.Data ?? []).Select(p => WithReceipt(store, context, p)), context.BearerToken())),
         });
 
         // The receipts come back to the client, which then drops its copies; the payment is pushed to every client with its receipt.
@@ -28,13 +28,16 @@ public static class SchoolFeesEndpoints
         {
             var school = context.Caller().LicenseId;
             Directory.CreateDirectory(store.ReceiptDirectory);
-            foreach (var receipt in query.Data ?? [])
+            lock (Receipts)
             {
-                foreach (var old in Directory.GetFiles(store.ReceiptDirectory, $"{receipt.FeeId}.*"))
-                    File.Delete(old);
-                File.WriteAllBytes(Path.Combine(store.ReceiptDirectory, $"{receipt.FeeId}{Path.GetExtension("x" + receipt.Extension)}"), receipt.Receipt);
-                if (store.Changed<StudentSchoolFeesModel>(school).FirstOrDefault(p => p.Id == receipt.FeeId) is { } fee)
-                    store.Store(school, [WithReceipt(store, context, fee)]);
+                foreach (var receipt in query.Data ?? [])
+                {
+                    foreach (var old in Directory.GetFiles(store.ReceiptDirectory, $"{receipt.FeeId}.*"))
+                        File.Delete(old);
+                    File.WriteAllBytes(Path.Combine(store.ReceiptDirectory, $"{receipt.FeeId}{Path.GetExtension("x" + receipt.Extension)}"), receipt.Receipt);
+                    if (store.Changed<StudentSchoolFeesModel>(school).FirstOrDefault(p => p.Id == receipt.FeeId) is { } fee)
+                        store.Store(school, [WithReceipt(store, context, fee)]);
+                }
             }
 
             return (query.Data ?? []).Select(p => new PaymentReceiptDto { Id = p.Id, FeeId = p.FeeId, Extension = p.Extension }).ToList();
@@ -46,6 +49,15 @@ public static class SchoolFeesEndpoints
             var type = Path.GetExtension(path) == ".pdf" ? "application/pdf" : "image/" + Path.GetExtension(path).TrimStart('.').Replace("jpg", "jpeg");
             return File.Exists(path) ? Results.File(path, type) : Results.NotFound();
         });
+    }
+
+    /// <summary>A payment and its receipt, arriving together, are linked one after the other.</summary>
+    private static readonly Lock Receipts = new();
+
+    private static List<StudentSchoolFeesModel> Linking(Func<List<StudentSchoolFeesModel>> store)
+    {
+        lock (Receipts)
+            return store();
     }
 
     private static StudentSchoolFeesModel WithReceipt(ServerStore store, HttpContext context, StudentSchoolFeesModel fee)

@@ -196,7 +196,7 @@ public class CreateTermlyFees : ComponentBase
                 case 2:
                     var fee = _classList.Where(p => obj.Data.Classes.Any(q => q == p.Id)).Aggregate(string.Empty, (current, schoolClass) => current + (WebUtility.HtmlEncode(schoolClass.ClassName) + ", "));
 
-                    if (await DialogService.Confirm($"Do you wish to delete <b>{fee.TrimEnd(new[] { ',', ' ' })} School Fees</b>?", "Delete Fee",
+                    if (await DialogService.Confirm(Galrotro.UILibrary.Processors.GetRf.Rf($"Do you wish to delete <b>{fee.TrimEnd(new[] { ',', ' ' })} School Fees</b>?"), "Delete Fee",
                             new ConfirmOptions { Resizable = false, Draggable = false, CloseDialogOnEsc = true, CloseDialogOnOverlayClick = true, ShowClose = true, ShowTitle = true, CancelButtonText = "No", OkButtonText = "Delete" }) is true)
                     {
                         var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
