@@ -62,7 +62,7 @@ public class SchoolFeesTests
 
     private static Task<string> Alert(PageContext ui, int count) => Eventually(() => ui.Alerts.Count >= count ? ui.Alerts[count - 1] : null);
 
-    private static void Check(IRenderedComponent<AddModifySchoolFeesDialog> dialog, string label) => dialog.Find($"div.rz-checkbox[aria-label='{label}']").Click();
+    private static void Check(IRenderedComponent<AddModifySchoolFeesDialog> dialog, string label) => dialog.WaitForElement($"div.rz-checkbox[aria-label='{label}']").Click();
 
     [Fact]
     public async Task FeesForJss1AndAnArmOfSs1ReachTheServerAndAFeesClassesAreNotOfferedAgain()
@@ -204,6 +204,9 @@ public class SchoolFeesTests
         fees.WaitForAssertion(() => Assert.DoesNotContain("JSS 1 fees", fees.Markup), TimeSpan.FromSeconds(10));
         Assert.Equal(goldFee.Id, Assert.Single(host.Store.Changed<SchoolFeeModel>(host.SchoolLicense)).Id);
         Assert.Equal(goldFee.Id, Assert.Single(await host.Get<ILocalDataAccess<SchoolFeeModel>>().Select(p => true)).Id);
+        // The syncs the deletes started end before the next test.
+        await sync.SynchroniseSchoolFees();
+        await sync.SynchroniseStudentFees();
     }
 
     [Fact]
