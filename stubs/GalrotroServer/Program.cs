@@ -22,6 +22,7 @@ namespace GalrotroServer
             app.MapExamination();
             app.MapAssessment();
             app.MapInventory();
+            app.MapSchoolFees();
             app.MapStudents();
             app.MapStaff();
             return app;

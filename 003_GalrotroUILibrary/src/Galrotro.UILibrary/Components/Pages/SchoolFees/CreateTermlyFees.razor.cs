@@ -156,7 +156,7 @@ public class CreateTermlyFees : ComponentBase
                 if (w.IsActionSuccessful)
                 {
                     await LoadTermlyFees();
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
                     DialogService?.Close(null);
                 }
             });
@@ -196,7 +196,7 @@ public class CreateTermlyFees : ComponentBase
                 case 2:
                     var fee = _classList.Where(p => obj.Data.Classes.Any(q => q == p.Id)).Aggregate(string.Empty, (current, schoolClass) => current + (WebUtility.HtmlEncode(schoolClass.ClassName) + ", "));
 
-                    if (await DialogService.Confirm($"Do you wish to delete <b>{fee.TrimEnd(new[] { ',', ' ' })} School Fees</b>?", "Delete Fee",
+                    if (await DialogService.Confirm(Galrotro.UILibrary.Processors.GetRf.Rf($"Do you wish to delete <b>{fee.TrimEnd(new[] { ',', ' ' })} School Fees</b>?"), "Delete Fee",
                             new ConfirmOptions { Resizable = false, Draggable = false, CloseDialogOnEsc = true, CloseDialogOnOverlayClick = true, ShowClose = true, ShowTitle = true, CancelButtonText = "No", OkButtonText = "Delete" }) is true)
                     {
                         var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
@@ -213,10 +213,10 @@ public class CreateTermlyFees : ComponentBase
                                 CloseOnClick = true,
                                 Duration = 4000
                             });
-                        else if (message.StatusCode == ApiStatusCodes.Success)
+                        else if (message.StatusCode == QueryMessage.Status.Success)
                         {
                             await SchoolFeesDb.Delete(p => p.Id == obj.Data.Id);
-                            Sync.SynchroniseStaff().SafeFireAndForget();
+                            Sync.SynchroniseSchoolFees().SafeFireAndForget();
                             WeakReferenceMessenger.Default.Send(new NotificationMessage
                             {
                                 Summary = "Delete School Fee",
