@@ -11,6 +11,9 @@ namespace Galrotro.Tests;
 /// </summary>
 public sealed class PageContext : BunitContext
 {
+    // The pages wait on the local database and the server stand-in: a loaded machine (CI's may have two cores) takes longer than bunit's second.
+    static PageContext() => DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
     public PageContext(TestHost host)
     {
         JSInterop.Mode = JSRuntimeMode.Loose;

@@ -158,6 +158,8 @@ public sealed class TestHost : IAsyncDisposable
         // next test opens its local database: this one waits for it, and for the lock it holds.
         if (SecureCredentials.GetData() is not null)
             await Get<IClientServerSynchronization>().StartUpSync();
+        // The pages of this run stop hearing messages: the next test is another run of the program, with another database.
+        CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
         await Services.DisposeAsync();
         new GetUserDb().Disposed();
         SecureCredentials.DeleteData();
