@@ -2,6 +2,7 @@
 // traits and ratings, and the term results computed from the stored scores, with their report cards.
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
+using static GalrotroServer.SetupEndpoints;
 
 namespace GalrotroServer;
 
@@ -32,9 +33,6 @@ public class GeneratedResult
 
 public static class AssessmentEndpoints
 {
-    private static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
-    private static QueryMessage Refused(string message) => new() { StatusCode = QueryMessage.Status.HttpError, Message = message };
-
     public static void MapAssessment(this WebApplication app)
     {
         var store = app.Services.GetRequiredService<ServerStore>();

@@ -6,6 +6,7 @@ using JsonSerializer = System.Text.Json.JsonSerializer;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using LiteDB;
+using static GalrotroServer.SetupEndpoints;
 
 namespace GalrotroServer;
 
@@ -46,9 +47,6 @@ public class StudentAnswer
 
 public static class ExaminationEndpoints
 {
-    private static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
-    private static QueryMessage Refused(string message) => new() { StatusCode = QueryMessage.Status.HttpError, Message = message };
-
     public static void MapExamination(this WebApplication app)
     {
         var store = app.Services.GetRequiredService<ServerStore>();

@@ -8,8 +8,8 @@ namespace GalrotroServer;
 
 public static class SetupEndpoints
 {
-    private static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
-    private static QueryMessage Refused(string message) => new() { StatusCode = QueryMessage.Status.HttpError, Message = message };
+    internal static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
+    internal static QueryMessage Refused(string message) => new() { StatusCode = QueryMessage.Status.HttpError, Message = message };
 
     public static void MapSetup(this WebApplication app)
     {

@@ -3,6 +3,7 @@
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using AppRoles = CommonLibrary.Models.ApplicationRoles.Roles;
+using static GalrotroServer.SetupEndpoints;
 
 namespace GalrotroServer;
 
@@ -20,9 +21,6 @@ public static class StaffEndpoints
 {
     private static readonly Lock Allocating = new();
     private const string PasswordCharacters = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789#@";
-
-    private static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
-    private static QueryMessage Refused(string message) => new() { StatusCode = QueryMessage.Status.HttpError, Message = message };
 
     public static void MapStaff(this WebApplication app)
     {

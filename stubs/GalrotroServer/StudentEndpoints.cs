@@ -4,14 +4,12 @@ using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using LiteDB;
 using Formatter = CommonLibrary.Processor.RegNumberFormatter.RegFormatterEnum;
+using static GalrotroServer.SetupEndpoints;
 
 namespace GalrotroServer;
 
 public static class StudentEndpoints
 {
-    private static QueryMessage Done(string message) => new() { StatusCode = QueryMessage.Status.Success, Message = message };
-    private static QueryMessage Refused(string message) => new() { StatusCode = QueryMessage.Status.HttpError, Message = message };
-
     public static void MapStudents(this WebApplication app)
     {
         var store = app.Services.GetRequiredService<ServerStore>();
