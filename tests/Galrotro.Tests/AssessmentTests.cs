@@ -6,6 +6,7 @@ using Galrotro.UILibrary.Components.Pages.Psychomotor;
 using Galrotro.UILibrary.Components.Pages.Result;
 using Galrotro.UILibrary.Components.Pages.Teacher;
 using GalrotroServer;
+using CommunityToolkit.Mvvm.Messaging;
 using MiniExcelLibs;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
@@ -216,12 +217,19 @@ public class AssessmentTests
         var ratings = ui.Render<Galrotro.UILibrary.Components.Pages.Psychomotor.Psychomotor>();
         ratings.WaitForAssertion(() => Assert.Contains(rated.Fullname(), ratings.Markup), TimeSpan.FromSeconds(15));
         await ScoresAsync(host, school, rated, school.Maths, 18, 15, 50);
-        ui.Render<PrincipalRemark>();
+        // An earlier PrincipalRemark page (prerendered, or left) stops hearing the saves once it is disposed.
+        PrincipalRemark left;
+        using (var earlier = new PageContext(host))
+            left = earlier.Render<PrincipalRemark>().Instance;
+        Assert.False(WeakReferenceMessenger.Default.IsRegistered<SuccessfulActionModel>(left));
+        var remarks = ui.Render<PrincipalRemark>();
+        Choose(remarks, "JSS 1");
         var principal = ui.Render<AddModifyPrincipalRemarkDialog>(p => p.Add(d => d.ClassId, school.Class).Add(d => d.StudentId, StudentId.Empty));
         principal.WaitForAssertion(() => Assert.Contains(rated.Fullname(), principal.Markup), TimeSpan.FromSeconds(15));
         principal.FindAll("input.form-control").First(p => p.GetAttribute("placeholder") == "Enter Principal Remark").Change("Promoted with distinction.");
         principal.FindAll("button").Single(b => b.TextContent.Contains("Save")).Click();
         await Eventually(() => Task.FromResult(host.Store.Changed<AffectivePsychMotorModel>(host.SchoolLicense).Single().PrincipalComment == "Promoted with distinction."));
+        remarks.WaitForAssertion(() => Assert.Contains(rated.Fullname(), remarks.Markup));
     }
 
     [Fact]

@@ -19,8 +19,11 @@ namespace Galrotro.Desktop.Components;
 [Authorize]
 [AllowAnonymous]
 [Route("/Login")]
-public class Login : ComponentBase
+public class Login : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the internet notices.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     private readonly LoginUserModel _user = new();
 
     private string ErrorMessage { get; set; } = string.Empty;

@@ -17,8 +17,11 @@ namespace Galrotro.UILibrary.Components.Pages.Class;
 
 [Authorize]
 [Route("/Classes/ViewClass")]
-public partial class ViewClass : ComponentBase
+public partial class ViewClass : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     #region Constructor and Initializers
 
     [Inject]

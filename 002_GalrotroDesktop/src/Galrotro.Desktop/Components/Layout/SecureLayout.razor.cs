@@ -17,8 +17,11 @@ using UIApplicationLayer.Models;
 namespace Galrotro.Desktop.Components.Layout
 {
     [Authorize]
-    public class SecureLayout : LayoutComponentBase
+    public class SecureLayout : LayoutComponentBase, IDisposable
     {
+        // A layout left behind stops hearing the log-outs and modal closes of other pages.
+        public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
         private AuthenticationState _authState = null!;
         [Inject]
         private INetworkState NetworkState { get; set; } = null!;

@@ -13,8 +13,11 @@ using UIApplicationLayer.Processors;
 
 namespace Galrotro.UILibrary.Components.Pages.Session;
 
-public partial class Term
+public partial class Term : IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
 
     #region INJECTED DEPENDENCIES
 

@@ -15,8 +15,11 @@ namespace Galrotro.UILibrary.Components.Pages.ClassArm;
 
 [Authorize]
 [Route("/Classes/ViewClassArms")]
-public partial class ViewClassArms
+public partial class ViewClassArms : IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     [Inject]
     private DialogService DialogService { get; set; } = default!;
 

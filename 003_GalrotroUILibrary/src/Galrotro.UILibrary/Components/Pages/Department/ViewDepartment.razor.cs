@@ -16,8 +16,11 @@ namespace Galrotro.UILibrary.Components.Pages.Department
 {
     [Authorize]
     [Route("/Department/ViewDepartment")]
-    public partial class ViewDepartment
+    public partial class ViewDepartment : IDisposable
     {
+        // A page left behind stops hearing the saves of other pages.
+        public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
 
         [Inject] ILocalDataAccess<DepartmentModel> DepartmentDb { get; set; }
         [Inject] DialogService DialogService { get; set; }

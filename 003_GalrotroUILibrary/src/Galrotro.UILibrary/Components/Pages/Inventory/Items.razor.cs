@@ -23,8 +23,11 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory;
 /// </summary>
 [Authorize]
 [Route("/Inventory/Items")]
-public partial class Items : ComponentBase
+public partial class Items : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     /// <summary>
     /// Gets or sets the session variables for the local user.
     /// </summary>

@@ -17,8 +17,11 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory;
 
 [Route("/Inventory/Sales")]
 [Authorize]
-public partial class Sales : ComponentBase
+public partial class Sales : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     #region Fields
 
     private List<ApplicationRoles.Roles> _roles = [];

@@ -19,8 +19,11 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory
     /// </summary>
     [Route("/Inventory/Units")]
     [Authorize]
-    public class Units : ComponentBase
+    public class Units : ComponentBase, IDisposable
     {
+        // A page left behind stops hearing the saves of other pages.
+        public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
         /// <summary>
         /// Gets or sets the local user session data.
         /// </summary>

@@ -23,8 +23,11 @@ namespace Galrotro.UILibrary.Components.Pages.Psychomotor;
 
 [Microsoft.AspNetCore.Authorization.Authorize]
 [Route("/Teacher/Psychomotor")]
-public class Psychomotor : ComponentBase
+public class Psychomotor : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     private List<AffectiveTypesModel> _affectiveTypes = [];
     private List<StudentDetailsModel> _allStudents = [];
     private List<SchoolClassesModel> _allClasses = [];

@@ -16,8 +16,11 @@ namespace Galrotro.UILibrary.Components.Pages.RegistrationNumber
 {
     [Authorize]
     [Route("/School/RegistrationNumber")]
-    public partial class RegistrationNumber
+    public partial class RegistrationNumber : IDisposable
     {
+        // A page left behind stops hearing the saves of other pages.
+        public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
         [Inject]
         private ILocalDataAccess<RegistrationNumberModel> RegDb { get; set; }
         [Inject]

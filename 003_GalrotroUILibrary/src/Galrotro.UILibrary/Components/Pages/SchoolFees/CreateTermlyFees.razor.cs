@@ -16,8 +16,11 @@ namespace Galrotro.UILibrary.Components.Pages.SchoolFees;
 
 [Authorize]
 [Route("/SchoolFee/Create")]
-public class CreateTermlyFees : ComponentBase
+public class CreateTermlyFees : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     [Inject] private UserLocalData SessionVariables { get; set; }
     [Inject] private UIApplicationLayer.DataAccess.ILocalDataAccess<SchoolSessionModel> SessionDb { get; set; }
     [Inject] private UIApplicationLayer.DataAccess.ILocalDataAccess<TermModel> TermDb { get; set; }

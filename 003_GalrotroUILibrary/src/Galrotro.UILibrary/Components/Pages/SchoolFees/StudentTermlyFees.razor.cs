@@ -22,8 +22,11 @@ namespace Galrotro.UILibrary.Components.Pages.SchoolFees;
 
 [Authorize]
 [Route("/SchoolFee/StudentFee")]
-public class StudentTermlyFees : ComponentBase
+public class StudentTermlyFees : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     private          List<ApplicationRoles.Roles> _roles = [];
     private          List<StudentSchoolFeesModel> _studentFeesList = [];
     private          IList<StudentDetailsModel>   _studentList = new List<StudentDetailsModel>();

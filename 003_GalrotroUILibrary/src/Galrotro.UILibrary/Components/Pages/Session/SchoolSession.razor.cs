@@ -14,8 +14,11 @@ using UIApplicationLayer.Processors;
 namespace Galrotro.UILibrary.Components.Pages.Session;
 
 [Authorize]
-public partial class SchoolSession
+public partial class SchoolSession : IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     [Inject] private ILocalDataAccess<SchoolSessionModel> SessionDb { get; set; }
     [Inject] private DialogService DialogService { get; set; }
     [Inject] private IHttpClientService HttpClient { get; set; }

@@ -12,8 +12,11 @@ namespace Galrotro.UILibrary.Components.Pages.Staff
     /// <summary>The school's staff: add a member, or modify one from the row's context menu (AddModifyStaffDialog).</summary>
     [Authorize]
     [Route("/Staff/ViewStaff")]
-    public partial class ViewStaff
+    public partial class ViewStaff : IDisposable
     {
+        // A page left behind stops hearing the saves of other pages.
+        public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
         [Inject] ILocalDataAccess<StaffModel> StaffDb { get; set; }
         [Inject] DialogService DialogService { get; set; }
         [Inject] UserLocalData SessionVariables { get; set; }

@@ -22,8 +22,11 @@ namespace Galrotro.UILibrary.Components.Pages.Assessment;
 /// </summary>
 [Authorize]
 [Route("/Teacher/Assessment")]
-public class ClassAssessment : ComponentBase
+public class ClassAssessment : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     [Inject] private ILocalDataAccess<StudentDetailsModel> StudentDb { get; set; } = null!;
     [Inject] private ILocalDataAccess<StudentSubjectModel> StudentSubjectDb { get; set; } = null!;
     [Inject] private ILocalDataAccess<StudentAssessmentModel> StudentAssessmentDb { get; set; } = null!;

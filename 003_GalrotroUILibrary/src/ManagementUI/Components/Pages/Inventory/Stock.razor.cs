@@ -19,8 +19,11 @@ namespace Galrotro.UILibrary.Components.Pages.Inventory;
 
 [Authorize]
 [Route("/Inventory/Stocks")]
-public class Stock : ComponentBase
+public class Stock : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     [Inject] private UserLocalData SessionVariables { get; set; }
     [Inject] private ILocalDataAccess<UnitModel> UnitDb { get; set; }
     [Inject] private ILocalDataAccess<ItemsModel> ItemDb { get; set; }

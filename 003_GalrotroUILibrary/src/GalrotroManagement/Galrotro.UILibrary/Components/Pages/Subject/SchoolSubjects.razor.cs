@@ -17,8 +17,11 @@ namespace Galrotro.UILibrary.Components.Pages.Subject
 {
     [Authorize]
     [Route("/Subject/SchoolSubjects")]
-    public class SchoolSubjects : ComponentBase
+    public class SchoolSubjects : ComponentBase, IDisposable
     {
+        // A page left behind stops hearing the saves of other pages.
+        public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
         private const int ModifyOption = 1;
         private const int DeleteOption = 10;
 

@@ -17,8 +17,11 @@ namespace Galrotro.UILibrary.Components.Pages.Teacher;
 
 [Authorize]
 [Route("/Teacher/PrincipalRemark")]
-public class PrincipalRemark : ComponentBase
+public class PrincipalRemark : ComponentBase, IDisposable
 {
+	// A page left behind stops hearing the saves of other pages.
+	public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
 	[Inject] private UserLocalData SessionVariables { get; set; }
 	[Inject] private ILocalDataAccess<SchoolClassesModel> ClassDb { get; set; }
 	[Inject] private ILocalDataAccess<AffectivePsychMotorModel> PsychomotorDb { get; set; }

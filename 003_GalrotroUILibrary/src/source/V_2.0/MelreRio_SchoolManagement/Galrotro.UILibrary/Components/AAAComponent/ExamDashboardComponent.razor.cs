@@ -6,8 +6,11 @@ using UIApplicationLayer.DataAccess;
 
 namespace Galrotro.UILibrary.Components.AAAComponent;
 
-public partial class ExamDashboardComponent : ComponentBase
+public partial class ExamDashboardComponent : ComponentBase, IDisposable
 {
+    // A page left behind stops hearing the saves of other pages.
+    public void Dispose() => WeakReferenceMessenger.Default.UnregisterAll(this);
+
     protected override async Task OnInitializedAsync()
     {
         if (!WeakReferenceMessenger.Default.IsRegistered<SuccessfulActionModel>(this))
