@@ -83,12 +83,12 @@ public class AssessmentTests
             Assert.True(DateTime.UtcNow < until, "The record did not arrive");
     }
 
-    private static void Choose<T>(IRenderedComponent<T> page, string item, int dropdown = 0) where T : Microsoft.AspNetCore.Components.IComponent
+    internal static void Choose<T>(IRenderedComponent<T> page, string item, int dropdown = 0) where T : Microsoft.AspNetCore.Components.IComponent
     {
         page.WaitForAssertion(() => Assert.True(page.FindAll(".rz-dropdown").Count > dropdown));
         page.FindAll(".rz-dropdown")[dropdown].Click();
-        page.WaitForAssertion(() => Assert.Contains(page.FindAll("li.rz-dropdown-item"), li => li.TextContent == item));
-        page.FindAll("li.rz-dropdown-item").First(li => li.TextContent == item).Click();
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll("li.rz-dropdown-item"), li => li.TextContent.Trim() == item));
+        page.FindAll("li.rz-dropdown-item").First(li => li.TextContent.Trim() == item).Click();
     }
 
     private static async Task<StudentAssessmentModel> OnServerAsync(TestHost host, StudentId student)

@@ -260,7 +260,9 @@ public class StudentTests
         {
             page.WaitForAssertion(() => Assert.Contains(student.Firstname, page.FindComponent<RadzenDropDown<StudentId>>().Markup));
             await Set<RadzenDropDown<StudentId>>(page, student.Id);
-            await Set<RadzenDropDown<IEnumerable<SubjectId>>>(page, subjects.Select(p => p.Id).ToList());
+            // The subjects picked one after another in the multi-select.
+            foreach (var subject in subjects)
+                page.FindAll("li.rz-multiselect-item").Single(p => p.TextContent.Trim() == subject.SubjectName).Click();
             page.FindAll("button").Single(p => p.TextContent.Contains("Save")).Click();
             await Eventually(() => Task.FromResult(CurrentSubjects(host).FirstOrDefault(p => p.StudentId == student.Id)));
         }
@@ -275,6 +277,30 @@ public class StudentTests
 
         page.WaitForAssertion(() => Assert.DoesNotContain("Eze", page.Find(".rz-data-grid").TextContent));
         Assert.Equal([students.Single(p => p.Surname == "Okafor").Id], CurrentSubjects(host).Select(p => p.StudentId));
+    }
+
+    [Fact]
+    public async Task TheAdministratorPicksAClassAndASubjectAndSeesTheStudentsWhoTakeIt()
+    {
+        var (host, students, subjects) = await ClassTeacherAsync();
+        await using var _ = host;
+        var session = host.Get<UserLocalData>();
+        session.UserId = host.AdminId;
+        var (okafor, eze) = (students.Single(p => p.Surname == "Okafor"), students.Single(p => p.Surname == "Eze"));
+        host.Store.Store(host.SchoolLicense, [
+            new StudentSubjectModel { Id = StudentSubjectId.New(), StudentId = okafor.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = session.TermId, SubjectList = [subjects[0].Id, subjects[1].Id] },
+            new StudentSubjectModel { Id = StudentSubjectId.New(), StudentId = eze.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = session.TermId, SubjectList = [subjects[1].Id] }]);
+        await host.Get<IClientServerSynchronise>().SynchroniseStudentSubject();
+        using var ui = new PageContext(host);
+        var page = ui.Render<AssignStudentSubject>();
+
+        // The class drop-down (the third) names the classes; the subject drop-down (the first) lists who takes the subject.
+        AssessmentTests.Choose(page, "JSS 1", 2);
+        AssessmentTests.Choose(page, "Mathematics");
+        page.WaitForAssertion(() => Assert.Contains("Okafor", page.Find(".rz-data-grid").TextContent));
+        Assert.DoesNotContain("Eze", page.Find(".rz-data-grid").TextContent);
+        AssessmentTests.Choose(page, "English");
+        page.WaitForAssertion(() => Assert.Contains("Eze", page.Find(".rz-data-grid").TextContent));
     }
 
     [Fact]

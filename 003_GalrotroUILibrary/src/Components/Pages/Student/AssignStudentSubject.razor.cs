@@ -114,7 +114,7 @@ public partial class AssignStudentSubject
         {
             _target = value ?? [];
 
-            _target = _target.OrderBy(p => _arrangedSubjectsIds.IndexOf(p));
+            _target = _target.OrderBy(p => _arrangedSubjectsIds.IndexOf(p)).ToList();
 
             _totalSubjectSelected = _target.Count();
         }
