@@ -210,6 +210,31 @@ public class SchoolFeesTests
     }
 
     [Fact]
+    public async Task EveryFeeAndPaymentIsReachedThroughTheListsPaging()
+    {
+        var (host, session) = await SchoolAsync();
+        await using var _ = host;
+        var now = DateTimeOffset.UtcNow;
+        var fees = Enumerable.Range(1, 6).Select(i => new SchoolFeeModel { Id = SchoolFeeId.New(), Description = $"Fee {i}", Classes = [Jss1], Fee = 1000 * i, LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId, LastModified = now }).ToList();
+        await host.Get<ILocalDataAccess<SchoolFeeModel>>().InsertMany(fees);
+        await host.Get<ILocalDataAccess<StudentSchoolFeesModel>>().InsertMany(Enumerable.Range(1, 7).Select(i => new StudentSchoolFeesModel
+            { Id = StudentFeesId.New(), StudentId = i % 2 == 0 ? Ada : Bola, SchoolFeeId = fees[i % 6].Id, Amount = 100 * i, Narration = $"Payment {i}", LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = session.TermId, LastModified = now }).ToList());
+        using var ui = new PageContext(host);
+
+        // Five fees a page: the sixth is on the second.
+        var list = ui.Render<CreateTermlyFees>();
+        list.WaitForAssertion(() => Assert.Equal(5, list.FindAll("tbody tr").Count));
+        var shown = list.FindAll("tbody tr").Select(r => r.TextContent).ToList();
+        list.Find(".rz-pager-next").Click();
+        list.WaitForAssertion(() => Assert.Single(list.FindAll("tbody tr")));
+        shown.Add(list.Find("tbody tr").TextContent);
+        Assert.All(fees, fee => Assert.Single(shown, row => row.Contains(fee.Description)));
+
+        var payments = ui.Render<StudentTermlyFees>();
+        payments.WaitForAssertion(() => Assert.Equal(7, payments.FindAll("tbody tr").Count));
+    }
+
+    [Fact]
     public async Task AReceiptThatReachesTheServerAfterItsPaymentIsLinkedAndPushedBackToTheClient()
     {
         var (host, session) = await SchoolAsync();

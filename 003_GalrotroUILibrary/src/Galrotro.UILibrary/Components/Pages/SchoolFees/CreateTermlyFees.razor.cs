@@ -147,7 +147,7 @@ public class CreateTermlyFees : ComponentBase, IDisposable
 
     async Task LoadTermlyFees()
     {
-        _schoolFeesList = await SchoolFeesDb.Select(p => p.LicenseId == SessionVariables.LicenseId, 0, _pageSize);
+        _schoolFeesList = await SchoolFeesDb.Select(p => p.LicenseId == SessionVariables.LicenseId);
         _staffList = await StaffDb.Select(p => _schoolFeesList.Select(a => a.AddedBy).Any(q => q == p.Id), 0, 5000);
     }
 

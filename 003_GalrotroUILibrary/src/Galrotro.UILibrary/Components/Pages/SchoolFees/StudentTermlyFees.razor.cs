@@ -305,7 +305,7 @@ public class StudentTermlyFees : ComponentBase, IDisposable
             predicate                        = predicate.AndAlso(p => schoolFee.Select(q => q.Id).Any(a => a == p.SchoolFeeId));
         }
 
-        var studentFeesList = await StudentFeesDb.Select(predicate, 0, _pageSize);
+        var studentFeesList = await StudentFeesDb.Select(predicate);
 
         //Load Student
         if (_selectedClassId == ClassId.Empty)
