@@ -8,6 +8,7 @@ using Galrotro.UILibrary.Components.Pages.Teacher;
 using GalrotroServer;
 using CommunityToolkit.Mvvm.Messaging;
 using MiniExcelLibs;
+using Radzen.Blazor;
 using UIApplicationLayer.DataAccess;
 using UIApplicationLayer.HttpClientServices;
 using UIApplicationLayer.Processors;
@@ -196,6 +197,24 @@ public class AssessmentTests
         {
             Id = ClassTeacherId.New(), ClassId = school.Class, ClassArmId = school.Students[0].ClassArmId, TeacherId = host.AdminId, SessionId = school.Session.SessionId, TermId = school.Session.TermId
         });
+
+        // The class teacher's automatic remarks are offered in each student's own words (the dialog shows one student a page).
+        await host.Get<ILocalDataAccess<PrincipalTeachersCommentModel>>().Insert(new PrincipalTeachersCommentModel
+            { Id = AutoCommentId.New(), CommentType = PrincipalTeachersCommentModel.CommentTypeEnum.ClassTeacher, Comment = "[He] is a diligent pupil who does [his] work well." });
+        var offers = ui.Render<AddModifyStudentPsychomotorDialog>(p => p.Add(d => d.Id, AffectivePsychId.Empty));
+        var seen = new List<StudentDetailsModel>();
+        for (var page = 0; page < school.Students.Count; page++)
+        {
+            if (page > 0) // the dialog re-renders its grids after each page: a click on a replaced pager is tried again
+                offers.WaitForAssertion(() => offers.FindAll(".rz-pager-next").Last().Click());
+            offers.WaitForAssertion(() =>
+            {
+                var shown = school.Students.Except(seen).Single(s => offers.Find(".rz-data-grid").TextContent.Contains(s.Fullname()));
+                var words = shown.Gender == StudentDetailsModel.GenderEnum.Male ? "He is a diligent pupil who does his work well." : "She is a diligent pupil who does her work well.";
+                Assert.Equal([words], offers.FindComponent<RadzenAutoComplete>().Instance.Data.Cast<string>());
+                seen.Add(shown);
+            }, TimeSpan.FromSeconds(15));
+        }
 
         var rate = ui.Render<AddModifyStudentPsychomotorDialog>(p => p.Add(d => d.Id, AffectivePsychId.Empty));
         rate.WaitForAssertion(() => Assert.Equal(10, rate.FindAll("input[type=radio]").Count), TimeSpan.FromSeconds(15));

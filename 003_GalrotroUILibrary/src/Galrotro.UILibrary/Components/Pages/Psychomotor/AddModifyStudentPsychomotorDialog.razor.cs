@@ -135,7 +135,7 @@ public partial class AddModifyStudentPsychomotorDialog
             if (classTeacher != null)
             {
                 List<AffectivePsychMotorModel> allAffective = (await PsychologyDb.Select(p => p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId && p.ClassId == classTeacher.ClassId)).Where(p=>!string.IsNullOrWhiteSpace(p.ClassTeacherComment)).ToList();
-                List<Expression<Func<StudentDetailsModel, object>>> includes = Functions.GetIncludes<StudentDetailsModel>(p => p.Id, p => p.Firstname, p => p.Surname, p => p.Othernames, p => p.CurrentClassId, p => p.ClassArmId);
+                List<Expression<Func<StudentDetailsModel, object>>> includes = Functions.GetIncludes<StudentDetailsModel>(p => p.Id, p => p.Firstname, p => p.Surname, p => p.Othernames, p => p.CurrentClassId, p => p.ClassArmId, p => p.Gender);
                 List<StudentDetailsModel>  allClassStudents =
                     await StudentDb.Include(p => p.CurrentClassId == classTeacher.ClassId && p.ClassArmId == classTeacher.ClassArmId, includes);
                 _allClassStudents = allClassStudents.Where(p => !allAffective.Exists(q => q.StudentId == p.Id)).ToList();
