@@ -225,7 +225,7 @@ public class SchoolFeesTests
         var list = ui.Render<CreateTermlyFees>();
         list.WaitForAssertion(() => Assert.Equal(5, list.FindAll("tbody tr").Count));
         var shown = list.FindAll("tbody tr").Select(r => r.TextContent).ToList();
-        list.Find(".rz-pager-next").Click();
+        list.WaitForAssertion(() => list.Find(".rz-pager-next").Click()); // tried again should the page re-render the pager first
         list.WaitForAssertion(() => Assert.Single(list.FindAll("tbody tr")));
         shown.Add(list.Find("tbody tr").TextContent);
         Assert.All(fees, fee => Assert.Single(shown, row => row.Contains(fee.Description)));
