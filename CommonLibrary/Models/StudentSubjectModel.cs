@@ -3,6 +3,7 @@ namespace CommonLibrary.Models;
 public record StudentSubjectModel
 {
     public int AdmissionNumber { get; set; }
+    public ClassArmId ArmId { get; set; }
     public ClassId ClassId { get; set; }
     public StudentSubjectId Id { get; set; }
     public DateTimeOffset LastModified { get; set; }

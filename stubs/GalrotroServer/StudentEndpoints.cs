@@ -38,15 +38,16 @@ public static class StudentEndpoints
             return earlier.Where(p => p.SessionId == last?.SessionId && p.TermId == last.TermId).ToList();
         });
 
-        // Each student's subjects of an earlier term become his subjects of the current term in his current class, unless he has some already.
+        // Each student's subjects of an earlier term become his subjects of the current term in his current class and arm, unless he has some already.
         app.MapPost("/Student/MigratePreviousSubjects", (List<StudentSubjectModel> subjects, HttpContext context) =>
         {
             var school = context.Caller().LicenseId;
             var (session, term) = Current(store, school);
             var assigned = store.Changed<StudentSubjectModel>(school).Where(p => p.SessionId == session && p.TermId == term).Select(p => p.StudentId).ToHashSet();
-            var classes = store.Changed<StudentDetailsModel>(school).ToDictionary(p => p.Id, p => p.CurrentClassId);
+            var students = store.Changed<StudentDetailsModel>(school).ToDictionary(p => p.Id);
             var moved = store.Store(school, subjects.Where(p => !assigned.Contains(p.StudentId)).DistinctBy(p => p.StudentId)
-                .Select(p => p with { Id = StudentSubjectId.New(), SessionId = session, TermId = term, ClassId = classes.GetValueOrDefault(p.StudentId, p.ClassId) }), context.BearerToken());
+                .Select(p => p with { Id = StudentSubjectId.New(), SessionId = session, TermId = term,
+                    ClassId = students.GetValueOrDefault(p.StudentId)?.CurrentClassId ?? p.ClassId, ArmId = students.GetValueOrDefault(p.StudentId)?.ClassArmId ?? p.ArmId }), context.BearerToken());
             return Done($"{moved.Count} student(s) subjects migrated");
         });
 
@@ -59,8 +60,9 @@ public static class StudentEndpoints
             store.Changed<TermModel>(school).FirstOrDefault(p => p.IsActive)?.Id ?? TermId.Empty);
 
     /// <summary>
-    /// A student captured on a device as the school keeps him: a new one without a registration number gets one from the format of
-    /// his class; a modified one keeps his passport and number when the capture carries none.
+    /// A student captured on a device as the school keeps him: a new one gets the school's next admission number and, without a
+    /// registration number, one from the format of his class; a modified one keeps his admission number, and his passport and
+    /// registration number when the capture carries none.
     /// </summary>
     public static StudentDetailsModel Admit(ServerStore store, LicenseId school, AddStudentDto capture)
     {
@@ -69,6 +71,7 @@ public static class StudentEndpoints
         var student = Functions.MapData<AddStudentDto, StudentDetailsModel>(capture);
         if (old is not null && student.Passport.Length == 0)
             student = student with { Passport = old.Passport, Extension = old.Extension, DirectUrl = old.DirectUrl };
+        student = student with { AdmissionNumber = old?.AdmissionNumber is > 0 and var admitted ? admitted : students.Select(p => p.AdmissionNumber).DefaultIfEmpty().Max() + 1 };
         if (!string.IsNullOrWhiteSpace(student.RegistrationNumber))
             return student;
 

@@ -267,6 +267,7 @@ public class StudentTests
             await Eventually(() => Task.FromResult(CurrentSubjects(host).FirstOrDefault(p => p.StudentId == student.Id)));
         }
         Assert.All(CurrentSubjects(host), p => Assert.Equal(subjects.Select(q => q.Id).Order(), p.SubjectList.Order()));
+        Assert.All(CurrentSubjects(host), p => Assert.Equal(ArmA, p.ArmId));
 
         page.WaitForAssertion(() => Assert.Contains("Eze", page.Find(".rz-data-grid").TextContent));
         await page.InvokeAsync(() => page.FindAll(".rz-data-grid td div").First(p => p.TextContent.Contains("Eze")).ContextMenu());
@@ -280,27 +281,48 @@ public class StudentTests
     }
 
     [Fact]
-    public async Task TheAdministratorPicksAClassAndASubjectAndSeesTheStudentsWhoTakeIt()
+    public async Task TheAdministratorPicksAClassArmAndASubjectAndSeesTheStudentsWhoTakeIt()
     {
         var (host, students, subjects) = await ClassTeacherAsync();
         await using var _ = host;
         var session = host.Get<UserLocalData>();
         session.UserId = host.AdminId;
+        var armB = new ClassArmsModel { Id = ClassArmId.New(), ClassId = Jss1, Name = "B" };
+        host.Store.Store(host.SchoolLicense, [armB]);
+        await host.Get<IClientServerSynchronise>().SynchroniseClassArm();
+        var musa = (await RegisteredAsync(host, new AddStudentDto { Surname = "Musa", Firstname = "Ali", CurrentClassId = Jss1, ClassArmId = armB.Id })).Single(p => p.Surname == "Musa");
         var (okafor, eze) = (students.Single(p => p.Surname == "Okafor"), students.Single(p => p.Surname == "Eze"));
+        // The current term's subjects as the class teachers of JSS 1 A and JSS 1 B saved them.
         host.Store.Store(host.SchoolLicense, [
-            new StudentSubjectModel { Id = StudentSubjectId.New(), StudentId = okafor.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = session.TermId, SubjectList = [subjects[0].Id, subjects[1].Id] },
-            new StudentSubjectModel { Id = StudentSubjectId.New(), StudentId = eze.Id, ClassId = Jss1, SessionId = session.SessionId, TermId = session.TermId, SubjectList = [subjects[1].Id] }]);
+            new StudentSubjectModel { Id = StudentSubjectId.New(), StudentId = okafor.Id, ClassId = Jss1, ArmId = ArmA, SessionId = session.SessionId, TermId = session.TermId, SubjectList = [subjects[0].Id, subjects[1].Id] },
+            new StudentSubjectModel { Id = StudentSubjectId.New(), StudentId = eze.Id, ClassId = Jss1, ArmId = ArmA, SessionId = session.SessionId, TermId = session.TermId, SubjectList = [subjects[1].Id] },
+            new StudentSubjectModel { Id = StudentSubjectId.New(), StudentId = musa.Id, ClassId = Jss1, ArmId = armB.Id, SessionId = session.SessionId, TermId = session.TermId, SubjectList = [subjects[1].Id] }]);
         await host.Get<IClientServerSynchronise>().SynchroniseStudentSubject();
         using var ui = new PageContext(host);
         var page = ui.Render<AssignStudentSubject>();
+        string Grid() => page.Find(".rz-data-grid").TextContent;
+        List<string> AdmissionNumbers() => page.FindAll(".rz-data-grid tbody tr").Select(p => p.QuerySelector("td .rz-cell-data")!.TextContent.Trim()).Order().ToList();
 
-        // The class drop-down (the third) names the classes; the subject drop-down (the first) lists who takes the subject.
+        // The class drop-down (the third) names the classes, the arm drop-down (the second) its arms; each arm lists its own students
+        // with the admission numbers the school gave them, in the order they were admitted.
         AssessmentTests.Choose(page, "JSS 1", 2);
+        AssessmentTests.Choose(page, "B", 1);
+        page.WaitForAssertion(() => Assert.Contains("Musa", Grid()));
+        Assert.DoesNotContain("Okafor", Grid());
+        Assert.Equal(["3"], AdmissionNumbers());
+        AssessmentTests.Choose(page, "A", 1);
+        page.WaitForAssertion(() => Assert.Contains("Eze", Grid()));
+        Assert.Contains("Okafor", Grid());
+        Assert.DoesNotContain("Musa", Grid());
+        Assert.Equal(["1", "2"], AdmissionNumbers());
+
+        // The subject drop-down (the first) lists who of them takes the subject.
         AssessmentTests.Choose(page, "Mathematics");
-        page.WaitForAssertion(() => Assert.Contains("Okafor", page.Find(".rz-data-grid").TextContent));
-        Assert.DoesNotContain("Eze", page.Find(".rz-data-grid").TextContent);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Eze", Grid()));
+        Assert.Contains("Okafor", Grid());
         AssessmentTests.Choose(page, "English");
-        page.WaitForAssertion(() => Assert.Contains("Eze", page.Find(".rz-data-grid").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("Eze", Grid()));
+        Assert.DoesNotContain("Musa", Grid());
     }
 
     [Fact]
@@ -322,6 +344,7 @@ public class StudentTests
 
         await Eventually(() => Task.FromResult(CurrentSubjects(host) is { Count: 2 } moved ? moved : null));
         Assert.All(CurrentSubjects(host), p => Assert.Equal([subjects[0].Id], p.SubjectList));
+        Assert.All(CurrentSubjects(host), p => Assert.Equal(ArmA, p.ArmId));
         Assert.Equal(students.Select(p => p.Id).Order(), CurrentSubjects(host).Select(p => p.StudentId).Order());
     }
 }

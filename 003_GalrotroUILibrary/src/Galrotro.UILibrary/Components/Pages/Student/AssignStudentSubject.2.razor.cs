@@ -61,6 +61,7 @@ namespace Galrotro.UILibrary.Components.Pages.Student
                     TermId = SessionVariables.TermId,
                     SessionId = SessionVariables.SessionId,
                     ClassId = _class.Id,
+                    ArmId = _classTeacher.ClassArmId,
                     StudentId = _selectedStudent
 
                 };
