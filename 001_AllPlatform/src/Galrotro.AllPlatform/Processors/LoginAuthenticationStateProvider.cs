@@ -114,7 +114,7 @@ public class LoginAuthenticationStateProvider : AuthenticationStateProvider
 
         if (user.DbName == "Exam__Administrator")
         {
-            return currentUser;
+            return Authenticate(user, userRole);
         }
 
         var schoolSessionService = _serviceProvider.GetRequiredService<ILocalDataAccess<SchoolSessionModel>>();
