@@ -84,15 +84,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return true;
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Insert Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
 
         }
@@ -116,15 +116,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return true;
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Insert Many Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
 
         }
@@ -152,15 +152,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return data;
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select and Sort Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
         }
 
@@ -189,15 +189,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return data;
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select and Sort Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
         }
 
@@ -230,15 +230,15 @@ namespace Galrotro.AllPlatform.Processors
                     return [.. await _collection.FindAsync(query, skip, limit)];
                 }
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
 
         }
@@ -306,15 +306,15 @@ namespace Galrotro.AllPlatform.Processors
                     return await collections.Where(query).ToListAsync();
                 }
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
 
         }
@@ -365,15 +365,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return await collections.Where(query).ToListAsync();
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
 
         }
@@ -390,15 +390,15 @@ namespace Galrotro.AllPlatform.Processors
             {
                 return await _collection.FindOneAsync(selectQuery);
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select One Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
         }
 
@@ -443,15 +443,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return await fetchCollection.Where(selectQuery).FirstOrDefaultAsync();
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select One Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
         }
 
@@ -469,15 +469,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return await fetchCollection.OrderByDescending(order).FirstOrDefaultAsync();
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Last Sync Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
         }
 
@@ -494,7 +494,7 @@ namespace Galrotro.AllPlatform.Processors
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Search Count Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
         }
 
@@ -512,7 +512,7 @@ namespace Galrotro.AllPlatform.Processors
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Query Count Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
         }
 
@@ -540,15 +540,15 @@ namespace Galrotro.AllPlatform.Processors
 
                 return true;
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Update Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
 
         }
@@ -564,15 +564,15 @@ namespace Galrotro.AllPlatform.Processors
                 var data = await _collection.DeleteManyAsync(id);
                 return data > 0;
             }
-            catch (OperationCanceledException m)
+            catch (OperationCanceledException)
             {
-                throw new Exception(m.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
                 await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Delete Query Error", e.Message);
 
-                throw new Exception(e.StackTrace);
+                throw;
             }
 
 

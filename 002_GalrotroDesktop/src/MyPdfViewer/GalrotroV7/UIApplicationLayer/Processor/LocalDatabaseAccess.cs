@@ -58,14 +58,14 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
 
             return true;
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Insert Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -80,14 +80,14 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
 
             return true;
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Insert Many Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -108,15 +108,15 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
                 return data.OrderBy(sort).ToList();
             }
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select and Sort Query Error",
                 e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -138,15 +138,15 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
                 return data.OrderBy(sort).ToList();
             }
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select and Sort Query Error",
                 e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -176,14 +176,14 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
                 return data.ToList();
             }
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select Query Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -234,14 +234,14 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
 
             return await req.Where(query).ToListAsync();
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select Query Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -277,14 +277,14 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
 
             return await req.Where(query).ToListAsync();
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select Query Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -297,15 +297,15 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
             var data = await _collection.FindOneAsync(selectQuery);
             return data;
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select One Query Error",
                 e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -336,15 +336,15 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
 
             return await query.Where(selectQuery).FirstOrDefaultAsync();
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Select One Query Error",
                 e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -358,15 +358,15 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
                 .OrderByDescending(order)
                 .FirstOrDefaultAsync();
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Last Sync Query Error",
                 e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -383,7 +383,7 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Search Count Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -400,7 +400,7 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Query Count Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -421,14 +421,14 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
             await _collection.UpsertAsync(collections);
             return true;
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Update Query Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 
@@ -443,14 +443,14 @@ public class LocalDatabaseAccess<T> : ILocalDataAccess<T> where T : new()
 
             return records > 0;
         }
-        catch (OperationCanceledException e)
+        catch (OperationCanceledException)
         {
-            throw new Exception(e.StackTrace);
+            throw;
         }
         catch (Exception e)
         {
             await LogError.ErrorLog(callerMethod, callerLineNumber, callerFilePath, "Delete Query Error", e.Message);
-            throw new Exception(e.StackTrace);
+            throw;
         }
     }
 }
