@@ -38,7 +38,7 @@ namespace Galrotro.Desktop.Components.Layout
         private string _addr = "#";
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
-            if(_authState.User.Identity?.IsAuthenticated != true)
+            if(_authState?.User.Identity?.IsAuthenticated != true)
             {
                 // Injects a link to the stylesheet needed by the <RadzenComponents /> component for rendering
                 __builder.AddMarkupContent(0, "<link href=\"_content/Radzen.Blazor/css/material-base.css\" rel=\"stylesheet\">");
