@@ -31,6 +31,10 @@ public class SecureCredentials
             var json = JsonSerializer.Serialize(data);
             byte[] msg = System.Text.Encoding.UTF8.GetBytes(json);
             byte[] encrypted = Encrypt.Encrypt(msg);
+            if (File.Exists(LoginInfoFile))
+            {
+                File.SetAttributes(LoginInfoFile, File.GetAttributes(LoginInfoFile) & ~FileAttributes.Hidden);
+            }
             File.WriteAllBytes(LoginInfoFile, encrypted);
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -62,7 +66,14 @@ public class SecureCredentials
                 File.Decrypt(LoginInfoFile);
             }
 
-            var newData = Encrypt.Decrypt(File.ReadAllBytes(LoginInfoFile));
+            var fileBytes = File.ReadAllBytes(LoginInfoFile);
+
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                File.Encrypt(LoginInfoFile);
+            }
+
+            var newData = Encrypt.Decrypt(fileBytes);
             var jsonString = System.Text.Encoding.UTF8.GetString(newData);
 
             return JsonSerializer.Deserialize<SecureStorageModel>(jsonString);
