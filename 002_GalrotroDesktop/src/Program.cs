@@ -16,19 +16,16 @@ internal class Program
 {
     private static void Main(string[] args)
     {
-        var builder = WebApplication.CreateBuilder(args);
-        Functions.IsDevelopment = builder.Environment.IsDevelopment();
-        Functions.RunType = AppRunType.Desktop;
-
         var wwwroot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wwwroot.zip");
         if (File.Exists(wwwroot))
         {
-            Task.Run(() =>
-            {
-                ZipFile.ExtractToDirectory(wwwroot, AppDomain.CurrentDomain.BaseDirectory, true);
-                File.Delete(wwwroot);
-            }).SafeFireAndForget();
+            ZipFile.ExtractToDirectory(wwwroot, AppDomain.CurrentDomain.BaseDirectory, true);
+            File.Delete(wwwroot);
         }
+
+        var builder = WebApplication.CreateBuilder(args);
+        Functions.IsDevelopment = builder.Environment.IsDevelopment();
+        Functions.RunType = AppRunType.Desktop;
 
         builder.Services.AddAuthentication("Identity.Galrotro-App").AddCookie("Identity.Galrotro-App", options =>
         {
