@@ -245,9 +245,9 @@ public partial class AssignStudentSubject
         }
 
         _assignedClassStudents = _allClassStudents.Where(p =>
-                p.Firstname.Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                (p.Firstname.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                 p.Surname.Contains(search, StringComparison.OrdinalIgnoreCase) ||
-                (p.Othernames != null && p.Othernames.Contains(search, StringComparison.OrdinalIgnoreCase)) &&
+                (p.Othernames != null && p.Othernames.Contains(search, StringComparison.OrdinalIgnoreCase))) &&
                 _assignedClassSubjectsList.Any(a =>
                     a.StudentId == p.Id))
             .OrderBy(p => p.Surname)
@@ -364,9 +364,9 @@ public partial class AssignStudentSubject
 
 
         _assignedClassStudents = _allClassStudents.Where(p =>
-                assigned.Contains(p.Id) && p.Firstname.Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                assigned.Contains(p.Id) && (p.Firstname.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                 p.Surname.Contains(search, StringComparison.OrdinalIgnoreCase) ||
-                (p.Othernames != null && p.Othernames.Contains(search, StringComparison.OrdinalIgnoreCase)))
+                (p.Othernames != null && p.Othernames.Contains(search, StringComparison.OrdinalIgnoreCase))))
             .OrderBy(p => p.Surname)
             .ThenBy(p => p.Firstname)
             .ToList();
