@@ -424,6 +424,7 @@ namespace Galrotro.UILibrary.Components.AAAComponent
 
         private async Task ClassValueChanged(ClassId classId)
         {
+            Class = classId;
             await ClassChanged.InvokeAsync(classId);
 
             if (ShowClassArm)
