@@ -76,6 +76,8 @@ namespace Galrotro.UILibrary.Components.Pages.Examination
                         TotalTime = _totalTime,
                         LastModified = DateTimeOffset.UtcNow,
                         TheoryQuestionInstructions = _theoryInstruction,
+                        ClassId = _selectedClass,
+                        SubjectId = _selectedSubject,
                     };
 
                     await ExamModerateDb.Update(data, nameof(CreateExam));
