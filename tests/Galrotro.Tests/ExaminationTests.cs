@@ -294,13 +294,19 @@ public class ExaminationTests
             await page.InvokeAsync(() => staffPicker.ValueChanged.InvokeAsync(staff.Id));
             await page.InvokeAsync(() => staffPicker.Change.InvokeAsync(staff.Id));
             var pickList = page.WaitForComponent<RadzenPickList<ModeratorsTeam.ClassSubjectViewModel>>().Instance;
-            await page.InvokeAsync(() => pickList.TargetChanged.InvokeAsync([.. pickList.Source.Concat(pickList.Target ?? []).Where(which)]));
+            var all = pickList.Source.Concat(pickList.Target ?? []).ToList();
+            await page.InvokeAsync(() => pickList.SourceChanged.InvokeAsync([.. all.Where(p => !which(p))]));
+            await page.InvokeAsync(() => pickList.TargetChanged.InvokeAsync([.. all.Where(which)]));
             Button(page, "Save").Click();
         }
 
         await Assign(p => p.SubjectName == "English");
         var team = await Eventually(() => Task.FromResult(school.Host.Store.Changed<ModerationTeamModel>(school.Host.SchoolLicense).FirstOrDefault(p => p.UserId == staff.Id)));
         Assert.Equal([(school.Class, english)], team.Access.Select(p => (p.ClassId, p.SubjectId)));
+
+        // Every subject moved to the moderator leaves nothing to offer, and the choice can still be saved.
+        await Assign(_ => true);
+        await Eventually(() => Task.FromResult(school.Host.Store.Changed<ModerationTeamModel>(school.Host.SchoolLicense).FirstOrDefault(p => p.UserId == staff.Id && p.Access.Count == 2)));
 
         await Assign(_ => false);
         await Alert(school, "Moderator removed from the team");

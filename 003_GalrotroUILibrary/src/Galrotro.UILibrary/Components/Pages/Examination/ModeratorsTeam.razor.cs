@@ -32,6 +32,7 @@ public class ModeratorsTeam : ComponentBase
     private IEnumerable<ClassSubjectViewModel> _source = [];
     private List<SchoolClassesModel> _allClasses = [];
     private List<SubjectModel> _allSubjects = [];
+    private List<ClassSubjectViewModel> _unassignedSubjects = [];
     private List<SubjectId> _subjectIds = [];
     private UserId _selectedStaff;
 
@@ -132,7 +133,7 @@ public class ModeratorsTeam : ComponentBase
                     __builder2.OpenComponent<RadzenButton>(60);
                     __builder2.AddComponentParameter(61, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, SaveChanges));
                     __builder2.AddComponentParameter(62, "Text", "Save");
-                    __builder2.AddComponentParameter(63, "Visible", AvailableSubject.Any());
+                    __builder2.AddComponentParameter(63, "Visible", AvailableSubject.Any() || SelectedModeratorAccess.Any());
                     __builder2.AddComponentParameter(64, "Icon", "published_with_changes");
                     __builder2.AddComponentParameter(65, "ButtonStyle", ButtonStyle.Primary);
                     __builder2.CloseComponent();
@@ -226,6 +227,7 @@ public class ModeratorsTeam : ComponentBase
 
         AvailableSubject =
             available.OrderBy(p => p.ClassName).ThenBy(p => _subjectIds.IndexOf(p.SubjectId));
+        _unassignedSubjects = available;
     }
 
     protected override async Task OnInitializedAsync()
@@ -246,6 +248,7 @@ public class ModeratorsTeam : ComponentBase
                 ClassName = _allClasses.FirstOrDefault(p => p.Id == s.ClassId)?.ClassName ?? string.Empty,
                 SubjectName = _allSubjects.FirstOrDefault(p => p.Id == s.SubjectId)?.SubjectName ?? string.Empty
             }).ToList();
+        AvailableSubject = _unassignedSubjects;
         SelectedModeratorAccess = a.OrderBy(p => p.ClassId).ThenBy(p => _subjectIds.IndexOf(p.SubjectId));
     }
 
