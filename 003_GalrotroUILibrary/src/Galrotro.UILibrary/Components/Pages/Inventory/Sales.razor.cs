@@ -210,8 +210,8 @@ public partial class Sales : ComponentBase, IDisposable
 
     private async Task DateSearch()
     {
-        DateTime startDate = _startDate == default ? DateTime.Now : _startDate,
-        endDate = _endDate == default ? DateTime.Now : _endDate;
+        DateTime startDate = _startDate == default ? DateTime.Today : _startDate,
+        endDate = _endDate == default ? DateTime.Today : _endDate;
         endDate = endDate.AddHours(23);
         endDate = endDate.AddMinutes(59);
         endDate = endDate.AddSeconds(59);

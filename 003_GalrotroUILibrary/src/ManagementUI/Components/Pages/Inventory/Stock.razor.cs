@@ -409,8 +409,8 @@ public class Stock : ComponentBase, IDisposable
 
     private async Task DateSearch()
     {
-        var startDate = _startDate == default ? DateTime.Now : _startDate;
-        var endDate = (_endDate == default ? DateTime.Now : _endDate)
+        var startDate = _startDate == default ? DateTime.Today : _startDate;
+        var endDate = (_endDate == default ? DateTime.Today : _endDate)
             .AddHours(23)
             .AddMinutes(59)
             .AddSeconds(59);
