@@ -108,6 +108,20 @@ public class AddModifyAffectiveTypesDialog : ComponentBase
         _addModify = new AffectiveTypeViewModel();
     }
 
+    protected override async Task OnInitializedAsync()
+    {
+        if (Id == AffectiveId.Empty)
+            return;
+
+        var log = await AffectiveDb.SelectOne(p => p.Id == Id);
+
+        if (log == null)
+            return;
+
+        _addModify.Name = log.Name;
+        _addModify.Group = log.Group;
+    }
+
     private async Task AddModify()
     {
 
