@@ -64,8 +64,6 @@ public class TheoryQuestion : ComponentBase
     private QuestionId _mainQuestionId;
     private const string TinyMceSrc = "_content/ManagementUI/lib/tinymce/tinymce.js";
 
-    private bool _disabledActionButton;
-
     private const string EditorConf = "configuration";
 
     private ClassId _selectedClass = ClassId.Empty;
@@ -184,7 +182,7 @@ public class TheoryQuestion : ComponentBase
                     _question != null ? "Modify Question" : "Add Question");
                 fieldset.AddComponentParameter(56, "Icon", "add_circle_outline");
                 fieldset.AddComponentParameter(57, "ButtonStyle", ButtonStyle.Primary);
-                fieldset.AddComponentParameter(58, "Disabled", _disabledActionButton);
+                fieldset.AddComponentParameter(58, "Disabled", string.IsNullOrWhiteSpace(MainQuestion));
                 fieldset.CloseComponent();
                 fieldset.CloseElement();
             }
@@ -245,12 +243,6 @@ public class TheoryQuestion : ComponentBase
             _totalQuestionsCount = await TheoryQuestionDb.SearchCount(p =>
                 p.ClassId == _selectedClass && p.SubjectId == _selectedSubject && p.HasDependent == false);
         }
-    }
-
-    protected override void OnAfterRender(bool firstRender)
-    {
-        _disabledActionButton = string.IsNullOrWhiteSpace(MainQuestion);
-        base.OnAfterRender(firstRender);
     }
 
     private async Task SubjectSelectorChanged()
