@@ -92,7 +92,9 @@ public class ViewQuestion : ComponentBase
 
     protected override void OnInitialized()
     {
-        Type = QuestionType.Objective;
+        if (Type != QuestionType.Theory)
+            Type = QuestionType.Objective;
+        _isTheory = Type == QuestionType.Theory;
         base.OnInitialized();
     }
 
