@@ -192,10 +192,10 @@ public partial class AddModifyStudentSalesDialog : ComponentBase
                         continue;
                     }
 
-                    _addModify[index].MaxQuantity = stockCheck.Sales.FirstOrDefault(p => p.ItemId == _addModify[index].ItemId)
-                                                       ?.Quantity ??
-                                                   _itemsToSelect.FirstOrDefault(p => p.ItemId == _addModify[index].ItemId)?.StockCount ??
-                                                   0;
+                    _addModify[index].MaxQuantity = (stockCheck.Sales.FirstOrDefault(p => p.ItemId == _addModify[index].ItemId)
+                                                       ?.Quantity ?? 0) +
+                                                   (_itemsToSelect.FirstOrDefault(p => p.ItemId == _addModify[index].ItemId)?.StockCount ??
+                                                   0);
                 }
 
                 return;
