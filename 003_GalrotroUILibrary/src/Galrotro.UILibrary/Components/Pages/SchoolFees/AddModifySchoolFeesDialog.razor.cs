@@ -466,6 +466,11 @@ namespace Galrotro.UILibrary.Components.Pages.SchoolFees
 		{
 			var selectedArms = obj?.ToList();
 
+			foreach (var arm in _selectedClassArms.Where(a => selectedArms?.Exists(s => s.Id == a.Id) != true))
+			{
+				_addModify.Arms.Remove(arm.Id);
+			}
+
 			if (selectedArms is null || selectedArms.Count <= 0)
 			{
 				if (_selectedClassArms.Count > 0)
