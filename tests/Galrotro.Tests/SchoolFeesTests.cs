@@ -154,6 +154,25 @@ public class SchoolFeesTests
         Assert.Equal(["Bello BolaPaid: ₦0.00, Bal: ₦50,000.00"], Students(ui, "JSS 1"));
     }
 
+    [Fact]
+    public async Task LastTermsFeeAndPaymentsLeaveThisTermsFeeToBePaidWhole()
+    {
+        var (host, session) = await SchoolAsync();
+        await using var _ = host;
+        await FeesAsync(host, session);
+        var lastTerm = TermId.New();
+        var lastFee = new SchoolFeeModel { Id = SchoolFeeId.New(), Description = "JSS 1 fees", Classes = [Jss1], Fee = 40000, AcceptPartPayment = true, LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = lastTerm };
+        await host.Get<ILocalDataAccess<SchoolFeeModel>>().Insert(lastFee);
+        await host.Get<ILocalDataAccess<StudentSchoolFeesModel>>().Insert(new() { Id = StudentFeesId.New(), StudentId = Ada, SchoolFeeId = lastFee.Id, Amount = 40000, LicenseId = host.SchoolLicense, SessionId = session.SessionId, TermId = lastTerm, LastModified = DateTimeOffset.UtcNow });
+        using var ui = new PageContext(host);
+
+        Assert.Equal(["Bello BolaPaid: ₦0.00, Bal: ₦50,000.00", "Okafor AdaPaid: ₦0.00, Bal: ₦50,000.00"], Students(ui, "JSS 1"));
+        await Pay(ui, "JSS 1", "Okafor Ada", 50000);
+        var paid = await Eventually(() => host.Store.Changed<StudentSchoolFeesModel>(host.SchoolLicense).SingleOrDefault(p => p.StudentId == Ada));
+        Assert.Equal((session.TermId, 50000m), (paid.TermId, paid.Amount));
+        Assert.Empty(ui.Alerts);
+    }
+
     /// <summary>The students the payment dialog offers in a class, with what each has paid and owes.</summary>
     private static List<string> Students(PageContext ui, string className)
     {

@@ -313,7 +313,9 @@ public class AddModifyStudentFeesDialog : ComponentBase
                 var student = await StudentDb.SelectOne(p => p.Id == studentFee.StudentId);
                 if (fee != null && student != null)
                 {
-                    var sum = (await StudentFeeDb.Select(p => p.StudentId == studentFee.StudentId)).Sum(p => p.Amount);
+                    var sum = (await StudentFeeDb.Select(p => p.StudentId == studentFee.StudentId &&
+                                                              p.SessionId == SessionVariables.SessionId &&
+                                                              p.TermId == SessionVariables.TermId)).Sum(p => p.Amount);
                     _title = "Modify Student Fee Details";
                     _maxFee = fee.Fee;
 
@@ -345,7 +347,9 @@ public class AddModifyStudentFeesDialog : ComponentBase
 
     private async Task ClassChanged()
     {
-        List<SchoolFeeModel> schoolFees = await SchoolFeeDb.Select(p => p.Classes.Contains(_addModify.ClassId));
+        List<SchoolFeeModel> schoolFees = await SchoolFeeDb.Select(p =>
+            p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId &&
+            p.Classes.Contains(_addModify.ClassId));
         if (schoolFees.Count <= 0) return;
 
         var students = await StudentDb.Select(p => p.CurrentClassId == _addModify.ClassId);
@@ -355,6 +359,8 @@ public class AddModifyStudentFeesDialog : ComponentBase
 
         _addModify.StudentId = StudentId.Empty;
         await _uploadRef!.ClearFiles();
+        _receiptToUpload = null;
+        _receiptToUploadExt = null;
         _addModify.Narration = string.Empty;
         _disableAmount = true;
         var studentFee = await StudentFeeDb.Select(p => schoolFees.Select(a => a.Id).Any(q => q == p.SchoolFeeId));
@@ -390,6 +396,8 @@ public class AddModifyStudentFeesDialog : ComponentBase
     {
         _addModify.Amount = 0;
         await _uploadRef!.ClearFiles();
+        _receiptToUpload = null;
+        _receiptToUploadExt = null;
         _addModify.Narration = string.Empty;
         var stud = _studentList.FirstOrDefault(p => p.Id == _addModify.StudentId);
         if (stud != null)
@@ -399,13 +407,17 @@ public class AddModifyStudentFeesDialog : ComponentBase
             {
                 var schoolFee = cls.HasArm
                     ? await SchoolFeeDb.SelectOne(p =>
+                        p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId &&
                         p.Classes.Contains(_addModify.ClassId) && p.Arms.Contains(stud.ClassArmId))
                     : await SchoolFeeDb.SelectOne(p =>
+                        p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId &&
                         p.Classes.Contains(_addModify.ClassId));
 
                 if (schoolFee != null)
                 {
-                    var studentFee = await StudentFeeDb.Select(p => p.StudentId == _addModify.StudentId);
+                    var studentFee = await StudentFeeDb.Select(p => p.StudentId == _addModify.StudentId &&
+                                                                    p.SessionId == SessionVariables.SessionId &&
+                                                                    p.TermId == SessionVariables.TermId);
                     var sum = studentFee.Sum(p => p.Amount);
                     _maxFee = sum > 0 ? schoolFee.Fee - sum : schoolFee.Fee;
                     _disableAmount = false;
@@ -451,8 +463,11 @@ public class AddModifyStudentFeesDialog : ComponentBase
 
         var schoolFee = cls.HasArm
             ? await SchoolFeeDb.SelectOne(p =>
+                p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId &&
                 p.Classes.Contains(_addModify.ClassId) && p.Arms.Contains(stud.ClassArmId))
-            : await SchoolFeeDb.SelectOne(p => p.Classes.Contains(_addModify.ClassId));
+            : await SchoolFeeDb.SelectOne(p =>
+                p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId &&
+                p.Classes.Contains(_addModify.ClassId));
 
         if (schoolFee == null)
         {
@@ -497,7 +512,9 @@ public class AddModifyStudentFeesDialog : ComponentBase
             return;
         }
 
-        var studentFee = await StudentFeeDb.Select(p => p.StudentId == _addModify.StudentId);
+        var studentFee = await StudentFeeDb.Select(p => p.StudentId == _addModify.StudentId &&
+                                                        p.SessionId == SessionVariables.SessionId &&
+                                                        p.TermId == SessionVariables.TermId);
         if (Id == StudentFeesId.Empty)
         {
             if (studentFee.Count > 0 &&
@@ -590,6 +607,8 @@ public class AddModifyStudentFeesDialog : ComponentBase
             };
 
             await SchoolFeeReceiptDb.Insert(receipt);
+            _receiptToUpload = null;
+            _receiptToUploadExt = null;
 
             Sync2.SyncSchoolFeeReceipt().SafeFireAndForget();
         }
