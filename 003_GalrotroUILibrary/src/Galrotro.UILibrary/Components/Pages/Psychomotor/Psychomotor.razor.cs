@@ -402,7 +402,7 @@ public class Psychomotor : ComponentBase, IDisposable
                     {
                         var studentName = _allStudents.FirstOrDefault(p => p.Id == obj.Data.StudentId)?.Fullname();
 
-                        var confirmAction = await DialogService.Confirm(GetRf.Rf($"Do you wish to delete <b>{studentName}</b> Psychomotor?"),
+                        var confirmAction = await DialogService.Confirm(GetRf.Rf($"Do you wish to delete <b>{System.Net.WebUtility.HtmlEncode(studentName)}</b> Psychomotor?"),
                             "Delete Psychomotor",
                             new ConfirmOptions()
                             {

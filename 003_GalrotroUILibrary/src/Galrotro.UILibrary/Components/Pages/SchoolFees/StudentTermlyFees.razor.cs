@@ -366,7 +366,7 @@ public class StudentTermlyFees : ComponentBase, IDisposable
                                                         case 2:
                                                             var st = await StudentDb.SelectOne(p => p.Id == obj.Data.StudentId);
                                                             var result = await DialogService.Confirm(
-                                                                GetRf.Rf($"Do you wish to delete <b>{st?.Surname} {st?.Firstname} {st?.Othernames} School Fees</b>?"), "Delete Student Fee", new ConfirmOptions
+                                                                GetRf.Rf($"Do you wish to delete <b>{System.Net.WebUtility.HtmlEncode(st?.Surname)} {System.Net.WebUtility.HtmlEncode(st?.Firstname)} {System.Net.WebUtility.HtmlEncode(st?.Othernames)} School Fees</b>?"), "Delete Student Fee", new ConfirmOptions
                                                                 {
                                                                     Resizable      = false,
                                                                     Draggable      = false,

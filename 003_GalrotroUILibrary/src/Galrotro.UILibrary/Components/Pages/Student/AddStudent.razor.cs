@@ -473,7 +473,7 @@ public class AddStudent : ComponentBase, IDisposable
 			if ((int)e.Value is 3) // Delete
 			{
 				var resizeOptions = await DialogService.Confirm(
-					Galrotro.UILibrary.Processors.GetRf.Rf($"Do you wish to delete <b>{obj.Data.Fullname()}</b>?")
+					Galrotro.UILibrary.Processors.GetRf.Rf($"Do you wish to delete <b>{System.Net.WebUtility.HtmlEncode(obj.Data.Fullname())}</b>?")
 					, "Delete Student"
 					, new ConfirmOptions
 					{

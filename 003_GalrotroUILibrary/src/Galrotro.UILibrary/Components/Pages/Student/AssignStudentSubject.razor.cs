@@ -48,7 +48,7 @@ namespace Galrotro.UILibrary.Components.Pages.Student
                         {
                             //Case 2, Delete
                             case 2:
-                                if (await DialogService.Confirm(GetRf.Rf("Do you wish to delete <b>" + CommonLibrary.Processor.FullnameExtension.Fullname(data) + "</b> Assigned Subjects?"), "Delete Student Subject", new ConfirmOptions()
+                                if (await DialogService.Confirm(GetRf.Rf("Do you wish to delete <b>" + System.Net.WebUtility.HtmlEncode(CommonLibrary.Processor.FullnameExtension.Fullname(data)) + "</b> Assigned Subjects?"), "Delete Student Subject", new ConfirmOptions()
                                 {
                                     Resizable = false,
                                     Draggable = false,
