@@ -167,6 +167,7 @@ public class AddModifyStudentDialog : ComponentBase
                 _classArms = [new ClassArmsModel { Id = ClassArmId.Empty, Name = "Class Has No Arms" }];
             }
 
+            _addModify.ClassArmId = ClassArmId.Empty;
             _classArmDisabled = !q.HasArm;
 
             await InvokeAsync(StateHasChanged);
