@@ -268,7 +268,7 @@ public class ViewOrModeratePartial : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         var moderateExam = await ModerateExamDb.SelectOne(p => p.Id == Exam.Id);
-        Exam = moderateExam;
+        Exam = moderateExam ?? Exam;
         var qId = Type switch
         {
             QuestionType.Objective =>
@@ -491,7 +491,7 @@ public class ViewOrModeratePartial : ComponentBase
                         foreach (var q in hasDeps)
                         {
                             var indx = moderateExam.ObjectiveQuestions.FindIndex(p => p.QuestionId == q.QuestionId);
-                            if(indx >= 0)
+                            if(indx >= 0 && indx != idx)
                                 moderateExam.ObjectiveQuestions[indx] = q with
                                 {
                                     IsModerated = true,
@@ -540,7 +540,7 @@ public class ViewOrModeratePartial : ComponentBase
                         foreach (var q in hasDeps2)
                         {
                             var indx = moderateExam.TheoryQuestions.FindIndex(p => p.QuestionId == q.QuestionId);
-                            if(indx >= 0)
+                            if(indx >= 0 && indx != idx2)
                                 moderateExam.TheoryQuestions[indx] = q with
                                 {
                                     IsModerated = true,
