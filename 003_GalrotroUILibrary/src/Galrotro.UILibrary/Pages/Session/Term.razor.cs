@@ -66,7 +66,7 @@ public partial class Term : IDisposable
             if (clicked)
             {
                 if (await DialogService.Confirm(
-                        GetRf.Rf("Do you wish to Set <b>" + obj.Data.TermName + "</b> as current Term?"),
+                        GetRf.Rf("Do you wish to Set <b>" + System.Net.WebUtility.HtmlEncode(obj.Data.TermName) + "</b> as current Term?"),
                         "Activate Term", new ConfirmOptions { Resizable = false, Draggable = false, CloseDialogOnEsc = true, CloseDialogOnOverlayClick = true, ShowClose = true, ShowTitle = true, CancelButtonText = "Cancel", OkButtonText = "Activate" }) is not true) return;
                 var ses = await SessionDb.SelectOne(p => p.IsSessionActive);
                 if (ses == null)
