@@ -119,9 +119,15 @@ public class AffectiveTypes : ComponentBase
         await LoadData();
         if (_affectiveTypes.Count <= 0 && SessionVariables.IsInternetAvailable)
         {
-            Sync.SynchroniseAffective().SafeFireAndForget();
+            SynchroniseAffectiveAndReload().SafeFireAndForget();
             Sync.SynchronisePsychomotor().SafeFireAndForget();
         }
+    }
+    private async Task SynchroniseAffectiveAndReload()
+    {
+        await Sync.SynchroniseAffective();
+        await LoadData();
+        await InvokeAsync(StateHasChanged);
     }
     private void RowRightClick(DataGridCellMouseEventArgs<AffectiveTypesModel> obj)
     {
