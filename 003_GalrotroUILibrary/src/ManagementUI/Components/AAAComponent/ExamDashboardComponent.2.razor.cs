@@ -319,9 +319,6 @@ namespace Galrotro.UILibrary.Components.AAAComponent
         {
             if (moderationAction == ModerationAction.IsAccepted)
             {
-                _NumberOfQuestion -= _ObjectivequestionModels.Where(x => x.IsSelected && x.ModerationAction
-                   is ModerationAction.IsUnmoderated or ModerationAction.IsRejected).Count();
-
                 if (_NumberOfQuestion == 0)
                 {
                     _ObjectivequestionModels.ForEach(x => x.IsSelected = false);
@@ -330,6 +327,9 @@ namespace Galrotro.UILibrary.Components.AAAComponent
                        Operations.Selected));
                     return;
                 }
+
+                _NumberOfQuestion -= _ObjectivequestionModels.Where(x => x.IsSelected && x.ModerationAction
+                   is ModerationAction.IsUnmoderated or ModerationAction.IsRejected).Sum(x => x.ObjectiveQuestionModels.Count);
 
                 foreach (var item in _ObjectivequestionModels.Where(x => x.IsSelected && x.ModerationAction
                     is ModerationAction.IsUnmoderated or ModerationAction.IsRejected))
@@ -344,7 +344,8 @@ namespace Galrotro.UILibrary.Components.AAAComponent
                 foreach (var item in _ObjectivequestionModels.Where(x => x.IsSelected && x.ModerationAction
                    is ModerationAction.IsAccepted or ModerationAction.IsRejected))
                 {
-                    _NumberOfQuestion += item.ObjectiveQuestionModels.Count;
+                    if (item.ModerationAction == ModerationAction.IsAccepted)
+                        _NumberOfQuestion += item.ObjectiveQuestionModels.Count;
                     item.ModerationAction = ModerationAction.IsUnmoderated;
                     item.IsSelected = false;
                     item.IsAccepted = false;
@@ -355,7 +356,8 @@ namespace Galrotro.UILibrary.Components.AAAComponent
                 foreach (var item in _ObjectivequestionModels.Where(x => x.IsSelected && x.ModerationAction
                      is ModerationAction.IsAccepted or ModerationAction.IsUnmoderated))
                 {
-                    _NumberOfQuestion += item.ObjectiveQuestionModels.Count;
+                    if (item.ModerationAction == ModerationAction.IsAccepted)
+                        _NumberOfQuestion += item.ObjectiveQuestionModels.Count;
                     item.ModerationAction = ModerationAction.IsRejected;
                     item.IsSelected = false;
                     item.IsAccepted = false;
