@@ -158,7 +158,9 @@ public class AddModifyStudentAssessmentDialog : ComponentBase
 
         _title = "Add Student Assessment";
 
-        var subjectAssess = (await StudentAssessmentDb!.SelectOne(p => p.StudentId == Id))?.SubjectsAssessment
+        var subjectAssess = (await StudentAssessmentDb!.SelectOne(p => p.StudentId == Id &&
+                                                                       p.SessionId == SessionVariables!.SessionId &&
+                                                                       p.TermId == SessionVariables.TermId))?.SubjectsAssessment
             .FirstOrDefault(p => p.SubjectId == SubjectId);
 
         var assessment = (await AssessmentDb.Select(p => p.AffectedClasses.Contains(student.CurrentClassId), 0, 5000, null, false))!
