@@ -141,10 +141,21 @@ public class ClassAssessment : ComponentBase, IDisposable
             return;
 
         Functions.ShowLoader();
-        using var sheet = new MemoryStream();
-        await file.OpenReadStream(10 * 1024 * 1024).CopyToAsync(sheet);
-        var response = await Client.HttpClientQuery<CaUploadResponseDto>(sheet.ToArray(), "Assessment", $"UploadCa/{_classId}/{_subjectId}", CancellationToken.None);
-        Functions.ShowLoader(false);
+        CaUploadResponseDto? response = null;
+        try
+        {
+            using var sheet = new MemoryStream();
+            await file.OpenReadStream(10 * 1024 * 1024).CopyToAsync(sheet);
+            response = await Client.HttpClientQuery<CaUploadResponseDto>(sheet.ToArray(), "Assessment", $"UploadCa/{_classId}/{_subjectId}", CancellationToken.None);
+        }
+        catch (Exception)
+        {
+            response = null;
+        }
+        finally
+        {
+            Functions.ShowLoader(false);
+        }
         if (response is null || response.UploadedAssessment.Count == 0)
         {
             Functions.DisplayAlert("The score sheet could not be read: a column RegistrationNumber and one column an assessment are expected");
