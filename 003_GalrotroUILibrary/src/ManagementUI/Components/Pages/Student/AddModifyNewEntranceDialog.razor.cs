@@ -119,6 +119,7 @@ public partial class AddModifyNewEntranceDialog : ComponentBase
 		{
 			var arm = cls.HasArm ? await ArmDb.Select(p => p.ClassId == _addModify.CurrentClassId) : [new() { Id = ClassArmId.Empty, Name = "Class Has No Arms" }];
 			_classArms = arm;
+			_addModify.ClassArmId = ClassArmId.Empty;
 			_classArmDisabled = !cls.HasArm;
 			await InvokeAsync(StateHasChanged);
 		}
