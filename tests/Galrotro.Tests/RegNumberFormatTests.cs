@@ -1,8 +1,10 @@
 using System.Text.RegularExpressions;
 using AngleSharp.Dom;
 using Bunit;
+using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using Galrotro.UILibrary.Components.Pages.RegistrationNumber;
+using UIApplicationLayer.DataAccess;
 
 namespace Galrotro.Tests;
 
@@ -42,5 +44,24 @@ public class RegNumberFormatTests
 
         var preview = Regex.Match(dialog.Markup, "<p>Preview: </p>([^<]*)").Groups[1].Value;
         Assert.Matches($"^EDU/{DateTime.Now.Year}-0001[0-9]{{3}}[XY]{{2}}$", preview);
+    }
+
+    [Fact]
+    public async Task AStoredFormatOpensWithItsPartsToBeModified()
+    {
+        await using var host = await TestHost.StartAsync();
+        await host.SignedInStateAsync();
+        var stored = new RegistrationNumberModel
+        {
+            Id = RegNumberId.New(), LicenseId = host.SchoolLicense, ClassIds = [ClassId.New()],
+            Formats = [new() { Id = Guid.NewGuid(), Format = RegNumberFormatter.RegFormatterEnum.TextFormatter, Value = "EDU" },
+                new() { Id = Guid.NewGuid(), Format = RegNumberFormatter.RegFormatterEnum.Separator, Value = "slash" },
+                new() { Id = Guid.NewGuid(), Format = RegNumberFormatter.RegFormatterEnum.IncrementalNumberFormatter, AdditionalValue = 4 }]
+        };
+        await host.Get<ILocalDataAccess<RegistrationNumberModel>>().Insert(stored);
+        using var ui = new PageContext(host);
+        var dialog = ui.Render<CreateModifyRegNumberDialog>(p => p.Add(d => d.Id, stored.Id));
+
+        dialog.WaitForAssertion(() => Assert.Equal("EDU/0001", Regex.Match(dialog.Markup, "<p>Preview: </p>([^<]*)").Groups[1].Value));
     }
 }

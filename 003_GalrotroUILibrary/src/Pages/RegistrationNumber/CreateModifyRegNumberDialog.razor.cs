@@ -210,6 +210,8 @@ public class CreateModifyRegNumberDialog : ComponentBase
             if (registration is not null)
             {
                 _classIds = registration.ClassIds;
+                _allFormatters.AddRange(registration.Formats);
+                PreviewReg();
                 _iconText = "edit";
                 _buttonText = "Modify";
                 _title = "Modify Reg. Number";
