@@ -130,10 +130,12 @@ public class AddDependentQuestion : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        var question = await QuestionDb.SelectOne(p => p.Id == QuestionId);
+        var question = Type == QuestionType.Theory
+            ? (await TheoryQuestionDb.SelectOne(p => p.Id == QuestionId))?.Question
+            : (await QuestionDb.SelectOne(p => p.Id == QuestionId))?.Question;
         if (question is not null)
         {
-            MainQuestion = question.Question;
+            MainQuestion = question;
             _saveButton = "Modify Dependent Question";
         }
 
