@@ -68,6 +68,18 @@ namespace Galrotro.UILibrary.Components.Pages.Examination
             builder.CloseComponent();
         }
 
+        private Guid _loadedId;
+
+        protected override void OnParametersSet()
+        {
+            if (Id != _loadedId)
+            {
+                _loadedId = Id;
+                _examId = new ExamId(Id);
+            }
+            base.OnParametersSet();
+        }
+
         protected override async Task OnInitializedAsync()
         {
             _examId = new ExamId(Id);
@@ -79,12 +91,17 @@ namespace Galrotro.UILibrary.Components.Pages.Examination
                 if (count > 0 || theoryCount > 0)
                 {
                     WeakReferenceMessenger.Default.Send(new ShowLoaderModel { ShowLoader = true });
-                    if (count > 0)
-                        await Sync.SynchroniseQuestion();
-                    if (theoryCount > 0)
-                        await Sync.SynchroniseTheoryQuestion();
-
-                    WeakReferenceMessenger.Default.Send(new ShowLoaderModel { ShowLoader = false });
+                    try
+                    {
+                        if (count > 0)
+                            await Sync.SynchroniseQuestion();
+                        if (theoryCount > 0)
+                            await Sync.SynchroniseTheoryQuestion();
+                    }
+                    finally
+                    {
+                        WeakReferenceMessenger.Default.Send(new ShowLoaderModel { ShowLoader = false });
+                    }
                 }
                 await base.OnInitializedAsync();
             }
