@@ -141,11 +141,11 @@ namespace Galrotro.UILibrary.Components.Pages.Teacher
                             global::__Blazor.Galrotro.UILibrary.Components.Pages.Teacher.AddModifyPrincipalRemarkDialog.TypeInference.CreateRadzenDataGridColumn_12<global::CommonLibrary.Models.StudentAssessmentModel>(__builder4, 86, __typeInferenceArg_2___arg4, 87, "Final Grade", 88, (global::CommonLibrary.Models.StudentAssessmentModel data) => (__builder5) => {
                                 if(_classDetails?.ClassType == SchoolClassesModel.ClassTypeEnum.SeniorSecondary)
                                 {
-                                    __builder5.AddContent(89, LocalStaticHelpers.GradeMarkSenior(Convert.ToInt32(data.SubjectsAssessment.Sum(p => p.Assessments.Sum(a => a.Score)) / data.SubjectsAssessment.Count)));
+                                    __builder5.AddContent(89, LocalStaticHelpers.GradeMarkSenior(Convert.ToInt32(data.SubjectsAssessment.Count == 0 ? 0 : data.SubjectsAssessment.Sum(p => p.Assessments.Sum(a => a.Score)) / data.SubjectsAssessment.Count)));
                                 }
                                 else
                                 {
-                                    __builder5.AddContent(90, LocalStaticHelpers.GradeMarkJunior(Convert.ToInt32(data.SubjectsAssessment.Sum(p => p.Assessments.Sum(a => a.Score)) / data.SubjectsAssessment.Count)));
+                                    __builder5.AddContent(90, LocalStaticHelpers.GradeMarkJunior(Convert.ToInt32(data.SubjectsAssessment.Count == 0 ? 0 : data.SubjectsAssessment.Sum(p => p.Assessments.Sum(a => a.Score)) / data.SubjectsAssessment.Count)));
                                 }
                             });
                         }),
@@ -289,7 +289,7 @@ namespace Galrotro.UILibrary.Components.Pages.Teacher
             && p.TermId == SessionVariables.TermId);
             _assessmentList = items;
 			
-            var principalRemark = await PsychomotorDb.SelectOne(p => p.StudentId == StudentId);
+            var principalRemark = await PsychomotorDb.SelectOne(p => p.StudentId == StudentId && p.SessionId == SessionVariables.SessionId && p.TermId == SessionVariables.TermId);
             _principalRemarks = principalRemark?.PrincipalComment;
              
             _classTeacherComment = principalRemark?.ClassTeacherComment ?? string.Empty;
@@ -297,6 +297,10 @@ namespace Galrotro.UILibrary.Components.Pages.Teacher
 
         _studentList = await StudentDb.Select(p => _assessmentList.Select(q => q.StudentId).Any(a => a == p.Id));
         _currentStudentId = _assessmentList.FirstOrDefault()?.StudentId ?? StudentId.Empty;
+        if (_assessmentGrid != null)
+        {
+            await _assessmentGrid.FirstPage();
+        }
         await InvokeAsync(StateHasChanged);
     }
 
