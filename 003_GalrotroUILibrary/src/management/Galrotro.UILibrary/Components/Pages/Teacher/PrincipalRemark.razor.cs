@@ -214,7 +214,11 @@ public class PrincipalRemark : ComponentBase, IDisposable
 				if (w.IsActionSuccessful)
 				{
 					await Sync.SynchronisePsychomotor();
-					_psychomotorList = await PsychomotorDb.Select(p => p.ClassId == _selectedClassId && !string.IsNullOrWhiteSpace(p.PrincipalComment));
+					_psychomotorList = await PsychomotorDb.Select(p => p.ClassId == _selectedClassId
+						&& p.SessionId == SessionVariables.SessionId
+						&& p.TermId == SessionVariables.TermId
+						&& !string.IsNullOrWhiteSpace(p.PrincipalComment));
+					_psychomotorNotSendCount = await PsychomotorDb.SearchCount(p => p.LastModified == default(DateTimeOffset));
 					await InvokeAsync(StateHasChanged);
 				}
 			});
