@@ -72,12 +72,12 @@ public class SoftwareUpdateWebsocket(UserLocalData sessionVariables) : ISoftware
                         await stream.WriteAsync(newBuffer, token);
                     }
 
+                    isDownloaded = true;
+
                     if (receive.EndOfMessage)
                     {
                         break;
                     }
-
-                    isDownloaded = true;
                 }
                 catch (Exception)
                 {
