@@ -147,7 +147,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                             }
                             catch (Exception)
                             {
-
+                                i += 10;
                             }
                         }
 
