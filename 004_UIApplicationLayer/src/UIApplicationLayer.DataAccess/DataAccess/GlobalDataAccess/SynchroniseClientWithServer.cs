@@ -56,8 +56,13 @@ namespace UIApplicationLayer.Processors
                                 break;
                             }
                         }
+                        catch (OperationCanceledException)
+                        {
+                            throw;
+                        }
                         catch (Exception)
                         {
+                            i += 4;
                         }
                     }
                 }
