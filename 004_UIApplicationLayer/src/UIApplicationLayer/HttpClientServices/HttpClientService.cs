@@ -164,12 +164,13 @@ namespace UIApplicationLayer.HttpClientServices
                         _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _sessionVariables.JwtToken);
                     }
 
+                    using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ctl);
                     if (timeout.HasValue && _client.Timeout != timeout)
                     {
-                        _client.Timeout = timeout.Value;
+                        timeoutCts.CancelAfter(timeout.Value);
                     }
 
-                    var response = await _client.PostAsync($"/{controller}/{route}", content, ctl);
+                    var response = await _client.PostAsync($"/{controller}/{route}", content, timeoutCts.Token);
                     response.EnsureSuccessStatusCode();
 
                     if (controller == "Login" && route == "Login")
@@ -281,13 +282,14 @@ namespace UIApplicationLayer.HttpClientServices
                         _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _sessionVariables.JwtToken);
                     }
 
+                    using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ctl);
                     if (timeout.HasValue && _client.Timeout != timeout)
                     {
-                        _client.Timeout = timeout.Value;
+                        timeoutCts.CancelAfter(timeout.Value);
                     }
 
                     var qStr = $"/{controller}/{route}{(!string.IsNullOrWhiteSpace(param) ? "/" + param : null)}";
-                    var response = await _client.GetAsync(qStr, ctl);
+                    var response = await _client.GetAsync(qStr, timeoutCts.Token);
                     response.EnsureSuccessStatusCode();
 
                     var b = await response.Content.ReadAsByteArrayAsync(ctl);
@@ -335,6 +337,7 @@ namespace UIApplicationLayer.HttpClientServices
                 await using var s = await _client.GetStreamAsync($"/{controller}/{route}", ctl);
                 await using var fs = new FileStream(filename, FileMode.CreateNew);
                 await s.CopyToAsync(fs, ctl);
+                await fs.FlushAsync(ctl);
                 var info = new FileInfo(filename);
                 if (!info.Exists)
                     return false;
@@ -581,6 +584,7 @@ namespace UIApplicationLayer.HttpClientServices
                     {
                         await using var fs = new FileStream(previewFile, FileMode.CreateNew);
                         await s.CopyToAsync(fs, ctl);
+                        await fs.FlushAsync(ctl);
                         var info = new FileInfo(previewFile);
                         return info is { Exists: true, Length: > 0 } ? Path.GetFileName(previewFile) : string.Empty;
                     }
