@@ -28,12 +28,13 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
             //duplicates are here**** Duplicates are here
             if (temporaryAnswer.Count > 1)
             {
-                temporaryAnswer.ForEach(async p =>
+                foreach (var p in temporaryAnswer)
                 {
                     await HttpModelManipulations<ObjectiveQuestionModerationModel>.ClientDeletionProcessor(Ldm, p);
                     p.Id = -1;
                     p.EntryStatus = CommonLibrary.EntryFramework.EntryStatus.IsDeleted;
-                });
+                    objectiveQuestionsWithModerations.Remove(p);
+                }
             }
         }
 
