@@ -76,6 +76,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                         }
                         catch (Exception e)
                         {
+                            signalRNotificationCount += 30;
                         }
                     } while (newStudent.Count >= signalRNotificationCount);
                 }
@@ -131,7 +132,6 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
                                     if (connection == 5)
                                     {
-                                        dataCount += 10;
                                         break;
                                     }
                                     connection++;
