@@ -46,6 +46,7 @@ public class Websocket: IWebSocketConnection
     
     private ClientWebSocket? _webSocket;
     private static readonly SemaphoreSlim SemaphoreSlim = new SemaphoreSlim(1, 1);
+    private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
     private readonly IHttpClientService _client;
     
@@ -206,10 +207,17 @@ public class Websocket: IWebSocketConnection
             try
             {
                 var processed = await _webSocket.ReceiveAsync(new ArraySegment<byte>(rented), ctl);
+                var received = processed.Count;
+
+                while (!processed.EndOfMessage && received < rented.Length)
+                {
+                    processed = await _webSocket.ReceiveAsync(new ArraySegment<byte>(rented, received, rented.Length - received), ctl);
+                    received += processed.Count;
+                }
 
                 if(processed.MessageType != WebSocketMessageType.Binary) continue;
 
-                var binaryData = CommonLibrary.Processor.Functions.DeserializeTx<WebsocketTransactionModel>(rented);
+                var binaryData = CommonLibrary.Processor.Functions.DeserializeTx<WebsocketTransactionModel>(rented[..received]);
 
                 if (binaryData != null)
                 {
@@ -315,7 +323,7 @@ public class Websocket: IWebSocketConnection
 
     private async Task ProcessUserSync(WebsocketTransactionModel data)
     {
-        if (data.SocketByteData.Length == 0 || _sessionVariables.SessionId == SessionId.Empty || _sessionVariables.TermId == TermId.Empty) return;
+        if ((data.SocketByteData.Length == 0 && data.DataType is not (ClientServerSyncType.Subject or ClientServerSyncType.ClassCategory or ClientServerSyncType.Department)) || _sessionVariables.SessionId == SessionId.Empty || _sessionVariables.TermId == TermId.Empty) return;
         
         switch (data.DataType)
         {
@@ -402,10 +410,10 @@ public class Websocket: IWebSocketConnection
 
                     if (subject is { Count: > 0 })
                     {
-                        subject.ForEach(async void (o) =>
+                        foreach (var o in subject)
                         {
                             await subjectDb.Update(o);
-                        });
+                        }
                     }
                 }
                 break;
@@ -501,10 +509,10 @@ public class Websocket: IWebSocketConnection
 
                 if (exam is { Count: > 0 })
                 {
-                    exam.ForEach(async void (o) =>
+                    foreach (var o in exam)
                     {
                         await _mainExamDb.Update(o);
-                    });
+                    }
                 }
                 break;
             
@@ -513,10 +521,10 @@ public class Websocket: IWebSocketConnection
                 
                 if (students is { Count: > 0 })
                 {
-                    students.ForEach(async void (o) =>
+                    foreach (var o in students)
                     {
                         await _studentDb.Update(o);
-                    });
+                    }
                     
                     await _sync.SynchroniseStudents();
                 }
@@ -529,10 +537,10 @@ public class Websocket: IWebSocketConnection
 
                 if (affectives is { Count: > 0 })
                 {
-                    affectives.ForEach(async void (o) =>
+                    foreach (var o in affectives)
                     {
                         await affectiveDb.Update(o);
-                    });
+                    }
                     
                     await _sync2.SynchroniseAffective();
                 }
@@ -545,10 +553,10 @@ public class Websocket: IWebSocketConnection
 
                 if (psychomotors is { Count: > 0 })
                 {
-                    psychomotors.ForEach(async void (o) =>
+                    foreach (var o in psychomotors)
                     {
                         await psychomotorDb.Update(o);
-                    });
+                    }
                     await _sync2.SynchronisePsychomotor();
                 }
                 break;
@@ -904,7 +912,15 @@ public class Websocket: IWebSocketConnection
         try
         {
             var serialized = CommonLibrary.Processor.Functions.SerializeTx(data);
-            await _webSocket?.SendAsync(new ArraySegment<byte>(serialized), WebSocketMessageType.Binary, true, CancellationToken.None)!;
+            await _sendLock.WaitAsync();
+            try
+            {
+                await _webSocket?.SendAsync(new ArraySegment<byte>(serialized), WebSocketMessageType.Binary, true, CancellationToken.None)!;
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
 
             return true;
         }
