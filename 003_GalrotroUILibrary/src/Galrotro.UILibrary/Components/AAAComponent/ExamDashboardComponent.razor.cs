@@ -1,145 +1,399 @@
+using Galrotro.UILibrary.Components.MiniComponent;
+using Galrotro.UILibrary.Components.Pages.Examination;
+
 using CommonLibrary.Models;
-using CommonLibrary.Models.Notification;
 using CommonLibrary.Processor;
-using CommunityToolkit.Mvvm.Messaging;
-using CommunityToolkit.Mvvm.Messaging.Messages;
+
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.AspNetCore.Components.Web;
-using Microsoft.JSInterop;
+
 using Radzen;
 using Radzen.Blazor;
-using System;
-using System.Buffers.Text;
-using System.Collections.Generic;
-using System.Linq.Expressions;
-using System.Reflection.Metadata;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Threading.Tasks;
-using UIApplicationLayer;
-using UIApplicationLayer.DataAccess;
-using UIApplicationLayer.Models;
 
+using UIApplicationLayer.DataAccess;
+using UIApplicationLayer.HttpClientServices;
+using UIApplicationLayer.Processors;
 
 namespace Galrotro.UILibrary.Components.AAAComponent;
-
+#pragma warning disable
 [Authorize]
-public partial class ExamDashboardComponent : ComponentBase
+public partial class ExamDashboardComponent
 {
-    private RenderFragment SetExamDialogBody(DialogService ds, RenderFragment cardContent) => builder =>
-    {
-        builder.OpenComponent<RadzenCard>(0);
-        builder.AddAttribute(1, "ChildContent", cardContent);
-        builder.CloseComponent();
-        AddDialogButtons(builder, 2, ds, "Set Exam");
-    };
+    [Inject] private ILocalDataAccess<SchoolSessionModel> SessionDb { get; set; }
+    [Inject] private ILocalDataAccess<TermModel> TermDb { get; set; }
+    [Inject] private ILocalDataAccess<SubjectModel> SubjectDb { get; set; }
+    [Inject] private ILocalDataAccess<SchoolClassesModel> ClassDb { get; set; }
+    [Inject] private ILocalDataAccess<TeachersSubjectModel> TeacherSubjectDb { get; set; }
+    [Inject] private ILocalDataAccess<ModerateExamModel> ExamModerateDb { get; set; }
+    [Inject] private ILocalDataAccess<QuestionModel> QuestionDb { get; set; }
+    [Inject] private ILocalDataAccess<TheoryQuestionModel> TheoryQuestionDb { get; set; }
+    [Inject] private ILocalDataAccess<ModerationTeamModel> ModeratorTeamDb { get; set; }
+    [Inject] private ILocalDataAccess<ObjectiveQuestionModerationModel> ModerateQuestionDb { get; set; }
+    [Inject] private ILocalDataAccess<EncryptExaminationModel> EncryptExamDb { get; set; }
+    [Inject] private DialogService DialogService { get; set; }
+    [Inject] private TooltipService TooltipService { get; set; }
+    [Inject] private IHttpClientService Client { get; set; }
+    [Inject] private IClientServerSynchronization Sync { get; set; }
+    [Inject] private UserLocalData SessionVariables { get; set; }
+    [Inject] private NavigationManager NavManager { get; set; }
 
-    private RenderFragment ExportPasswordDialogContent(DialogService ds) => builder =>
+    private ModerationTeamModel _moderatorSubject;
+    private List<ApplicationRoles.Roles> _roles = new();
+    private List<ModerateExamModel> _termExamination = new();
+    private List<EncryptExaminationModel> _encryptExamList = new();
+    private int _dataListPageSize = 1;
+    private List<SchoolClassesModel> _allClasses = new();
+    private List<SubjectModel> _allSubjects = new();
+    private string _encryptExamPassword = string.Empty;
+    private List<SchoolSessionModel> _sessionList = new();
+    private List<TermModel> _termList = new();
+
+    [Parameter] public bool IsModerator { get; set; }
+    [Parameter] public bool IsVisible { get; set; }
+    [Parameter] public bool ShowExamination { get; set; } = false;
+    #region Overrides
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        builder.OpenComponent<RadzenStack>(0);
-        builder.AddComponentParameter(1, "Gap", "1.5rem");
-        builder.AddAttribute(2, "ChildContent", (RenderFragment)(stack =>
+        builder.OpenComponent<RadzenFieldset>(0);
+        builder.AddComponentParameter(1, "Text", "Examination Dashboard");
+        builder.AddComponentParameter(2, "class", "align-content-start rz-align-items-start");
+        builder.AddComponentParameter(3, "Visible", IsVisible);
+        builder.AddAttribute(4, "ChildContent", (RenderFragment)(fieldset =>
         {
-            stack.OpenComponent<RadzenCard>(0);
-            stack.AddAttribute(1, "ChildContent", (RenderFragment)(card =>
+            if (_roles.Contains(ApplicationRoles.Roles.CreateExamination) && !IsModerator && !ShowExamination)
             {
-                card.OpenComponent<RadzenText>(0);
-                card.AddComponentParameter(1, "TextStyle", TextStyle.Subtitle2);
-                card.AddComponentParameter(2, "TagName", TagName.H3);
-                card.AddComponentParameter(3, "Text", "Protection Password");
-                card.CloseComponent();
-                card.OpenComponent<RadzenPassword>(4);
-                card.AddComponentParameter(5, "Placeholder", "Enter Encryption Password");
-                card.AddAttribute(6, "class", "form-control");
-                card.AddComponentParameter(7, "AutoComplete", "false");
-                card.AddComponentParameter(8, "Value", _encryptExamPassword);
-                card.AddComponentParameter(9, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _encryptExamPassword = value));
-                card.AddComponentParameter(10, "ValueExpression", (Expression<Func<string>>)(() => _encryptExamPassword));
-                card.CloseComponent();
+                fieldset.OpenComponent<RadzenRow>(5);
+                fieldset.AddComponentParameter(6, "class", "mb-3");
+                fieldset.AddAttribute(7, "ChildContent", (RenderFragment)(row =>
+                {
+                    row.OpenComponent<RadzenColumn>(8);
+                    row.AddComponentParameter(9, "Size", (int?)6);
+                    row.AddAttribute(10, "ChildContent", (RenderFragment)(column =>
+                    {
+                        column.OpenComponent<RadzenSplitButton>(11);
+                        column.AddComponentParameter(12, "Click",
+                            EventCallback.Factory.Create<RadzenSplitButtonItem>(this, CreateNewCaExam));
+                        column.AddComponentParameter(13, "AlwaysOpenPopup", true);
+                        column.AddComponentParameter(14, "Text", "Creat C.A / Exam");
+                        column.AddComponentParameter(15, "ButtonStyle", ButtonStyle.Primary);
+                        column.AddComponentParameter(16, "Icon", "add_circle");
+                        column.AddComponentParameter(17, "DropDownIcon", "arrow_drop_down_circle");
+                        column.AddAttribute(18, "ChildContent", (RenderFragment)(items =>
+                        {
+                            items.OpenComponent<RadzenSplitButtonItem>(19);
+                            items.AddComponentParameter(20, "Text", "Create C.A");
+                            items.AddComponentParameter(21, "Value", "create_ca");
+                            items.CloseComponent();
+                            items.OpenComponent<RadzenSplitButtonItem>(23);
+                            items.AddComponentParameter(24, "Text", "Create Exam");
+                            items.AddComponentParameter(25, "Value", "create_exam");
+                            items.CloseComponent();
+                        }));
+                        column.CloseComponent();
+                    }));
+                    row.CloseComponent();
+                }));
+                fieldset.CloseComponent();
+            }
+
+            if (_termExamination.Count <= 0)
+            {
+                fieldset.OpenComponent<RadzenRow>(26);
+                fieldset.AddComponentParameter(27, "RowGap", "0.2rem");
+                fieldset.AddComponentParameter(28, "class", "alert-info h3 text-center");
+                fieldset.AddAttribute(29, "ChildContent", (RenderFragment)(row =>
+                {
+                    row.AddMarkupContent(30, "No Examination has been ");
+                    row.AddContent(31, IsModerator ? "push yet" : ShowExamination ? "Set" : "Created");
+                }));
+                fieldset.CloseComponent();
+                return;
+            }
+
+            fieldset.AddMarkupContent(32, "<hr>");
+            fieldset.OpenComponent<RadzenPanel>(33);
+            fieldset.AddComponentParameter(34, "AllowCollapse", false);
+            fieldset.AddComponentParameter(35, "Class", "rz-my-2 rz-mx-auto rz-align-left");
+            fieldset.AddAttribute(36, "HeaderTemplate", (RenderFragment)(header =>
+            {
+                header.OpenComponent<RadzenText>(37);
+                header.AddComponentParameter(38, "TextStyle", TextStyle.H6);
+                header.AddComponentParameter(39, "Class", "rz-display-flex rz-align-items-center rz-m-0");
+                header.AddAttribute(40, "ChildContent", (RenderFragment)(title =>
+                {
+                    title.OpenComponent<RadzenIcon>(41);
+                    title.AddComponentParameter(42, "Icon", "quiz");
+                    title.AddComponentParameter(43, "class", "rz-mr-1");
+                    title.CloseComponent();
+                    title.AddContent(44, " ");
+                    title.AddMarkupContent(45, "<b>Examinations</b>");
+                }));
+                header.CloseComponent();
             }));
-            stack.CloseComponent();
-            AddDialogButtons(stack, 2, ds, "Export");
+            fieldset.AddAttribute(46, "ChildContent", (RenderFragment)(panel =>
+            {
+                panel.OpenComponent<RadzenDataList<ModerateExamModel>>(47);
+                panel.AddComponentParameter(48, "PageSize", _dataListPageSize);
+                panel.AddComponentParameter(49, "AllowPaging", true);
+                panel.AddComponentParameter(50, "ShowPagingSummary", true);
+                panel.AddComponentParameter(51, "Data", _termExamination);
+                panel.AddComponentParameter(52, "WrapItems", true);
+                panel.AddComponentParameter(53, "PageSizeOptions", Functions.PageSizeOptions);
+                panel.AddComponentParameter(54, "class", "rz-mt-4");
+                panel.AddComponentParameter(55, "Template",
+                    (RenderFragment<ModerateExamModel>)(exam => item => GetExaminationRenderFragment(exam)(item)));
+                panel.CloseComponent();
+            }));
+            fieldset.CloseComponent();
         }));
         builder.CloseComponent();
-    };
-
-    private void AddDialogButtons(RenderTreeBuilder builder, int sequence, DialogService ds, string confirmText)
-    {
-        builder.OpenRegion(sequence);
-        builder.OpenElement(0, "div");
-        builder.AddAttribute(1, "class", "row");
-        builder.OpenElement(2, "div");
-        builder.AddAttribute(3, "class", "col-6 text-start");
-        builder.OpenComponent<RadzenButton>(4);
-        builder.AddComponentParameter(5, "Text", "Close");
-        builder.AddComponentParameter(6, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => ds.Close(false)));
-        builder.AddComponentParameter(7, "ButtonStyle", ButtonStyle.Light);
-        builder.CloseComponent();
-        builder.CloseElement();
-        builder.OpenElement(8, "div");
-        builder.AddAttribute(9, "class", "col-6 text-end");
-        builder.OpenComponent<RadzenButton>(10);
-        builder.AddComponentParameter(11, "Text", confirmText);
-        builder.AddComponentParameter(12, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => ds.Close(true)));
-        builder.AddComponentParameter(13, "Icon", "enhanced_encryption");
-        builder.CloseComponent();
-        builder.CloseElement();
-        builder.CloseElement();
-        builder.CloseRegion();
     }
 
-    private async Task AddQuestion(ExamId examId, RadzenSplitButtonItem splitButton)
+    #endregion
+
+
+
+
+    #region View
+    private async Task CreateNewCaExam(RadzenSplitButtonItem? obj)
     {
-        if (splitButton is null)
-        {
+        if (obj == null)
             return;
+
+        switch (obj.Value)
+        {
+            case "create_ca":
+                await AddExamination(ExamId.Empty, MainExamModel.ExaminationTypeEnum.CaExamination);
+                break;
+
+            case "create_exam":
+                await AddExamination(ExamId.Empty, MainExamModel.ExaminationTypeEnum.Examination);
+                break;
         }
 
-        var exam = await ExamModerateDb.SelectOne(p => p.Id == examId);
-        if (exam is not null && !exam.IsSentForModeration && Enum.TryParse<QuestionType>(splitButton.Value, out var questionType))
-        {
-            NavManager.NavigateTo($"Examination/AddQuestion/{examId.Value}/{(int)questionType}");
-        }
     }
 
-    private async Task ClearExamQns(ExamId examId, bool objective)
+
+    private async Task ExportMainExam(RadzenSplitButtonItem splitButton, ExamId examId)
     {
-        var exam = await ExamModerateDb.SelectOne(p => p.Id == examId);
-        if (exam == null)
+        string? generatedFile;
+        int objective = 0;
+        switch (splitButton.Value)
         {
-            WeakReferenceMessenger.Default.Send(new AlertDisplayModel { Message = "Error getting Examination" });
-            return;
+            case "download_ques":
+                objective = _termExamination.First(p => p.Id == examId).ObjectiveQuestions.Count;
+                generatedFile = await Client.ExporterGetToFile($"{examId}", "ExportMainExamQuestion",
+                    $"{(objective > 0 ? "Objective" : "Theory")}Questions");
+                if (string.IsNullOrWhiteSpace(generatedFile))
+                {
+                    CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.
+                        WeakReferenceMessenger.Default, new CommonLibrary.Models.Notification.AlertDisplayModel()
+                        {
+                            Message = $"Error Exporting {(objective > 0 ? "Objective" : "Theory")} Questions"
+                        });
+
+                    return;
+                }
+
+                break;
+            case "questions":
+                objective = _termExamination.First(p => p.Id == examId).ObjectiveQuestions.Count;
+                generatedFile = await Client.ExporterGetToFile($"{examId}", "ExportMainExam", 
+                        $"{(objective > 0 ? "Objective" : "Theory")}Exam");
+
+                if (string.IsNullOrWhiteSpace(generatedFile))
+                {
+                    CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.
+                        WeakReferenceMessenger.Default, new CommonLibrary.Models.Notification.AlertDisplayModel()
+                        {
+                            Message = "Error Exporting Exam Questions"
+                        });
+
+                    return;
+                }
+
+                break;
+            default:
+                generatedFile = await Client.ExporterGetToFile($"{examId}", "ExportMainExam", "FillAbleExam");
+
+                if (string.IsNullOrWhiteSpace(generatedFile))
+                {
+                    CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.
+                        WeakReferenceMessenger.Default, new CommonLibrary.Models.Notification.AlertDisplayModel()
+                        {
+                            Message = "Error Exporting Exam File"
+                        });
+
+                    return;
+                }
+
+                break;
         }
 
-        var questionKind = objective ? "Objective" : "Theory";
-        var confirmed = await DialogService.Confirm(
-            $"Do you wish to Clear {exam.ExaminationName} Examination {questionKind} Questions?",
-            $"Clear {exam.ExaminationType.DisplayName()} {questionKind} Questions",
-            new ConfirmOptions
+        Functions.ShowLoader(false);
+
+        string fileLocation = generatedFile;
+        await DialogService.OpenAsync<PdfViewerComponent>("Preview Pdf",
+            parameters: new Dictionary<string, object>() { { "Filename", fileLocation }, { "IsLocal", true } },
+            options: new()
             {
                 Resizable = false,
-                Draggable = false,
+                Draggable = true,
+                CloseDialogOnEsc = false,
+                CloseDialogOnOverlayClick = false,
+                ShowClose = true,
+                ShowTitle = true,
+                Style = "width: 80%; height: 90%"
+            });
+
+    }
+
+    private async Task ViewExamination(RadzenSplitButtonItem splitButton, ExamId examId)
+    {
+        Functions.ShowLoader(true);
+
+        string? result = splitButton.Value switch
+        {
+            "objective" => await Client.ExporterGetToFile($"{examId}", "ExporterExaminationResult", "Objective"),
+            "theory" => await Client.ExporterGetToFile($"{examId}", "ExporterExaminationResult", "Theory"),
+
+            _ => string.Empty
+        };
+
+        if (string.IsNullOrWhiteSpace(result))
+        {
+            CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.
+                WeakReferenceMessenger.Default, new CommonLibrary.Models.Notification.AlertDisplayModel()
+                {
+                    Message = "There was an error exporting Retrieving Exam Result... If the problem persist contact the admin"
+                });
+
+            Functions.ShowLoader(false);
+            return;
+        }
+
+        Functions.ShowLoader(false);
+        await DialogService.OpenAsync<PdfViewerComponent>("Preview Pdf",
+            new() { { "Filename", result }, { "IsLocal", true } },
+            new()
+            {
+                Resizable = false,
+                Draggable = true,
+                CloseDialogOnEsc = false,
+                CloseDialogOnOverlayClick = false,
+                ShowClose = true,
+                ShowTitle = true,
+                Style = "width: 80%; height: 90%"
+            });
+
+
+
+    }
+
+    private async Task DownloadExamResult(ExamId examId)
+    {
+        Functions.ShowLoader(true);
+        CancellationToken token = new CancellationTokenSource(TimeSpan.FromMinutes(10)).Token;
+        var result = await Client.ExporterGetToFile($"{examId}", "ExportExam", "ExamSummary", token);
+
+        if (string.IsNullOrWhiteSpace(result))
+        {
+            CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.
+                WeakReferenceMessenger.Default, new CommonLibrary.Models.Notification.AlertDisplayModel()
+                {
+                    Message = "Error Downloading Examination Result Summary"
+                });
+
+            Functions.ShowLoader(false);
+            return;
+        }
+
+        Functions.ShowLoader(false);
+        await DialogService.OpenAsync<PdfViewerComponent>("Preview Pdf",
+            new() { { "Filename", result }, { "IsLocal", true } },
+            new()
+            {
+                Resizable = false,
+                Draggable = true,
+                CloseDialogOnEsc = false,
+                CloseDialogOnOverlayClick = false,
+                ShowClose = true,
+                ShowTitle = true,
+                Style = "width: 80%; height: 90%"
+            });
+
+    }
+
+
+    private void ShowTooltip(ElementReference elementReference, string text) => TooltipService.Open(elementReference, text, new TooltipOptions());
+
+    private void ShowDeleteExamTooltip(ElementReference args) => ShowTooltip(args, "Delete Exam");
+
+    private void ShowChangePasswordTooltip(ElementReference args) => ShowTooltip(args, "Change Password");
+
+    private void ShowDownloadExamResultTooltip(ElementReference args) => ShowTooltip(args, "Download Exam Result");
+
+    private void ShowDownloadResultTooltip(ElementReference args) => ShowTooltip(args, "Download Exam Result");
+
+    private void ShowSendForCorrectionTooltip(ElementReference args) => ShowTooltip(args, "Send for Correction");
+
+    #endregion
+
+
+
+    #region Helper
+    private async Task AddExamination(ExamId id, MainExamModel.ExaminationTypeEnum type)
+    {
+
+        await DialogService.OpenAsync<CreateExaminationDialog>($"{(id != ExamId.Empty ? "Modify" : "Create")} {type.Description()}",
+            new() { { "ExamId", id }, { "ExamType", type } },
+            new DialogOptions()
+            {
+                Resizable = false,
+                Draggable = true,
                 CloseDialogOnEsc = true,
                 CloseDialogOnOverlayClick = true,
                 ShowClose = true,
                 ShowTitle = true,
-                CancelButtonText = "No",
-                OkButtonText = "Clear"
+                Style = "max-width: 60%; max-height: 80%"
             });
-        if (!confirmed.GetValueOrDefault())
+
+
+
+    }
+
+
+
+    private static string EscapeSqlLiteral(object? value) => $"{value}".Replace("'", "''");
+
+    #endregion
+
+    #region Modifier
+
+
+
+
+    #endregion
+
+    #region send for correction (dates)
+
+
+
+
+
+
+
+    #endregion
+
+    private async void OnActionCompleted(object a, CommonLibrary.Models.SuccessfulActionModel w)
+    {
+        if (w.IsActionSuccessful)
         {
-            return;
+            await SetUp();
+            DialogService.Close();
+            await InvokeAsync(StateHasChanged);
         }
-
-        exam = objective
-            ? exam with { ObjectiveQuestions = [] }
-            : exam with { TheoryQuestions = [] };
-
-        await ExamModerateDb.Update(exam);
-        await SetUp();
-        await InvokeAsync(StateHasChanged);
     }
 }
