@@ -12,7 +12,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
     public async Task SyncPrincipalTeachersComment()
     {
         CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-        var get = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new DataQueryModel<List<PrincipalTeachersCommentModel>>()
+        var get = await _httpClient.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new DataQueryModel<List<PrincipalTeachersCommentModel>>()
         {
             TypeEnum = QueryTypeEnum.GetAllSinceLastUpdated,
             LastModified = default!
@@ -24,44 +24,44 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
         {
             if (get.Count == 0)
             {
-                await autoCommentData.FlushCollection();
+                await _autoCommentDb.FlushCollection();
             }
             else
             {
                 var excludeProperties = Functions.GetIncludes<PrincipalTeachersCommentModel>(p => p.Id, p => p.LastModified);
-                var localData = await autoCommentData.Include(p => p.Id != AutoCommentId.Empty, excludeProperties, 0, 5000);
-                List<PrincipalTeachersCommentModel> newStudent = [];
-                newStudent.AddRange(from d in get.Select(g => new { g = g, check = localData?.FirstOrDefault(p => p.Id == g.Id) }).Where(d => d.check is null || !d.g.LastModified.CompareDateTimeOffset(d.check.LastModified))
+                var localData = await _autoCommentDb.Include(p => p.Id != AutoCommentId.Empty, excludeProperties, 0, 5000);
+                List<PrincipalTeachersCommentModel> changedComments = [];
+                changedComments.AddRange(from d in get.Select(g => new { g = g, check = localData?.FirstOrDefault(p => p.Id == g.Id) }).Where(d => d.check is null || !d.g.LastModified.CompareDateTimeOffset(d.check.LastModified))
                          select d.g);
-                if (newStudent.Count > 0)
+                if (changedComments.Count > 0)
                 {
-                    var signalRNotificationCount = 0;
+                    var sentCount = 0;
                     do
                     {
                         try
                         {
-                            var take = newStudent.Count - signalRNotificationCount;
+                            var take = changedComments.Count - sentCount;
                             int maxRequest = 30;
 
                             int requestLength = take > maxRequest ? maxRequest : take;
 
-                            List<PrincipalTeachersCommentModel> studentData = newStudent.GetRange(signalRNotificationCount, requestLength).ToList();
-                            if (studentData.Count > 0)
+                            List<PrincipalTeachersCommentModel> commentBatch = changedComments.GetRange(sentCount, requestLength).ToList();
+                            if (commentBatch.Count > 0)
                             {
                                 int connection = 1;
                                 while (true)
                                 {
                                     cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-                                    var result = await service.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new DataQueryModel<List<PrincipalTeachersCommentModel>>()
+                                    var result = await _httpClient.HttpClientQuery<List<PrincipalTeachersCommentModel>>(new DataQueryModel<List<PrincipalTeachersCommentModel>>()
                                     {
                                         TypeEnum = QueryTypeEnum.InsertUpdateOrDelete,
-                                        Data = studentData
+                                        Data = commentBatch
                                     }, "School", "AutoComment", cancellationToken);
                                     if (result is not null)
                                     {
                                         foreach (var item in result)
                                         {
-                                            await autoCommentData.Update(item);
+                                            await _autoCommentDb.Update(item);
                                         }
                                         break;
                                     }
@@ -72,13 +72,13 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                     connection++;
                                 }
                             }
-                            signalRNotificationCount += 30;
+                            sentCount += 30;
                         }
                         catch (Exception e)
                         {
-                            signalRNotificationCount += 30;
+                            sentCount += 30;
                         }
-                    } while (newStudent.Count >= signalRNotificationCount);
+                    } while (changedComments.Count >= sentCount);
                 }
 
 
@@ -86,7 +86,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
                 foreach (var item in deleted)
                 {
-                    await autoCommentData.Delete(p => p.Id == item.Id);
+                    await _autoCommentDb.Delete(p => p.Id == item.Id);
                 }
 
             }
@@ -95,9 +95,9 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
     public async Task SyncSchoolFeeReceipt()
     {
-        if (!roleService.Roles().All(p => p != ApplicationRoles.Roles.IsSchoolFeesGroup))
+        if (!_sessionVariables.Roles().All(p => p != ApplicationRoles.Roles.IsSchoolFeesGroup))
         {
-            var data = await paymentReceiptData.Select(p => p.LastModified == default,
+            var data = await _tempSchoolFeeReceiptDb.Select(p => p.LastModified == default,
                    0, 5000);
             if (data.Count > 0)
             {
@@ -116,7 +116,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                             {
                                 while (true)
                                 {
-                                    var result = await service.HttpClientQuery<List<PaymentReceiptDto>>(new DataQueryModel<List<PaymentReceiptDto>>()
+                                    var result = await _httpClient.HttpClientQuery<List<PaymentReceiptDto>>(new DataQueryModel<List<PaymentReceiptDto>>()
                                     {
                                         TypeEnum = QueryTypeEnum.Insert,
                                         Data = uploadData
@@ -125,7 +125,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                     {
                                         foreach (var s in result)
                                         {
-                                            await paymentReceiptData.Delete(p => p.Id == s.Id);
+                                            await _tempSchoolFeeReceiptDb.Delete(p => p.Id == s.Id);
                                         }
                                         break;
                                     }

@@ -19,7 +19,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
         List<QuestionId> ids = changed.Select(p => p.Id).ToList();
 
-        List<ObjectiveQuestionModerationModel> objectiveQuestionsWithModerations = await Ldm.Include(p => ids.Any(questionId => questionId == p.QuestionId), includes);
+        List<ObjectiveQuestionModerationModel> objectiveQuestionsWithModerations = await _moderatorQnsDb.Include(p => ids.Any(questionId => questionId == p.QuestionId), includes);
 
         foreach (var groupedObjectiveQuestion in objectiveQuestionsWithModerations.GroupBy(p => p.QuestionId))
         {
@@ -30,7 +30,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
             {
                 foreach (var p in temporaryAnswer)
                 {
-                    await HttpModelManipulations<ObjectiveQuestionModerationModel>.ClientDeletionProcessor(Ldm, p);
+                    await HttpModelManipulations<ObjectiveQuestionModerationModel>.ClientDeletionProcessor(_moderatorQnsDb, p);
                     p.Id = -1;
                     p.EntryStatus = CommonLibrary.EntryFramework.EntryStatus.IsDeleted;
                     objectiveQuestionsWithModerations.Remove(p);
@@ -73,7 +73,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                             //we have still not tried them all.
                             if (isObjective)
                             {
-                                var resultObjective = await ClientHttpRequest.HttpClientQuery<List<QuestionModel>>(new QuestionQueryModel
+                                var resultObjective = await _httpClient.HttpClientQuery<List<QuestionModel>>(new QuestionQueryModel
                                 {
                                     QnsIds = candidateIds,
                                     QType = QuestionQueryModel.QueryType.IDsFetcher
@@ -108,7 +108,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
                                     }))
                                     {
-                                        await Ldm.Update(item);
+                                        await _moderatorQnsDb.Update(item);
                                     }
                                     i += 5;
                                     break;
@@ -130,7 +130,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                             }
                             else
                             {
-                                var resultTheory = await ClientHttpRequest.HttpClientQuery<List<TheoryQuestionModel>>(new QuestionQueryModel
+                                var resultTheory = await _httpClient.HttpClientQuery<List<TheoryQuestionModel>>(new QuestionQueryModel
                                 {
                                     QnsIds = candidateIds,
                                     QType = QuestionQueryModel.QueryType.IDsFetcherTheory
@@ -162,7 +162,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                         Question = p.Question, HasDependent = p.HasDependent, DependentQuestionId = p.DependentQuestionId
                                     }))
                                     {
-                                        await Ldm.Update(item);
+                                        await _moderatorQnsDb.Update(item);
                                     }
                                     i += 5;
                                     break;

@@ -17,20 +17,20 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
         CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
         ExamQueryModel examIds = new()
         {
-            SessionId = UserLocalData.SessionId,
-            TermId = UserLocalData.TermId,
-            UserId = UserLocalData.UserId
+            SessionId = _sessionVariables.SessionId,
+            TermId = _sessionVariables.TermId,
+            UserId = _sessionVariables.UserId
         };
 
         //Fetching online data
-        List<EncryptExaminationModel>? exams = await _httpClinetBase.HttpClientQuery<List<EncryptExaminationModel>>(examIds, "Examination", "TeacherExam/true", cancellationToken);
+        List<EncryptExaminationModel>? exams = await _httpClient.HttpClientQuery<List<EncryptExaminationModel>>(examIds, "Examination", "TeacherExam/true", cancellationToken);
         if(exams != null && exams.Count > 0)
         {
             List<ExamId> nonSynchronisedExams = [];
             //fetching non-synchronised exams
             foreach (EncryptExaminationModel? id in exams)
             {
-                ExaminationModel? local = await _examinationRepository.SelectOne(p => p.Id == id.Id);
+                ExaminationModel? local = await _examDb.SelectOne(p => p.Id == id.Id);
                 if (local == null || !CompareDateTimeOffset(local.LastModified, id.LastModified)) {
                     nonSynchronisedExams.Add(id.Id);
                 }
@@ -44,7 +44,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                 while (true)
                 {
                     examIds.ExamIds = ids;
-                    List<EncryptExaminationModel>? exs = await _httpClinetBase.HttpClientQuery<List<EncryptExaminationModel>>(examIds, "Examination", "TeacherExam/false", cancellationToken);
+                    List<EncryptExaminationModel>? exs = await _httpClient.HttpClientQuery<List<EncryptExaminationModel>>(examIds, "Examination", "TeacherExam/false", cancellationToken);
                     if (exs == null) {
                         if (attempt == 5) {
                             break;
@@ -55,7 +55,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
                     foreach (EncryptExaminationModel? exam in exs)
                     {
-                        await _encryptedExaminationRepository.Update(exam);
+                        await _encryptExamDb.Update(exam);
                     }
                     break;
                 }
@@ -69,15 +69,15 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
     /// <returns>a task</returns>
     public async Task SynchroniseLocalModerationExam()
     {
-        if (UserLocalData.Roles().Contains(ApplicationRoles.Roles.SUBJECTTEACHER))
+        if (_sessionVariables.Roles().Contains(ApplicationRoles.Roles.SUBJECTTEACHER))
         {
             CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
             //Get Server data
-            List<ModerateExamModel>? exams = await _httpClinetBase.HttpClientQuery<List<ModerateExamModel>>(new List<ExamId>(0), "Moderation", "TeacherModerationExam/true", cancellationToken);
+            List<ModerateExamModel>? exams = await _httpClient.HttpClientQuery<List<ModerateExamModel>>(new List<ExamId>(0), "Moderation", "TeacherModerationExam/true", cancellationToken);
             if (exams != null)
             {
                 //Fetching local data
-                List<ModerateExamModel> localExams = await _moderationExaminationRepository.Include(p=>p.SessionId == UserLocalData.SessionId && p.TermId == UserLocalData.TermId, [p => p.LastModified, p => p.Id], 0, 5000, null, false);
+                List<ModerateExamModel> localExams = await _moderatorExamDb.Include(p=>p.SessionId == _sessionVariables.SessionId && p.TermId == _sessionVariables.TermId, [p => p.LastModified, p => p.Id], 0, 5000, null, false);
 
                 //Get non synchronised data
                 List<ExamId> nonSynchronisedIds = exams.Select((moderateExamModel)=>new { localMod = localExams.FirstOrDefault(p=>p.Id == moderateExamModel.Id), serverMod = moderateExamModel }).Where((d)=>d.localMod == null || d.localMod.LastModified < d.serverMod.LastModified).Select(d => d.serverMod.Id).ToList();
@@ -93,7 +93,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                     List<ModerateExamModel>? nonSync = null;
                     for (int attempt = 1; nonSync == null && attempt <= 5; attempt++)
                     {
-                        nonSync = await _httpClinetBase.HttpClientQuery<List<ModerateExamModel>>(ids, "Moderation", "TeacherModerationExam/false", cancellationToken);
+                        nonSync = await _httpClient.HttpClientQuery<List<ModerateExamModel>>(ids, "Moderation", "TeacherModerationExam/false", cancellationToken);
                     }
                     if(nonSync == null)
                     {
@@ -103,7 +103,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                     //Update local data
                     foreach (ModerateExamModel? exam in nonSync)
                     {
-                        await _moderationExaminationRepository.Update(exam);
+                        await _moderatorExamDb.Update(exam);
                     }
                 }
             }

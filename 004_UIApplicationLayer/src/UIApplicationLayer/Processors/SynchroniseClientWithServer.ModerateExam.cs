@@ -12,11 +12,11 @@ namespace UIApplicationLayer.Processors
         public async Task ProcessIndividualModerateExam(ModerateExamModel exam, CancellationToken ctl)
         {
             //Get the userId access record
-            var team = (await kc.SelectOne(p => p.UserId == kp.UserId));
+            var team = (await _moderatorDb.SelectOne(p => p.UserId == _sessionVariables.UserId));
             if (team != null && team.Access.Exists(p => p.ClassId == exam.ClassId && p.SubjectId == exam.SubjectId))
             {
                 //Processing Individual objective questions
-                var QueryOb = await kq.HttpClientQuery<List<CommonQuestionModel>>(
+                var QueryOb = await _httpClient.HttpClientQuery<List<CommonQuestionModel>>(
                     new QuestionQueryModel()
                     {
                         QnsIds = exam.ObjectiveQuestions.Select(p => p.QuestionId).ToList(),
@@ -29,7 +29,7 @@ namespace UIApplicationLayer.Processors
                 }
 
                 //Processing theory questions
-                var QueryTh = await kq.HttpClientQuery<List<CommonQuestionModel>>(
+                var QueryTh = await _httpClient.HttpClientQuery<List<CommonQuestionModel>>(
                     new QuestionQueryModel()
                     {
                         QnsIds = exam.TheoryQuestions.Select(p => p.QuestionId).ToList(),

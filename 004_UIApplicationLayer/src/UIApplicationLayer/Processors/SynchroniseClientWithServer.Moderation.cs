@@ -16,14 +16,14 @@ namespace UIApplicationLayer.Processors
 
         public async Task SynchroniseModerationExamination()
         {
-            if (_UIAccessData.Roles().Contains(Roles.Moderator))
+            if (_sessionVariables.Roles().Contains(Roles.Moderator))
             {
                 CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(300)).Token;
-                var examinations = await _coreService.HttpClientQuery<List<ModerateExamModel>>(new List<ModerateExamModel>(), "Moderation", "SyncModerationExam/true", cancellationToken);
+                var examinations = await _httpClient.HttpClientQuery<List<ModerateExamModel>>(new List<ModerateExamModel>(), "Moderation", "SyncModerationExam/true", cancellationToken);
 
                 if (examinations != null)
                 {
-                    List<ModerateExamModel> localExams = await _localModerateExam.Select(p => examinations.Select(q => q.Id).Any(q => q == p.Id), 0, 5000, null, false, nameof(SynchroniseModerationExamination));
+                    List<ModerateExamModel> localExams = await _moderatorExamDb.Select(p => examinations.Select(q => q.Id).Any(q => q == p.Id), 0, 5000, null, false, nameof(SynchroniseModerationExamination));
                     List<ExamId> examId = [];
                     foreach (var exam in examinations)
                     {
@@ -44,7 +44,7 @@ namespace UIApplicationLayer.Processors
                             if (!(examIdResult.Count > 0) || cancellationToken.IsCancellationRequested)
                                 break;
 
-                            var examResult = await _coreService.HttpClientQuery<List<ModerateExamModel>>(examIdResult, "Moderation", $"SyncModerationExam/false", cancellationToken);
+                            var examResult = await _httpClient.HttpClientQuery<List<ModerateExamModel>>(examIdResult, "Moderation", $"SyncModerationExam/false", cancellationToken);
 
                             if (examResult != null)
                             {
@@ -52,7 +52,7 @@ namespace UIApplicationLayer.Processors
                                 {
                                     await ProcessIndividualModerateExam(exam, cancellationToken);
 
-                                    _ = await _localModerateExam.Update(exam);
+                                    _ = await _moderatorExamDb.Update(exam);
                                 }
 
                                 skip += take;
@@ -65,32 +65,32 @@ namespace UIApplicationLayer.Processors
 
         public async Task SynchroniseModerator()
         {
-            if (_UIAccessData.Roles().Any(p => p == Roles.AcademicModerator || p == Roles.Moderator))
+            if (_sessionVariables.Roles().Any(p => p == Roles.AcademicModerator || p == Roles.Moderator))
             {
                 CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-                var moderators = await _coreService.HttpClientQueryGet<List<ModerationTeamModel>>("", "Moderation", "Moderators", cancellationToken);
+                var moderators = await _httpClient.HttpClientQueryGet<List<ModerationTeamModel>>("", "Moderation", "Moderators", cancellationToken);
 
                 if (moderators != null && moderators.Count > 0)
                 {
                     foreach (var mod in moderators)
                     {
-                        if (mod.UserId == _UIAccessData.UserId)
+                        if (mod.UserId == _sessionVariables.UserId)
                         {
-                            var exams = await _localModerateExam.Select(p => p.LicenseId == _UIAccessData.LicenseId, 0, 5000, null, false);
+                            var exams = await _moderatorExamDb.Select(p => p.LicenseId == _sessionVariables.LicenseId, 0, 5000, null, false);
 
                             foreach (var exam in exams)
                             {
                                 if (!mod.Access.Exists(a => a.ClassId == exam.ClassId && a.SubjectId == exam.SubjectId))
                                 {
-                                    await _localObjectiveExamModeration.Delete(p => exam.ObjectiveQuestions.Select(a => a.QuestionId).Any(q => q == p.QuestionId));
+                                    await _moderatorQnsDb.Delete(p => exam.ObjectiveQuestions.Select(a => a.QuestionId).Any(q => q == p.QuestionId));
 
-                                    await _localModerateExam.Delete(a => a.Id == exam.Id);
+                                    await _moderatorExamDb.Delete(a => a.Id == exam.Id);
                                 }
 
                             }
                         }
 
-                        _ = await _localModeration.Update(mod);
+                        _ = await _moderatorDb.Update(mod);
                     }
                 }
             }

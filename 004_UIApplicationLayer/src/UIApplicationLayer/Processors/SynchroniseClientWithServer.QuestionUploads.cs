@@ -23,7 +23,7 @@ namespace UIApplicationLayer.Processors
                                 break;
                             }
                             //checking for local updates that's not present on server
-                            List<QuestionModel> items2 = await qnLocal.Select(p => items.Any(questionId => questionId == p.Id), 0, 5000, null, false);
+                            List<QuestionModel> items2 = await _questionDb.Select(p => items.Any(questionId => questionId == p.Id), 0, 5000, null, false);
                             QuestionQueryModel questionQuery = new QuestionQueryModel
                             {
                                 ObjectiveQns = items2,
@@ -32,7 +32,7 @@ namespace UIApplicationLayer.Processors
 
                             while (true)
                             {
-                                List<QuestionModel>? datas = await httpClientService.HttpClientQuery<List<QuestionModel>>(questionQuery, "Question", "Synchronise", ctl);
+                                List<QuestionModel>? datas = await _httpClient.HttpClientQuery<List<QuestionModel>>(questionQuery, "Question", "Synchronise", ctl);
                                 if (datas == null)
                                 {
                                     if (e == 5)
@@ -45,10 +45,10 @@ namespace UIApplicationLayer.Processors
                                 }
                                 foreach (var question in datas)
                                 {
-                                    var d = await qnLocal.SelectOne(p => p.Id == question.Id);
+                                    var d = await _questionDb.SelectOne(p => p.Id == question.Id);
                                     if (d != null)
                                     {
-                                        await qnLocal.Update(d with { IsSynchronize = true, LastModified = question.LastModified });
+                                        await _questionDb.Update(d with { IsSynchronize = true, LastModified = question.LastModified });
                                     }
 
                                 }
@@ -77,7 +77,7 @@ namespace UIApplicationLayer.Processors
                         {
                             break;
                         }
-                        List<TheoryQuestionModel> items2 = await theoryQnLocal.Select(p => items.Any(questionId => questionId == p.Id), 0, 5000, null, false);
+                        List<TheoryQuestionModel> items2 = await _theoryQuestionDb.Select(p => items.Any(questionId => questionId == p.Id), 0, 5000, null, false);
                         QuestionQueryModel questionQuery = new QuestionQueryModel
                         {
                             TheoryQns = items2,
@@ -86,7 +86,7 @@ namespace UIApplicationLayer.Processors
 
                         while(true)
                         {
-                            List<TheoryQuestionModel>? theoryQuestionModels = await httpClientService.HttpClientQuery<List<TheoryQuestionModel>>(questionQuery, "Question", "Synchronise", ctl);
+                            List<TheoryQuestionModel>? theoryQuestionModels = await _httpClient.HttpClientQuery<List<TheoryQuestionModel>>(questionQuery, "Question", "Synchronise", ctl);
                             if (theoryQuestionModels == null)
                             {
                                 if (e == 5)
@@ -99,10 +99,10 @@ namespace UIApplicationLayer.Processors
                             }
                             foreach (var question in theoryQuestionModels)
                             {
-                                var d = await theoryQnLocal.SelectOne(p => p.Id == question.Id);
+                                var d = await _theoryQuestionDb.SelectOne(p => p.Id == question.Id);
                                 if (d != null)
                                 {
-                                    await theoryQnLocal.Update(d with { IsSynchronize = true, LastModified = question.LastModified });
+                                    await _theoryQuestionDb.Update(d with { IsSynchronize = true, LastModified = question.LastModified });
                                 }
 
                             }

@@ -10,25 +10,25 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
     #region SynchroniseRegistrationNumber
     public async Task SynchroniseRegistrationNumber()
     {
-        if (userLocalData.Roles().Contains(ApplicationRoles.Roles.RegistrationOffice))
+        if (_sessionVariables.Roles().Contains(ApplicationRoles.Roles.RegistrationOffice))
         {
             var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             var cancellationToken = cancellationTokenSource.Token;
 
-            var regs = await httpClientProcessor.HttpClientQueryGet<List<RegistrationNumberModel>>("0/100", "School", "QueryRegNumber", cancellationToken);
+            var regs = await _httpClient.HttpClientQueryGet<List<RegistrationNumberModel>>("0/100", "School", "QueryRegNumber", cancellationToken);
             if (regs is not null)
             {
                 foreach (var cls in regs)
                 {
-                    await registrationNumberDataAccess.Update(cls,nameof(SynchroniseRegistrationNumber));
+                    await _regDb.Update(cls,nameof(SynchroniseRegistrationNumber));
                 }
-                var loc = await registrationNumberDataAccess.Select(p=>p.LicenseId == userLocalData.LicenseId);
+                var loc = await _regDb.Select(p=>p.LicenseId == _sessionVariables.LicenseId);
                 
                 var locCls =loc.Where(p => regs.All(cls => cls.Id != p.Id)).ToList();
                 if (locCls.Count > 0)
                 {
                     foreach (var cls in locCls)
-                        await registrationNumberDataAccess.Delete(p=>p.Id == cls.Id,nameof(SynchroniseRegistrationNumber));
+                        await _regDb.Delete(p=>p.Id == cls.Id,nameof(SynchroniseRegistrationNumber));
                 }
                 
             }
@@ -47,16 +47,16 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
         var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var cancellationToken = cancellationTokenSource.Token;
 
-        var sessions = await httpClientProcessor.HttpClientQueryGet<List<SchoolSessionModel>>("", "Session", "Query", cancellationToken);
+        var sessions = await _httpClient.HttpClientQueryGet<List<SchoolSessionModel>>("", "Session", "Query", cancellationToken);
         if (sessions is not null)
         {
             if (sessions.Count(p => p.IsSessionActive) > 1)
             {
-                await SchoolSessionClientDataOperation.FlushCollection();
+                await _sessionDb.FlushCollection();
             }
             else
             {
-                var selectResult = await SchoolSessionClientDataOperation.Select(p=>p.Id != SessionId.Empty);
+                var selectResult = await _sessionDb.Select(p=>p.Id != SessionId.Empty);
                 var lsSync = selectResult.ToList();
                 var sessionChange = false;
                 
@@ -64,22 +64,22 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                 {
                     var local = lsSync.FirstOrDefault(p => p.Id == session.Id);
                     if (local is null || !CompareDateTimeOffset(session.LastModified, local.LastModified))
-                        await SchoolSessionClientDataOperation.Update(session,nameof(SynchroniseSession));
+                        await _sessionDb.Update(session,nameof(SynchroniseSession));
                     
                     
-                    if (session.IsSessionActive && userLocalData.SessionId != session.Id)
+                    if (session.IsSessionActive && _sessionVariables.SessionId != session.Id)
                         sessionChange = true;
                 }
                
                 foreach (var local in lsSync.Where(local => sessions.All(p=>p.Id != local.Id)))
-                    await SchoolSessionClientDataOperation.Delete(p=>p.Id == local.Id,nameof(SynchroniseSession));
+                    await _sessionDb.Delete(p=>p.Id == local.Id,nameof(SynchroniseSession));
 
                 if (sessionChange)
                 {
                     var cls = sessions.FirstOrDefault(p => p.IsSessionActive);
                     if(cls is not null)
                     {
-                        userLocalData.SessionId = cls.Id;
+                        _sessionVariables.SessionId = cls.Id;
                         await ClearAndReSync();
                     }
                 }

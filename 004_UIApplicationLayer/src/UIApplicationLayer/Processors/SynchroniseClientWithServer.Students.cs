@@ -18,9 +18,9 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
     
     public async Task SynchroniseStudents()
     {
-        if (userLocalData.Roles().Any(p => p == Roles.SchoolDataEntryOperator || p == Roles.SchoolManager))
+        if (_sessionVariables.Roles().Any(p => p == Roles.SchoolDataEntryOperator || p == Roles.SchoolManager))
         {
-            var capture = await captureData.Select(p => p.LastModified == default, 0, 5000);
+            var capture = await _tempStudentDb.Select(p => p.LastModified == default, 0, 5000);
 
             if (capture.Count > 0)
             {
@@ -45,7 +45,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
 
                         while (true)
                         {
-                            responsePost = await httpClientQuery.HttpClientQuery<List<AddStudentDto>>(new DataQueryModel<List<AddStudentDto>>() { TypeEnum = QueryTypeEnum.Create, Data = captures }, "Student", "SyncStudent",
+                            responsePost = await _httpClient.HttpClientQuery<List<AddStudentDto>>(new DataQueryModel<List<AddStudentDto>>() { TypeEnum = QueryTypeEnum.Create, Data = captures }, "Student", "SyncStudent",
                               cancellationToken);
 
                             if (responsePost != null || count == 5)
@@ -62,7 +62,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                         {
                             foreach (var item in captures)
                             {
-                                _ = await captureData.Delete(p => p.Id == item.Id);
+                                _ = await _tempStudentDb.Delete(p => p.Id == item.Id);
                             }
                         }
                     }
@@ -75,10 +75,10 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
         }
 
 
-        if (userLocalData.Roles().Any(p => p == Roles.School || p == Roles.SchoolMachineManager))
+        if (_sessionVariables.Roles().Any(p => p == Roles.School || p == Roles.SchoolMachineManager))
         {
             var serverUniqueModel = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-            var response = await httpClientQuery.HttpClientQuery<List<StudentDetailsModel>>(new DataQueryModel<List<StudentDetailsModel>>() { TypeEnum = QueryTypeEnum.GetAll, LastModified = default }, "Student", "Sync",
+            var response = await _httpClient.HttpClientQuery<List<StudentDetailsModel>>(new DataQueryModel<List<StudentDetailsModel>>() { TypeEnum = QueryTypeEnum.GetAll, LastModified = default }, "Student", "Sync",
              serverUniqueModel);
 
                 var serverData = response;
@@ -90,7 +90,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                     else
                     {
                         var includes = Functions.GetIncludes<StudentDetailsModel>([p => p.Id, p => p.LastModified]);
-                        var local = await _studentDetailsModelDb.Include(p => p.LicenseId == userLocalData.LicenseId, includes, 0, 5000);
+                        var local = await _studentDetailsModelDb.Include(p => p.LicenseId == _sessionVariables.LicenseId, includes, 0, 5000);
 
 
                         var linkedTogether = serverData
@@ -120,7 +120,7 @@ public partial class SynchroniseClientWithServer : IClientServerSynchronization
                                     while (true)
                                     {
                                         var serverUniqueModel2 = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-                                        var response1 = await httpClientQuery.HttpClientQuery<List<StudentDetailsModel>>(new DataQueryModel<List<StudentDetailsModel>>() { TypeEnum = QueryTypeEnum.Update, Data = serverData2 }, "Student", "Sync",
+                                        var response1 = await _httpClient.HttpClientQuery<List<StudentDetailsModel>>(new DataQueryModel<List<StudentDetailsModel>>() { TypeEnum = QueryTypeEnum.Update, Data = serverData2 }, "Student", "Sync",
                                             serverUniqueModel2);
 
                                         serverData1 = response1;

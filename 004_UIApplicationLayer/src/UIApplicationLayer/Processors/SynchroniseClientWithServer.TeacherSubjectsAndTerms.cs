@@ -13,20 +13,20 @@ public partial class SynchroniseClientWithServer : Processors.IClientServerSynch
     public async Task SynchroniseTeacherSubject(UserId id)
     {
         CancellationToken token = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-        List<TeachersSubjectModel>? get = await serverQuery.HttpClientQueryGet<List<TeachersSubjectModel>>($"{id}", "Teacher", "QuerySubject", token);
+        List<TeachersSubjectModel>? get = await _httpClient.HttpClientQueryGet<List<TeachersSubjectModel>>($"{id}", "Teacher", "QuerySubject", token);
         if (get is null)
         {
             return;
         }
 
-        List<TeachersSubjectModel> formerSubjects = await teachersSubjectLocalDataAccess.Select(p => p.LicenseId == localData.LicenseId, 0, 5000);
+        List<TeachersSubjectModel> formerSubjects = await _teacherDb.Select(p => p.LicenseId == _sessionVariables.LicenseId, 0, 5000);
         foreach (TeachersSubjectModel sub in from d in get
                                              let oldData = formerSubjects.FirstOrDefault(p => p.Id == d.Id)
                                              let withOldData = d
                                              where oldData == null || !CompareDateTimeOffset(oldData.LastModified, withOldData.LastModified)
                                              select withOldData)
         {
-            _ = await teachersSubjectLocalDataAccess.Update(sub);
+            _ = await _teacherDb.Update(sub);
         }
 
         List<TeachersSubjectModel> obsoleteStudents = formerSubjects.Where(p => !get.Exists(c => c.Id == p.Id)).ToList();
@@ -37,7 +37,7 @@ public partial class SynchroniseClientWithServer : Processors.IClientServerSynch
 
         foreach (TeachersSubjectModel subject in obsoleteStudents)
         {
-            _ = await teachersSubjectLocalDataAccess.Delete(p => p.Id == subject.Id);
+            _ = await _teacherDb.Delete(p => p.Id == subject.Id);
         }
     }
 
@@ -45,26 +45,26 @@ public partial class SynchroniseClientWithServer : Processors.IClientServerSynch
     public async Task SynchroniseTerm()
     {
         CancellationToken token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
-        List<TermModel>? terms = await serverQuery.HttpClientQueryGet<List<TermModel>>("", "Term", "All", token);
+        List<TermModel>? terms = await _httpClient.HttpClientQueryGet<List<TermModel>>("", "Term", "All", token);
         if (terms is null)
         {
             return;
         }
         if (terms.Count(p => p.IsActive) > 1)
         {
-            await termLocalDataAccess.FlushCollection();
+            await _termDb.FlushCollection();
             return;
         }
         bool syncQuestion = false;
-        List<TermModel> formerTerm = await termLocalDataAccess.Select(p => p.Id != TermId.Empty, 0, 5000);
+        List<TermModel> formerTerm = await _termDb.Select(p => p.Id != TermId.Empty, 0, 5000);
         foreach (TermModel term in terms)
         {
             TermModel? local = formerTerm.FirstOrDefault(p => p.Id == term.Id);
             if (local is null || !CompareDateTimeOffset(local.LastModified, term.LastModified))
             {
-                _ = await termLocalDataAccess.Update(term);
+                _ = await _termDb.Update(term);
             }
-            if (term.IsActive && localData.TermId != term.Id)
+            if (term.IsActive && _sessionVariables.TermId != term.Id)
             {
                 syncQuestion = true;
             }
@@ -73,7 +73,7 @@ public partial class SynchroniseClientWithServer : Processors.IClientServerSynch
         IEnumerable<TermModel> obsoleteTerms = formerTerm.Where(p => !terms.Exists(c => c.Id == p.Id));
         foreach (TermModel local in obsoleteTerms)
         {
-            _ = await termLocalDataAccess.Delete(p => p.Id == local.Id);
+            _ = await _termDb.Delete(p => p.Id == local.Id);
         }
 
         if (syncQuestion)
@@ -81,7 +81,7 @@ public partial class SynchroniseClientWithServer : Processors.IClientServerSynch
             TermModel? newTerm = terms.FirstOrDefault(p => p.IsActive);
             if (newTerm != null)
             {
-                localData.TermId = newTerm.Id;
+                _sessionVariables.TermId = newTerm.Id;
                 await ClearAndReSync();
             }
         }

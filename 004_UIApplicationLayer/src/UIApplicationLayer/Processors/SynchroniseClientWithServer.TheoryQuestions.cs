@@ -10,21 +10,21 @@ namespace UIApplicationLayer.Processors
         public async Task<bool> SynchroniseTheoryQuestion()
         {
             var token = new CancellationTokenSource(TimeSpan.FromSeconds(300)).Token;
-            _ = await theoryLocalDataAccess.Delete(p => p.ClassId == ClassId.Empty || p.SubjectId == SubjectId.Empty || p.TermId == TermId.Empty, "SynchroniseTheoryQuestion");
+            _ = await _theoryQuestionDb.Delete(p => p.ClassId == ClassId.Empty || p.SubjectId == SubjectId.Empty || p.TermId == TermId.Empty, "SynchroniseTheoryQuestion");
 
             var includes = Functions.GetIncludes<TheoryQuestionModel>([p => p.Id, p => p.LastModified ]);
-            var uploads = (await theoryLocalDataAccess.Include(p => p.LicenseId == userData.LicenseId && p.IsSynchronize == false, includes, 0, 5000,
+            var uploads = (await _theoryQuestionDb.Include(p => p.LicenseId == _sessionVariables.LicenseId && p.IsSynchronize == false, includes, 0, 5000,
                 null, false, "SynchroniseTheoryQuestion")).Select(p => p.Id).ToList();
             if (uploads.Count > 0)
                 await SynchroniseQuestion(uploads, false, token);
 
-            var data = await httpClientService.HttpClientQuery<List<TheoryQuestionModel>>(new QuestionQueryModel { TermId = userData.TermId, 
-                SessionId = userData.SessionId, UserId = userData.UserId,
+            var data = await _httpClient.HttpClientQuery<List<TheoryQuestionModel>>(new QuestionQueryModel { TermId = _sessionVariables.TermId, 
+                SessionId = _sessionVariables.SessionId, UserId = _sessionVariables.UserId,
                 QType = QuestionQueryModel.QueryType.TheoryIdsLastModified }, "Question", "Synchronise", token);
             if (data is null) return false;
 
             var toSearchIds = data.Select(p => p.Id).ToList();
-            var localQns = await theoryLocalDataAccess.Include(p => toSearchIds.Any(q => q == p.Id), includes, 0, 5000,
+            var localQns = await _theoryQuestionDb.Include(p => toSearchIds.Any(q => q == p.Id), includes, 0, 5000,
                 null, false, "SynchroniseTheoryQuestion");
 
             var processFilter = data.Select(p => (q: p, qns: localQns.FirstOrDefault(d => d.Id == p.Id))).Where(d => d.qns == null || !CompareDateTimeOffset(d.q.LastModified, d.qns.LastModified));
@@ -34,11 +34,11 @@ namespace UIApplicationLayer.Processors
             for (var i = 0; i < downloads.Count; i += 5)
             {
                 List<QuestionId> batchFilter = [.. downloads.Skip(i).Take(5)];
-                var rValues = await httpClientService.HttpClientQuery<List<TheoryQuestionModel>>(
+                var rValues = await _httpClient.HttpClientQuery<List<TheoryQuestionModel>>(
                     new QuestionQueryModel { QnsIds = batchFilter, QType = QuestionQueryModel.QueryType.TheoryQuestions }, "Question", "Synchronise", token);
                 if (rValues is null) continue;
 
-                foreach (var rValue in rValues) _ = await theoryLocalDataAccess.Update(rValue, "SynchroniseTheoryQuestion");
+                foreach (var rValue in rValues) _ = await _theoryQuestionDb.Update(rValue, "SynchroniseTheoryQuestion");
             }
 
             return true;
