@@ -49,7 +49,7 @@ public class LoginController : ControllerBase
             if (message is null)
                 return Redirect("/Login?Error=conn");
 
-            if ((int)message.StatusCode != 1000)
+            if (message.StatusCode != QueryMessage.Status.Success)
                 return Redirect($"/Login?Error={message.Message}");
 
             UserSignedInResponseModel? userSignedInResponse = JsonSerializer.Deserialize<UserSignedInResponseModel>(message.Message);

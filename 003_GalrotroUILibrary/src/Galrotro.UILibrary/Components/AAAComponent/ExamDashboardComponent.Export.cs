@@ -140,7 +140,7 @@ partial class ExamDashboardComponent
                 Functions.ShowLoader(false);
                 return;
             }
-            if ((int)resultMessage.StatusCode != 1000)
+            if (resultMessage.StatusCode != QueryMessage.Status.Success)
             {
                 WeakReferenceMessenger.Default.Send(new AlertDisplayModel { Message = "Examination Password is wrong" });
                 Functions.ShowLoader(false);

@@ -279,7 +279,7 @@ public partial class Question : ComponentBase
             {
                 Message = "Question Modified successfully.", AllowClose = true, AlertStyle = AlertStyle.Success, Variant = Variant.Filled
             });
-            NavManager.NavigateTo("/Question/ViewQuestion/100", false, false);
+            NavManager.NavigateTo($"/Question/ViewQuestion/{(int)UIApplicationLayer.Models.QuestionType.Objective}", false, false);
             return;
         }
 
