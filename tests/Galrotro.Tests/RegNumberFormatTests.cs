@@ -4,6 +4,8 @@ using Bunit;
 using CommonLibrary.Models;
 using CommonLibrary.Processor;
 using Galrotro.UILibrary.Components.Pages.RegistrationNumber;
+using Radzen.Blazor;
+using UIApplicationLayer.Processors;
 using UIApplicationLayer.DataAccess;
 
 namespace Galrotro.Tests;
@@ -63,5 +65,29 @@ public class RegNumberFormatTests
         var dialog = ui.Render<CreateModifyRegNumberDialog>(p => p.Add(d => d.Id, stored.Id));
 
         dialog.WaitForAssertion(() => Assert.Equal("EDU/0001", Regex.Match(dialog.Markup, "<p>Preview: </p>([^<]*)").Groups[1].Value));
+    }
+
+    [Fact]
+    public async Task AFormatIsEnabledAndOpenedToBeModifiedFromTheListsContextMenu()
+    {
+        await using var host = await TestHost.StartAsync();
+        await host.SignedInSessionAsync();
+        host.Store.Store(host.SchoolLicense, [new RegistrationNumberModel { Id = RegNumberId.New(), ClassIds = [ClassId.New()] }]);
+        await host.Get<IClientServerSynchronization>().SynchroniseRegistrationNumber();
+        using var ui = new PageContext(host);
+        var menu = ui.Render<RadzenContextMenu>();
+        var dialogs = ui.Render<RadzenDialog>();
+        var page = ui.Render<RegistrationNumber>();
+
+        page.WaitForAssertion(() => Assert.DoesNotContain("No records", page.Markup));
+        await page.InvokeAsync(() => page.Find("tbody td").ContextMenu());
+        menu.WaitForElement("li.rz-navigation-item");
+        menu.FindAll("li.rz-navigation-item").Single(p => p.TextContent.Contains("Enable")).Click();
+        page.WaitForAssertion(() => Assert.True(host.Store.Changed<RegistrationNumberModel>(host.SchoolLicense).Single().IsActive));
+
+        await page.InvokeAsync(() => page.Find("tbody td").ContextMenu());
+        menu.WaitForAssertion(() => menu.FindAll("li.rz-navigation-item").Single(p => p.TextContent.Contains("Disable")));
+        menu.FindAll("li.rz-navigation-item").Single(p => p.TextContent.Contains("Modify")).Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("Modify Reg. Number Format", dialogs.Markup));
     }
 }

@@ -86,6 +86,9 @@ namespace Galrotro.UILibrary.Components.Pages.RegistrationNumber
                     Value = 2
                 });
 
+            if (_roles!.Contains(Roles.EditingRegNumberFormats))
+                items.Add(new ContextMenuItem() { Text = "Modify", Icon = "edit", Value = 1 });
+
             if (_roles!.Contains(Roles.DeleteRegNumberFormats))
                 items.Add(new ContextMenuItem()
                 {
@@ -157,6 +160,25 @@ namespace Galrotro.UILibrary.Components.Pages.RegistrationNumber
                             break;
                         case 1:
                             await CreateModifyRegFormat(obj.Data.Id);
+                            break;
+                        case 2:
+                            WeakReferenceMessenger.Default.Send(new ShowLoaderModel() { ShowLoader = true });
+                            QueryMessage? modified = await HttpClient.HttpClientQuery<QueryMessage>(obj.Data with { IsActive = !obj.Data.IsActive }, "School", "Modify",
+                                                                                                     new CancellationTokenSource(TimeSpan.FromMinutes(2)).Token);
+                            if (modified?.StatusCode == QueryMessage.Status.Success)
+                            {
+                                await Sync.SynchroniseRegistrationNumber();
+                                _allRegs = await RegDb.Select(p => p.LicenseId == SessionVariables.LicenseId);
+                                await InvokeAsync(StateHasChanged);
+                            }
+                            WeakReferenceMessenger.Default.Send(new AlertDisplayModel()
+                            {
+                                Message = modified?.Message ?? "Error connecting to server",
+                                AlertStyle = modified?.StatusCode == QueryMessage.Status.Success ? AlertStyle.Success : AlertStyle.Warning,
+                                Variant = Variant.Filled,
+                                AllowClose = false
+                            });
+                            WeakReferenceMessenger.Default.Send(new ShowLoaderModel() { ShowLoader = false });
                             break;
                     }
                 });
