@@ -54,9 +54,9 @@ namespace UIApplicationLayer.Processors
 
                                     _ = await _moderatorExamDb.Update(exam);
                                 }
-
-                                skip += take;
                             }
+
+                            skip += take;
                         }
                     }
                 }
