@@ -57,5 +57,11 @@ public static class IdMapping
         BsonMapper.Global.Entity<Models.SchoolSettingsModel>().Id(p => p.LicenseId, false);
         // The stock book has one record per item.
         BsonMapper.Global.Entity<Models.StockBookModel>().Id(p => p.ItemId, false);
+
+        // LiteDB 5.0.21 shows a type's mapper to other threads before it has all its members (its issue 2536), so two syncs of
+        // one type at once could store a record without its id: every record type is mapped here, before any thread uses it.
+        var entity = typeof(BsonMapper).GetMethod(nameof(BsonMapper.Entity))!;
+        foreach (var type in typeof(IdMapping).Assembly.GetTypes().Where(t => t.IsPublic && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters))
+            entity.MakeGenericMethod(type).Invoke(BsonMapper.Global, null);
     }
 }
