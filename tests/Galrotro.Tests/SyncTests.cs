@@ -44,6 +44,21 @@ public sealed class SyncTests
     }
 
     [Fact]
+    public async Task ARoleGivenOnTheServerCountsForTheRestOfTheSameStartUpSync()
+    {
+        await using var host = await TestHost.StartAsync();
+        var session = await host.SignedInSessionAsync();
+        (session.SessionId, session.TermId) = (SessionId.New(), TermId.New());
+        // This client knew none of the roles that the server holds for the administrator, the registration office's among them.
+        session.ClearRoles();
+        host.Store.Store(host.SchoolLicense, [new RegistrationNumberModel { Id = RegNumberId.New(), ClassIds = [ClassId.New()] }]);
+
+        await host.Get<IClientServerSynchronization>().StartUpSync();
+
+        Assert.Single(await host.Get<ILocalDataAccess<RegistrationNumberModel>>().Select(p => true));
+    }
+
+    [Fact]
     public async Task ADepartmentAddedOnOneClientReachesTheServerAndTheOtherClientAndADeletionReachesTheClient()
     {
         await using var host = await TestHost.StartAsync();

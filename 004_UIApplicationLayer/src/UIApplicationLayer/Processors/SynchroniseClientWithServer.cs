@@ -77,51 +77,51 @@ public partial class SynchroniseClientWithServer(
         bool result = await SemaphoreSlimSync.WaitAsync(TimeSpan.FromSeconds(10));
         if (!result) return;
 
-        Dictionary<string, Task> listOfDefaultTask = new()
+        Dictionary<string, Func<Task>> listOfDefaultTask = new()
         {
-            { "School Setting", SynchroniseSchoolSettings() },
-            { "Auto Comments", SyncPrincipalTeachersComment() },
-            { "User Role", SynchroniseRole() },
-            { "Session", SynchroniseSession() },
-            { "Terms", SynchroniseTerm() },
-            { "Classes", _sync2.SynchroniseClass() },
-            { "Class Arms", _sync2.SynchroniseClassArm() },
-            { "Departments", _sync2.SynchroniseDepartment() },
-            { "Subjects", _sync2.SynchroniseSubject() },
-            { "School Details", _sync2.SynchroniseSchoolDetails() },
+            { "School Setting", SynchroniseSchoolSettings },
+            { "Auto Comments", SyncPrincipalTeachersComment },
+            { "User Role", SynchroniseRole },
+            { "Session", SynchroniseSession },
+            { "Terms", SynchroniseTerm },
+            { "Classes", _sync2.SynchroniseClass },
+            { "Class Arms", _sync2.SynchroniseClassArm },
+            { "Departments", _sync2.SynchroniseDepartment },
+            { "Subjects", _sync2.SynchroniseSubject },
+            { "School Details", _sync2.SynchroniseSchoolDetails },
         };
 
-        Dictionary<string, Task> remainingTask = new()
+        Dictionary<string, Func<Task>> remainingTask = new()
         {
-            { "Registration Number Format", SynchroniseRegistrationNumber() },
-            { "Units", _sync2.SynchroniseUnits() },
-            { "Staffs", _sync2.SynchroniseStaff() },
-            { "Items", _sync2.SynchroniseItems() },
-            { "School Fees Models", _sync2.SynchroniseSchoolFees() },
-            { "Stocks", _sync2.SynchroniseStock() },
-            { "Stock Book", _sync2.SynchroniseStockBooks() },
+            { "Registration Number Format", SynchroniseRegistrationNumber },
+            { "Units", _sync2.SynchroniseUnits },
+            { "Staffs", _sync2.SynchroniseStaff },
+            { "Items", _sync2.SynchroniseItems },
+            { "School Fees Models", _sync2.SynchroniseSchoolFees },
+            { "Stocks", _sync2.SynchroniseStock },
+            { "Stock Book", _sync2.SynchroniseStockBooks },
 
-            { "Student List", SynchroniseStudents() },
-            { "Affective Models", _sync2.SynchroniseAffective() },
-            { "Teacher's Subjects", SynchroniseTeacherSubject(_sessionVariables.UserId) },
+            { "Student List", SynchroniseStudents },
+            { "Affective Models", _sync2.SynchroniseAffective },
+            { "Teacher's Subjects", () => SynchroniseTeacherSubject(_sessionVariables.UserId) },
 
-            { "Moderator List", SynchroniseModerator() },
-            { "Objective Questions", (Task)SynchroniseQuestion() },
-            { "Theory Questions", (Task)SynchroniseTheoryQuestion() },
+            { "Moderator List", SynchroniseModerator },
+            { "Objective Questions", () => SynchroniseQuestion() },
+            { "Theory Questions", () => SynchroniseTheoryQuestion() },
 
-            { "Examinations", SynchroniseExamination() },
-            { "Student Subjects", _sync2.SynchroniseStudentSubject() },
-            { "Assessment Models", _sync2.SynchroniseAssessment() },
+            { "Examinations", SynchroniseExamination },
+            { "Student Subjects", _sync2.SynchroniseStudentSubject },
+            { "Assessment Models", _sync2.SynchroniseAssessment },
 
-            { "Student Assessments", _sync2.SynchroniseStudentAssessment() },
-            { "Psychomotor Models", _sync2.SynchronisePsychomotor() },
+            { "Student Assessments", _sync2.SynchroniseStudentAssessment },
+            { "Psychomotor Models", _sync2.SynchronisePsychomotor },
 
-            { "Moderated Examination", SynchroniseModerationExamination() },
-            { "Student Fees", _sync2.SynchroniseStudentFees() },
-            { "Class Teacher", _sync2.SynchroniseClassTeacher() },
-            { "Student Sales", _sync2.SynchroniseStudentSales() },
+            { "Moderated Examination", SynchroniseModerationExamination },
+            { "Student Fees", _sync2.SynchroniseStudentFees },
+            { "Class Teacher", _sync2.SynchroniseClassTeacher },
+            { "Student Sales", _sync2.SynchroniseStudentSales },
 
-            { "Moderation Examination", SynchroniseLocalModerationExam() }
+            { "Moderation Examination", SynchroniseLocalModerationExam }
         };
 
 
@@ -141,7 +141,7 @@ public partial class SynchroniseClientWithServer(
             {
                 try
                 {
-                    await item.Value;
+                    await item.Value();
                 }
                 catch (Exception)
                 {
@@ -163,7 +163,7 @@ public partial class SynchroniseClientWithServer(
                     SyncText = item.Key
                 });
 
-                await item.Value;
+                await item.Value();
 
                 WeakReferenceMessenger.Default.Send(new SynchronizationModel
                 {
