@@ -74,7 +74,8 @@ public partial class SynchroniseClientWithServer(
     private static readonly SemaphoreSlim SemaphoreSlim = new(1,1);
     public async Task StartUpSync(bool showProgress = false)
     {
-        bool result = await SemaphoreSlimSync.WaitAsync(TimeSpan.FromSeconds(10));
+        // A sync asked for while another runs (as ClearAndReSync asks, from inside one) runs after it, however long it takes.
+        bool result = await SemaphoreSlimSync.WaitAsync(Timeout.InfiniteTimeSpan);
         if (!result) return;
 
         Dictionary<string, Func<Task>> listOfDefaultTask = new()
