@@ -75,8 +75,7 @@ public partial class SynchroniseClientWithServer(
     public async Task StartUpSync(bool showProgress = false)
     {
         // A sync asked for while another runs (as ClearAndReSync asks, from inside one) runs after it, however long it takes.
-        bool result = await SemaphoreSlimSync.WaitAsync(Timeout.InfiniteTimeSpan);
-        if (!result) return;
+        await SemaphoreSlimSync.WaitAsync();
 
         Dictionary<string, Func<Task>> listOfDefaultTask = new()
         {
