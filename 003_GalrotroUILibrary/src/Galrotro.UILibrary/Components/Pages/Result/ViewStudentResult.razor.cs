@@ -34,7 +34,7 @@ public partial class ViewStudentResult
     List<TermModel> _terms = [];
     List<SchoolClassesModel> _classList = [];
     List<ClassArmsModel> _armsList = [];
-    List<StudentDetailsModel> _studentList;
+    List<StudentDetailsModel> _studentList = [];
     bool _isTeacher;
     bool _isClassTeacher;
     bool _viewAllStudent;
