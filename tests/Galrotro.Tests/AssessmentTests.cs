@@ -61,6 +61,8 @@ public class AssessmentTests
         })]);
         await sync2.SynchroniseStudentSubject();
         await sync2.SynchroniseAssessment();
+        // The start-up syncs that the new session and term started in the background end before the test goes on.
+        await sync.StartUpSync();
         return new School(session, cls.Id, maths.Id, english.Id, students);
     }
 
@@ -238,7 +240,7 @@ public class AssessmentTests
         await ScoresAsync(host, school, rated, school.Maths, 18, 15, 50);
         // An earlier PrincipalRemark page (prerendered, or left) stops hearing the saves once it is disposed.
         PrincipalRemark left;
-        using (var earlier = new PageContext(host))
+        await using (var earlier = new PageContext(host))
             left = earlier.Render<PrincipalRemark>().Instance;
         Assert.False(WeakReferenceMessenger.Default.IsRegistered<SuccessfulActionModel>(left));
         var remarks = ui.Render<PrincipalRemark>();
